@@ -215,6 +215,9 @@ namespace BelsavoSmtp
                         }
 
                         msg.AlternateViews.Add(avHmltBody);
+                        // Mono's SmtpClient drops the linked resources of a single view when the
+                        // body is null; an empty body adds no part on .NET.
+                        msg.Body = "";
                     }
                     else
                     {
@@ -246,6 +249,8 @@ namespace BelsavoSmtp
                         type.Name = desc;
 
                         Attachment attachment = new Attachment(node.Attributes["file"].Value, type);
+                        // Mono names the attachment after the file; desc is the name to send.
+                        attachment.Name = desc;
                         msg.Attachments.Add(attachment);
                     }
                     else
@@ -261,7 +266,7 @@ namespace BelsavoSmtp
 
                 SmtpClient c = new SmtpClient()
                     {
-                        UseDefaultCredentials = true
+                        UseDefaultCredentials = Environment.OSVersion.Platform == PlatformID.Win32NT
                         ,Host = strSMTPserver
                         ,Port = Convert.ToInt32(strSMTPport)
                         ,EnableSsl = (strSMTPssl || strSMTPtls)

@@ -268,12 +268,25 @@ namespace EvreLin
 
                             bool pageCorrupted = false;
 
+                            // Los campos de la página se fijan antes de escribir las filas
+                            outTiff.SetField(TiffTag.IMAGEWIDTH, width);
+                            outTiff.SetField(TiffTag.IMAGELENGTH, height);
+                            outTiff.SetField(TiffTag.BITSPERSAMPLE, bitsPerSample);
+                            outTiff.SetField(TiffTag.SAMPLESPERPIXEL, samplesPerPixel);
+                            outTiff.SetField(TiffTag.PHOTOMETRIC, photometric);
+                            outTiff.SetField(TiffTag.COMPRESSION, compression);
+                            outTiff.SetField(TiffTag.ROWSPERSTRIP, height);
+                            outTiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                            outTiff.SetField(TiffTag.XRESOLUTION, res_x);
+                            outTiff.SetField(TiffTag.YRESOLUTION, res_y);
+                            outTiff.SetField(TiffTag.RESOLUTIONUNIT, inTiff.GetField(TiffTag.RESOLUTIONUNIT)?[0].ToInt() ?? (int)ResUnit.INCH);
+
                             for (int row = 0; row < height; row++)
                             {
                                 try
                                 {
-                                    inTiff.ReadScanline(buffer, row, row, 0);
-                                    outTiff.WriteScanline(buffer, row, row, 0);
+                                    inTiff.ReadScanline(buffer, 0, row, 0);
+                                    outTiff.WriteScanline(buffer, 0, row, 0);
 
                                     validRows = row + 1;
                                 }
@@ -288,17 +301,7 @@ namespace EvreLin
                             if (croppedOutput & pageCorrupted && validRows > 0)
                             {
                                 // Escribir página mínima válida
-                                outTiff.SetField(TiffTag.IMAGEWIDTH, width);
                                 outTiff.SetField(TiffTag.IMAGELENGTH, validRows);
-                                outTiff.SetField(TiffTag.BITSPERSAMPLE, bitsPerSample);
-                                outTiff.SetField(TiffTag.SAMPLESPERPIXEL, samplesPerPixel);
-                                outTiff.SetField(TiffTag.PHOTOMETRIC, photometric);
-                                outTiff.SetField(TiffTag.COMPRESSION, compression);
-                                outTiff.SetField(TiffTag.ROWSPERSTRIP, validRows);
-                                outTiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-                                outTiff.SetField(TiffTag.XRESOLUTION, res_x);
-                                outTiff.SetField(TiffTag.YRESOLUTION, res_y);
-                                outTiff.SetField(TiffTag.RESOLUTIONUNIT, inTiff.GetField(TiffTag.RESOLUTIONUNIT)?[0].ToInt() ?? (int)ResUnit.INCH);
 
                                 outTiff.WriteDirectory();
                                 recoveredPages++;
@@ -306,17 +309,6 @@ namespace EvreLin
                             else if (!pageCorrupted && validRows == height)
                             {
                                 // Página completa
-                                outTiff.SetField(TiffTag.IMAGEWIDTH, width);
-                                outTiff.SetField(TiffTag.IMAGELENGTH, height);
-                                outTiff.SetField(TiffTag.BITSPERSAMPLE, bitsPerSample);
-                                outTiff.SetField(TiffTag.SAMPLESPERPIXEL, samplesPerPixel);
-                                outTiff.SetField(TiffTag.PHOTOMETRIC, photometric);
-                                outTiff.SetField(TiffTag.COMPRESSION, compression);
-                                outTiff.SetField(TiffTag.ROWSPERSTRIP, height);
-                                outTiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
-                                outTiff.SetField(TiffTag.XRESOLUTION, res_x);
-                                outTiff.SetField(TiffTag.YRESOLUTION, res_y);
-                                outTiff.SetField(TiffTag.RESOLUTIONUNIT, inTiff.GetField(TiffTag.RESOLUTIONUNIT)?[0].ToInt() ?? (int)ResUnit.INCH);
 
                                 outTiff.WriteDirectory();
                                 recoveredPages++;

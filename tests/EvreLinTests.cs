@@ -1,0 +1,187 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using BitMiracle.LibTiff.Classic;
+using EvreLin;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class EvreLinTests : IDisposable
+    {
+        const string Key = "DEBUG12345";
+        readonly string dir = Run.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // Writes a one-strip TIFF page whose row r is rows(r).
+        string TiffPage(string name, int width, int height, int bits, int samples, Photometric photometric, Func<int, byte[]> rows)
+        {
+            string path = Path.Combine(dir, name);
+            using (Tiff tiff = Tiff.Open(path, "w"))
+            {
+                tiff.SetField(TiffTag.IMAGEWIDTH, width);
+                tiff.SetField(TiffTag.IMAGELENGTH, height);
+                tiff.SetField(TiffTag.BITSPERSAMPLE, bits);
+                tiff.SetField(TiffTag.SAMPLESPERPIXEL, samples);
+                tiff.SetField(TiffTag.PHOTOMETRIC, photometric);
+                tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
+                tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
+                tiff.SetField(TiffTag.ROWSPERSTRIP, height);
+                for (int r = 0; r < height; r++)
+                    tiff.WriteScanline(rows(r), r);
+            }
+            return path;
+        }
+
+        string Bilevel()
+        {
+            return TiffPage("bw.tif", 64, 16, 1, 1, Photometric.MINISWHITE, r => new byte[] { (byte)r, 0xF0, 0x0F, 0xFF, 0, 0xAA, 0x55, (byte)(255 - r) });
+        }
+
+        string Image(string name, ImageFormat format, int width, int height)
+        {
+            string path = Path.Combine(dir, name);
+            using (var bitmap = new Bitmap(width, height))
+            {
+                using (Graphics g = Graphics.FromImage(bitmap))
+                    g.Clear(Color.Blue);
+                bitmap.Save(path, format);
+            }
+            return path;
+        }
+
+        string Job(string colorcomp, string output, params string[] pages)
+        {
+            string job = Path.Combine(dir, "job.xml");
+            new XElement("velbenia",
+                new XElement("document", new XElement("outputfilename", output), new XElement("colorcomp", colorcomp), new XElement("JpgQuality", 80)),
+                new XElement("pages", pages.Select(p => new XElement("page", new XAttribute("srcimage", p))))).Save(job);
+            return job;
+        }
+
+        XElement Generate(string colorcomp, string output, params string[] pages)
+        {
+            string result = Path.Combine(dir, "result.xml");
+            Run.Main(typeof(EvreLin.Program), "GENERATE_MULTIPAGE_TIFF", Job(colorcomp, output, pages), result, Key);
+            return XElement.Load(result);
+        }
+
+        static byte[] Row(Tiff tiff, int row)
+        {
+            var buffer = new byte[tiff.ScanlineSize()];
+            Assert.True(tiff.ReadScanline(buffer, row));
+            return buffer;
+        }
+
+        [Fact]
+        public void MergesTiffPngAndJpegPagesIntoOneTiff()
+        {
+            string rgb = TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => new byte[120]);
+            string output = Path.Combine(dir, "out.tif");
+
+            XElement result = Generate("JPEG", output, rgb, Image("p.png", ImageFormat.Png, 50, 20), Image("j.jpg", ImageFormat.Jpeg, 24, 16));
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            using (Tiff tiff = Tiff.Open(output, "r"))
+            {
+                Assert.Equal(3, tiff.NumberOfDirectories());
+                int[] widths = { 40, 50, 24 };
+                for (short page = 0; page < 3; page++)
+                {
+                    tiff.SetDirectory(page);
+                    Assert.Equal(widths[page], tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
+                    Assert.Equal(Compression.JPEG, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+                }
+                tiff.SetDirectory(1);
+                byte[] blue = Row(tiff, 0);
+                Assert.True(blue[2] > 200 && blue[0] < 50, "the PNG page is blue");
+            }
+        }
+
+        [Theory]
+        [InlineData("LZW", Compression.LZW)]
+        [InlineData("JPEG", Compression.LZW)]
+        [InlineData("RLE", Compression.CCITTRLE)]
+        [InlineData("NONE", Compression.NONE)]
+        public void BilevelPagesKeepTheirPixels(string colorcomp, Compression expected)
+        {
+            string bw = Bilevel();
+            string output = Path.Combine(dir, "out.tif");
+
+            Assert.Equal("0", (string)Generate(colorcomp, output, bw).Attribute("outcode"));
+
+            using (Tiff input = Tiff.Open(bw, "r"))
+            using (Tiff tiff = Tiff.Open(output, "r"))
+            {
+                Assert.Equal(expected, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+                for (int r = 0; r < 16; r++)
+                    Assert.Equal(Row(input, r), Row(tiff, r));
+            }
+        }
+
+        [Fact]
+        public void MissingPageFileFails()
+        {
+            XElement result = Generate("LZW", Path.Combine(dir, "out.tif"), Bilevel(), Path.Combine(dir, "missing.png"));
+
+            Assert.Equal("1", (string)result.Attribute("outcode"));
+            Assert.Contains("missing.png", (string)result.Element("errortext"));
+            Assert.False(File.Exists(Path.Combine(dir, "out.tif")));
+        }
+
+        [Fact]
+        public void FixTiffWritesEveryReadablePage()
+        {
+            string merged = Path.Combine(dir, "merged.tif");
+            Generate("LZW", merged, TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 120).ToArray()), Bilevel());
+            string output = Path.Combine(dir, "fixed.tif");
+
+            Run.Main(typeof(EvreLin.Program), "FIX_TIFF", merged, Path.Combine(dir, "result.xml"), Key, output);
+
+            using (Tiff input = Tiff.Open(merged, "r"))
+            using (Tiff tiff = Tiff.Open(output, "r"))
+            {
+                Assert.Equal(2, tiff.NumberOfDirectories());
+                for (short page = 0; page < 2; page++)
+                {
+                    input.SetDirectory(page);
+                    tiff.SetDirectory(page);
+                    Assert.NotNull(tiff.GetField(TiffTag.STRIPOFFSETS));
+                    int height = input.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
+                    Assert.Equal(height, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+                    for (int r = 0; r < height; r++)
+                        Assert.Equal(Row(input, r), Row(tiff, r));
+                }
+            }
+        }
+
+        [Fact]
+        public void FixTiffOfMissingFileFails()
+        {
+            var result = MultipageTiff.FixTiff(Path.Combine(dir, "missing.tif"), Path.Combine(dir, "fixed.tif"));
+
+            Assert.False(result.Success);
+            Assert.Equal(0, result.RecoveredPages);
+            Assert.False(File.Exists(Path.Combine(dir, "fixed.tif")));
+        }
+
+        [Fact]
+        public void WrongKeyWritesNothing()
+        {
+            string output = Path.Combine(dir, "out.tif");
+            string result = Path.Combine(dir, "result.xml");
+
+            Run.Main(typeof(EvreLin.Program), "GENERATE_MULTIPAGE_TIFF", Job("LZW", output, Bilevel()), result, "0123456789ABCDEF0123456789ABCDEF");
+
+            Assert.False(File.Exists(output));
+            Assert.False(File.Exists(result));
+        }
+    }
+}
