@@ -349,8 +349,7 @@ namespace Ixvovan
 				Console.WriteLine("Executing procedure: " + procedure_name);
 
 				// Procedure names are compared case-sensitively, so "UploadDocument" would not
-				// match "uploaddocument". "createfolder" is accepted and does nothing, so it never
-				// reaches the invalid-name error.
+				// match "uploaddocument".
 				if (procedure_name == "getapplist")
 				{
 					getapplist();
@@ -361,6 +360,7 @@ namespace Ixvovan
 				}
 				else if (procedure_name == "createfolder")
 				{
+					createfolder();
 				}
 				else if (procedure_name == "uploaddocument")
 				{
