@@ -19,6 +19,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Net;
 using System.Security;
+using System.Text;
 using System.Xml.Linq;
 
 namespace Microsoft.SharePoint.Client
@@ -68,6 +69,16 @@ namespace Microsoft.SharePoint.Client
         public NetworkCredential GetCredential(Uri uri, string authType)
         {
             return new NetworkCredential(UserName, Password);
+        }
+
+        // Signs in at the site's own sign-in service (idcrl.svc beside the given web service URL) and returns the
+        // cookie that it sets.
+        public string GetAuthenticationCookie(Uri url)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(new Uri(url, "idcrl.svc"));
+            request.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(UserName + ":" + Password));
+            using (var response = (HttpWebResponse)request.GetResponse())
+                return response.Headers["Set-Cookie"];
         }
     }
 

@@ -48,6 +48,14 @@ namespace Microsoft.SharePoint.Client
 
         internal string ItemsFolder { get { return Path.Combine(RootFolder.ServerRelativeUrl, ".items"); } }
 
+        public ListItem GetItemById(int id)
+        {
+            string item = Path.Combine(ItemsFolder, id + ".xml");
+            if (!System.IO.File.Exists(item))
+                throw new InvalidOperationException("Item does not exist: " + id);
+            return new ListItem(this, XElement.Load(item));
+        }
+
         public ListItem AddItem(ListItemCreationInformation parameters)
         {
             return new ListItem(this, null);
