@@ -158,7 +158,8 @@ namespace VellaRex
    
 
 
-            NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
             // Eleven positional arguments are required; a 12th must be followed by a 13th or
             // args[12] throws.
             if ((args == null) || (args.GetLength(0) < 11))

@@ -1,0 +1,132 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class VellaRexXfiniumTests : IDisposable
+    {
+        const string Exe = "001_VellaRex/bin/Debug/net48/VellaRex.exe";
+        const string Key = "DEBUG_BYPASS_PLACEHOLDER";
+        readonly string dir = Run.NewFolder();
+        readonly string pdf;
+
+        public VellaRexXfiniumTests()
+        {
+            pdf = Pdf(null, 595, 842, 612, 792, 300, 200);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // A PDF with a title and one page of each size (points); encrypted when a password is given.
+        string Pdf(string password, params double[] sizes)
+        {
+            string path = Path.Combine(dir, password == null ? "in.pdf" : "locked.pdf");
+            var document = new PdfDocument();
+            document.Info.Title = "Three; sizes";
+            for (int i = 0; i < sizes.Length; i += 2)
+            {
+                PdfPage page = document.AddPage();
+                page.Width = XUnit.FromPoint(sizes[i]);
+                page.Height = XUnit.FromPoint(sizes[i + 1]);
+            }
+            if (password != null)
+                document.SecuritySettings.UserPassword = password;
+            document.Save(path);
+            return path;
+        }
+
+        // The password file as the program reads it: Base64 of the password between 61 and 83 filler characters.
+        string PasswordFile(string password)
+        {
+            string path = Path.Combine(dir, "pwd.txt");
+            File.WriteAllText(path, Convert.ToBase64String(Encoding.UTF8.GetBytes(new string('a', 61) + password + new string('z', 83))));
+            return path;
+        }
+
+        XElement Render(string format, string input, string pages = "", string passwordFile = "", params string[] resize)
+        {
+            string result = Path.Combine(dir, "result.xml");
+            Run.Exe(Exe, new[] { "RENDER", format, "150", "color", input, Path.Combine(dir, "out"), pages, result, Key, passwordFile, "x" }.Concat(resize).ToArray());
+            return XElement.Load(result);
+        }
+
+        Size ImageSize(string name)
+        {
+            using (Image image = Image.FromFile(Path.Combine(dir, name)))
+                return image.Size;
+        }
+
+        [Theory]
+        [InlineData("JPG", "jpg")]
+        [InlineData("TIF", "tif")]
+        [InlineData("PNG", "png")]
+        public void RendersEveryPageAtItsSize(string format, string extension)
+        {
+            XElement result = Render(format, pdf);
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            Assert.Equal(new Size(1240, 1754), ImageSize("out_00000_00000_00003." + extension));
+            Assert.Equal(new Size(1275, 1650), ImageSize("out_00001_00001_00003." + extension));
+            Assert.Equal(new Size(625, 417), ImageSize("out_00002_00002_00003." + extension));
+            XElement info = XElement.Load(Path.Combine(dir, "result.xml.info.xml")).Element("info");
+            Assert.Equal("Three%3B sizes", (string)info.Element("Title"));
+            Assert.Equal("3", (string)info.Element("Pages"));
+        }
+
+        [Fact]
+        public void RendersTheListedPagesResizedAboveTheWidthLimit()
+        {
+            Assert.Equal("0", (string)Render("PNG", pdf, "1,3", "", "150", "100").Attribute("outcode"));
+
+            Assert.Equal(new Size(590, 834), ImageSize("out_00000_00000_00002.png"));
+            Assert.Equal(new Size(625, 417), ImageSize("out_00001_00002_00002.png"));
+            Assert.Equal(2, Directory.GetFiles(dir, "out_*").Length);
+        }
+
+        [Fact]
+        public void TheEndFileStopsTheRendering()
+        {
+            File.WriteAllText(Path.Combine(dir, "out.end"), "");
+
+            Assert.Equal("0", (string)Render("PNG", pdf).Attribute("outcode"));
+
+            Assert.Equal(new[] { "out_00000_00000_00003.png" }, Directory.GetFiles(dir, "out_*").Select(Path.GetFileName));
+            Assert.False(File.Exists(Path.Combine(dir, "out.end")));
+        }
+
+        [Theory]
+        [InlineData("s3cret", "0")]
+        [InlineData("wrong", "-2")]
+        public void APasswordFileOpensAnEncryptedPdf(string password, string outcode)
+        {
+            string passwordFile = PasswordFile(password);
+
+            XElement result = Render("PNG", Pdf("s3cret", 200, 100), "", passwordFile);
+
+            Assert.Equal(outcode, (string)result.Attribute("outcode"));
+            Assert.False(File.Exists(passwordFile));
+        }
+
+        [Fact]
+        public void AFileThatIsNoPdfFails()
+        {
+            string input = Path.Combine(dir, "no.pdf");
+            File.WriteAllText(input, "no pdf");
+
+            XElement result = Render("PNG", input);
+
+            Assert.Equal("1", (string)result.Attribute("outcode"));
+            Assert.Equal("Error rendering pages", (string)result.Element("errortext"));
+        }
+    }
+}
