@@ -16,7 +16,7 @@ namespace Program.Tests
         // for it; for the parts whose assembly names collide.
         public static string Exe(string exe, params string[] args)
         {
-            string root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", ".."));
+            string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "..", "..", "..", ".."));
             var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(root, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
