@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
@@ -45,25 +44,11 @@ namespace Program.Tests
             return path;
         }
 
-        // The password file as the program reads it: Base64 of the password between 61 and 83 filler characters.
-        string PasswordFile(string password)
-        {
-            string path = Path.Combine(dir, "pwd.txt");
-            File.WriteAllText(path, Convert.ToBase64String(Encoding.UTF8.GetBytes(new string('a', 61) + password + new string('z', 83))));
-            return path;
-        }
-
         XElement Render(string format, string input, string pages = "", string passwordFile = "", params string[] resize)
         {
             string result = Path.Combine(dir, "result.xml");
             Run.Exe(Exe, new[] { "RENDER", format, "150", "color", input, Path.Combine(dir, "out"), pages, result, Key, passwordFile, "x" }.Concat(resize).ToArray());
             return XElement.Load(result);
-        }
-
-        Size ImageSize(string name)
-        {
-            using (Image image = Image.FromFile(Path.Combine(dir, name)))
-                return image.Size;
         }
 
         [Theory]
@@ -75,9 +60,9 @@ namespace Program.Tests
             XElement result = Render(format, pdf);
 
             Assert.Equal("0", (string)result.Attribute("outcode"));
-            Assert.Equal(new Size(1240, 1754), ImageSize("out_00000_00000_00003." + extension));
-            Assert.Equal(new Size(1275, 1650), ImageSize("out_00001_00001_00003." + extension));
-            Assert.Equal(new Size(625, 417), ImageSize("out_00002_00002_00003." + extension));
+            Assert.Equal(new Size(1240, 1754), RenderFiles.ImageSize(dir, "out_00000_00000_00003." + extension));
+            Assert.Equal(new Size(1275, 1650), RenderFiles.ImageSize(dir, "out_00001_00001_00003." + extension));
+            Assert.Equal(new Size(625, 417), RenderFiles.ImageSize(dir, "out_00002_00002_00003." + extension));
             XElement info = XElement.Load(Path.Combine(dir, "result.xml.info.xml")).Element("info");
             Assert.Equal("Three%3B sizes", (string)info.Element("Title"));
             Assert.Equal("3", (string)info.Element("Pages"));
@@ -88,8 +73,8 @@ namespace Program.Tests
         {
             Assert.Equal("0", (string)Render("PNG", pdf, "1,3", "", "150", "100").Attribute("outcode"));
 
-            Assert.Equal(new Size(590, 834), ImageSize("out_00000_00000_00002.png"));
-            Assert.Equal(new Size(625, 417), ImageSize("out_00001_00002_00002.png"));
+            Assert.Equal(new Size(590, 834), RenderFiles.ImageSize(dir, "out_00000_00000_00002.png"));
+            Assert.Equal(new Size(625, 417), RenderFiles.ImageSize(dir, "out_00001_00002_00002.png"));
             Assert.Equal(2, Directory.GetFiles(dir, "out_*").Length);
         }
 
@@ -109,7 +94,7 @@ namespace Program.Tests
         [InlineData("wrong", "-2")]
         public void APasswordFileOpensAnEncryptedPdf(string password, string outcode)
         {
-            string passwordFile = PasswordFile(password);
+            string passwordFile = RenderFiles.PasswordFile(dir, password);
 
             XElement result = Render("PNG", Pdf("s3cret", 200, 100), "", passwordFile);
 

@@ -1,6 +1,5 @@
 // Stand-in for Xfinium.Pdf (not served): the form fields of a page, read from its widget annotations by PDFsharp.
 using System.Collections.Generic;
-using System.Linq;
 using PdfSharp.Pdf;
 
 namespace Xfinium.Pdf.Forms
@@ -42,24 +41,17 @@ namespace Xfinium.Pdf.Forms
 
         internal PdfFieldCollection(PdfSharp.Pdf.PdfPage page)
         {
-            foreach (PdfDictionary widget in page.Annotations.OfType<PdfDictionary>().Where(a => a.Elements.GetName("/Subtype") == "/Widget"))
-            {
-                PdfDictionary field = widget.Elements.ContainsKey("/T") ? widget : widget.Elements.GetDictionary("/Parent") ?? widget;
-                fields.Add(Field(field));
-            }
+            foreach (var field in StandIns.PdfReading.Fields(page))
+                fields.Add(Field(field.Item1, field.Item2, field.Item3));
         }
 
         public int Count { get { return fields.Count; } }
         public PdfField this[int index] { get { return fields[index]; } }
 
-        static PdfField Field(PdfDictionary field)
+        static PdfField Field(PdfDictionary field, string type, int flags)
         {
             string name = field.Elements.GetString("/T");
-            PdfDictionary inherited = field;
-            while (!inherited.Elements.ContainsKey("/FT") && inherited.Elements.GetDictionary("/Parent") != null)
-                inherited = inherited.Elements.GetDictionary("/Parent");
-            int flags = inherited.Elements.GetInteger("/Ff");
-            switch (inherited.Elements.GetName("/FT"))
+            switch (type)
             {
                 case "/Sig":
                     PdfDictionary value = field.Elements.GetDictionary("/V");

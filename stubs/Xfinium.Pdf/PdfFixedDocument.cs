@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using PdfSharp.Pdf.IO;
 using Xfinium.Pdf.Forms;
 using Sharp = PdfSharp.Pdf;
 
@@ -96,17 +95,9 @@ namespace Xfinium.Pdf.Core
 
         internal Sharp.PdfDocument Document { get; private set; }
 
-        // A wrong or missing password of an encrypted file fails with "Invalid PDF password.".
         internal static Sharp.PdfDocument Open(Stream stream, string password)
         {
-            try
-            {
-                return PdfReader.Open(stream, password, PdfDocumentOpenMode.Import);
-            }
-            catch (PdfReaderException e) when (e.Message.IndexOf("password", StringComparison.OrdinalIgnoreCase) >= 0)
-            {
-                throw new InvalidOperationException("Invalid PDF password.", e);
-            }
+            return StandIns.PdfReading.Open(stream, password);
         }
     }
 }

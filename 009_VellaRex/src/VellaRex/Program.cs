@@ -138,7 +138,8 @@ namespace VellaRex
         static void Main(string[] args)
         {
             // Turns off system error dialogs so an unattended run cannot block on a message box.
-            NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
 
             // Eleven positional arguments are required; the two resize limits are optional, but if
             // the first is given the second must be too, or args[12] throws.

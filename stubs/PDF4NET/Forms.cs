@@ -1,0 +1,146 @@
+// Stand-in for O2S PDF4NET, newer API (not served): form fields and annotations of a page, read by PDFsharp.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using O2S.Components.PDF4NET.DigitalSignatures;
+using PdfSharp.Pdf;
+
+namespace O2S.Components.PDF4NET.Forms
+{
+    public enum PDFFieldType
+    {
+        TextBox,
+        CheckBox,
+        RadioButton,
+        PushButton,
+        ComboBox,
+        ListBox,
+        Signature
+    }
+
+    public class PDFField
+    {
+        public string Name { get; set; }
+        public PDFFieldType Type { get; internal set; }
+    }
+
+    public class PDFTextBoxField : PDFField
+    {
+        public object Value { get; set; }
+    }
+
+    // Signature is null while the field is not signed; Value is then null too, else the signer's name.
+    public class PDFSignatureField : PDFField
+    {
+        public PDFDigitalSignature Signature { get; set; }
+        public object Value { get; internal set; }
+    }
+
+    public class PDFFieldCollection
+    {
+        readonly List<PDFField> fields = new List<PDFField>();
+
+        internal PDFFieldCollection(PdfSharp.Pdf.PdfPage page)
+        {
+            foreach (var field in StandIns.PdfReading.Fields(page))
+                fields.Add(Field(field.Item1, field.Item2, field.Item3));
+        }
+
+        public int Count { get { return fields.Count; } }
+        public PDFField this[int index] { get { return fields[index]; } }
+
+        static PDFField Field(PdfDictionary field, string type, int flags)
+        {
+            string name = field.Elements.GetString("/T");
+            switch (type)
+            {
+                case "/Sig":
+                    PdfDictionary value = field.Elements.GetDictionary("/V");
+                    return new PDFSignatureField
+                    {
+                        Name = name, Type = PDFFieldType.Signature, Value = value == null ? null : value.Elements.GetString("/Name"),
+                        Signature = value == null ? null : new PDFDigitalSignature
+                        {
+                            ContactInfo = value.Elements.GetString("/ContactInfo"), Location = value.Elements.GetString("/Location"), Reason = value.Elements.GetString("/Reason"),
+                            SignatureDate = value.Elements.GetDateTime("/M", DateTime.MinValue)
+                        }
+                    };
+                case "/Btn":
+                    return new PDFField { Name = name, Type = (flags & 0x10000) != 0 ? PDFFieldType.PushButton : (flags & 0x8000) != 0 ? PDFFieldType.RadioButton : PDFFieldType.CheckBox };
+                case "/Ch":
+                    return new PDFField { Name = name, Type = (flags & 0x20000) != 0 ? PDFFieldType.ComboBox : PDFFieldType.ListBox };
+                default:
+                    return new PDFTextBoxField { Name = name, Type = PDFFieldType.TextBox, Value = field.Elements.GetString("/V") };
+            }
+        }
+    }
+}
+
+namespace O2S.Components.PDF4NET.DigitalSignatures
+{
+    public class PDFDigitalSignature
+    {
+        public string ContactInfo { get; set; }
+        public string Location { get; set; }
+        public string Reason { get; set; }
+        public DateTime SignatureDate { get; set; }
+    }
+}
+
+namespace O2S.Components.PDF4NET.Annotations
+{
+    // The annotation subtypes of the PDF specification; Unknown for any other.
+    public enum PDFAnnotationType
+    {
+        Unknown,
+        Text,
+        Link,
+        FreeText,
+        Line,
+        Square,
+        Circle,
+        Polygon,
+        PolyLine,
+        Highlight,
+        Underline,
+        Squiggly,
+        StrikeOut,
+        Stamp,
+        Caret,
+        Ink,
+        Popup,
+        FileAttachment,
+        Sound,
+        Movie,
+        Widget,
+        Screen,
+        PrinterMark,
+        TrapNet,
+        Watermark,
+        Redact
+    }
+
+    public class PDFAnnotation
+    {
+        public string Contents { get; set; }
+        public PDFAnnotationType Type { get; internal set; }
+    }
+
+    public class PDFAnnotationCollection
+    {
+        readonly List<PDFAnnotation> annotations;
+
+        internal PDFAnnotationCollection(PdfSharp.Pdf.PdfPage page)
+        {
+            annotations = page.Annotations.OfType<PdfDictionary>().Select(a =>
+            {
+                PDFAnnotationType type;
+                Enum.TryParse(a.Elements.GetName("/Subtype").TrimStart('/'), out type);
+                return new PDFAnnotation { Contents = a.Elements.GetString("/Contents"), Type = type };
+            }).ToList();
+        }
+
+        public int Count { get { return annotations.Count; } }
+        public PDFAnnotation this[int index] { get { return annotations[index]; } }
+    }
+}

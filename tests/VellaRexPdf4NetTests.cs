@@ -1,0 +1,133 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class VellaRexPdf4NetTests : IDisposable
+    {
+        const string Exe = "009_VellaRex/bin/Debug/net48/VellaRex.exe";
+        const string Key = "DEBUG_TOKEN_PLACEHOLDER";
+        readonly string dir = Run.NewFolder();
+        readonly string pdf;
+
+        // Three pages: a blank A4, a Letter page with text, a text box field and a note, and a small page with a filled
+        // rectangle.
+        public VellaRexPdf4NetTests()
+        {
+            var builder = new PdfDocumentBuilder();
+            builder.AddPage(595, 842);
+            builder.AddPage(612, 792).AddText("Hello world", 12, new PdfPoint(72, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
+            builder.AddPage(300, 200).DrawRectangle(new PdfPoint(10, 10), 100, 50, 1, true);
+            PdfDocument document = PdfReader.Open(new MemoryStream(builder.Build()), PdfDocumentOpenMode.Modify);
+            document.Info.Title = "Three; pages";
+            var annotations = new PdfArray(document);
+            foreach (var entries in new[] { new[] { "/Widget", "/FT", "/Tx", "/T", "Customer", "/V", "ACME; Ltd" }, new[] { "/Text", "/Contents", "Check this" } })
+            {
+                var annotation = new PdfDictionary(document);
+                annotation.Elements["/Subtype"] = new PdfName(entries[0]);
+                for (int i = 1; i < entries.Length; i += 2)
+                    annotation.Elements[entries[i]] = entries[i + 1].StartsWith("/") ? (PdfItem)new PdfName(entries[i + 1]) : new PdfString(entries[i + 1]);
+                document.Internals.AddObject(annotation);
+                annotations.Elements.Add(annotation.Reference);
+            }
+            document.Pages[1].Elements["/Annots"] = annotations;
+            pdf = Path.Combine(dir, "in.pdf");
+            document.Save(pdf);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        XElement Render(string format, string color, string input, string pages = "", string passwordFile = "", params string[] resize)
+        {
+            string result = Path.Combine(dir, "result.xml");
+            Run.Exe(Exe, new[] { "RENDER", format, "100", color, input, Path.Combine(dir, "out"), pages, result, Key, passwordFile, "GDI" }.Concat(resize).ToArray());
+            return XElement.Load(result);
+        }
+
+        [Theory]
+        [InlineData("JPG", "jpg")]
+        [InlineData("TIF", "tif")]
+        [InlineData("PNG", "png")]
+        public void RendersEveryPageAndMarksTheEmptyOne(string format, string extension)
+        {
+            Assert.Equal("0", (string)Render(format, "color", pdf).Attribute("outcode"));
+
+            Assert.Equal(new Size(826, 1169), RenderFiles.ImageSize(dir, "out_00000_00000_00003." + extension));
+            Assert.Equal(new Size(850, 1100), RenderFiles.ImageSize(dir, "out_00001_00001_00003." + extension));
+            Assert.Equal(new Size(417, 278), RenderFiles.ImageSize(dir, "out_00002_00002_00003." + extension));
+            Assert.Equal(new[] { "out_00000_00000_00003.empty" }, Directory.GetFiles(dir, "*.empty").Select(Path.GetFileName));
+        }
+
+        [Fact]
+        public void TheInfoFileHoldsTheDocumentFieldsAnnotationsAndPageSizes()
+        {
+            Render("PNG", "color", pdf);
+
+            // The XMP elements keep their prefixes undeclared, so the file is read without namespaces.
+            var info = new System.Xml.XmlDocument();
+            using (var reader = new System.Xml.XmlTextReader(Path.Combine(dir, "result.xml.info.xml")) { Namespaces = false })
+                info.Load(reader);
+            Assert.Equal("Three%3B pages", info.SelectSingleNode("//info/Title").InnerText);
+            Assert.Equal("Three%3B pages", info.SelectSingleNode("//XmpMetadata/*[name()='dc:title']").InnerText);
+            Assert.Equal("Customer", info.SelectSingleNode("//FormFields/TexField/@Name").Value);
+            Assert.Equal("ACME%3B Ltd", info.SelectSingleNode("//FormFields/TexField").InnerText);
+            Assert.Equal("Check this", info.SelectSingleNode("//Annotations/Annotation/@Contents").Value);
+            Assert.Equal(new[] { "595", "612", "300" }, info.SelectNodes("//PagesInfo/Page/@Width").Cast<System.Xml.XmlNode>().Select(n => n.Value));
+        }
+
+        [Fact]
+        public void RendersInBlackAndWhiteTheListedPageFromTheEndResized()
+        {
+            Assert.Equal("0", (string)Render("PNG", "BW", pdf, "-2", "", "200", "100").Attribute("outcode"));
+
+            Assert.Equal(new[] { "out_00000_00001_00001.png" }, Directory.GetFiles(dir, "out_*").Select(Path.GetFileName));
+            Assert.Equal(new Size(393, 508), RenderFiles.ImageSize(dir, "out_00000_00001_00001.png"));
+        }
+
+        [Fact]
+        public void TheEndFileStopsTheRendering()
+        {
+            File.WriteAllText(Path.Combine(dir, "out.end"), "");
+
+            Assert.Equal("0", (string)Render("PNG", "color", pdf).Attribute("outcode"));
+
+            Assert.Single(Directory.GetFiles(dir, "out_*.png"));
+            Assert.False(File.Exists(Path.Combine(dir, "out.end")));
+        }
+
+        [Theory]
+        [InlineData("s3cret", "0")]
+        [InlineData("wrong", "-2")]
+        public void APasswordFileOpensAnEncryptedPdf(string password, string outcode)
+        {
+            var document = new PdfDocument();
+            document.AddPage();
+            document.SecuritySettings.UserPassword = "s3cret";
+            string locked = Path.Combine(dir, "locked.pdf");
+            document.Save(locked);
+
+            Assert.Equal(outcode, (string)Render("PNG", "color", locked, "", RenderFiles.PasswordFile(dir, password)).Attribute("outcode"));
+        }
+
+        [Fact]
+        public void AFileThatIsNoPdfFails()
+        {
+            string input = Path.Combine(dir, "no.pdf");
+            File.WriteAllText(input, "no pdf");
+
+            Assert.Equal("1", (string)Render("PNG", "color", input).Attribute("outcode"));
+        }
+    }
+}
