@@ -16,6 +16,15 @@ namespace Program.Tests
             return path;
         }
 
+        // The info files keep the XMP element prefixes undeclared, so they are read without namespaces.
+        public static System.Xml.XmlDocument Info(string path)
+        {
+            var info = new System.Xml.XmlDocument();
+            using (var reader = new System.Xml.XmlTextReader(path) { Namespaces = false })
+                info.Load(reader);
+            return info;
+        }
+
         public static Size ImageSize(string dir, string name)
         {
             using (Image image = Image.FromFile(Path.Combine(dir, name)))

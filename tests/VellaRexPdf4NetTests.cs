@@ -3,11 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
-using PdfSharp.Pdf;
-using PdfSharp.Pdf.IO;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 using Xunit;
 
 namespace Program.Tests
@@ -19,29 +14,9 @@ namespace Program.Tests
         readonly string dir = Run.NewFolder();
         readonly string pdf;
 
-        // Three pages: a blank A4, a Letter page with text, a text box field and a note, and a small page with a filled
-        // rectangle.
         public VellaRexPdf4NetTests()
         {
-            var builder = new PdfDocumentBuilder();
-            builder.AddPage(595, 842);
-            builder.AddPage(612, 792).AddText("Hello world", 12, new PdfPoint(72, 700), builder.AddStandard14Font(Standard14Font.Helvetica));
-            builder.AddPage(300, 200).DrawRectangle(new PdfPoint(10, 10), 100, 50, 1, true);
-            PdfDocument document = PdfReader.Open(new MemoryStream(builder.Build()), PdfDocumentOpenMode.Modify);
-            document.Info.Title = "Three; pages";
-            var annotations = new PdfArray(document);
-            foreach (var entries in new[] { new[] { "/Widget", "/FT", "/Tx", "/T", "Customer", "/V", "ACME; Ltd" }, new[] { "/Text", "/Contents", "Check this" } })
-            {
-                var annotation = new PdfDictionary(document);
-                annotation.Elements["/Subtype"] = new PdfName(entries[0]);
-                for (int i = 1; i < entries.Length; i += 2)
-                    annotation.Elements[entries[i]] = entries[i + 1].StartsWith("/") ? (PdfItem)new PdfName(entries[i + 1]) : new PdfString(entries[i + 1]);
-                document.Internals.AddObject(annotation);
-                annotations.Elements.Add(annotation.Reference);
-            }
-            document.Pages[1].Elements["/Annots"] = annotations;
-            pdf = Path.Combine(dir, "in.pdf");
-            document.Save(pdf);
+            pdf = TestPdfs.ThreePages(dir);
         }
 
         public void Dispose()
@@ -75,10 +50,7 @@ namespace Program.Tests
         {
             Render("PNG", "color", pdf);
 
-            // The XMP elements keep their prefixes undeclared, so the file is read without namespaces.
-            var info = new System.Xml.XmlDocument();
-            using (var reader = new System.Xml.XmlTextReader(Path.Combine(dir, "result.xml.info.xml")) { Namespaces = false })
-                info.Load(reader);
+            System.Xml.XmlDocument info = RenderFiles.Info(Path.Combine(dir, "result.xml.info.xml"));
             Assert.Equal("Three%3B pages", info.SelectSingleNode("//info/Title").InnerText);
             Assert.Equal("Three%3B pages", info.SelectSingleNode("//XmpMetadata/*[name()='dc:title']").InnerText);
             Assert.Equal("Customer", info.SelectSingleNode("//FormFields/TexField/@Name").Value);
@@ -112,11 +84,7 @@ namespace Program.Tests
         [InlineData("wrong", "-2")]
         public void APasswordFileOpensAnEncryptedPdf(string password, string outcode)
         {
-            var document = new PdfDocument();
-            document.AddPage();
-            document.SecuritySettings.UserPassword = "s3cret";
-            string locked = Path.Combine(dir, "locked.pdf");
-            document.Save(locked);
+            string locked = TestPdfs.OnePage(dir, "s3cret");
 
             Assert.Equal(outcode, (string)Render("PNG", "color", locked, "", RenderFiles.PasswordFile(dir, password)).Attribute("outcode"));
         }

@@ -10,6 +10,7 @@ namespace O2S.Components.PDF4NET.Forms
     public enum PDFFieldType
     {
         TextBox,
+        TextField = TextBox,
         CheckBox,
         RadioButton,
         PushButton,
@@ -32,6 +33,20 @@ namespace O2S.Components.PDF4NET.Forms
     // Signature is null while the field is not signed; Value is then null too, else the signer's name.
     public class PDFSignatureField : PDFField
     {
+        internal PDFSignatureField()
+        {
+        }
+
+        public PDFSignatureField(string name)
+        {
+            throw new NotImplementedException();
+        }
+
+        public PDFWidgetCollection Widgets
+        {
+            get { throw new NotImplementedException(); }
+        }
+
         public PDFDigitalSignature Signature { get; set; }
         public object Value { get; internal set; }
     }
@@ -49,6 +64,11 @@ namespace O2S.Components.PDF4NET.Forms
         public int Count { get { return fields.Count; } }
         public PDFField this[int index] { get { return fields[index]; } }
 
+        public void Add(PDFField field)
+        {
+            throw new NotImplementedException();
+        }
+
         static PDFField Field(PdfDictionary field, string type, int flags)
         {
             string name = field.Elements.GetString("/T");
@@ -56,7 +76,7 @@ namespace O2S.Components.PDF4NET.Forms
             {
                 case "/Sig":
                     PdfDictionary value = field.Elements.GetDictionary("/V");
-                    return new PDFSignatureField
+                    return new PDFSignatureField()
                     {
                         Name = name, Type = PDFFieldType.Signature, Value = value == null ? null : value.Elements.GetString("/Name"),
                         Signature = value == null ? null : new PDFDigitalSignature
@@ -76,14 +96,62 @@ namespace O2S.Components.PDF4NET.Forms
     }
 }
 
+namespace O2S.Components.PDF4NET.Forms
+{
+    public class PDFWidget
+    {
+        public O2S.Components.PDF4NET.Graphics.PDFDisplayRectangle DisplayRectangle { get; set; }
+    }
+
+    public class PDFWidgetCollection
+    {
+        public PDFWidget this[int index]
+        {
+            get { throw new NotImplementedException(); }
+        }
+    }
+}
+
+namespace O2S.Components.PDF4NET
+{
+    using O2S.Components.PDF4NET.Forms;
+
+    public class PDFDocumentForm
+    {
+        public PDFFieldCollection Fields
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        public void FlattenFields()
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
+
 namespace O2S.Components.PDF4NET.DigitalSignatures
 {
+    public enum PDFDigitalSignatureDigestAlgorithm
+    {
+        Sha1,
+        Sha256,
+        Sha384,
+        Sha512
+    }
+
     public class PDFDigitalSignature
     {
         public string ContactInfo { get; set; }
         public string Location { get; set; }
         public string Reason { get; set; }
         public DateTime SignatureDate { get; set; }
+    }
+
+    public class PDFCmsDigitalSignature : PDFDigitalSignature
+    {
+        public System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate { get; set; }
+        public PDFDigitalSignatureDigestAlgorithm SignatureDigestAlgorithm { get; set; }
     }
 }
 
@@ -122,8 +190,22 @@ namespace O2S.Components.PDF4NET.Annotations
 
     public class PDFAnnotation
     {
+        public O2S.Components.PDF4NET.Graphics.PDFDisplayRectangle DisplayRectangle { get; set; }
         public string Contents { get; set; }
         public PDFAnnotationType Type { get; internal set; }
+    }
+
+    public class PDFFileAttachmentAnnotation : PDFAnnotation
+    {
+        public string FileName { get; internal set; }
+        public byte[] Payload { get; internal set; }
+    }
+
+    public class PDFTextAnnotation : PDFAnnotation
+    {
+        public string Author { get; set; }
+        public string Icon { get; set; }
+        public O2S.Components.PDF4NET.Graphics.PDFPoint Location { get; set; }
     }
 
     public class PDFAnnotationCollection
@@ -136,11 +218,21 @@ namespace O2S.Components.PDF4NET.Annotations
             {
                 PDFAnnotationType type;
                 Enum.TryParse(a.Elements.GetName("/Subtype").TrimStart('/'), out type);
+                if (type == PDFAnnotationType.FileAttachment)
+                {
+                    O2S.Components.PDF4NET.Attachments.PDFFileAttachment file = StandIns.PdfAttachments.Read(a.Elements.GetDictionary("/FS"));
+                    return new PDFFileAttachmentAnnotation { Contents = a.Elements.GetString("/Contents"), Type = type, FileName = file == null ? "" : file.FileName, Payload = file == null ? new byte[0] : file.Payload };
+                }
                 return new PDFAnnotation { Contents = a.Elements.GetString("/Contents"), Type = type };
             }).ToList();
         }
 
         public int Count { get { return annotations.Count; } }
         public PDFAnnotation this[int index] { get { return annotations[index]; } }
+
+        public void Add(PDFAnnotation annotation)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

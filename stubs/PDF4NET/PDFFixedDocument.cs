@@ -1,14 +1,42 @@
-// Stand-in for O2S PDF4NET, newer API (not served): a PDF document read by PDFsharp (structure) and PdfPig (content).
+// Stand-in for O2S PDF4NET, newer API (not served): a PDF document read and written by PDFsharp (structure) and read
+// by PdfPig (content).
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using O2S.Components.PDF4NET.Annotations;
+using O2S.Components.PDF4NET.Attachments;
+using O2S.Components.PDF4NET.Core.Cos;
+using O2S.Components.PDF4NET.Core.Security;
 using O2S.Components.PDF4NET.Forms;
+using O2S.Components.PDF4NET.Graphics;
+using O2S.Components.PDF4NET.Standards;
+using PdfSharp.Pdf.IO;
 using Sharp = PdfSharp.Pdf;
 
 namespace O2S.Components.PDF4NET
 {
+    public enum PDFVersion
+    {
+        PDF10,
+        PDF11,
+        PDF12,
+        PDF13,
+        PDF14,
+        PDF15,
+        PDF16,
+        PDF17,
+        PDF20
+    }
+
+    public enum PDFDisplayMode
+    {
+        UseNone,
+        UseBookmark,
+        UseThumbs,
+        FullScreen
+    }
+
     public class PDFDocumentFeatures
     {
         public bool EnableDocumentFormFields { get; set; } = true;
@@ -24,6 +52,11 @@ namespace O2S.Components.PDF4NET
         public string Producer { get; set; }
         public DateTime CreationDate { get; set; }
         public DateTime ModifyDate { get; set; }
+
+        public PDFCosDictionary CosDictionary
+        {
+            get { throw new NotImplementedException(); }
+        }
     }
 
     public class PDFXmpMetadata
@@ -31,47 +64,151 @@ namespace O2S.Components.PDF4NET
         public string Metadata { get; set; }
     }
 
-    public class PDFPageCollection
+    public class PDFPageCollection : IEnumerable<PDFPage>
     {
-        readonly List<PDFPage> pages;
+        readonly PDFFixedDocument document;
+        readonly List<PDFPage> pages = new List<PDFPage>();
 
-        internal PDFPageCollection(IEnumerable<PDFPage> pages)
+        internal PDFPageCollection(PDFFixedDocument document)
         {
-            this.pages = pages.ToList();
+            this.document = document;
         }
 
         public int Count { get { return pages.Count; } }
         public PDFPage this[int index] { get { return pages[index]; } }
+
+        public IEnumerator<PDFPage> GetEnumerator()
+        {
+            return pages.GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        public PDFPage Add()
+        {
+            var page = new PDFPage();
+            Add(page);
+            return page;
+        }
+
+        internal void Load(IEnumerable<PDFPage> loaded)
+        {
+            pages.AddRange(loaded);
+        }
+
+        // A page of another document is imported into this one.
+        public void Add(PDFPage page)
+        {
+            page.Sharp = document.Sharp.AddPage(page.Sharp.Owner != null && page.Sharp.Owner != document.Sharp ? page.ImportablePage : page.Sharp);
+            page.Content = null;
+            pages.Add(page);
+        }
     }
 
     public class PDFPage
     {
-        internal readonly PDFFixedDocument Document;
-        internal readonly int Index;
+        internal Sharp.PdfPage Sharp;
+        // The page as an import source: the page itself when its document was opened for import.
+        internal Sharp.PdfPage ImportablePage;
+        // The file bytes and password the page comes from, for reading its content; null for a page made here.
+        internal Tuple<byte[], string, int> Content;
 
-        internal PDFPage(PDFFixedDocument document, Sharp.PdfPage page, int index)
+        internal PDFPage(Sharp.PdfPage page, Sharp.PdfPage importable, Tuple<byte[], string, int> content)
         {
-            Document = document;
-            Index = index;
-            Width = page.Width.Point;
-            Height = page.Height.Point;
-            Fields = new PDFFieldCollection(page);
-            Annotations = new PDFAnnotationCollection(page);
+            Sharp = page;
+            ImportablePage = importable;
+            Content = content;
         }
 
-        public double Width { get; private set; }
-        public double Height { get; private set; }
-        public PDFFieldCollection Fields { get; private set; }
-        public PDFAnnotationCollection Annotations { get; private set; }
+        public PDFPage()
+        {
+            Sharp = new Sharp.PdfPage();
+        }
+
+        public double Width
+        {
+            get { return Sharp.Width.Point; }
+            set { Sharp.Width = PdfSharp.Drawing.XUnit.FromPoint(value); }
+        }
+
+        public double Height
+        {
+            get { return Sharp.Height.Point; }
+            set { Sharp.Height = PdfSharp.Drawing.XUnit.FromPoint(value); }
+        }
+
+        public int Rotation
+        {
+            get { return Sharp.Rotate; }
+            set { Sharp.Rotate = value; }
+        }
+
+        public object Viewports
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFRectangle MediaBox
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFRectangle CropBox
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFRectangle BleedBox
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFRectangle TrimBox
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFRectangle ArtBox
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFFieldCollection Fields { get { return new PDFFieldCollection(Sharp); } }
+        public PDFAnnotationCollection Annotations { get { return new PDFAnnotationCollection(Sharp); } }
+        public PDFCosDictionary CosDictionary { get { return new PDFCosDictionary(Sharp); } }
+        public PDFPageCanvas Canvas { get { return new PDFPageCanvas(this); } }
     }
 
     public class PDFFixedDocument
     {
+        internal Sharp.PdfDocument Sharp;
         internal byte[] Bytes;
         internal string Password;
+        Sharp.PdfDocument importSource;
+
+        public PDFFixedDocument()
+        {
+            Sharp = new Sharp.PdfDocument();
+            Pages = new PDFPageCollection(this);
+            DocumentInformation = new PDFDocumentInformation();
+        }
 
         public PDFFixedDocument(string fileName) : this(fileName, null, null)
         {
+        }
+
+        public PDFFixedDocument(Stream stream)
+        {
+            throw new NotImplementedException();
         }
 
         public PDFFixedDocument(string fileName, string password) : this(fileName, password, null)
@@ -82,48 +219,158 @@ namespace O2S.Components.PDF4NET
         {
         }
 
+        // An encrypted file that opens with its user password only can't be modified: its pages are then copied
+        // into a new document.
         public PDFFixedDocument(string fileName, string password, PDFDocumentFeatures features)
         {
             Bytes = File.ReadAllBytes(fileName);
             Password = password;
-            Sharp.PdfDocument document = Core.PDFFile.Open(new MemoryStream(Bytes), password);
-            Pages = new PDFPageCollection(document.Pages.Cast<Sharp.PdfPage>().Select((p, i) => new PDFPage(this, p, i)));
-            Sharp.PdfDocumentInformation info = document.Info;
+            importSource = StandIns.PdfReading.Open(new MemoryStream(Bytes), password);
+            try
+            {
+                Sharp = PdfReader.Open(new MemoryStream(Bytes), password, PdfDocumentOpenMode.Modify);
+            }
+            catch (Sharp.IO.PdfReaderException)
+            {
+                Sharp = new Sharp.PdfDocument();
+                foreach (Sharp.PdfPage page in importSource.Pages)
+                    Sharp.AddPage(page);
+            }
+            Pages = new PDFPageCollection(this);
+            Pages.Load(Sharp.Pages.Cast<Sharp.PdfPage>().Select((p, i) => new PDFPage(p, importSource.Pages[i], Tuple.Create(Bytes, password, i))));
+            Sharp.PdfDocumentInformation info = importSource.Info;
             DocumentInformation = new PDFDocumentInformation
             {
                 Author = info.Author, Title = info.Title, Subject = info.Subject, Keywords = info.Keywords,
                 Creator = info.Creator, Producer = info.Producer, CreationDate = info.CreationDate, ModifyDate = info.ModificationDate
             };
-            Sharp.PdfDictionary metadata = document.Internals.Catalog.Elements.GetDictionary("/Metadata");
+            Sharp.PdfDictionary metadata = importSource.Internals.Catalog.Elements.GetDictionary("/Metadata");
             if (metadata != null && metadata.Stream != null)
                 XmpMetadata = new PDFXmpMetadata { Metadata = System.Text.Encoding.UTF8.GetString(metadata.Stream.UnfilteredValue) };
         }
 
         public PDFPageCollection Pages { get; private set; }
-        public PDFDocumentInformation DocumentInformation { get; private set; }
-        public PDFXmpMetadata XmpMetadata { get; private set; }
+        public PDFDocumentInformation DocumentInformation { get; set; }
+        public PDFXmpMetadata XmpMetadata { get; set; }
+        public PDFFileAttachmentCollection FileAttachments { get { return new PDFFileAttachmentCollection(importSource ?? Sharp); } }
+
+        public PDFVersion PDFVersion
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFDisplayMode DisplayMode
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFOutputIntentCollection OutputIntents
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFOutlineItemCollection Outline
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        public object PageLayout
+        {
+            get { throw new NotImplementedException(); }
+            set { throw new NotImplementedException(); }
+        }
+
+        public PDFDocumentForm Form
+        {
+            get { throw new NotImplementedException(); }
+        }
+
+        public void Save(string fileName)
+        {
+            Save(fileName, null);
+        }
+
+        public void Save(Stream stream)
+        {
+            Save(stream, null);
+        }
+
+        public void Save(string fileName, bool useObjectStreams)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Save(string fileName, PDFSecurityHandler securityHandler, bool useObjectStreams)
+        {
+            throw new NotImplementedException();
+        }
+
+        public void Save(string fileName, PDFSecurityHandler securityHandler)
+        {
+            using (FileStream stream = File.Create(fileName))
+                Save(stream, securityHandler);
+        }
+
+        // The document information is written as set (PDFsharp puts itself first in the producer); a security
+        // handler encrypts the output.
+        public void Save(Stream stream, PDFSecurityHandler securityHandler)
+        {
+            Sharp.PdfDocumentInformation info = Sharp.Info;
+            info.Author = DocumentInformation.Author ?? "";
+            info.Title = DocumentInformation.Title ?? "";
+            info.Subject = DocumentInformation.Subject ?? "";
+            info.Keywords = DocumentInformation.Keywords ?? "";
+            info.Creator = DocumentInformation.Creator ?? "";
+            info.Elements.SetString("/Producer", DocumentInformation.Producer ?? "");
+            if (securityHandler != null)
+                securityHandler.Apply(Sharp);
+            Sharp.Save(stream, false);
+        }
     }
 }
 
 namespace O2S.Components.PDF4NET.Core
 {
-    // The low-level file: the same document, opened from a stream.
+    // The low-level file, opened for reading and page extraction.
     public class PDFFile
     {
+        readonly Sharp.PdfDocument document;
+        readonly byte[] bytes;
+        readonly string password;
+
         public PDFFile(Stream stream) : this(stream, null)
         {
         }
 
         public PDFFile(Stream stream, string password)
         {
-            Document = Open(stream, password);
+            var copy = new MemoryStream();
+            stream.CopyTo(copy);
+            bytes = copy.ToArray();
+            this.password = password;
+            document = Open(new MemoryStream(bytes), password);
         }
-
-        internal Sharp.PdfDocument Document { get; private set; }
 
         internal static Sharp.PdfDocument Open(Stream stream, string password)
         {
             return StandIns.PdfReading.Open(stream, password);
         }
+
+        public int PageCount { get { return document.PageCount; } }
+
+        public PDFPage ExtractPage(int pageIndex)
+        {
+            return new PDFPage(document.Pages[pageIndex], document.Pages[pageIndex], Tuple.Create(bytes, password, pageIndex));
+        }
+    }
+
+    // Names of the page dictionary entries.
+    public static class PDFNames
+    {
+        public const string Contents = "/Contents";
+        public const string Resources = "/Resources";
     }
 }

@@ -425,7 +425,7 @@ namespace zaldavan
 
             PdfInfo pdfinfo = new PdfInfo();
             pdfinfo.FillPdfInfo(PDFOPen, outxml + @".info.xml");
-            StringCollection pagestoExtractCol = zaldavan.PagesToExtractAnalizer2.GetPages(PagesToExtract, PDFOPen.m_PdfFixedDoc.Pages.Count);
+            StringCollection pagestoExtractCol = PagesToExtractAnalizer2.GetPages(PagesToExtract, PDFOPen.m_PdfFixedDoc.Pages.Count);
             int pageNumber = 0; 
             int numberOfImages = 0;
             while (true)
@@ -571,7 +571,7 @@ namespace zaldavan
                                         Img.RotateFlip(RotateFlipType.RotateNoneFlipX);
                                     }
 
-                                    zaldavan.ImageUtils imeUt = new zaldavan.ImageUtils();
+                                    ImageUtils imeUt = new ImageUtils();
                                     imeUt.SaveExtractedImage(page, Img, pageRotation, ref pageWidth, ref pageHeight, nrImages, pageNumber, i, ImageFileName, MaxResolution, MaxResolutionResizeTo, resizeimagesbiggerthan_width, resizeimagesbiggerthan_newwidth);
 
                                     numberOfImages++;

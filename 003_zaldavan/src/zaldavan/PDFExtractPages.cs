@@ -99,7 +99,7 @@ namespace zaldavan
                   O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary Resource = (O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary)pdfPage.CosDictionary[O2S.Components.PDF4NET.Core.PDFNames.Resources];
 
 
-                  O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary XObjects = (O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary)Resource["/XObject"];
+                  O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary XObjects = (O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary)Resource?["/XObject"];
                   if (XObjects != null)
                   {
                      foreach (string key in XObjects.Keys)
@@ -112,7 +112,7 @@ namespace zaldavan
                         }
                      }
                   }
-                  O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary Fonts = (O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary)Resource["/Font"];
+                  O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary Fonts = (O2S.Components.PDF4NET.Core.Cos.PDFCosDictionary)Resource?["/Font"];
                   if (Fonts != null)
                   {
                      foreach (string key in Fonts.Keys)

@@ -210,7 +210,8 @@ namespace zaldavan
         {
             CreateLogFiles.LogFile lf = new CreateLogFiles.LogFile("zaldavan.exe", "zaldavan", System.Reflection.MethodBase.GetCurrentMethod().Name);
             // stop windows fault
-            NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
 
             string fileOpenAtEnd = "";
             // A single argument of exactly "DEBUGDIALOG" replaces the command line with whatever
@@ -339,7 +340,7 @@ namespace zaldavan
                     string strErrorPdf = "";
                     // If the source cannot be loaded, nothing is saved and the output file remains
                     // an empty zero-length file.
-                    if (z.LoadPDFFile(input_file, sPass, out strErrorPdf))
+                    if (z.LoadPDFFile(input_file, sPass, ref strErrorPdf))
                     {
                         pdfFixedDocument.DocumentInformation = new PDFDocumentInformation();
                         pdfFixedDocument.DocumentInformation.Producer = "IxsaLix Capture (http://www.ixsalix.example)";
@@ -562,7 +563,7 @@ namespace zaldavan
                 int numPages = -1;
                 int numWords = -1;
                 ImageExtractor ie = new ImageExtractor();
-                int returnCode = ie.CheckHasText(input_file, sPass, out bSingleImageFitCanvas, out nPdfImageResolution, out hasText, out numPages, out numWords);
+                int returnCode = ie.CheckHasText(input_file, sPass, ref bSingleImageFitCanvas, ref nPdfImageResolution, ref hasText, ref numPages, ref numWords);
                 string[,] additionalNodes = new string[,] { { "Singleimagefitcanvas", bSingleImageFitCanvas ? "true" : "false" }, { "SingleImageResolution", nPdfImageResolution.ToString() }, { "HasText", hasText ? "true" : "false" }, { "NumPages", numPages.ToString() }, { "NumWords", numWords.ToString() } };
                 WriteOutXml(returnCode, outxml, "", additionalNodes);
             }
@@ -581,7 +582,7 @@ namespace zaldavan
                 string errortext = "";
                 ImageExtractor ie = new ImageExtractor();
                 bool bMRCcompression = false;
-                int returnCode = ie.CheckIsPdfImage(input_file, sPass, out errortext, out bSingleImageFitCanvas, out nPdfImageResolution, out hasText, out di, out numPages, out bMRCcompression);
+                int returnCode = ie.CheckIsPdfImage(input_file, sPass, ref errortext, ref bSingleImageFitCanvas, ref nPdfImageResolution, ref hasText, ref di, ref numPages, ref bMRCcompression);
                 string[,] additionalNodes = new string[,] { { "Singleimagefitcanvas", bSingleImageFitCanvas ? "true" : "false" }, { "SingleImageResolution", nPdfImageResolution.ToString() }, { "HasText", hasText ? "true" : "false" }, { "NumPages", numPages.ToString() }, { "MRCcompression", bMRCcompression ? "true" : "false" } };
                 WriteOutXml(returnCode, outxml, errortext, additionalNodes, di);
             }
@@ -732,7 +733,7 @@ namespace zaldavan
             {
                 PDFOpen z = new PDFOpen();
                 string strErrorPdf = "";
-                if (z.LoadPDFFixedDocument(input_file, sPass, out strErrorPdf))
+                if (z.LoadPDFFixedDocument(input_file, sPass, ref strErrorPdf))
                 {
                     PdfInfo pdfi = new PdfInfo();
                     // The report goes to outxml with ".info.xml" appended, not to outxml itself. A
@@ -757,6 +758,16 @@ namespace zaldavan
                 string keywords = args[8];
                 string creator = args[9];
                 string producer = args[10];
+
+                // An empty value leaves the field as it is; "NULL" clears it.
+                PDFFixedDocument doc = new PDFFixedDocument(input_file);
+                if (author != "") doc.DocumentInformation.Author = author == "NULL" ? "" : author;
+                if (title != "") doc.DocumentInformation.Title = title == "NULL" ? "" : title;
+                if (subject != "") doc.DocumentInformation.Subject = subject == "NULL" ? "" : subject;
+                if (keywords != "") doc.DocumentInformation.Keywords = keywords == "NULL" ? "" : keywords;
+                if (creator != "") doc.DocumentInformation.Creator = creator == "NULL" ? "" : creator;
+                if (producer != "") doc.DocumentInformation.Producer = producer == "NULL" ? "" : producer;
+                doc.Save(outxml);
             }
             else if (mode == "DIGITALSIGNATURE_SIGN_PDF")
             {
@@ -906,7 +917,7 @@ namespace zaldavan
                 string strErrorPdf = "";
                 // The source is opened with an empty password here, whatever the password file
                 // contained.
-                bool bRes = _pdfSource.LoadPDFFixedDocument(input_file, "", out strErrorPdf);
+                bool bRes = _pdfSource.LoadPDFFixedDocument(input_file, "", ref strErrorPdf);
                 if (!bRes)
                 {
                     Console.WriteLine(strErrorPdf);
