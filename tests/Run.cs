@@ -16,12 +16,21 @@ namespace Program.Tests
         // for it; for the parts whose assembly names collide.
         public static string Exe(string exe, params string[] args)
         {
+            return ExeIn(null, exe, args);
+        }
+
+        // The same in a working folder, with MONO_IOMAP=all as the README starts it.
+        public static string ExeIn(string workingDirectory, string exe, params string[] args)
+        {
             string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "..", "..", "..", ".."));
             var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(root, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true
+                RedirectStandardOutput = true,
+                WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory
             };
+            if (workingDirectory != null)
+                start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = System.Diagnostics.Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();

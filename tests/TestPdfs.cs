@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Text;
+using PdfSharp.Drawing;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig.Core;
@@ -73,6 +77,76 @@ namespace Program.Tests
             annotations.Elements.Add(annotation.Reference);
             document.Pages[1].Elements["/Annots"] = annotations;
             return Save(document, dir, "attachments.pdf");
+        }
+
+        // Pages of 612 x 792 points whose content streams are given, with Helvetica as /F1, written by hand.
+        public static string Raw(string dir, string name, params string[] contents)
+        {
+            var objects = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", null, "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+            var kids = new StringBuilder();
+            foreach (string content in contents)
+            {
+                kids.Append(objects.Count + 1).Append(" 0 R ");
+                objects.Add("<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 3 0 R >> >> /Contents " + (objects.Count + 2) + " 0 R >>");
+                objects.Add("<< /Length " + content.Length + " >>\nstream\n" + content + "\nendstream");
+            }
+            objects[1] = "<< /Type /Pages /Kids [" + kids + "] /Count " + contents.Length + " >>";
+            var pdf = new StringBuilder("%PDF-1.4\n");
+            var offsets = new List<int>();
+            for (int i = 0; i < objects.Count; i++)
+            {
+                offsets.Add(pdf.Length);
+                pdf.Append(i + 1).Append(" 0 obj\n").Append(objects[i]).Append("\nendobj\n");
+            }
+            int xref = pdf.Length;
+            pdf.Append("xref\n0 ").Append(objects.Count + 1).Append("\n0000000000 65535 f \n");
+            foreach (int offset in offsets)
+                pdf.Append(offset.ToString("0000000000")).Append(" 00000 n \n");
+            pdf.Append("trailer\n<< /Size ").Append(objects.Count + 1).Append(" /Root 1 0 R >>\nstartxref\n").Append(xref).Append("\n%%EOF\n");
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path, pdf.ToString(), Encoding.ASCII);
+            return path;
+        }
+
+        // Pages that are each one JPEG image of the whole page, after a blank first page when asked.
+        public static string Scanned(string dir, bool blankFirst, params Color[] pages)
+        {
+            var document = new PdfDocument();
+            if (blankFirst)
+                document.AddPage().Width = XUnit.FromPoint(200);
+            foreach (Color color in pages)
+            {
+                string jpeg = Path.Combine(dir, "scan.jpg");
+                using (var bitmap = new Bitmap(850, 1100))
+                {
+                    using (System.Drawing.Graphics graphics = System.Drawing.Graphics.FromImage(bitmap))
+                    {
+                        graphics.Clear(Color.White);
+                        graphics.FillRectangle(new SolidBrush(color), 100, 100, 600, 200);
+                    }
+                    bitmap.Save(jpeg, ImageFormat.Jpeg);
+                }
+                PdfPage page = document.AddPage();
+                page.Width = XUnit.FromPoint(612);
+                page.Height = XUnit.FromPoint(792);
+                using (XGraphics graphics = XGraphics.FromPdfPage(page))
+                using (XImage image = XImage.FromFile(jpeg))
+                    graphics.DrawImage(image, 0, 0, 612, 792);
+            }
+            return Save(document, dir, "scan.pdf");
+        }
+
+        // One page with two lines of text in an embedded TrueType font (DejaVu Sans).
+        public static string EmbeddedFont(string dir)
+        {
+            var builder = new PdfDocumentBuilder();
+            PdfDocumentBuilder.AddedFont font = builder.AddTrueTypeFont(File.ReadAllBytes("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf"));
+            PdfPageBuilder page = builder.AddPage(612, 792);
+            page.AddText("Invoice number 1234", 14, new PdfPoint(72, 700), font);
+            page.AddText("Secret data here", 14, new PdfPoint(72, 600), font);
+            string path = Path.Combine(dir, "font.pdf");
+            File.WriteAllBytes(path, builder.Build());
+            return path;
         }
 
         static PdfDictionary FileSpecification(PdfDocument document, string name, string content)

@@ -1,9 +1,17 @@
 // Stand-in for O2S PDF4NET, newer API (not served): the visual objects of a page (text, images, paths), found by PdfPig.
 using System;
 using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using O2S.Components.PDF4NET.Graphics;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Graphics;
+using UglyToad.PdfPig.Graphics.Colors;
 
 namespace O2S.Components.PDF4NET.Content
 {
@@ -33,24 +41,29 @@ namespace O2S.Components.PDF4NET.Content
         public PDFPoint[] GlyphCorners { get; internal set; }
     }
 
+    // A run of text as PdfPig reads it (a word). Corners go upper left, upper right, lower right, lower left as the
+    // text reads, in display coordinates: points from the page's top left corner, Y downwards.
     public class PDFTextRun
     {
         public string Text { get; internal set; }
+        public PDFPoint[] Corners { get; internal set; }
+        public PDFPoint[] TypographicCorners { get { return Corners; } }
+        public PDFDisplayRectangle DisplayBounds { get; internal set; }
+        public PDFDisplayRectangle TypographicDisplayBounds { get { return DisplayBounds; } }
+        public List<PDFTextGlyph> Glyphs { get; internal set; }
+        public string PostScriptFontName { get; internal set; }
+        public string FriendlyFontName { get; internal set; }
+        public double TransformedFontSize { get; internal set; }
+        // The fill of the glyphs; null for invisible text.
+        public PDFBrush Brush { get; internal set; }
+        public PDFPen Pen { get; internal set; }
 
-        public PDFPoint[] Corners { get { throw new NotImplementedException(); } }
-        public PDFPoint[] TypographicCorners { get { throw new NotImplementedException(); } }
-        public PDFDisplayRectangle DisplayBounds { get { throw new NotImplementedException(); } }
-        public PDFDisplayRectangle TypographicDisplayBounds { get { throw new NotImplementedException(); } }
-        public List<PDFTextGlyph> Glyphs { get { throw new NotImplementedException(); } }
-        public string PostScriptFontName { get { throw new NotImplementedException(); } }
-        public string FriendlyFontName { get { throw new NotImplementedException(); } }
-        public double TransformedFontSize { get { throw new NotImplementedException(); } }
-        public PDFBrush Brush { get { throw new NotImplementedException(); } }
-        public PDFPen Pen { get { throw new NotImplementedException(); } }
+        internal Func<byte[]> EmbeddedFont;
 
+        // The font program embedded for the run's font (TrueType, OpenType or Type 1), or null.
         public byte[] GetEmbeddedFontData()
         {
-            throw new NotImplementedException();
+            return EmbeddedFont();
         }
     }
 
@@ -80,38 +93,68 @@ namespace O2S.Components.PDF4NET.Content
 
     public class PDFGraphicsState
     {
-        public PDFPathVisualObject ClippingPath { get { throw new NotImplementedException(); } }
+        public PDFPathVisualObject ClippingPath { get; internal set; }
     }
 
     public class PDFPathVisualObject : PDFVisualObject
     {
         // The fill of the path; null for a path that is only stroked.
         public PDFBrush Brush { get; internal set; }
-        public PDFPen Pen { get { throw new NotImplementedException(); } }
-        public PDFDisplayRectangle DisplayBounds { get { throw new NotImplementedException(); } }
-        public bool IsClippingPath { get { throw new NotImplementedException(); } }
-        public List<PDFPathItem> PathItems { get { throw new NotImplementedException(); } }
-        public PDFGraphicsState GraphicsState { get { throw new NotImplementedException(); } }
+        public PDFPen Pen { get; internal set; }
+        public PDFDisplayRectangle DisplayBounds { get; internal set; }
+        public bool IsClippingPath { get; internal set; }
+        public List<PDFPathItem> PathItems { get; internal set; }
+        public PDFGraphicsState GraphicsState { get; internal set; }
     }
 
+    // The image's placement: its width and height on the page, negative when drawn mirrored.
     public class PDFMatrix
     {
         public double M11 { get; internal set; }
         public double M22 { get; internal set; }
-        public double XScale { get; internal set; }
-        public double YScale { get; internal set; }
+        public double XScale { get { return Math.Abs(M11); } }
+        public double YScale { get { return Math.Abs(M22); } }
     }
 
     public class PDFVisualImage
     {
-        public PDFMatrix CTM { get { throw new NotImplementedException(); } }
-        public PDFDisplayRectangle DisplayBounds { get { throw new NotImplementedException(); } }
-        public double DpiX { get { throw new NotImplementedException(); } }
-        public bool IsImageMask { get { throw new NotImplementedException(); } }
+        internal IPdfImage Source;
 
-        public System.Drawing.Bitmap GetBitmap()
+        public PDFMatrix CTM { get; internal set; }
+        public PDFDisplayRectangle DisplayBounds { get; internal set; }
+        public double DpiX { get { return DisplayBounds.Width > 0 ? Source.WidthInSamples / (DisplayBounds.Width / 72) : 0; } }
+        public bool IsImageMask { get { return Source.IsImageMask; } }
+
+        // 1-bit images come as 1 bpp bitmaps, JPEG ones as decoded, others through PNG.
+        public Bitmap GetBitmap()
         {
-            throw new NotImplementedException();
+            Bitmap bitmap;
+            Memory<byte> samples;
+            if (Source.BitsPerComponent == 1 && Source.TryGetBytesAsMemory(out samples))
+            {
+                bitmap = new Bitmap(Source.WidthInSamples, Source.HeightInSamples, PixelFormat.Format1bppIndexed);
+                BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+                byte[] bytes = samples.ToArray();
+                int rowLength = (bitmap.Width + 7) / 8;
+                for (int row = 0; row < bitmap.Height && (row + 1) * rowLength <= bytes.Length; row++)
+                    Marshal.Copy(bytes, row * rowLength, data.Scan0 + row * data.Stride, rowLength);
+                bitmap.UnlockBits(data);
+            }
+            else if (Source.ImageDictionary.Data.ContainsKey("Filter") && Source.ImageDictionary.Data["Filter"].ToString().Contains("DCTDecode"))
+            {
+                bitmap = new Bitmap(new MemoryStream(Source.RawBytes.ToArray()));
+            }
+            else
+            {
+                byte[] png;
+                if (!Source.TryGetPng(out png))
+                    throw new NotSupportedException("The image cannot be decoded");
+                bitmap = new Bitmap(new MemoryStream(png));
+            }
+            double dpiY = DisplayBounds.Height > 0 ? Source.HeightInSamples / (DisplayBounds.Height / 72) : 0;
+            if (DpiX > 0 && dpiY > 0)
+                bitmap.SetResolution((float)DpiX, (float)dpiY);
+            return bitmap;
         }
     }
 
@@ -121,9 +164,9 @@ namespace O2S.Components.PDF4NET.Content
 
     public class PDFImageVisualObject : PDFVisualObject
     {
-        public PDFVisualImage Image { get { throw new NotImplementedException(); } }
-        public PDFMatrix CTM { get { throw new NotImplementedException(); } }
-        public PDFDisplayRectangle DisplayBounds { get { throw new NotImplementedException(); } }
+        public PDFVisualImage Image { get; internal set; }
+        public PDFMatrix CTM { get { return Image.CTM; } }
+        public PDFDisplayRectangle DisplayBounds { get { return Image.DisplayBounds; } }
     }
 
     public class PDFVisualObjectCollection
@@ -142,49 +185,171 @@ namespace O2S.Components.PDF4NET.Content
     public class PDFContentExtractor
     {
         readonly PDFPage page;
+        double left, top;
 
         public PDFContentExtractor(PDFPage page)
         {
             this.page = page;
         }
 
-        T Read<T>(Func<UglyToad.PdfPig.Content.Page, T> read)
+        T Read<T>(Func<Page, T> read)
         {
             if (page.Content == null)
                 throw new NotImplementedException();
-            using (PdfDocument document = PdfDocument.Open(page.Content.Item1, new ParsingOptions { Password = page.Content.Item2 ?? "" }))
-                return read(document.GetPage(page.Content.Item3 + 1));
+            using (PdfDocument document = PdfDocument.Open(page.Content.Item1, new ParsingOptions { Password = page.Content.Item2 ?? "", ClipPaths = true }))
+            {
+                Page content = document.GetPage(page.Content.Item3 + 1);
+                left = content.MediaBox.Bounds.Left;
+                top = content.MediaBox.Bounds.Top;
+                return read(content);
+            }
+        }
+
+        PDFPoint Display(PdfPoint point)
+        {
+            return new PDFPoint(point.X - left, top - point.Y);
+        }
+
+        PDFPoint[] Display(PdfRectangle rectangle)
+        {
+            return new[] { Display(rectangle.TopLeft), Display(rectangle.TopRight), Display(rectangle.BottomRight), Display(rectangle.BottomLeft) };
+        }
+
+        static PDFDisplayRectangle Bounds(PDFPoint[] corners)
+        {
+            double x = corners.Min(p => p.X), y = corners.Min(p => p.Y);
+            return new PDFDisplayRectangle(x, y, corners.Max(p => p.X) - x, corners.Max(p => p.Y) - y);
+        }
+
+        static PDFColor Color(IColor color)
+        {
+            if (color == null)
+                return PDFRgbColor.Black;
+            var values = color.ToRGBValues();
+            if (color.ColorSpace == UglyToad.PdfPig.Graphics.Colors.ColorSpace.DeviceGray)
+                return new PDFGrayColor((byte)Math.Round(values.r * 255));
+            return new PDFRgbColor((byte)Math.Round(values.r * 255), (byte)Math.Round(values.g * 255), (byte)Math.Round(values.b * 255));
+        }
+
+        PDFTextRun Run(Word word)
+        {
+            Letter first = word.Letters[0];
+            TextRenderingMode mode = first.RenderingMode;
+            bool filled = mode == TextRenderingMode.Fill || mode == TextRenderingMode.FillClip || mode == TextRenderingMode.FillThenStroke || mode == TextRenderingMode.FillThenStrokeClip;
+            bool stroked = mode == TextRenderingMode.Stroke || mode == TextRenderingMode.StrokeClip || mode == TextRenderingMode.FillThenStroke || mode == TextRenderingMode.FillThenStrokeClip;
+            PDFPoint[] corners = Display(word.BoundingBox);
+            string font = first.FontName ?? "";
+            return new PDFTextRun
+            {
+                Text = word.Text,
+                Corners = corners,
+                DisplayBounds = Bounds(corners),
+                Glyphs = word.Letters.Select(l => new PDFTextGlyph { Text = l.Value, Width = l.GlyphRectangle.Width, Height = l.GlyphRectangle.Height, GlyphCorners = Display(l.GlyphRectangle) }).ToList(),
+                PostScriptFontName = font,
+                FriendlyFontName = font.Length > 7 && font[6] == '+' ? font.Substring(7) : font,
+                TransformedFontSize = first.PointSize,
+                Brush = filled ? new PDFBrush(Color(first.FillColor)) : null,
+                Pen = stroked ? new PDFPen(Color(first.StrokeColor), 1) : null,
+                EmbeddedFont = () => FontProgram(page.Sharp, font)
+            };
+        }
+
+        static byte[] FontProgram(PdfSharp.Pdf.PdfPage page, string name)
+        {
+            PdfSharp.Pdf.PdfDictionary resources = page.Elements.GetDictionary("/Resources");
+            PdfSharp.Pdf.PdfDictionary fonts = resources == null ? null : resources.Elements.GetDictionary("/Font");
+            foreach (string key in fonts == null ? new string[0] : fonts.Elements.Keys.ToArray())
+            {
+                PdfSharp.Pdf.PdfDictionary font = fonts.Elements.GetDictionary(key);
+                if (font == null || font.Elements.GetName("/BaseFont").TrimStart('/') != name)
+                    continue;
+                PdfSharp.Pdf.PdfArray descendants = font.Elements.GetArray("/DescendantFonts");
+                PdfSharp.Pdf.PdfDictionary described = descendants != null ? descendants.Elements.GetDictionary(0) : font;
+                PdfSharp.Pdf.PdfDictionary descriptor = described == null ? null : described.Elements.GetDictionary("/FontDescriptor");
+                PdfSharp.Pdf.PdfDictionary file = descriptor == null ? null
+                    : descriptor.Elements.GetDictionary("/FontFile2") ?? descriptor.Elements.GetDictionary("/FontFile3") ?? descriptor.Elements.GetDictionary("/FontFile");
+                if (file != null && file.Stream != null)
+                    return file.Stream.UnfilteredValue;
+            }
+            return null;
+        }
+
+        PDFVisualImage Image(IPdfImage image)
+        {
+            PDFPoint[] corners = Display(image.Bounds);
+            return new PDFVisualImage { Source = image, DisplayBounds = Bounds(corners), CTM = new PDFMatrix { M11 = image.Bounds.Width, M22 = image.Bounds.Height } };
+        }
+
+        PDFPathVisualObject Path(PdfPath path)
+        {
+            var items = new List<PDFPathItem>();
+            foreach (PdfSubpath subpath in path)
+            {
+                if (subpath.IsDrawnAsRectangle)
+                {
+                    PdfRectangle? box = subpath.GetBoundingRectangle();
+                    if (box != null)
+                        items.Add(new PDFPathItem { Type = PDFPathItemType.Rectangle, Points = Display(box.Value) });
+                    continue;
+                }
+                foreach (PdfSubpath.IPathCommand command in subpath.Commands)
+                {
+                    if (command is PdfSubpath.Move)
+                        items.Add(new PDFPathItem { Type = PDFPathItemType.MoveTo, Points = new[] { Display(((PdfSubpath.Move)command).Location) } });
+                    else if (command is PdfSubpath.Line)
+                        items.Add(new PDFPathItem { Type = PDFPathItemType.LineTo, Points = new[] { Display(((PdfSubpath.Line)command).From), Display(((PdfSubpath.Line)command).To) } });
+                    else if (command is PdfSubpath.CubicBezierCurve)
+                    {
+                        var curve = (PdfSubpath.CubicBezierCurve)command;
+                        items.Add(new PDFPathItem { Type = PDFPathItemType.CCurveTo, Points = new[] { Display(curve.FirstControlPoint), Display(curve.SecondControlPoint), Display(curve.EndPoint) } });
+                    }
+                    else
+                        items.Add(new PDFPathItem { Type = PDFPathItemType.CloseSubpath, Points = new PDFPoint[0] });
+                }
+            }
+            PdfRectangle? bounds = path.GetBoundingRectangle();
+            var visual = new PDFPathVisualObject
+            {
+                Type = PDFVisualObjectType.Path, PathItems = items, IsClippingPath = path.IsClipping,
+                Brush = path.IsFilled ? new PDFBrush(Color(path.FillColor)) : null,
+                Pen = path.IsStroked ? new PDFPen(Color(path.StrokeColor), path.LineWidth) : null,
+                DisplayBounds = bounds == null ? null : Bounds(Display(bounds.Value))
+            };
+            visual.GraphicsState = new PDFGraphicsState { ClippingPath = path.IsClipping ? visual : null };
+            return visual;
         }
 
         // The page's words, each a text run.
         public PDFTextRunCollection ExtractTextRuns()
         {
             var runs = new PDFTextRunCollection();
-            runs.AddRange(Read(content => content.GetWords().Select(w => new PDFTextRun { Text = w.Text }).ToList()));
+            runs.AddRange(Read(content => content.GetWords().Where(w => w.Letters.Count > 0).Select(Run).ToList()));
             return runs;
-        }
-
-        public PDFVisualObjectCollection ExtractVisualObjects(bool includeClippingPaths)
-        {
-            throw new NotImplementedException();
         }
 
         public PDFVisualImageCollection ExtractImages(bool includeInlineImages)
         {
-            throw new NotImplementedException();
+            var images = new PDFVisualImageCollection();
+            images.AddRange(Read(content => content.GetImages().Where(i => includeInlineImages || !i.IsInlineImage).Select(Image).ToList()));
+            return images;
         }
 
-        // The page's words as text runs, its images and its paths.
+        // Text runs, images and paths (clipping paths among them).
+        public PDFVisualObjectCollection ExtractVisualObjects(bool includeFormXObjects)
+        {
+            return ExtractVisualObjects(true, true);
+        }
+
         public PDFVisualObjectCollection ExtractVisualObjects(bool extractText, bool extractImages)
         {
             return Read(content =>
             {
                 var objects = new List<PDFVisualObject>();
                 if (extractText)
-                    objects.AddRange(content.GetWords().Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = new PDFTextRun { Text = w.Text } }));
+                    objects.AddRange(content.GetWords().Where(w => w.Letters.Count > 0).Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = Run(w) }));
                 if (extractImages)
-                    objects.AddRange(content.GetImages().Select(i => new PDFVisualObject { Type = PDFVisualObjectType.Raster }));
-                objects.AddRange(content.Paths.Select(p => new PDFPathVisualObject { Type = PDFVisualObjectType.Path, Brush = p.IsFilled ? new PDFBrush() : null }));
+                    objects.AddRange(content.GetImages().Select(i => new PDFImageVisualObject { Type = PDFVisualObjectType.Image, Image = Image(i) }));
+                objects.AddRange(content.Paths.Select(Path));
                 return new PDFVisualObjectCollection(objects);
             });
         }

@@ -55,9 +55,13 @@ namespace O2S.Components.PDF4NET.Forms
     {
         readonly List<PDFField> fields = new List<PDFField>();
 
-        internal PDFFieldCollection(PdfSharp.Pdf.PdfPage page)
+        internal PDFFieldCollection(PdfSharp.Pdf.PdfPage page) : this(new[] { page })
         {
-            foreach (var field in StandIns.PdfReading.Fields(page))
+        }
+
+        internal PDFFieldCollection(IEnumerable<PdfSharp.Pdf.PdfPage> pages)
+        {
+            foreach (var field in pages.SelectMany(StandIns.PdfReading.Fields))
                 fields.Add(Field(field.Item1, field.Item2, field.Item3));
         }
 
@@ -116,16 +120,23 @@ namespace O2S.Components.PDF4NET
 {
     using O2S.Components.PDF4NET.Forms;
 
+    // The form fields of all pages.
     public class PDFDocumentForm
     {
-        public PDFFieldCollection Fields
+        readonly PDFFixedDocument document;
+
+        internal PDFDocumentForm(PDFFixedDocument document)
         {
-            get { throw new NotImplementedException(); }
+            this.document = document;
         }
 
+        public PDFFieldCollection Fields { get { return new PDFFieldCollection(document.Pages.Select(p => p.Sharp)); } }
+
+        // The fields become page content, which is read anew.
         public void FlattenFields()
         {
-            throw new NotImplementedException();
+            document.Sharp.Flatten();
+            document.Reload();
         }
     }
 }

@@ -146,40 +146,47 @@ namespace O2S.Components.PDF4NET
             set { Sharp.Rotate = value; }
         }
 
+        // The page's /VP entry.
         public object Viewports
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return Sharp.Elements["/VP"]; }
+            set
+            {
+                if (value == null)
+                    Sharp.Elements.Remove("/VP");
+                else
+                    Sharp.Elements["/VP"] = (Sharp.PdfItem)value;
+            }
         }
 
         public PDFRectangle MediaBox
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return new PDFRectangle { Sharp = Sharp.MediaBox }; }
+            set { Sharp.MediaBox = value.Sharp; }
         }
 
         public PDFRectangle CropBox
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return new PDFRectangle { Sharp = Sharp.CropBox }; }
+            set { Sharp.CropBox = value.Sharp; }
         }
 
         public PDFRectangle BleedBox
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return new PDFRectangle { Sharp = Sharp.BleedBox }; }
+            set { Sharp.BleedBox = value.Sharp; }
         }
 
         public PDFRectangle TrimBox
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return new PDFRectangle { Sharp = Sharp.TrimBox }; }
+            set { Sharp.TrimBox = value.Sharp; }
         }
 
         public PDFRectangle ArtBox
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return new PDFRectangle { Sharp = Sharp.ArtBox }; }
+            set { Sharp.ArtBox = value.Sharp; }
         }
 
         public PDFFieldCollection Fields { get { return new PDFFieldCollection(Sharp); } }
@@ -206,9 +213,8 @@ namespace O2S.Components.PDF4NET
         {
         }
 
-        public PDFFixedDocument(Stream stream)
+        public PDFFixedDocument(Stream stream) : this(StandInFonts.Read(stream), null)
         {
-            throw new NotImplementedException();
         }
 
         public PDFFixedDocument(string fileName, string password) : this(fileName, password, null)
@@ -221,9 +227,13 @@ namespace O2S.Components.PDF4NET
 
         // An encrypted file that opens with its user password only can't be modified: its pages are then copied
         // into a new document.
-        public PDFFixedDocument(string fileName, string password, PDFDocumentFeatures features)
+        public PDFFixedDocument(string fileName, string password, PDFDocumentFeatures features) : this(File.ReadAllBytes(fileName), password)
         {
-            Bytes = File.ReadAllBytes(fileName);
+        }
+
+        PDFFixedDocument(byte[] bytes, string password)
+        {
+            Bytes = bytes;
             Password = password;
             importSource = StandIns.PdfReading.Open(new MemoryStream(Bytes), password);
             try
@@ -277,15 +287,22 @@ namespace O2S.Components.PDF4NET
             get { throw new NotImplementedException(); }
         }
 
-        public object PageLayout
+        public Sharp.PdfPageLayout PageLayout
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return Sharp.PageLayout; }
+            set { Sharp.PageLayout = value; }
         }
 
-        public PDFDocumentForm Form
+        public PDFDocumentForm Form { get { return new PDFDocumentForm(this); } }
+
+        // The pages' content is read from the document as it is now.
+        internal void Reload()
         {
-            get { throw new NotImplementedException(); }
+            var saved = new MemoryStream();
+            Sharp.Save(saved, false);
+            byte[] bytes = saved.ToArray();
+            for (int i = 0; i < Pages.Count; i++)
+                Pages[i].Content = Tuple.Create(bytes, (string)null, i);
         }
 
         public void Save(string fileName)

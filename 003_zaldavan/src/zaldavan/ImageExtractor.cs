@@ -113,7 +113,7 @@ namespace zaldavan
 
         /// <summary>
         /// Returns 1 if any page has text runs and 0 otherwise, or -1 or -2 when the open fails.
-        /// numWords is added to, not reset, and counts text runs rather than words.
+        /// numWords counts text runs rather than words.
         /// </summary>
         public int CheckHasText(String infile,String password,ref bool Singleimagefitcanvas,ref int SingleImageResolution,ref bool HasText,ref int numPages,ref int numWords)
         {
@@ -138,6 +138,7 @@ namespace zaldavan
             int HasTextInt = 0;
 
             numPages = PDFOPen.m_PdfFixedDoc.Pages.Count;
+            numWords = 0;
 
             for (int i = 0; i < PDFOPen.m_PdfFixedDoc.Pages.Count; i++)
             {
@@ -516,7 +517,7 @@ namespace zaldavan
                     int hasText = 0;
                     if (ce.ExtractTextRuns().Count > 0) { hasText = 1; }
                     PDFFixedDocument doc = new PDFFixedDocument();
-                    PDFPage fpage = PDFOPen.m_PdfFile.ExtractPage(numberOfImages);
+                    PDFPage fpage = PDFOPen.m_PdfFile.ExtractPage(pageNumber);
                     fpage.Rotation = pageRotation;
                     doc.Pages.Add(fpage);
                     

@@ -83,7 +83,7 @@ namespace zaldavan
                     }
                     else if (down > up && down > runs.Count * 80 / 100)
                     {
-                        pdfPage.Rotation = 90;
+                        pdfPage.Rotation = 270;
                         save = true;
                     }
                 }

@@ -1,0 +1,145 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class ZaldavanContentTests : IDisposable
+    {
+        const string Key = "DEBUG12345";
+        readonly string dir = Run.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        string File(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        string Text()
+        {
+            return TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (Hello PDF world) Tj ET", "BT /F1 12 Tf 72 700 Td (Second page) Tj ET");
+        }
+
+        XElement Zaldavan(string result, params string[] args)
+        {
+            Run.Main(typeof(zaldavan.Program), args);
+            return XElement.Load(result);
+        }
+
+        [Theory]
+        [InlineData(true, "1", "true", "5")]
+        [InlineData(false, "0", "false", "0")]
+        public void ChecksWhetherPagesHaveText(bool text, string outcode, string hasText, string words)
+        {
+            string pdf = text ? Text() : TestPdfs.Scanned(dir, false, Color.Black);
+
+            XElement result = Zaldavan(File("result.xml"), "CHECK_HAS_TEXT", pdf, File("result.xml"), Key, "");
+
+            Assert.Equal(outcode, (string)result.Attribute("outcode"));
+            Assert.Equal(hasText, (string)result.Element("HasText"));
+            Assert.Equal(words, (string)result.Element("NumWords"));
+        }
+
+        [Theory]
+        [InlineData(false, "1")]
+        [InlineData(true, "0")]
+        public void TellsAScannedImagePdfFromATextPdf(bool text, string outcode)
+        {
+            string pdf = text ? Text() : TestPdfs.Scanned(dir, false, Color.Black);
+
+            XElement result = Zaldavan(File("result.xml"), "CHECK_TYPE", pdf, File("result.xml"), Key, "");
+
+            Assert.Equal(outcode, (string)result.Attribute("outcode"));
+            Assert.NotNull(result.Element("PdfDocumentInformation").Element("Creator"));
+        }
+
+        [Fact]
+        public void ExtractsTheWordsOfEachPageAsHocr()
+        {
+            XElement result = Zaldavan(File("result.xml"), "EXTRACT_TEXT", Text(), File("text"), Key, "", "", "300", "300", File("result.xml"), "1", "1", "1", "0", "80", "0");
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            string html = System.IO.File.ReadAllText(File("text_00000_00000_00002.html"));
+            Assert.Contains("bbox 0 0 2550 3300", html);
+            Assert.Contains(">Hello</span>", html);
+            int left = int.Parse(System.Text.RegularExpressions.Regex.Match(html, "title=\"bbox (\\d+) ").Groups[1].Value);
+            Assert.InRange(left, 295, 320);
+            Assert.Contains(">page</span>", System.IO.File.ReadAllText(File("text_00001_00001_00002.html")));
+        }
+
+        [Fact]
+        public void ExtractsTheImagesAndTheOnePagePdfsOfTheirPages()
+        {
+            string pdf = TestPdfs.Scanned(dir, true, Color.Red, Color.Blue);
+
+            XElement result = Zaldavan(File("result.xml"), "EXTRACT_IMAGES", pdf, File("img"), Key, "", "1", File("result.xml"), "", "1", "0", "80");
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            Assert.True(System.IO.File.Exists(File("result.xml.info.xml")));
+            foreach (string image in new[] { "img_00000_00003.00010000", "img_00001_00003.00020000" })
+            {
+                using (var bitmap = new Bitmap(File(image)))
+                    Assert.Equal(850, bitmap.Width);
+                Assert.True(System.IO.File.Exists(File(image + "_NoOCR.html")));
+                using (PdfDocument page = PdfDocument.Open(File(image + "_0.pdf")))
+                {
+                    Assert.Equal(612, page.GetPage(1).Width);
+                    Assert.Single(page.GetPage(1).GetImages());
+                }
+            }
+        }
+
+        [Fact]
+        public void TurnsSidewaysAndUpsideDownPagesUpright()
+        {
+            Func<string, string> words = matrix => string.Concat(Enumerable.Range(0, 5).Select(i => "BT /F1 12 Tf " + matrix + " " + (100 + 40 * i) + " Tm (Word" + i + ") Tj ET\n"));
+            string pdf = TestPdfs.Raw(dir, "turned.pdf", words("0 1 -1 0 300"), words("0 -1 1 0 300"), words("-1 0 0 -1 300"), words("1 0 0 1 300"));
+
+            Run.Main(typeof(zaldavan.Program), "ORIENTATE_PDF", pdf, File("upright.pdf"), Key, "");
+
+            using (var upright = PdfSharp.Pdf.IO.PdfReader.Open(File("upright.pdf"), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                Assert.Equal(new[] { 90, 270, 180, 0 }, upright.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.Rotate));
+        }
+
+        [Fact]
+        public void CoversAndReplacesText()
+        {
+            Directory.CreateDirectory(File("C:/TEMP"));
+            string job = File("replace.xml");
+            new XElement("velbenia", new XElement("replaces", new XElement("replace", new XAttribute("s", "1234"), new XAttribute("d", "9999"))),
+                new XElement("hides", new XElement("hide", new XAttribute("x", "60"), new XAttribute("y", "180"), new XAttribute("sx", "300"), new XAttribute("sy", "30")))).Save(job);
+
+            Run.ExeIn(dir, "003_zaldavan/bin/Debug/net48/zaldavan.exe", "REPLACE_PDF_TEXT", TestPdfs.EmbeddedFont(dir), File("covered.pdf"), Key, "", job);
+
+            using (PdfDocument replaced = PdfDocument.Open(File("C:/TEMP/TEST.PDF")))
+                Assert.Equal("Invoice number 9999 Secret data here", string.Join(" ", replaced.GetPage(1).GetWords().Select(w => w.Text)));
+            using (PdfDocument covered = PdfDocument.Open(File("covered.pdf")))
+                Assert.Equal(7, covered.GetPage(1).Paths.Count(p => p.IsFilled));
+        }
+
+        [Theory]
+        [InlineData("wrong", "-2")]
+        [InlineData(null, "-1")]
+        public void AWrongPasswordOrAFileThatIsNoPdfFails(string password, string outcode)
+        {
+            string pdf = File("no.pdf");
+            if (password == null)
+                System.IO.File.WriteAllText(pdf, "no pdf");
+            else
+                pdf = TestPdfs.OnePage(dir, "u5er");
+
+            XElement result = Zaldavan(File("result.xml"), "CHECK_HAS_TEXT", pdf, File("result.xml"), Key, password == null ? "" : RenderFiles.PasswordFile(dir, password));
+
+            Assert.Equal(outcode, (string)result.Attribute("outcode"));
+        }
+    }
+}
