@@ -19,7 +19,8 @@ namespace Program.Tests
             return ExeIn(null, exe, args);
         }
 
-        // The same in a working folder, with MONO_IOMAP=all as the README starts it.
+        // The same in a working folder, also its home (where Mono's Fonts folder is .fonts), with MONO_IOMAP=all as the
+        // README starts it.
         public static string ExeIn(string workingDirectory, string exe, params string[] args)
         {
             string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "..", "..", "..", ".."));
@@ -30,7 +31,10 @@ namespace Program.Tests
                 WorkingDirectory = workingDirectory ?? Environment.CurrentDirectory
             };
             if (workingDirectory != null)
+            {
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
+                start.EnvironmentVariables["HOME"] = workingDirectory;
+            }
             using (var process = System.Diagnostics.Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();

@@ -10,6 +10,8 @@ using Xunit;
 
 namespace Program.Tests
 {
+    // zaldavan keeps its state in static fields, so the tests that run it in this process take turns.
+    [Collection("zaldavan")]
     public class ZaldavanTests : IDisposable
     {
         const string Key = "DEBUG12345";

@@ -195,7 +195,12 @@ namespace O2S.Components.PDF4NET.Content
         T Read<T>(Func<Page, T> read)
         {
             if (page.Content == null)
-                throw new NotImplementedException();
+            {
+                // A page made here is read from its document as it is now.
+                var saved = new MemoryStream();
+                page.Sharp.Owner.Save(saved, false);
+                page.Content = Tuple.Create(saved.ToArray(), (string)null, Array.IndexOf(page.Sharp.Owner.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToArray(), page.Sharp));
+            }
             using (PdfDocument document = PdfDocument.Open(page.Content.Item1, new ParsingOptions { Password = page.Content.Item2 ?? "", ClipPaths = true }))
             {
                 Page content = document.GetPage(page.Content.Item3 + 1);

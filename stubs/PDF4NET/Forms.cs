@@ -37,15 +37,14 @@ namespace O2S.Components.PDF4NET.Forms
         {
         }
 
+        // A new field, signed when the document is saved.
         public PDFSignatureField(string name)
         {
-            throw new NotImplementedException();
+            Name = name;
+            Type = PDFFieldType.Signature;
         }
 
-        public PDFWidgetCollection Widgets
-        {
-            get { throw new NotImplementedException(); }
-        }
+        public PDFWidgetCollection Widgets { get; } = new PDFWidgetCollection();
 
         public PDFDigitalSignature Signature { get; set; }
         public object Value { get; internal set; }
@@ -55,8 +54,11 @@ namespace O2S.Components.PDF4NET.Forms
     {
         readonly List<PDFField> fields = new List<PDFField>();
 
-        internal PDFFieldCollection(PdfSharp.Pdf.PdfPage page) : this(new[] { page })
+        readonly O2S.Components.PDF4NET.PDFPage page;
+
+        internal PDFFieldCollection(O2S.Components.PDF4NET.PDFPage page) : this(new[] { page.Sharp })
         {
+            this.page = page;
         }
 
         internal PDFFieldCollection(IEnumerable<PdfSharp.Pdf.PdfPage> pages)
@@ -68,9 +70,14 @@ namespace O2S.Components.PDF4NET.Forms
         public int Count { get { return fields.Count; } }
         public PDFField this[int index] { get { return fields[index]; } }
 
+        // Only signature fields are added: the page's document is signed with it when saved.
         public void Add(PDFField field)
         {
-            throw new NotImplementedException();
+            var signature = field as PDFSignatureField;
+            if (signature == null || page == null)
+                throw new NotSupportedException("Only a signature field can be added to a page");
+            page.Signature = signature;
+            fields.Add(field);
         }
 
         static PDFField Field(PdfDictionary field, string type, int flags)
@@ -107,12 +114,12 @@ namespace O2S.Components.PDF4NET.Forms
         public O2S.Components.PDF4NET.Graphics.PDFDisplayRectangle DisplayRectangle { get; set; }
     }
 
+    // A new field's one widget.
     public class PDFWidgetCollection
     {
-        public PDFWidget this[int index]
-        {
-            get { throw new NotImplementedException(); }
-        }
+        readonly List<PDFWidget> widgets = new List<PDFWidget> { new PDFWidget() };
+
+        public PDFWidget this[int index] { get { return widgets[index]; } }
     }
 }
 
@@ -214,17 +221,40 @@ namespace O2S.Components.PDF4NET.Annotations
 
     public class PDFTextAnnotation : PDFAnnotation
     {
+        public PDFTextAnnotation()
+        {
+            Type = PDFAnnotationType.Text;
+        }
+
+        internal PdfSharp.Pdf.Annotations.PdfTextAnnotation Sharp;
+        internal double PageHeight;
+        O2S.Components.PDF4NET.Graphics.PDFPoint location;
+
         public string Author { get; set; }
         public string Icon { get; set; }
-        public O2S.Components.PDF4NET.Graphics.PDFPoint Location { get; set; }
+
+        // In points from the page's top left corner; a note on a page moves with it.
+        public O2S.Components.PDF4NET.Graphics.PDFPoint Location
+        {
+            get { return location; }
+            set
+            {
+                location = value;
+                if (Sharp != null && value != null)
+                    Sharp.Rectangle = new PdfRectangle(new PdfSharp.Drawing.XPoint(value.X, PageHeight - value.Y - 20), new PdfSharp.Drawing.XPoint(value.X + 20, PageHeight - value.Y));
+            }
+        }
     }
 
     public class PDFAnnotationCollection
     {
         readonly List<PDFAnnotation> annotations;
 
+        readonly PdfSharp.Pdf.PdfPage page;
+
         internal PDFAnnotationCollection(PdfSharp.Pdf.PdfPage page)
         {
+            this.page = page;
             annotations = page.Annotations.OfType<PdfDictionary>().Select(a =>
             {
                 PDFAnnotationType type;
@@ -241,9 +271,19 @@ namespace O2S.Components.PDF4NET.Annotations
         public int Count { get { return annotations.Count; } }
         public PDFAnnotation this[int index] { get { return annotations[index]; } }
 
+        // A note (text annotation) at its location, in points from the page's top left corner.
         public void Add(PDFAnnotation annotation)
         {
-            throw new NotImplementedException();
+            var note = annotation as PDFTextAnnotation;
+            if (note == null)
+                throw new NotSupportedException("Only notes can be added to a page");
+            PdfSharp.Pdf.Annotations.PdfTextAnnotationIcon icon;
+            Enum.TryParse(note.Icon, true, out icon);
+            note.Sharp = new PdfSharp.Pdf.Annotations.PdfTextAnnotation { Title = note.Author ?? "", Contents = note.Contents ?? "", Icon = icon };
+            note.PageHeight = page.Height.Point;
+            note.Location = note.Location ?? new O2S.Components.PDF4NET.Graphics.PDFPoint(0, 0);
+            page.Annotations.Add(note.Sharp);
+            annotations.Add(annotation);
         }
     }
 }

@@ -53,10 +53,10 @@ namespace O2S.Components.PDF4NET
         public DateTime CreationDate { get; set; }
         public DateTime ModifyDate { get; set; }
 
-        public PDFCosDictionary CosDictionary
-        {
-            get { throw new NotImplementedException(); }
-        }
+        // Entries beyond the standard ones, written into the information dictionary.
+        internal readonly Sharp.PdfDictionary Custom = new Sharp.PdfDictionary();
+
+        public PDFCosDictionary CosDictionary { get { return new PDFCosDictionary(Custom); } }
     }
 
     public class PDFXmpMetadata
@@ -189,7 +189,10 @@ namespace O2S.Components.PDF4NET
             set { Sharp.ArtBox = value.Sharp; }
         }
 
-        public PDFFieldCollection Fields { get { return new PDFFieldCollection(Sharp); } }
+        public PDFFieldCollection Fields { get { return new PDFFieldCollection(this); } }
+
+        // A signature field added to the page, to sign with when the document is saved.
+        internal PDFSignatureField Signature;
         public PDFAnnotationCollection Annotations { get { return new PDFAnnotationCollection(Sharp); } }
         public PDFCosDictionary CosDictionary { get { return new PDFCosDictionary(Sharp); } }
         public PDFPageCanvas Canvas { get { return new PDFPageCanvas(this); } }
@@ -266,26 +269,20 @@ namespace O2S.Components.PDF4NET
 
         public PDFVersion PDFVersion
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return (PDFVersion)Array.IndexOf(Versions, Sharp.Version); }
+            set { Sharp.Version = Versions[(int)value]; }
         }
+
+        static readonly int[] Versions = { 10, 11, 12, 13, 14, 15, 16, 17, 20 };
 
         public PDFDisplayMode DisplayMode
         {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
+            get { return (PDFDisplayMode)Sharp.PageMode; }
+            set { Sharp.PageMode = (PdfSharp.Pdf.PdfPageMode)value; }
         }
 
-        public PDFOutputIntentCollection OutputIntents
-        {
-            get { throw new NotImplementedException(); }
-            set { throw new NotImplementedException(); }
-        }
-
-        public PDFOutlineItemCollection Outline
-        {
-            get { throw new NotImplementedException(); }
-        }
+        public PDFOutputIntentCollection OutputIntents { get; set; }
+        public PDFOutlineItemCollection Outline { get; } = new PDFOutlineItemCollection();
 
         public Sharp.PdfPageLayout PageLayout
         {
@@ -315,14 +312,15 @@ namespace O2S.Components.PDF4NET
             Save(stream, null);
         }
 
+        // PDFsharp writes no object streams.
         public void Save(string fileName, bool useObjectStreams)
         {
-            throw new NotImplementedException();
+            Save(fileName, null);
         }
 
         public void Save(string fileName, PDFSecurityHandler securityHandler, bool useObjectStreams)
         {
-            throw new NotImplementedException();
+            Save(fileName, securityHandler);
         }
 
         public void Save(string fileName, PDFSecurityHandler securityHandler)
@@ -342,9 +340,53 @@ namespace O2S.Components.PDF4NET
             info.Keywords = DocumentInformation.Keywords ?? "";
             info.Creator = DocumentInformation.Creator ?? "";
             info.Elements.SetString("/Producer", DocumentInformation.Producer ?? "");
+            foreach (string key in DocumentInformation.Custom.Elements.Keys.ToArray())
+                info.Elements[key] = DocumentInformation.Custom.Elements[key];
+            Outlines(Outline, Sharp.Outlines);
+            Outline.Clear();
+            if (OutputIntents != null && OutputIntents.Count > 0 && !PdfA)
+                Sharp.Internals.Catalog.Elements["/OutputIntents"] = PDFOutputIntent.Write(Sharp, OutputIntents);
             if (securityHandler != null)
                 securityHandler.Apply(Sharp);
+            PDFPage signed = Pages.FirstOrDefault(p => p.Signature != null);
+            if (signed != null)
+                Sign(signed);
             Sharp.Save(stream, false);
+        }
+
+        internal bool PdfA;
+
+        static void Outlines(IEnumerable<PDFOutlineItem> items, PdfSharp.Pdf.PdfOutlineCollection outlines)
+        {
+            foreach (PDFOutlineItem item in items)
+            {
+                var goTo = item.Action as O2S.Components.PDF4NET.Actions.PDFGoToAction;
+                var destination = goTo == null ? null : goTo.Destination as O2S.Components.PDF4NET.Destinations.PDFPageDirectDestination;
+                PdfSharp.Pdf.PdfOutline outline = outlines.Add(item.Title, destination == null ? null : destination.Page.Sharp, true,
+                    item.VisualStyle == PDFOutlineItemVisualStyle.Bold ? PdfSharp.Pdf.PdfOutlineStyle.Bold : item.VisualStyle == PDFOutlineItemVisualStyle.Italic ? PdfSharp.Pdf.PdfOutlineStyle.Italic : PdfSharp.Pdf.PdfOutlineStyle.Regular);
+                if (item.Color != null)
+                    outline.TextColor = item.Color.XColor;
+                Outlines(item.Items, outline.Outlines);
+            }
+        }
+
+        // A CMS signature of the whole document with the field's certificate, its widget on the page.
+        void Sign(PDFPage page)
+        {
+            var signature = (O2S.Components.PDF4NET.DigitalSignatures.PDFCmsDigitalSignature)page.Signature.Signature;
+            PDFDisplayRectangle widget = page.Signature.Widgets[0].DisplayRectangle;
+            var options = new PdfSharp.Pdf.Signatures.DigitalSignatureOptions
+            {
+                ContactInfo = signature.ContactInfo, Location = signature.Location, Reason = signature.Reason,
+                PageIndex = Pages.ToList().IndexOf(page),
+                Rectangle = widget == null ? new PdfSharp.Drawing.XRect() : new PdfSharp.Drawing.XRect(widget.Left, page.Height - widget.Top - widget.Height, widget.Width, widget.Height)
+            };
+            var digest = signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha1 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA1
+                : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha384 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA384
+                : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha512 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA512
+                : PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256;
+            StandInFonts.Install();
+            PdfSharp.Pdf.Signatures.DigitalSignatureHandler.ForDocument(Sharp, new PdfSharp.Pdf.Signatures.PdfSharpDefaultSigner(signature.Certificate, digest, null), options);
         }
     }
 }

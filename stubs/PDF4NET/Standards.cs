@@ -42,11 +42,15 @@ namespace O2S.Components.PDF4NET.Standards
         public int ErrorCode { get; private set; }
     }
 
+    // PDFsharp's PDF/A output: its sRGB output intent, marked content and XMP identification (part 1, level A)
+    // whatever the format asked; nothing is validated, so no PDFAAggregateException comes.
     public static class PDFAFormatter
     {
         public static void Save(PDFFixedDocument document, Stream stream, PDFAFormat format)
         {
-            throw new NotImplementedException();
+            document.PdfA = true;
+            document.Sharp.SetPdfA();
+            document.Save(stream);
         }
     }
 }
@@ -67,6 +71,27 @@ namespace O2S.Components.PDF4NET.Graphics
         public string Info { get; set; }
         public string OutputConditionIdentifier { get; set; }
         public PDFIccColorSpace DestinationOutputProfile { get; set; }
+
+        // The catalog's /OutputIntents array, each with its ICC profile (three components).
+        internal static PdfSharp.Pdf.PdfArray Write(PdfSharp.Pdf.PdfDocument document, IEnumerable<PDFOutputIntent> intents)
+        {
+            var array = new PdfSharp.Pdf.PdfArray(document);
+            foreach (PDFOutputIntent intent in intents)
+            {
+                var profile = new PdfSharp.Pdf.PdfDictionary(document);
+                profile.CreateStream(intent.DestinationOutputProfile.IccProfile);
+                profile.Elements.SetInteger("/N", 3);
+                document.Internals.AddObject(profile);
+                var entry = new PdfSharp.Pdf.PdfDictionary(document);
+                entry.Elements.SetName("/Type", "/OutputIntent");
+                entry.Elements.SetName("/S", intent.Type == PDFOutputIntentType.GTS_PDFX ? "/GTS_PDFX" : "/GTS_PDFA1");
+                entry.Elements.SetString("/OutputConditionIdentifier", intent.OutputConditionIdentifier ?? "");
+                entry.Elements.SetString("/Info", intent.Info ?? "");
+                entry.Elements["/DestOutputProfile"] = profile.Reference;
+                array.Elements.Add(entry);
+            }
+            return array;
+        }
     }
 
     public class PDFOutputIntentCollection : List<PDFOutputIntent>

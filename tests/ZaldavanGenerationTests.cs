@@ -1,0 +1,240 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class ZaldavanGenerationTests : IDisposable
+    {
+        const string Key = "DEBUG12345";
+        const string Exe = "003_zaldavan/bin/Debug/net48/zaldavan.exe";
+        readonly string dir = Run.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        string File(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        // An 850 x 1100 page scanned at 100 dpi, and its hOCR with two words.
+        string Scan(string name)
+        {
+            using (var bitmap = new Bitmap(850, 1100))
+            {
+                using (Graphics graphics = Graphics.FromImage(bitmap))
+                    graphics.Clear(Color.LightGray);
+                bitmap.SetResolution(100, 100);
+                bitmap.Save(File(name), ImageFormat.Png);
+            }
+            System.IO.File.WriteAllText(File(name + ".hocr"), "<html><body><div class='ocr_page' title='bbox 0 0 850 1100'>" +
+                "<span class='ocrx_word' id='w1' title='bbox 100 100 300 140'>Hello</span><span class='ocrx_word' id='w2' title='bbox 320 100 500 140'>World</span></div></body></html>");
+            return File(name);
+        }
+
+        XElement Generate(string mode, XElement document, params XElement[] pages)
+        {
+            string job = File("job.xml"), result = File("result.xml");
+            new XElement("velbenia", document, new XElement("pages", pages)).Save(job);
+            Run.ExeIn(dir, Exe, mode, job, result, Key, "");
+            return System.IO.File.Exists(result) ? XElement.Load(result) : null;
+        }
+
+        static XElement Page(string image, params object[] content)
+        {
+            return new XElement("page", new XAttribute("srcimage", image), content);
+        }
+
+        [Fact]
+        public void GeneratesAnImagePdfWithAnInvisibleTextLayer()
+        {
+            string scan = Scan("page.png");
+
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir)),
+                Page(scan, new XAttribute("srchocr", scan + ".hocr")));
+
+            float dpi;
+            using (Image image = Image.FromFile(scan))
+                dpi = image.HorizontalResolution;
+            using (PdfDocument pdf = PdfDocument.Open(File("out.pdf")))
+            {
+                UglyToad.PdfPig.Content.Page page = pdf.GetPage(1);
+                Assert.Equal(850 / dpi * 72, page.Width, 1);
+                Assert.Single(page.GetImages());
+                var hello = page.GetWords().Single(w => w.Text == "Hello");
+                Assert.Equal(100 / dpi * 72, hello.BoundingBox.Left, 0);
+            }
+        }
+
+        [Fact]
+        public void GeneratesAPdfAWithAUserPassword()
+        {
+            string scan = Scan("page.png");
+            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
+            System.IO.File.Copy("/usr/share/color/icc/sRGB.icc", File("rgb.icc"));
+            string job = File("job.xml");
+            new XElement("velbenia", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
+                new XElement("pages", Page(scan, new XAttribute("srchocr", scan + ".hocr")))).Save(job);
+
+            Run.ExeIn(dir, Exe, "GENERATEPDFT", job, File("result.xml"), Key, RenderFiles.PasswordFile(dir, "u5er"));
+
+            using (PdfDocument pdf = PdfDocument.Open(File("out.pdf"), new ParsingOptions { Password = "u5er" }))
+                Assert.Equal(new[] { "Hello", "World" }, pdf.GetPage(1).GetWords().Select(w => w.Text).OrderBy(w => w));
+            Assert.Contains("/OutputIntents", Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("out.pdf"))));
+            Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File("out.pdf")).GetPage(1));
+        }
+
+        [Fact]
+        public void JoinsPdfsWithNestedBookmarksNotesAndMetadata()
+        {
+            string text = TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET", "BT /F1 12 Tf 72 700 Td (Second) Tj ET");
+            string other = TestPdfs.OnePage(dir);
+
+            XElement result = Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("installationdir", dir),
+                    new XElement("Title", "Joined"), new XElement("CustomMetadata", new XElement("m", new XAttribute("name", "Batch"), new XAttribute("value", "42")))),
+                Page(text, new XAttribute("bookmark", "Part|Chapter 1"), new XElement("Annotations", new XElement("a", new XAttribute("Pos_x", "100"), new XAttribute("Pos_y", "100"),
+                    new XAttribute("Autor", "Anna"), new XAttribute("Contents", "Check this"), new XAttribute("iconName", "Comment"), new XAttribute("Fontsize", "10")))),
+                Page(other, new XAttribute("bookmark", "Part|Chapter 2")));
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            using (PdfDocument pdf = PdfDocument.Open(File("joined.pdf")))
+            {
+                Assert.Equal(3, pdf.NumberOfPages);
+                Assert.Equal("Joined", pdf.Information.Title);
+                Assert.Equal("42", pdf.Information.DocumentInformationDictionary.Data["Batch"].ToString().Trim('(', ')'));
+                Assert.Equal("Check this", pdf.GetPage(1).ExperimentalAccess.GetAnnotations().Single().Content);
+            }
+            using (var outlined = PdfSharp.Pdf.IO.PdfReader.Open(File("joined.pdf"), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal("Part", outlined.Outlines.Single().Title);
+                Assert.Equal(new[] { "Chapter 1", "Chapter 1", "Chapter 2" }, outlined.Outlines.Single().Outlines.Select(o => o.Title));
+            }
+        }
+
+        [Fact]
+        public void SavesTheFirstPageAsPdfA()
+        {
+            Run.ExeIn(dir, Exe, "SAVEASPDFA", TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET", "BT /F1 12 Tf 72 700 Td (Second) Tj ET"),
+                File("pdfa.pdf"), Key, "", "PDFA2b");
+
+            using (PdfDocument pdf = PdfDocument.Open(File("pdfa.pdf")))
+            {
+                Assert.Equal(1, pdf.NumberOfPages);
+                Assert.Equal("IxsaLix", pdf.Information.Title);
+            }
+            string bytes = Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("pdfa.pdf")));
+            Assert.Contains("/OutputIntents", bytes);
+            Assert.Contains("pdfaid:part", bytes);
+        }
+
+        [Fact]
+        public void DrawsTheHocrTextOnTheFirstPage()
+        {
+            string scan = Scan("page.png");
+            Directory.CreateDirectory(File(".fonts"));
+            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File(".fonts/arial.ttf"));
+
+            Run.ExeIn(dir, Exe, "ADD_GCLA_TO_PDF", TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET"), File("gcla.pdf"), Key, "", scan + ".hocr", "100", "100", "Points");
+
+            using (PdfDocument pdf = PdfDocument.Open(File("gcla.pdf")))
+                Assert.Equal(new[] { "First", "Hello", "World" }, pdf.GetPage(1).GetWords().Select(w => w.Text).OrderBy(w => w));
+        }
+
+        [Fact]
+        public void EditsAPdfWithEachKindOfObject()
+        {
+            using (var logo = new Bitmap(200, 100))
+                logo.Save(File("logo.png"), ImageFormat.Png);
+            Func<string, object[], XElement> item = (type, attributes) => new XElement("o", new XAttribute("type", type), new XAttribute("pages", "1"), new XAttribute("Pos_x", "72"),
+                new XAttribute("Pos_y", "100"), new XAttribute("Pos_width", "100"), new XAttribute("Pos_height", "40"), attributes);
+            new XElement("chronoeditpdf", new XElement("inputfilename", TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET")), new XElement("outputfilename", File("edited.pdf")),
+                new XElement("Objs",
+                    item("5000", new object[] { new XAttribute("text", "Stamped"), new XAttribute("size", "14") }),
+                    item("5001", new object[] { new XAttribute("file", File("logo.png")), new XAttribute("Rotation", "0") }),
+                    item("5003", new object[] { new XAttribute("text", "Boxed"), new XAttribute("size", "12"), new XAttribute("HorizontalAlign", "1"), new XAttribute("VerticalAlign", "0"), new XAttribute("Rotation", "0"), new XAttribute("ViewBox", "1") }),
+                    item("5002", new object[] { new XAttribute("code", "12345678"), new XAttribute("codeType", "Code39"), new XAttribute("TextPos", "2") }),
+                    item("5004", new object[] { new XAttribute("code", "Hello QR"), new XAttribute("codeType", "Qr") }),
+                    item("5005", new object[] { new XAttribute("Autor", "Anna"), new XAttribute("Contents", "A note"), new XAttribute("iconName", "Note"), new XAttribute("Fontsize", "10") }))).Save(File("edit.xml"));
+
+            Run.ExeIn(dir, Exe, "EDIT_PDF", File("edit.xml"), File("result.xml"), Key, "");
+
+            using (PdfDocument pdf = PdfDocument.Open(File("edited.pdf")))
+            {
+                UglyToad.PdfPig.Content.Page page = pdf.GetPage(1);
+                string[] words = page.GetWords().Select(w => w.Text).ToArray();
+                Assert.Contains("Stamped", words);
+                Assert.Contains("Boxed", words);
+                Assert.Contains("12345678", words);
+                Assert.Single(page.GetImages());
+                Assert.True(page.Paths.Count(p => p.IsFilled) > 50);
+                Assert.Equal("A note", page.ExperimentalAccess.GetAnnotations().Single().Content);
+            }
+        }
+
+        // A self-signed certificate in a .pfx that Mono reads (3DES, SHA-1 MAC).
+        string Certificate(string password)
+        {
+            Func<string, int> openssl = arguments =>
+            {
+                using (Process process = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }))
+                {
+                    process.StandardError.ReadToEnd();
+                    process.WaitForExit();
+                    return process.ExitCode;
+                }
+            };
+            Assert.Equal(0, openssl("req -x509 -newkey rsa:2048 -keyout key.pem -out cert.pem -days 30 -nodes -subj /CN=Signer"));
+            Assert.Equal(0, openssl("pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:" + password + " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1"));
+            return File("cert.pfx");
+        }
+
+        XElement Sign(string certificate, string password)
+        {
+            new XElement("velbenia", new XElement("certificate", new XElement("inputfilename", TestPdfs.OnePage(dir)), new XElement("outputfilename", File("signed.pdf")),
+                new XElement("cert_type", "0"), new XElement("cert_from_file", certificate), new XElement("cert_password", password),
+                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_Page", "1"))).Save(File("sign.xml"));
+            Run.ExeIn(dir, Exe, "DIGITALSIGNATURE_SIGN_PDF", File("sign.xml"), File("result.xml"), Key, "");
+            return XElement.Load(File("result.xml"));
+        }
+
+        [Fact]
+        public void SignsAPdfWithACertificateThatVerifies()
+        {
+            Assert.Equal("0", (string)Sign(Certificate("pfx"), "pfx").Attribute("outcode"));
+
+            byte[] signed = System.IO.File.ReadAllBytes(File("signed.pdf"));
+            string text = Encoding.GetEncoding("ISO-8859-1").GetString(signed);
+            int[] range = Regex.Match(text, @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+            string hex = text.Substring(range[1], range[2] - range[1]).Trim('<', '>', ' ').TrimEnd('0');
+            var cms = new System.Security.Cryptography.Pkcs.SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(signed.Take(range[1]).Concat(signed.Skip(range[2]).Take(range[3])).ToArray()), true);
+            cms.Decode(Enumerable.Range(0, (hex.Length + 1) / 2).Select(i => Convert.ToByte((hex + "0").Substring(2 * i, 2), 16)).ToArray());
+            cms.CheckSignature(true);
+            Assert.Contains("/Reason(Approved)", text);
+        }
+
+        [Fact]
+        public void ErrorsAreReported()
+        {
+            Assert.Equal("1", (string)Sign(Certificate("pfx"), "wrong").Attribute("outcode"));
+
+            XElement missingImage = Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir)), Page(File("missing.png")));
+            Assert.Equal("1", (string)missingImage.Attribute("outcode"));
+            Assert.Contains("missing.png", (string)missingImage.Element("errortext"));
+
+            XElement noOutput = Generate("GENERATEPDFT", new XElement("document", new XElement("installationdir", dir)), Page(Scan("page.png")));
+            Assert.Equal("1", (string)noOutput.Attribute("outcode"));
+            Assert.Equal("No input docoutputfilename node", (string)noOutput.Element("errortext"));
+        }
+    }
+}
