@@ -2,10 +2,8 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using O2S.Components.PDF4NET.Graphics;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
@@ -125,36 +123,9 @@ namespace O2S.Components.PDF4NET.Content
         public double DpiX { get { return DisplayBounds.Width > 0 ? Source.WidthInSamples / (DisplayBounds.Width / 72) : 0; } }
         public bool IsImageMask { get { return Source.IsImageMask; } }
 
-        // 1-bit images come as 1 bpp bitmaps, JPEG ones as decoded, others through PNG.
         public Bitmap GetBitmap()
         {
-            Bitmap bitmap;
-            Memory<byte> samples;
-            if (Source.BitsPerComponent == 1 && Source.TryGetBytesAsMemory(out samples))
-            {
-                bitmap = new Bitmap(Source.WidthInSamples, Source.HeightInSamples, PixelFormat.Format1bppIndexed);
-                BitmapData data = bitmap.LockBits(new Rectangle(0, 0, bitmap.Width, bitmap.Height), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
-                byte[] bytes = samples.ToArray();
-                int rowLength = (bitmap.Width + 7) / 8;
-                for (int row = 0; row < bitmap.Height && (row + 1) * rowLength <= bytes.Length; row++)
-                    Marshal.Copy(bytes, row * rowLength, data.Scan0 + row * data.Stride, rowLength);
-                bitmap.UnlockBits(data);
-            }
-            else if (Source.ImageDictionary.Data.ContainsKey("Filter") && Source.ImageDictionary.Data["Filter"].ToString().Contains("DCTDecode"))
-            {
-                bitmap = new Bitmap(new MemoryStream(Source.RawBytes.ToArray()));
-            }
-            else
-            {
-                byte[] png;
-                if (!Source.TryGetPng(out png))
-                    throw new NotSupportedException("The image cannot be decoded");
-                bitmap = new Bitmap(new MemoryStream(png));
-            }
-            double dpiY = DisplayBounds.Height > 0 ? Source.HeightInSamples / (DisplayBounds.Height / 72) : 0;
-            if (DpiX > 0 && dpiY > 0)
-                bitmap.SetResolution((float)DpiX, (float)dpiY);
-            return bitmap;
+            return StandIns.PdfImages.ToBitmap(Source, DisplayBounds.Width, DisplayBounds.Height);
         }
     }
 

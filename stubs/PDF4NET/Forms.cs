@@ -83,26 +83,21 @@ namespace O2S.Components.PDF4NET.Forms
         static PDFField Field(PdfDictionary field, string type, int flags)
         {
             string name = field.Elements.GetString("/T");
-            switch (type)
+            var kind = (PDFFieldType)Enum.Parse(typeof(PDFFieldType), StandIns.PdfReading.Kind(type, flags));
+            if (kind == PDFFieldType.TextBox)
+                return new PDFTextBoxField { Name = name, Type = kind, Value = field.Elements.GetString("/V") };
+            if (kind != PDFFieldType.Signature)
+                return new PDFField { Name = name, Type = kind };
+            PdfDictionary value = field.Elements.GetDictionary("/V");
+            return new PDFSignatureField()
             {
-                case "/Sig":
-                    PdfDictionary value = field.Elements.GetDictionary("/V");
-                    return new PDFSignatureField()
-                    {
-                        Name = name, Type = PDFFieldType.Signature, Value = value == null ? null : value.Elements.GetString("/Name"),
-                        Signature = value == null ? null : new PDFDigitalSignature
-                        {
-                            ContactInfo = value.Elements.GetString("/ContactInfo"), Location = value.Elements.GetString("/Location"), Reason = value.Elements.GetString("/Reason"),
-                            SignatureDate = value.Elements.GetDateTime("/M", DateTime.MinValue)
-                        }
-                    };
-                case "/Btn":
-                    return new PDFField { Name = name, Type = (flags & 0x10000) != 0 ? PDFFieldType.PushButton : (flags & 0x8000) != 0 ? PDFFieldType.RadioButton : PDFFieldType.CheckBox };
-                case "/Ch":
-                    return new PDFField { Name = name, Type = (flags & 0x20000) != 0 ? PDFFieldType.ComboBox : PDFFieldType.ListBox };
-                default:
-                    return new PDFTextBoxField { Name = name, Type = PDFFieldType.TextBox, Value = field.Elements.GetString("/V") };
-            }
+                Name = name, Type = kind, Value = value == null ? null : value.Elements.GetString("/Name"),
+                Signature = value == null ? null : new PDFDigitalSignature
+                {
+                    ContactInfo = value.Elements.GetString("/ContactInfo"), Location = value.Elements.GetString("/Location"), Reason = value.Elements.GetString("/Reason"),
+                    SignatureDate = value.Elements.GetDateTime("/M", DateTime.MinValue)
+                }
+            };
         }
     }
 }

@@ -11,7 +11,6 @@ using O2S.Components.PDF4NET.Core.Security;
 using O2S.Components.PDF4NET.Forms;
 using O2S.Components.PDF4NET.Graphics;
 using O2S.Components.PDF4NET.Standards;
-using PdfSharp.Pdf.IO;
 using Sharp = PdfSharp.Pdf;
 
 namespace O2S.Components.PDF4NET
@@ -238,17 +237,7 @@ namespace O2S.Components.PDF4NET
         {
             Bytes = bytes;
             Password = password;
-            importSource = StandIns.PdfReading.Open(new MemoryStream(Bytes), password);
-            try
-            {
-                Sharp = PdfReader.Open(new MemoryStream(Bytes), password, PdfDocumentOpenMode.Modify);
-            }
-            catch (Sharp.IO.PdfReaderException)
-            {
-                Sharp = new Sharp.PdfDocument();
-                foreach (Sharp.PdfPage page in importSource.Pages)
-                    Sharp.AddPage(page);
-            }
+            Sharp = StandIns.PdfReading.OpenToChange(Bytes, password, out importSource);
             Pages = new PDFPageCollection(this);
             Pages.Load(Sharp.Pages.Cast<Sharp.PdfPage>().Select((p, i) => new PDFPage(p, importSource.Pages[i], Tuple.Create(Bytes, password, i))));
             Sharp.PdfDocumentInformation info = importSource.Info;

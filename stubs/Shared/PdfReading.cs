@@ -23,6 +23,24 @@ namespace StandIns
             }
         }
 
+        // The file opened to be changed, and opened for import too. An encrypted file that opens with its user password
+        // only can't be modified: its pages are then copied into a new document.
+        internal static PdfDocument OpenToChange(byte[] bytes, string password, out PdfDocument importSource)
+        {
+            importSource = Open(new MemoryStream(bytes), password);
+            try
+            {
+                return PdfReader.Open(new MemoryStream(bytes), password, PdfDocumentOpenMode.Modify);
+            }
+            catch (PdfReaderException)
+            {
+                var copy = new PdfDocument();
+                foreach (PdfPage page in importSource.Pages)
+                    copy.AddPage(page);
+                return copy;
+            }
+        }
+
         // The form fields of a page's widgets, each with its /FT type and /Ff flags, inherited from its parents.
         internal static IEnumerable<Tuple<PdfDictionary, string, int>> Fields(PdfPage page)
         {
@@ -33,6 +51,22 @@ namespace StandIns
                 while (!inherited.Elements.ContainsKey("/FT") && inherited.Elements.GetDictionary("/Parent") != null)
                     inherited = inherited.Elements.GetDictionary("/Parent");
                 yield return Tuple.Create(field, inherited.Elements.GetName("/FT"), inherited.Elements.GetInteger("/Ff"));
+            }
+        }
+
+        // A field's kind from its /FT type and /Ff flags, as the libraries' field type enumerations name it.
+        internal static string Kind(string type, int flags)
+        {
+            switch (type)
+            {
+                case "/Sig":
+                    return "Signature";
+                case "/Btn":
+                    return (flags & 0x10000) != 0 ? "PushButton" : (flags & 0x8000) != 0 ? "RadioButton" : "CheckBox";
+                case "/Ch":
+                    return (flags & 0x20000) != 0 ? "ComboBox" : "ListBox";
+                default:
+                    return "TextBox";
             }
         }
     }

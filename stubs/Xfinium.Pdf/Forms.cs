@@ -1,4 +1,5 @@
 // Stand-in for Xfinium.Pdf (not served): the form fields of a page, read from its widget annotations by PDFsharp.
+using System;
 using System.Collections.Generic;
 using PdfSharp.Pdf;
 
@@ -51,25 +52,18 @@ namespace Xfinium.Pdf.Forms
         static PdfField Field(PdfDictionary field, string type, int flags)
         {
             string name = field.Elements.GetString("/T");
-            switch (type)
+            var kind = (PdfFieldType)Enum.Parse(typeof(PdfFieldType), StandIns.PdfReading.Kind(type, flags));
+            if (kind != PdfFieldType.Signature)
+                return new PdfField { Name = name, Type = kind };
+            PdfDictionary value = field.Elements.GetDictionary("/V");
+            return new PdfSignatureField
             {
-                case "/Sig":
-                    PdfDictionary value = field.Elements.GetDictionary("/V");
-                    return new PdfSignatureField
-                    {
-                        Name = name, Type = PdfFieldType.Signature, Value = value == null ? null : value.Elements.GetString("/Name"),
-                        Signature = value == null ? null : new PdfDigitalSignature
-                        {
-                            ContactInfo = value.Elements.GetString("/ContactInfo"), Location = value.Elements.GetString("/Location"), Reason = value.Elements.GetString("/Reason")
-                        }
-                    };
-                case "/Btn":
-                    return new PdfField { Name = name, Type = (flags & 0x10000) != 0 ? PdfFieldType.PushButton : (flags & 0x8000) != 0 ? PdfFieldType.RadioButton : PdfFieldType.CheckBox };
-                case "/Ch":
-                    return new PdfField { Name = name, Type = (flags & 0x20000) != 0 ? PdfFieldType.ComboBox : PdfFieldType.ListBox };
-                default:
-                    return new PdfField { Name = name, Type = PdfFieldType.TextBox };
-            }
+                Name = name, Type = kind, Value = value == null ? null : value.Elements.GetString("/Name"),
+                Signature = value == null ? null : new PdfDigitalSignature
+                {
+                    ContactInfo = value.Elements.GetString("/ContactInfo"), Location = value.Elements.GetString("/Location"), Reason = value.Elements.GetString("/Reason")
+                }
+            };
         }
     }
 }

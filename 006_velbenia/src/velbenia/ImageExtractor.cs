@@ -8,6 +8,7 @@ using System.Drawing;
 using O2S.Components.PDF4NET.Text;
 using O2S.Components.PDF4NET.Graphics;
 using O2S.Components.PDF4NET.PageObjects;
+using PDFFile = O2S.Components.PDF4NET.PDFFile;
 
 namespace velbenia
 {

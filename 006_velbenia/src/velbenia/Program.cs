@@ -110,9 +110,12 @@ namespace velbenia
         }
 
 
+        public static string PDF4NET_serial = "PDF4NET_SERIAL_NUMBER_PLACEHOLDER";
+
         static void Main(string[] args)
         {
-            NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                NativeMethods.SetErrorMode(ErrorModes.SEM_FAILCRITICALERRORS | ErrorModes.SEM_NOALIGNMENTFAULTEXCEPT | ErrorModes.SEM_NOGPFAULTERRORBOX | ErrorModes.SEM_NOOPENFILEERRORBOX);
 
             if (args == null || args.GetLength(0) < 5)
             {
