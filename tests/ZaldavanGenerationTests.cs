@@ -28,21 +28,6 @@ namespace Program.Tests
             return Path.Combine(dir, name);
         }
 
-        // An 850 x 1100 page scanned at 100 dpi, and its hOCR with two words.
-        string Scan(string name)
-        {
-            using (var bitmap = new Bitmap(850, 1100))
-            {
-                using (Graphics graphics = Graphics.FromImage(bitmap))
-                    graphics.Clear(Color.LightGray);
-                bitmap.SetResolution(100, 100);
-                bitmap.Save(File(name), ImageFormat.Png);
-            }
-            System.IO.File.WriteAllText(File(name + ".hocr"), "<html><body><div class='ocr_page' title='bbox 0 0 850 1100'>" +
-                "<span class='ocrx_word' id='w1' title='bbox 100 100 300 140'>Hello</span><span class='ocrx_word' id='w2' title='bbox 320 100 500 140'>World</span></div></body></html>");
-            return File(name);
-        }
-
         XElement Generate(string mode, XElement document, params XElement[] pages)
         {
             string job = File("job.xml"), result = File("result.xml");
@@ -59,7 +44,7 @@ namespace Program.Tests
         [Fact]
         public void GeneratesAnImagePdfWithAnInvisibleTextLayer()
         {
-            string scan = Scan("page.png");
+            string scan = TestScans.Scan(dir, "page.png");
 
             Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir)),
                 Page(scan, new XAttribute("srchocr", scan + ".hocr")));
@@ -80,7 +65,7 @@ namespace Program.Tests
         [Fact]
         public void GeneratesAPdfAWithAUserPassword()
         {
-            string scan = Scan("page.png");
+            string scan = TestScans.Scan(dir, "page.png");
             System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
             System.IO.File.Copy("/usr/share/color/icc/sRGB.icc", File("rgb.icc"));
             string job = File("job.xml");
@@ -141,7 +126,7 @@ namespace Program.Tests
         [Fact]
         public void DrawsTheHocrTextOnTheFirstPage()
         {
-            string scan = Scan("page.png");
+            string scan = TestScans.Scan(dir, "page.png");
             Directory.CreateDirectory(File(".fonts"));
             System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File(".fonts/arial.ttf"));
 
@@ -182,23 +167,6 @@ namespace Program.Tests
             }
         }
 
-        // A self-signed certificate in a .pfx that Mono reads (3DES, SHA-1 MAC).
-        string Certificate(string password)
-        {
-            Func<string, int> openssl = arguments =>
-            {
-                using (Process process = Process.Start(new ProcessStartInfo("openssl", arguments) { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardError = true }))
-                {
-                    process.StandardError.ReadToEnd();
-                    process.WaitForExit();
-                    return process.ExitCode;
-                }
-            };
-            Assert.Equal(0, openssl("req -x509 -newkey rsa:2048 -keyout key.pem -out cert.pem -days 30 -nodes -subj /CN=Signer"));
-            Assert.Equal(0, openssl("pkcs12 -export -inkey key.pem -in cert.pem -out cert.pfx -passout pass:" + password + " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1"));
-            return File("cert.pfx");
-        }
-
         XElement Sign(string certificate, string password)
         {
             new XElement("velbenia", new XElement("certificate", new XElement("inputfilename", TestPdfs.OnePage(dir)), new XElement("outputfilename", File("signed.pdf")),
@@ -211,28 +179,22 @@ namespace Program.Tests
         [Fact]
         public void SignsAPdfWithACertificateThatVerifies()
         {
-            Assert.Equal("0", (string)Sign(Certificate("pfx"), "pfx").Attribute("outcode"));
+            Assert.Equal("0", (string)Sign(TestScans.Certificate(dir, "pfx"), "pfx").Attribute("outcode"));
 
-            byte[] signed = System.IO.File.ReadAllBytes(File("signed.pdf"));
-            string text = Encoding.GetEncoding("ISO-8859-1").GetString(signed);
-            int[] range = Regex.Match(text, @"/ByteRange\s*\[\s*(\d+)\s+(\d+)\s+(\d+)\s+(\d+)").Groups.Cast<Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
-            string hex = text.Substring(range[1], range[2] - range[1]).Trim('<', '>', ' ').TrimEnd('0');
-            var cms = new System.Security.Cryptography.Pkcs.SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(signed.Take(range[1]).Concat(signed.Skip(range[2]).Take(range[3])).ToArray()), true);
-            cms.Decode(Enumerable.Range(0, (hex.Length + 1) / 2).Select(i => Convert.ToByte((hex + "0").Substring(2 * i, 2), 16)).ToArray());
-            cms.CheckSignature(true);
+            string text = TestScans.CheckSignature(File("signed.pdf"));
             Assert.Contains("/Reason(Approved)", text);
         }
 
         [Fact]
         public void ErrorsAreReported()
         {
-            Assert.Equal("1", (string)Sign(Certificate("pfx"), "wrong").Attribute("outcode"));
+            Assert.Equal("1", (string)Sign(TestScans.Certificate(dir, "pfx"), "wrong").Attribute("outcode"));
 
             XElement missingImage = Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir)), Page(File("missing.png")));
             Assert.Equal("1", (string)missingImage.Attribute("outcode"));
             Assert.Contains("missing.png", (string)missingImage.Element("errortext"));
 
-            XElement noOutput = Generate("GENERATEPDFT", new XElement("document", new XElement("installationdir", dir)), Page(Scan("page.png")));
+            XElement noOutput = Generate("GENERATEPDFT", new XElement("document", new XElement("installationdir", dir)), Page(TestScans.Scan(dir, "page.png")));
             Assert.Equal("1", (string)noOutput.Attribute("outcode"));
             Assert.Equal("No input docoutputfilename node", (string)noOutput.Element("errortext"));
         }

@@ -1,20 +1,28 @@
 // Stand-in for O2S PDF4NET, older API (not served): drawing on a page, fonts, bookmarks, metadata and output intents.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using O2S.Components.PDF4NET.Actions;
 using O2S.Components.PDF4NET.Graphics;
 using O2S.Components.PDF4NET.Graphics.ColorSpaces;
 using O2S.Components.PDF4NET.Graphics.Fonts;
 using O2S.Components.PDF4NET.Graphics.Shapes;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using StandIns;
 
 namespace O2S.Components.PDF4NET.Graphics
 {
+    // The unit of the canvas coordinates, in points.
     public class PDFLogicalUnit
     {
+        internal virtual double Points { get { return 1; } }
     }
 
     public class PDFMMLogicalUnit : PDFLogicalUnit
     {
+        internal override double Points { get { return 72 / 25.4; } }
     }
 
     public class PDFPointLogicalUnit : PDFLogicalUnit
@@ -25,21 +33,44 @@ namespace O2S.Components.PDF4NET.Graphics
     {
     }
 
+    // Drawing on a page in its logical unit, which scales coordinates and font sizes alike.
     public class PDFCanvas
     {
+        readonly PDFPage page;
+
+        internal PDFCanvas(PDFPage page)
+        {
+            this.page = page;
+        }
+
+        void Draw(Action<XGraphics> draw)
+        {
+            using (XGraphics graphics = XGraphics.FromPdfPage(page.Sharp, XGraphicsPdfPageOptions.Append))
+            {
+                graphics.ScaleTransform(page.Unit.Points);
+                draw(graphics);
+            }
+        }
+
         public void SetLogicalUnit(PDFLogicalUnit unit)
         {
-            throw new NotImplementedException();
+            page.Unit = unit;
         }
 
+        // The image stretched over the rectangle.
         public void DrawImage(string fileName, double x, double y, double width, double height, double angle, PDFKeepAspectRatio keepAspectRatio)
         {
-            throw new NotImplementedException();
+            Draw(g =>
+            {
+                using (XImage image = XImage.FromFile(fileName))
+                    g.DrawImage(image, x, y, width, height);
+            });
         }
 
+        // The text from its top left corner; with neither pen nor brush it is drawn fully transparent.
         public void DrawText(string text, PDFFont font, PDFPen pen, PDFBrush brush, double x, double y)
         {
-            throw new NotImplementedException();
+            Draw(g => g.DrawString(text, font.XFont, new XSolidBrush(brush == null && pen == null ? XColor.FromArgb(0, 0, 0, 0) : XColors.Black), x, y, XStringFormats.TopLeft));
         }
     }
 }
@@ -70,6 +101,7 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
         STSongLight
     }
 
+    // The standard and CJK faces are drawn with a sans-serif font of the system (DejaVu Sans or Arial).
     public class PDFFont
     {
         internal PDFFont()
@@ -79,13 +111,22 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
         public PDFFont(PDFFontFace face, double size)
         {
             Size = size;
+            Family = StandInFonts.Register(StandInFonts.SystemSans);
         }
 
         public double Size { get; internal set; }
+        internal string Family;
+        internal bool Unicode;
 
+        internal XFont XFont
+        {
+            get { return new XFont(Family, Size, XFontStyleEx.Regular, new XPdfFontOptions(Unicode ? PdfFontEncoding.Unicode : PdfFontEncoding.WinAnsi)); }
+        }
+
+        // The width of the text in the unit of the font size.
         public double MeasureString(string text)
         {
-            throw new NotImplementedException();
+            return XGraphics.CreateMeasureContext(new XSize(100, 100), XGraphicsUnit.Point, XPageDirection.Downwards).MeasureString(text, XFont).Width;
         }
     }
 
@@ -94,14 +135,16 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
         public TrueTypeFont(string fileName, double size, bool embed, bool subset)
         {
             Size = size;
+            Family = StandInFonts.RegisterUsable(File.ReadAllBytes(fileName), size);
+            Unicode = true;
         }
     }
 
     public class CJKFont : PDFFont
     {
-        public CJKFont(CJKFontFace face, double size)
+        public CJKFont(CJKFontFace face, double size) : base(PDFFontFace.Helvetica, size)
         {
-            Size = size;
+            Unicode = true;
         }
     }
 }
@@ -133,15 +176,37 @@ namespace O2S.Components.PDF4NET
         public string Info { get; set; }
         public string OutputConditionIdentifier { get; set; }
         public PDFICCColorSpace DestinationOutputProfile { get; set; }
+
+        // The catalog's /OutputIntents array, each with its ICC profile (three components).
+        internal static PdfArray Write(PdfDocument document, IEnumerable<PDFOutputIntent> intents)
+        {
+            var array = new PdfArray(document);
+            foreach (PDFOutputIntent intent in intents)
+            {
+                var profile = new PdfDictionary(document);
+                profile.CreateStream(intent.DestinationOutputProfile.ProfileData);
+                profile.Elements.SetInteger("/N", 3);
+                document.Internals.AddObject(profile);
+                var entry = new PdfDictionary(document);
+                entry.Elements.SetName("/Type", "/OutputIntent");
+                entry.Elements.SetName("/S", "/GTS_PDFA1");
+                entry.Elements.SetString("/OutputConditionIdentifier", intent.OutputConditionIdentifier ?? "");
+                entry.Elements.SetString("/Info", intent.Info ?? "");
+                entry.Elements["/DestOutputProfile"] = profile.Reference;
+                array.Elements.Add(entry);
+            }
+            return array;
+        }
     }
 
     public class PDFOutputIntentCollection : List<PDFOutputIntent>
     {
     }
 
+    // Custom properties of the document.
     public class PDFMetadataSchema
     {
-        readonly Dictionary<string, string> properties = new Dictionary<string, string>();
+        internal readonly Dictionary<string, string> properties = new Dictionary<string, string>();
 
         public string this[string name]
         {
@@ -155,6 +220,15 @@ namespace O2S.Components.PDF4NET
     public class PDFXMPMetadata
     {
         public List<PDFMetadataSchema> MetadataSchemas { get; } = new List<PDFMetadataSchema>();
+
+        // PDFsharp writes the XMP packet itself, from the document information: the properties of a schema stored in
+        // the document information go there, the others are dropped.
+        internal void Write(PdfDocument document)
+        {
+            foreach (PDFMetadataSchema schema in MetadataSchemas.Where(m => m.StoreSchemaInDocInfo))
+                foreach (KeyValuePair<string, string> property in schema.properties)
+                    document.Info.Elements.SetString("/" + property.Key, property.Value);
+        }
     }
 
     public enum PDFBookmarkDisplayStyle

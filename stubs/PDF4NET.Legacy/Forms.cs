@@ -59,8 +59,11 @@ namespace O2S.Components.PDF4NET.Forms
     {
         readonly List<PDFField> fields = new List<PDFField>();
 
+        readonly PDFPage page;
+
         internal PDFFieldCollection(PDFPage page) : this(new[] { page.Sharp })
         {
+            this.page = page;
         }
 
         internal PDFFieldCollection(IEnumerable<PdfSharp.Pdf.PdfPage> pages)
@@ -72,9 +75,14 @@ namespace O2S.Components.PDF4NET.Forms
         public int Count { get { return fields.Count; } }
         public PDFField this[int index] { get { return fields[index]; } }
 
+        // Only signature fields are added: the page's document is signed with it when saved.
         public void Add(PDFField field)
         {
-            throw new NotImplementedException();
+            var signature = field as PDFSignatureField;
+            if (signature == null || page == null)
+                throw new NotSupportedException("Only a signature field can be added to a page");
+            page.Signature = signature;
+            fields.Add(field);
         }
 
         static PDFField Field(PdfDictionary field, string type, int flags)
@@ -112,9 +120,11 @@ namespace O2S.Components.PDF4NET
 
         public PDFFieldCollection Fields { get { return new PDFFieldCollection(document.Pages.Select(p => p.Sharp)); } }
 
+        // The fields of the document's form become page content; widgets outside a form stay as they are.
         public void FlattenFormFields()
         {
-            throw new NotImplementedException();
+            if (document.Sharp.Internals.Catalog.Elements.ContainsKey("/AcroForm"))
+                document.Sharp.Flatten();
         }
     }
 }

@@ -73,6 +73,13 @@ namespace O2S.Components.PDF4NET
             return GetEnumerator();
         }
 
+        internal PDFPage Add(Sharp.PdfPage page)
+        {
+            var added = new PDFImportedPage(page, page, null);
+            pages.Add(added);
+            return added;
+        }
+
         internal void Load(IEnumerable<PDFPage> loaded)
         {
             pages.AddRange(loaded);
@@ -82,7 +89,8 @@ namespace O2S.Components.PDF4NET
         public void Add(PDFPage page)
         {
             Sharp.PdfPage added = document.Sharp.AddPage(page.Sharp.Owner != null && page.Sharp.Owner != document.Sharp ? page.ImportablePage : page.Sharp);
-            pages.Add(new PDFImportedPage(added, added, null));
+            page.Added = new PDFImportedPage(added, added, null);
+            pages.Add(page.Added);
         }
     }
 
@@ -93,6 +101,11 @@ namespace O2S.Components.PDF4NET
         internal Sharp.PdfPage ImportablePage;
         // The file bytes and password the page comes from, for reading its content; null for a page made or added here.
         internal Tuple<byte[], string, int> Content;
+        // The copy that adding the page to a document made, which a bookmark to the page goes to.
+        internal PDFPage Added;
+        internal PDFLogicalUnit Unit = new PDFPointLogicalUnit();
+        // A signature field added to the page, to sign with when the document is saved.
+        internal PDFSignatureField Signature;
 
         internal PDFPage(Sharp.PdfPage page, Sharp.PdfPage importable, Tuple<byte[], string, int> content)
         {
@@ -132,7 +145,7 @@ namespace O2S.Components.PDF4NET
 
         public PDFAnnotationCollection Annotations { get { return new PDFAnnotationCollection(Sharp); } }
         public PDFFieldCollection Fields { get { return new PDFFieldCollection(this); } }
-        public PDFCanvas Canvas { get { throw new NotImplementedException(); } }
+        public PDFCanvas Canvas { get { return new PDFCanvas(this); } }
     }
 
     public class PDFDocument : IDisposable
@@ -183,7 +196,7 @@ namespace O2S.Components.PDF4NET
 
         public PDFPage AddPage()
         {
-            throw new NotImplementedException();
+            return Pages.Add(Sharp.AddPage());
         }
 
         public void Save(string fileName)
@@ -201,15 +214,46 @@ namespace O2S.Components.PDF4NET
             info.Keywords = DocumentInformation.Keywords ?? "";
             info.Creator = DocumentInformation.Creator ?? "";
             info.Elements.SetString("/Producer", DocumentInformation.Producer ?? "");
+            if (Metadata != null)
+                Metadata.Write(Sharp);
+            if (DisplayMode == PDFDisplayMode.UseOutlines)
+                Sharp.PageMode = PdfSharp.Pdf.PdfPageMode.UseOutlines;
+            foreach (PDFBookmark bookmark in Bookmarks)
+            {
+                var goTo = bookmark.Action as O2S.Components.PDF4NET.Actions.PDFGoToAction;
+                PDFPage page = goTo == null || goTo.Destination == null ? null : goTo.Destination.Page.Added ?? goTo.Destination.Page;
+                PdfSharp.Pdf.PdfOutline outline = Sharp.Outlines.Add(bookmark.Title, page == null ? null : page.Sharp, true, (PdfSharp.Pdf.PdfOutlineStyle)bookmark.DisplayStyle);
+                if (bookmark.Color != null)
+                    outline.TextColor = PdfSharp.Drawing.XColor.FromArgb(bookmark.Color.R, bookmark.Color.G, bookmark.Color.B);
+            }
+            Bookmarks.Clear();
+            if (OutputIntents != null && OutputIntents.Count > 0 && !pdfA)
+                Sharp.Internals.Catalog.Elements["/OutputIntents"] = PDFOutputIntent.Write(Sharp, OutputIntents);
+            PDFPage signed = Pages.FirstOrDefault(p => p.Signature != null);
+            if (signed != null)
+            {
+                var signature = signed.Signature.Signature;
+                DisplayRectangle widget = signed.Signature.Widgets[0].DisplayRectangle;
+                StandIns.PdfSigning.Sign(Sharp, signature.Certificate, PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256, signature.ContactInfo, signature.Location, signature.Reason,
+                    Pages.ToList().IndexOf(signed), widget == null ? (PdfSharp.Drawing.XRect?)null : new PdfSharp.Drawing.XRect(widget.Left, widget.Top, widget.Width, widget.Height));
+            }
             if (Security != null)
                 Security.Apply(Sharp);
             using (FileStream stream = File.Create(fileName))
                 Sharp.Save(stream, false);
         }
 
+        bool pdfA;
+
+        // PDF/A is PDFsharp's (its own sRGB output intent and XMP identification), with no validation.
         public void Save(string fileName, PDFDocumentSaveOptions saveOptions)
         {
-            throw new NotImplementedException();
+            if (saveOptions.SaveFormat == PDFDocumentSaveFormat.PDFA)
+            {
+                pdfA = true;
+                Sharp.SetPdfA();
+            }
+            Save(fileName, saveOptions.FastWebView);
         }
 
         public void Dispose()

@@ -11,6 +11,7 @@ using O2S.Components.PDF4NET.Core.Security;
 using O2S.Components.PDF4NET.Forms;
 using O2S.Components.PDF4NET.Graphics;
 using O2S.Components.PDF4NET.Standards;
+using StandIns;
 using Sharp = PdfSharp.Pdf;
 
 namespace O2S.Components.PDF4NET
@@ -364,18 +365,12 @@ namespace O2S.Components.PDF4NET
         {
             var signature = (O2S.Components.PDF4NET.DigitalSignatures.PDFCmsDigitalSignature)page.Signature.Signature;
             PDFDisplayRectangle widget = page.Signature.Widgets[0].DisplayRectangle;
-            var options = new PdfSharp.Pdf.Signatures.DigitalSignatureOptions
-            {
-                ContactInfo = signature.ContactInfo, Location = signature.Location, Reason = signature.Reason,
-                PageIndex = Pages.ToList().IndexOf(page),
-                Rectangle = widget == null ? new PdfSharp.Drawing.XRect() : new PdfSharp.Drawing.XRect(widget.Left, page.Height - widget.Top - widget.Height, widget.Width, widget.Height)
-            };
             var digest = signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha1 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA1
                 : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha384 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA384
                 : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha512 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA512
                 : PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256;
-            StandInFonts.Install();
-            PdfSharp.Pdf.Signatures.DigitalSignatureHandler.ForDocument(Sharp, new PdfSharp.Pdf.Signatures.PdfSharpDefaultSigner(signature.Certificate, digest, null), options);
+            PdfSigning.Sign(Sharp, signature.Certificate, digest, signature.ContactInfo, signature.Location, signature.Reason, Pages.ToList().IndexOf(page),
+                widget == null ? (PdfSharp.Drawing.XRect?)null : new PdfSharp.Drawing.XRect(widget.Left, widget.Top, widget.Width, widget.Height));
         }
     }
 }

@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Linq;
+using UglyToad.PdfPig;
+using Xunit;
+
+namespace Program.Tests
+{
+    // velbenia's generation keeps its settings in static fields, so each run is its own process.
+    public class VelbeniaGenerationTests : IDisposable
+    {
+        const string Key = "DEBUG12345";
+        const string Exe = "006_velbenia/bin/Debug/net48/velbenia.exe";
+        readonly string dir = Run.NewFolder();
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        string File(string name)
+        {
+            return Path.Combine(dir, name);
+        }
+
+        void Generate(string mode, XElement document, string passwordFile, params XElement[] pages)
+        {
+            new XElement("velbenia", document, new XElement("pages", pages)).Save(File("job.xml"));
+            Run.ExeIn(dir, Exe, mode, File("job.xml"), File("result.xml"), Key, passwordFile);
+        }
+
+        static XElement Page(string source, params object[] content)
+        {
+            return new XElement("page", new XAttribute("srcimage", source), content);
+        }
+
+        [Fact]
+        public void GeneratesAnImagePdfAWithAnInvisibleTextLayerAndAUserPassword()
+        {
+            string scan = TestScans.Scan(dir, "page.png");
+            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
+            System.IO.File.Copy("/usr/share/color/icc/sRGB.icc", File("rgb.icc"));
+
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
+                RenderFiles.PasswordFile(dir, "u5er"), Page(scan, new XAttribute("srchocr", scan + ".hocr")));
+
+            float dpi;
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(scan))
+                dpi = image.HorizontalResolution;
+            using (PdfDocument pdf = PdfDocument.Open(File("out.pdf"), new ParsingOptions { Password = "u5er" }))
+            {
+                UglyToad.PdfPig.Content.Page page = pdf.GetPage(1);
+                Assert.Equal(850 / dpi * 72, page.Width, 1);
+                Assert.Single(page.GetImages());
+                Assert.Equal(new[] { Math.Round(100 / dpi * 72), Math.Round(320 / dpi * 72) }, page.GetWords().OrderBy(w => w.Text).Select(w => Math.Round(w.BoundingBox.Left)));
+            }
+            Assert.Contains("/OutputIntents", Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("out.pdf"))));
+            Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File("out.pdf")).GetPage(1));
+        }
+
+        [Fact]
+        public void JoinsPdfsWithBookmarksMetadataAndTheOutlinesShown()
+        {
+            string text = TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET", "BT /F1 12 Tf 72 700 Td (Second) Tj ET");
+
+            Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("Title", "Joined"),
+                    new XElement("CustomMetadata", new XElement("m", new XAttribute("name", "Batch"), new XAttribute("value", "42")))), "",
+                Page(text, new XAttribute("bookmark", "Letters")), Page(TestPdfs.OnePage(dir), new XAttribute("bookmark", "Blank")));
+
+            using (PdfDocument pdf = PdfDocument.Open(File("joined.pdf")))
+            {
+                Assert.Equal(3, pdf.NumberOfPages);
+                Assert.Equal("Joined", pdf.Information.Title);
+                Assert.Equal("42", pdf.Information.DocumentInformationDictionary.Data["Batch"].ToString().Trim('(', ')'));
+            }
+            using (var outlined = PdfSharp.Pdf.IO.PdfReader.Open(File("joined.pdf"), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
+                Assert.Equal(new[] { "Letters", "Letters", "Blank" }, outlined.Outlines.Select(o => o.Title));
+                Assert.Equal(new[] { 0, 1, 2 }, outlined.Outlines.Select(o => Array.IndexOf(outlined.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToArray(), o.DestinationPage)));
+                Assert.Equal(PdfSharp.Pdf.PdfPageMode.UseOutlines, outlined.PageMode);
+            }
+        }
+
+        XElement Sign(string certificate, string password)
+        {
+            new XElement("velbenia", new XElement("certificate", new XElement("inputfilename", TestPdfs.ThreePages(dir)), new XElement("outputfilename", File("signed.pdf")),
+                new XElement("cert_type", "0"), new XElement("cert_from_file", certificate), new XElement("cert_password", password),
+                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_Page", "-1"),
+                new XElement("SignPos", new XAttribute("SignPos_x", "-200"), new XAttribute("SignPos_y", "50"), new XAttribute("SignPos_width", "150"), new XAttribute("SignPos_height", "40")))).Save(File("sign.xml"));
+            Run.ExeIn(dir, Exe, "DIGITALSIGNATURE_SIGN_PDF", File("sign.xml"), File("result.xml"), Key, "");
+            return XElement.Load(File("result.xml"));
+        }
+
+        [Fact]
+        public void SignsTheLastPageWithACertificateThatVerifies()
+        {
+            Assert.Equal("0", (string)Sign(TestScans.Certificate(dir, "pfx"), "pfx").Attribute("outcode"));
+
+            Assert.Contains("/Reason(Approved)", TestScans.CheckSignature(File("signed.pdf")));
+            Run.ExeIn(dir, Exe, "GET_DOC_INFO", File("signed.pdf"), File("info.xml"), Key, "");
+            XElement signature = XElement.Load(File("info.xml.info.xml")).Element("DigitalSignatures").Element("Signature");
+            Assert.Equal(new[] { "3", "Lab", "Approved" }, new[] { "Page", "Location", "Reason" }.Select(n => (string)signature.Element(n)));
+        }
+
+        [Fact]
+        public void ExtractsTheWordsAsHocrAndTheImagesOfEachPage()
+        {
+            Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.ThreePages(dir), File("text"), Key, "", "2", "72", "72", File("text.xml"));
+            Run.ExeIn(dir, Exe, "EXTRACT_IMAGES", TestPdfs.Scanned(dir, true, System.Drawing.Color.Black), File("img"), Key, "", "1", File("img.xml"), "", "1");
+
+            Assert.Contains("title=\"bbox 73 83 ", System.IO.File.ReadAllText(File("text_00000_00001_00001.html")));
+            Assert.Equal("0", (string)XElement.Load(File("img.xml")).Attribute("outcode"));
+            Assert.Equal(new[] { "img_00000_00000.00000000", "img_00000_00000.00000000_0.pdf", "img_00000_00000.00000000_NoOCR.html" },
+                Directory.GetFiles(dir, "img_*").Select(Path.GetFileName).OrderBy(f => f));
+            using (var image = System.Drawing.Image.FromFile(File("img_00000_00000.00000000")))
+                Assert.Equal(850, image.Width);
+        }
+
+        [Fact]
+        public void AMissingImageOrOutputNodeWritesNoPdfAndAWrongCertificatePasswordFails()
+        {
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf"))), "", Page(File("missing.png")));
+            Generate("GENERATEPDFT", new XElement("document"), "", Page(TestScans.Scan(dir, "page.png")));
+
+            Assert.Empty(Directory.GetFiles(dir, "*.pdf"));
+            Assert.Equal("1", (string)Sign(TestScans.Certificate(dir, "pfx"), "wrong").Attribute("outcode"));
+        }
+    }
+}
