@@ -57,12 +57,12 @@ namespace O2S.Components.PDF4NET.Graphics
             page.Unit = unit;
         }
 
-        // The image stretched over the rectangle.
+        // The image stretched over the rectangle (TIFF, BMP and GIF files drawn as PNG).
         public void DrawImage(string fileName, double x, double y, double width, double height, double angle, PDFKeepAspectRatio keepAspectRatio)
         {
             Draw(g =>
             {
-                using (XImage image = XImage.FromFile(fileName))
+                using (XImage image = XImage.FromStream(new MemoryStream(StandIns.PdfImages.Drawable(File.ReadAllBytes(fileName)))))
                     g.DrawImage(image, x, y, width, height);
             });
         }

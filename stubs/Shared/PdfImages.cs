@@ -43,5 +43,24 @@ namespace StandIns
                 bitmap.SetResolution((float)dpiX, (float)dpiY);
             return bitmap;
         }
+
+        // An image file as PDFsharp draws it: JPEG and PNG as they are, others (TIFF, BMP, GIF) made a 24-bit PNG.
+        internal static byte[] Drawable(byte[] bytes)
+        {
+            using (var bitmap = new Bitmap(new MemoryStream(bytes)))
+                return bitmap.RawFormat.Equals(ImageFormat.Jpeg) || bitmap.RawFormat.Equals(ImageFormat.Png) ? bytes : Png(bitmap);
+        }
+
+        internal static byte[] Png(Bitmap bitmap)
+        {
+            using (var rgb = new Bitmap(bitmap.Width, bitmap.Height, PixelFormat.Format24bppRgb))
+            {
+                using (Graphics g = Graphics.FromImage(rgb))
+                    g.DrawImage(bitmap, 0, 0, bitmap.Width, bitmap.Height);
+                var png = new MemoryStream();
+                rgb.Save(png, ImageFormat.Png);
+                return png.ToArray();
+            }
+        }
     }
 }
