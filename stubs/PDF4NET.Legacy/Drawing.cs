@@ -114,7 +114,7 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
             Family = StandInFonts.Register(StandInFonts.SystemSans);
         }
 
-        public double Size { get; internal set; }
+        internal double Size;
         internal string Family;
         internal bool Unicode;
 
@@ -233,9 +233,7 @@ namespace O2S.Components.PDF4NET
 
     public enum PDFBookmarkDisplayStyle
     {
-        Regular,
-        Italic,
-        Bold
+        Regular
     }
 
     public class PDFBookmark

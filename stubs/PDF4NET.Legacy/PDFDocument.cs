@@ -340,8 +340,6 @@ namespace O2S.Components.PDF4NET.Security
     // Each value as the callers spell it.
     public enum EncryptionKeySize
     {
-        Key40Bit,
-        Encryption40Bit = Key40Bit,
         Key128Bit,
         Encryption128Bit = Key128Bit
     }
@@ -350,18 +348,14 @@ namespace O2S.Components.PDF4NET.Security
     {
         public EncryptionKeySize KeySize { get; set; }
         public byte[] UserPassword { get; set; }
-        public byte[] OwnerPassword { get; set; }
 
-        // RC4 with the key size set; without an owner password the user password stands for both.
+        // RC4 with a 128-bit key; the user password stands for the owner's too.
         internal void Apply(Sharp.PdfDocument document)
         {
             string user = UserPassword == null ? "" : System.Text.Encoding.ASCII.GetString(UserPassword);
             document.SecuritySettings.UserPassword = user;
-            document.SecuritySettings.OwnerPassword = OwnerPassword == null || OwnerPassword.Length == 0 ? user : System.Text.Encoding.ASCII.GetString(OwnerPassword);
-            if (KeySize == EncryptionKeySize.Key128Bit)
-                document.SecurityHandler.SetEncryptionToV2With128Bits();
-            else
-                document.SecurityHandler.SetEncryptionToV1();
+            document.SecuritySettings.OwnerPassword = user;
+            document.SecurityHandler.SetEncryptionToV2With128Bits();
         }
     }
 }
