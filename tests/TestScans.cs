@@ -45,8 +45,9 @@ namespace Program.Tests
             return Path.Combine(dir, "cert.pfx");
         }
 
-        // Checks the CMS signature over the signed byte ranges of the file and gives the file as text.
-        public static string CheckSignature(string pdf)
+        // Checks the CMS signature over the signed byte ranges of the file (and its digest algorithm, when given) and
+        // gives the file as text.
+        public static string CheckSignature(string pdf, string digestOid = null)
         {
             byte[] signed = File.ReadAllBytes(pdf);
             string text = Encoding.GetEncoding("ISO-8859-1").GetString(signed);
@@ -55,6 +56,8 @@ namespace Program.Tests
             var cms = new System.Security.Cryptography.Pkcs.SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(signed.Take(range[1]).Concat(signed.Skip(range[2]).Take(range[3])).ToArray()), true);
             cms.Decode(Enumerable.Range(0, (hex.Length + 1) / 2).Select(i => Convert.ToByte((hex + "0").Substring(2 * i, 2), 16)).ToArray());
             cms.CheckSignature(true);
+            if (digestOid != null)
+                Assert.Equal(digestOid, cms.SignerInfos[0].DigestAlgorithm.Value);
             return text;
         }
     }

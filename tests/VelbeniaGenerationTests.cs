@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Xml.Linq;
 using UglyToad.PdfPig;
 using Xunit;
@@ -55,8 +54,11 @@ namespace Program.Tests
                 Assert.Equal(850 / dpi * 72, page.Width, 1);
                 Assert.Single(page.GetImages());
                 Assert.Equal(new[] { Math.Round(100 / dpi * 72), Math.Round(320 / dpi * 72) }, page.GetWords().OrderBy(w => w.Text).Select(w => Math.Round(w.BoundingBox.Left)));
+                Assert.All(page.Letters, l => Assert.Equal(UglyToad.PdfPig.Core.TextRenderingMode.Neither, l.RenderingMode));
             }
-            Assert.Contains("/OutputIntents", Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("out.pdf"))));
+            using (var encrypted = PdfSharp.Pdf.IO.PdfReader.Open(File("out.pdf"), "u5er", PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                Assert.Equal(System.IO.File.ReadAllBytes(File("rgb.icc")), encrypted.Internals.Catalog.Elements.GetArray("/OutputIntents")
+                    .Elements.GetDictionary(0).Elements.GetDictionary("/DestOutputProfile").Stream.UnfilteredValue);
             Assert.ThrowsAny<Exception>(() => PdfDocument.Open(File("out.pdf")).GetPage(1));
         }
 
@@ -87,7 +89,7 @@ namespace Program.Tests
         {
             new XElement("velbenia", new XElement("certificate", new XElement("inputfilename", TestPdfs.ThreePages(dir)), new XElement("outputfilename", File("signed.pdf")),
                 new XElement("cert_type", "0"), new XElement("cert_from_file", certificate), new XElement("cert_password", password),
-                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_Page", "-1"),
+                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_ContactInfo", "anna@example.com"), new XElement("Sign_Page", "-1"),
                 new XElement("SignPos", new XAttribute("SignPos_x", "-200"), new XAttribute("SignPos_y", "50"), new XAttribute("SignPos_width", "150"), new XAttribute("SignPos_height", "40")))).Save(File("sign.xml"));
             Run.ExeIn(dir, Exe, "DIGITALSIGNATURE_SIGN_PDF", File("sign.xml"), File("result.xml"), Key, "");
             return XElement.Load(File("result.xml"));
@@ -98,7 +100,10 @@ namespace Program.Tests
         {
             Assert.Equal("0", (string)Sign(TestScans.Certificate(dir, "pfx"), "pfx").Attribute("outcode"));
 
-            Assert.Contains("/Reason(Approved)", TestScans.CheckSignature(File("signed.pdf")));
+            string text = TestScans.CheckSignature(File("signed.pdf"));
+            Assert.Contains("/Reason(Approved)", text);
+            Assert.Contains("/ContactInfo(anna@example.com)", text);
+            Assert.Contains("/T(Signature)", text);
             Run.ExeIn(dir, Exe, "GET_DOC_INFO", File("signed.pdf"), File("info.xml"), Key, "");
             XElement signature = XElement.Load(File("info.xml.info.xml")).Element("DigitalSignatures").Element("Signature");
             Assert.Equal(new[] { "3", "Lab", "Approved" }, new[] { "Page", "Location", "Reason" }.Select(n => (string)signature.Element(n)));

@@ -59,6 +59,7 @@ namespace Program.Tests
                 Assert.Single(page.GetImages());
                 var hello = page.GetWords().Single(w => w.Text == "Hello");
                 Assert.Equal(100 / dpi * 72, hello.BoundingBox.Left, 0);
+                Assert.All(hello.Letters, l => Assert.Equal(UglyToad.PdfPig.Core.TextRenderingMode.Neither, l.RenderingMode));
             }
         }
 
@@ -118,9 +119,15 @@ namespace Program.Tests
                 Assert.Equal(1, pdf.NumberOfPages);
                 Assert.Equal("IxsaLix", pdf.Information.Title);
             }
-            string bytes = Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("pdfa.pdf")));
-            Assert.Contains("/OutputIntents", bytes);
-            Assert.Contains("pdfaid:part", bytes);
+            using (var pdfa = PdfSharp.Pdf.IO.PdfReader.Open(File("pdfa.pdf"), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+            {
+                PdfSharp.Pdf.PdfDictionary catalog = pdfa.Internals.Catalog;
+                Assert.Equal(System.IO.File.ReadAllBytes("/usr/share/color/icc/sRGB.icc"), catalog.Elements.GetArray("/OutputIntents")
+                    .Elements.GetDictionary(0).Elements.GetDictionary("/DestOutputProfile").Stream.UnfilteredValue);
+                string xmp = Encoding.UTF8.GetString(catalog.Elements.GetDictionary("/Metadata").Stream.Value);
+                Assert.Contains("<pdfaid:part>2</pdfaid:part>", xmp);
+                Assert.Contains("<pdfaid:conformance>B</pdfaid:conformance>", xmp);
+            }
         }
 
         [Fact]
@@ -171,7 +178,7 @@ namespace Program.Tests
         {
             new XElement("velbenia", new XElement("certificate", new XElement("inputfilename", TestPdfs.OnePage(dir)), new XElement("outputfilename", File("signed.pdf")),
                 new XElement("cert_type", "0"), new XElement("cert_from_file", certificate), new XElement("cert_password", password),
-                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_Page", "1"))).Save(File("sign.xml"));
+                new XElement("Sign_Reason", "Approved"), new XElement("Sign_Location", "Lab"), new XElement("Sign_ContactInfo", "anna@example.com"), new XElement("Sign_Page", "1"))).Save(File("sign.xml"));
             Run.ExeIn(dir, Exe, "DIGITALSIGNATURE_SIGN_PDF", File("sign.xml"), File("result.xml"), Key, "");
             return XElement.Load(File("result.xml"));
         }
@@ -181,8 +188,10 @@ namespace Program.Tests
         {
             Assert.Equal("0", (string)Sign(TestScans.Certificate(dir, "pfx"), "pfx").Attribute("outcode"));
 
-            string text = TestScans.CheckSignature(File("signed.pdf"));
+            string text = TestScans.CheckSignature(File("signed.pdf"), "2.16.840.1.101.3.4.2.1");
             Assert.Contains("/Reason(Approved)", text);
+            Assert.Contains("/ContactInfo(anna@example.com)", text);
+            Assert.Contains("/T(Signature)", text);
         }
 
         [Fact]

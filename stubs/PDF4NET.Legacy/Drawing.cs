@@ -43,13 +43,15 @@ namespace O2S.Components.PDF4NET.Graphics
             this.page = page;
         }
 
-        void Draw(Action<XGraphics> draw)
+        void Draw(Action<XGraphics> draw, bool invisible = false)
         {
             using (XGraphics graphics = XGraphics.FromPdfPage(page.Sharp, XGraphicsPdfPageOptions.Append))
             {
                 graphics.ScaleTransform(page.Unit.Points);
                 draw(graphics);
             }
+            if (invisible)
+                StandIns.PdfWriting.Invisible(page.Sharp);
         }
 
         public void SetLogicalUnit(PDFLogicalUnit unit)
@@ -67,10 +69,10 @@ namespace O2S.Components.PDF4NET.Graphics
             });
         }
 
-        // The text from its top left corner; with neither pen nor brush it is drawn fully transparent.
+        // The text from its top left corner; with neither pen nor brush it is invisible.
         public void DrawText(string text, PDFFont font, PDFPen pen, PDFBrush brush, double x, double y)
         {
-            Draw(g => g.DrawString(text, font.XFont, new XSolidBrush(brush == null && pen == null ? XColor.FromArgb(0, 0, 0, 0) : XColors.Black), x, y, XStringFormats.TopLeft));
+            Draw(g => g.DrawString(text, font.XFont, XBrushes.Black, x, y, XStringFormats.TopLeft), brush == null && pen == null);
         }
     }
 }

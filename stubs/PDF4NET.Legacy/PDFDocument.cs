@@ -227,32 +227,31 @@ namespace O2S.Components.PDF4NET
                     outline.TextColor = PdfSharp.Drawing.XColor.FromArgb(bookmark.Color.R, bookmark.Color.G, bookmark.Color.B);
             }
             Bookmarks.Clear();
-            if (OutputIntents != null && OutputIntents.Count > 0 && !pdfA)
+            if (OutputIntents != null && OutputIntents.Count > 0)
                 Sharp.Internals.Catalog.Elements["/OutputIntents"] = PDFOutputIntent.Write(Sharp, OutputIntents);
             PDFPage signed = Pages.FirstOrDefault(p => p.Signature != null);
+            StandIns.PdfSigning signing = null;
             if (signed != null)
             {
                 var signature = signed.Signature.Signature;
                 DisplayRectangle widget = signed.Signature.Widgets[0].DisplayRectangle;
-                StandIns.PdfSigning.Sign(Sharp, signature.Certificate, PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256, signature.ContactInfo, signature.Location, signature.Reason,
-                    Pages.ToList().IndexOf(signed), widget == null ? (PdfSharp.Drawing.XRect?)null : new PdfSharp.Drawing.XRect(widget.Left, widget.Top, widget.Width, widget.Height));
+                signing = new StandIns.PdfSigning(Sharp, signature.Certificate, PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256, signed.Signature.Name, signature.ContactInfo, signature.Location,
+                    signature.Reason, Pages.ToList().IndexOf(signed), widget == null ? (PdfSharp.Drawing.XRect?)null : new PdfSharp.Drawing.XRect(widget.Left, widget.Top, widget.Width, widget.Height));
             }
             if (Security != null)
                 Security.Apply(Sharp);
-            using (FileStream stream = File.Create(fileName))
-                Sharp.Save(stream, false);
+            var saved = new MemoryStream();
+            Sharp.Save(saved, false);
+            byte[] bytes = pdfA ? StandIns.PdfWriting.PdfA(saved.ToArray(), 1, "B") : saved.ToArray();
+            File.WriteAllBytes(fileName, signing == null ? bytes : signing.Finish(bytes));
         }
 
         bool pdfA;
 
-        // PDF/A is PDFsharp's (its own sRGB output intent and XMP identification), with no validation.
+        // PDF/A-1b: the output intents and the XMP identification, with no validation.
         public void Save(string fileName, PDFDocumentSaveOptions saveOptions)
         {
-            if (saveOptions.SaveFormat == PDFDocumentSaveFormat.PDFA)
-            {
-                pdfA = true;
-                Sharp.SetPdfA();
-            }
+            pdfA = saveOptions.SaveFormat == PDFDocumentSaveFormat.PDFA;
             Save(fileName, saveOptions.FastWebView);
         }
 

@@ -164,7 +164,7 @@ namespace O2S.Components.PDF4NET.DigitalSignatures
     public class PDFCmsDigitalSignature : PDFDigitalSignature
     {
         public System.Security.Cryptography.X509Certificates.X509Certificate2 Certificate { get; set; }
-        public PDFDigitalSignatureDigestAlgorithm SignatureDigestAlgorithm { get; set; }
+        public PDFDigitalSignatureDigestAlgorithm SignatureDigestAlgorithm { get; set; } = PDFDigitalSignatureDigestAlgorithm.Sha256;
     }
 }
 

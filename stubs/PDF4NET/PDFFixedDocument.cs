@@ -334,17 +334,17 @@ namespace O2S.Components.PDF4NET
                 info.Elements[key] = DocumentInformation.Custom.Elements[key];
             Outlines(Outline, Sharp.Outlines);
             Outline.Clear();
-            if (OutputIntents != null && OutputIntents.Count > 0 && !PdfA)
+            if (OutputIntents != null && OutputIntents.Count > 0)
                 Sharp.Internals.Catalog.Elements["/OutputIntents"] = PDFOutputIntent.Write(Sharp, OutputIntents);
             if (securityHandler != null)
                 securityHandler.Apply(Sharp);
             PDFPage signed = Pages.FirstOrDefault(p => p.Signature != null);
-            if (signed != null)
-                Sign(signed);
-            Sharp.Save(stream, false);
+            PdfSigning signing = signed == null ? null : Sign(signed);
+            var saved = new MemoryStream();
+            Sharp.Save(saved, false);
+            byte[] bytes = signing == null ? saved.ToArray() : signing.Finish(saved.ToArray());
+            stream.Write(bytes, 0, bytes.Length);
         }
-
-        internal bool PdfA;
 
         static void Outlines(IEnumerable<PDFOutlineItem> items, PdfSharp.Pdf.PdfOutlineCollection outlines)
         {
@@ -361,7 +361,7 @@ namespace O2S.Components.PDF4NET
         }
 
         // A CMS signature of the whole document with the field's certificate, its widget on the page.
-        void Sign(PDFPage page)
+        PdfSigning Sign(PDFPage page)
         {
             var signature = (O2S.Components.PDF4NET.DigitalSignatures.PDFCmsDigitalSignature)page.Signature.Signature;
             PDFDisplayRectangle widget = page.Signature.Widgets[0].DisplayRectangle;
@@ -369,7 +369,7 @@ namespace O2S.Components.PDF4NET
                 : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha384 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA384
                 : signature.SignatureDigestAlgorithm == O2S.Components.PDF4NET.DigitalSignatures.PDFDigitalSignatureDigestAlgorithm.Sha512 ? PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA512
                 : PdfSharp.Pdf.Signatures.PdfMessageDigestType.SHA256;
-            PdfSigning.Sign(Sharp, signature.Certificate, digest, signature.ContactInfo, signature.Location, signature.Reason, Pages.ToList().IndexOf(page),
+            return new PdfSigning(Sharp, signature.Certificate, digest, page.Signature.Name, signature.ContactInfo, signature.Location, signature.Reason, Pages.ToList().IndexOf(page),
                 widget == null ? (PdfSharp.Drawing.XRect?)null : new PdfSharp.Drawing.XRect(widget.Left, widget.Top, widget.Width, widget.Height));
         }
     }

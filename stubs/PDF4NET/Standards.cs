@@ -42,15 +42,17 @@ namespace O2S.Components.PDF4NET.Standards
         public int ErrorCode { get; private set; }
     }
 
-    // PDFsharp's PDF/A output: its sRGB output intent, marked content and XMP identification (part 1, level A)
-    // whatever the format asked; nothing is validated, so no PDFAAggregateException comes.
+    // The document with its output intents and the XMP identification of the format asked (part and level, as
+    // "1B" for PDFA_1B); nothing is validated, so no PDFAAggregateException comes.
     public static class PDFAFormatter
     {
         public static void Save(PDFFixedDocument document, Stream stream, PDFAFormat format)
         {
-            document.PdfA = true;
-            document.Sharp.SetPdfA();
-            document.Save(stream);
+            var saved = new MemoryStream();
+            document.Save(saved);
+            string level = "1B2A2B2U3A3B3U".Substring(2 * (int)format, 2);
+            byte[] bytes = StandIns.PdfWriting.PdfA(saved.ToArray(), level[0] - '0', level.Substring(1));
+            stream.Write(bytes, 0, bytes.Length);
         }
     }
 }
