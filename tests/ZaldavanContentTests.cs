@@ -28,7 +28,7 @@ namespace Program.Tests
 
         string Text()
         {
-            return TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (Hello PDF world) Tj ET", "BT /F1 12 Tf 72 700 Td (Second page) Tj ET");
+            return TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (Hello PDF world) Tj ET", "BT /F1 12 Tf 0 1 -1 0 300 100 Tm (Second page) Tj ET");
         }
 
         XElement Zaldavan(string result, params string[] args)
@@ -72,10 +72,27 @@ namespace Program.Tests
             Assert.Equal("0", (string)result.Attribute("outcode"));
             string html = System.IO.File.ReadAllText(File("text_00000_00000_00002.html"));
             Assert.Contains("bbox 0 0 2550 3300", html);
-            Assert.Contains(">Hello</span>", html);
-            int left = int.Parse(System.Text.RegularExpressions.Regex.Match(html, "title=\"bbox (\\d+) ").Groups[1].Value);
-            Assert.InRange(left, 295, 320);
-            Assert.Contains(">page</span>", System.IO.File.ReadAllText(File("text_00001_00001_00002.html")));
+            // "Hello" stands on the baseline at 700 points from the bottom of the page, 72 from the left, capitals 8.6 high.
+            int[] hello = System.Text.RegularExpressions.Regex.Match(html, "bbox (\\d+) (\\d+) (\\d+) (\\d+); x_wconf 100\">Hello<").Groups.Cast<System.Text.RegularExpressions.Group>().Skip(1).Select(g => int.Parse(g.Value)).ToArray();
+            Assert.InRange(hello[0], 300, 308);
+            Assert.InRange(hello[1], 342, 350);
+            Assert.InRange(hello[2], 410, 418);
+            Assert.InRange(hello[3], 380, 388);
+            Assert.Contains("R_LEFTTEXT\">Second</span>", System.IO.File.ReadAllText(File("text_00001_00001_00002.html")));
+        }
+
+        [Theory]
+        [InlineData("0", "0", "Inside Outside Offpage")]
+        [InlineData("1", "0", "Inside Outside")]
+        [InlineData("0", "1", "Inside")]
+        public void LeavesOutTextOutsideThePageOrItsClippingPathOnlyWhenAsked(string omitOutside, string omitHidden, string words)
+        {
+            string pdf = TestPdfs.Raw(dir, "clipped.pdf", "q 100 100 200 200 re W n BT /F1 12 Tf 150 150 Td (Inside) Tj ET BT /F1 12 Tf 400 600 Td (Outside) Tj ET Q BT /F1 12 Tf 700 700 Td (Offpage) Tj ET");
+
+            Zaldavan(File("result.xml"), "EXTRACT_TEXT", pdf, File("text"), Key, "", "", "72", "72", File("result.xml"), omitOutside, "0", omitHidden, "0", "80", "0");
+
+            Assert.Equal(words, string.Join(" ", System.Text.RegularExpressions.Regex.Matches(System.IO.File.ReadAllText(File("text_00000_00000_00001.html")), "x_wconf 100\">(\\w+)<")
+                .Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value)));
         }
 
         [Fact]
@@ -107,9 +124,11 @@ namespace Program.Tests
             string pdf = TestPdfs.Raw(dir, "turned.pdf", words("0 1 -1 0 300"), words("0 -1 1 0 300"), words("-1 0 0 -1 300"), words("1 0 0 1 300"));
 
             Run.Main(typeof(zaldavan.Program), "ORIENTATE_PDF", pdf, File("upright.pdf"), Key, "");
+            Run.Main(typeof(zaldavan.Program), "ORIENTATE_PDF", File("upright.pdf"), File("again.pdf"), Key, "");
 
-            using (var upright = PdfSharp.Pdf.IO.PdfReader.Open(File("upright.pdf"), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
-                Assert.Equal(new[] { 90, 270, 180, 0 }, upright.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.Rotate));
+            foreach (string output in new[] { "upright.pdf", "again.pdf" })
+                using (var upright = PdfSharp.Pdf.IO.PdfReader.Open(File(output), PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
+                    Assert.Equal(new[] { 90, 270, 180, 0 }, upright.Pages.Cast<PdfSharp.Pdf.PdfPage>().Select(p => p.Rotate));
         }
 
         [Fact]
@@ -120,12 +139,19 @@ namespace Program.Tests
             new XElement("velbenia", new XElement("replaces", new XElement("replace", new XAttribute("s", "1234"), new XAttribute("d", "9999"))),
                 new XElement("hides", new XElement("hide", new XAttribute("x", "60"), new XAttribute("y", "180"), new XAttribute("sx", "300"), new XAttribute("sy", "30")))).Save(job);
 
-            Run.ExeIn(dir, "003_zaldavan/bin/Debug/net48/zaldavan.exe", "REPLACE_PDF_TEXT", TestPdfs.EmbeddedFont(dir), File("covered.pdf"), Key, "", job);
+            string pdf = TestPdfs.EmbeddedFont(dir);
+            Run.ExeIn(dir, "003_zaldavan/bin/Debug/net48/zaldavan.exe", "REPLACE_PDF_TEXT", pdf, File("covered.pdf"), Key, "", job);
 
             using (PdfDocument replaced = PdfDocument.Open(File("C:/TEMP/TEST.PDF")))
-                Assert.Equal("Invoice number 9999 Secret data here", string.Join(" ", replaced.GetPage(1).GetWords().Select(w => w.Text)));
+                Assert.Equal(new[] { "9999", "Invoice", "Secret", "data", "here", "number" }, replaced.GetPage(1).GetWords().Select(w => w.Text).OrderBy(w => w, StringComparer.Ordinal));
+            using (PdfDocument original = PdfDocument.Open(pdf))
             using (PdfDocument covered = PdfDocument.Open(File("covered.pdf")))
-                Assert.Equal(7, covered.GetPage(1).Paths.Count(p => p.IsFilled));
+            {
+                var boxes = covered.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value).ToList();
+                Assert.Equal(7, boxes.Count);
+                Assert.All(original.GetPage(1).GetWords(), w => Assert.Contains(boxes, b => b.Left <= w.BoundingBox.Left && b.Right >= w.BoundingBox.Right
+                    && b.Bottom <= w.BoundingBox.Bottom && b.Top >= w.BoundingBox.Top));
+            }
         }
 
         [Theory]

@@ -84,7 +84,19 @@ namespace Program.Tests
         [Fact]
         public void ExtractsEachPageDroppingUnusedResources()
         {
-            Zaldavan("EXTRACT_PAGES", TestPdfs.ThreePages(dir), File("page"), Key, "", "", "0", "0", File("result.xml"), "true");
+            string pdf = TestPdfs.ThreePages(dir);
+            using (PdfDocument shared = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify))
+            {
+                // All pages share the second page's resources: its font and an unused one.
+                PdfDictionary resources = shared.Pages[1].Elements.GetDictionary("/Resources");
+                if (!resources.IsIndirect)
+                    shared.Internals.AddObject(resources);
+                foreach (PdfPage page in shared.Pages)
+                    page.Elements["/Resources"] = resources.Reference;
+                shared.Save(pdf);
+            }
+
+            Zaldavan("EXTRACT_PAGES", pdf, File("page"), Key, "", "", "0", "0", File("result.xml"), "true");
 
             Assert.Equal("0", (string)XElement.Load(File("result.xml")).Attribute("outcode"));
             Assert.Equal(new[] { "page_00000_00000_00003_0.pdf", "page_00001_00001_00003_1.pdf", "page_00002_00002_00003_0.pdf" },

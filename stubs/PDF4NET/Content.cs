@@ -8,6 +8,7 @@ using O2S.Components.PDF4NET.Graphics;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using UglyToad.PdfPig.Graphics;
 using UglyToad.PdfPig.Graphics.Colors;
 
@@ -39,8 +40,9 @@ namespace O2S.Components.PDF4NET.Content
         public PDFPoint[] GlyphCorners { get; internal set; }
     }
 
-    // A run of text as PdfPig reads it (a word). Corners go upper left, upper right, lower right, lower left as the
-    // text reads, in display coordinates: points from the page's top left corner, Y downwards.
+    // A run of text as PdfPig reads it (a word, its letters grouped along their own direction). Corners go lower left,
+    // lower right, upper right, upper left of the text as it runs, in display coordinates: points from the top left
+    // corner of the page turned by its rotation now, Y downwards.
     public class PDFTextRun
     {
         public string Text { get; internal set; }
@@ -105,7 +107,8 @@ namespace O2S.Components.PDF4NET.Content
         public PDFGraphicsState GraphicsState { get; internal set; }
     }
 
-    // The image's placement: its width and height on the page, negative when drawn mirrored.
+    // The image's placement: its width and height on the page, negative when drawn mirrored (M11 right to left, M22
+    // upside down).
     public class PDFMatrix
     {
         public double M11 { get; internal set; }
@@ -156,7 +159,7 @@ namespace O2S.Components.PDF4NET.Content
     public class PDFContentExtractor
     {
         readonly PDFPage page;
-        double left, top;
+        Page content;
 
         public PDFContentExtractor(PDFPage page)
         {
@@ -172,23 +175,24 @@ namespace O2S.Components.PDF4NET.Content
                 page.Sharp.Owner.Save(saved, false);
                 page.Content = Tuple.Create(saved.ToArray(), (string)null, Array.IndexOf(page.Sharp.Owner.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToArray(), page.Sharp));
             }
-            using (PdfDocument document = PdfDocument.Open(page.Content.Item1, new ParsingOptions { Password = page.Content.Item2 ?? "", ClipPaths = true }))
+            // Letters and paths outside the page or a clipping path are kept, with the clipping paths.
+            using (PdfDocument document = PdfDocument.Open(page.Content.Item1, new ParsingOptions { Password = page.Content.Item2 ?? "", ClipPaths = false }))
             {
-                Page content = document.GetPage(page.Content.Item3 + 1);
-                left = content.MediaBox.Bounds.Left;
-                top = content.MediaBox.Bounds.Top;
+                content = document.GetPage(page.Content.Item3 + 1);
                 return read(content);
             }
         }
 
         PDFPoint Display(PdfPoint point)
         {
-            return new PDFPoint(point.X - left, top - point.Y);
+            double height;
+            PdfPoint turned = StandIns.PdfPositions.Turn(content, page.Rotation, point, out height);
+            return new PDFPoint(turned.X, height - turned.Y);
         }
 
         PDFPoint[] Display(PdfRectangle rectangle)
         {
-            return new[] { Display(rectangle.TopLeft), Display(rectangle.TopRight), Display(rectangle.BottomRight), Display(rectangle.BottomLeft) };
+            return new[] { Display(rectangle.BottomLeft), Display(rectangle.BottomRight), Display(rectangle.TopRight), Display(rectangle.TopLeft) };
         }
 
         static PDFDisplayRectangle Bounds(PDFPoint[] corners)
@@ -253,7 +257,12 @@ namespace O2S.Components.PDF4NET.Content
         PDFVisualImage Image(IPdfImage image)
         {
             PDFPoint[] corners = Display(image.Bounds);
-            return new PDFVisualImage { Source = image, DisplayBounds = Bounds(corners), CTM = new PDFMatrix { M11 = image.Bounds.Width, M22 = image.Bounds.Height } };
+            PdfRectangle placed = image.Bounds;
+            return new PDFVisualImage
+            {
+                Source = image, DisplayBounds = Bounds(corners),
+                CTM = new PDFMatrix { M11 = placed.BottomRight.X < placed.BottomLeft.X ? -placed.Width : placed.Width, M22 = placed.TopLeft.Y < placed.BottomLeft.Y ? -placed.Height : placed.Height }
+            };
         }
 
         PDFPathVisualObject Path(PdfPath path)
@@ -295,11 +304,18 @@ namespace O2S.Components.PDF4NET.Content
             return visual;
         }
 
+        // The words in the order their letters are drawn.
+        static IEnumerable<Word> Words(Page content)
+        {
+            Dictionary<Letter, int> drawn = content.Letters.Select((l, i) => Tuple.Create(l, i)).ToDictionary(l => l.Item1, l => l.Item2);
+            return content.GetWords(NearestNeighbourWordExtractor.Instance).Where(w => !string.IsNullOrWhiteSpace(w.Text)).OrderBy(w => w.Letters.Min(l => drawn[l]));
+        }
+
         // The page's words, each a text run.
         public PDFTextRunCollection ExtractTextRuns()
         {
             var runs = new PDFTextRunCollection();
-            runs.AddRange(Read(content => content.GetWords().Where(w => w.Letters.Count > 0).Select(Run).ToList()));
+            runs.AddRange(Read(content => Words(content).Select(Run).ToList()));
             return runs;
         }
 
@@ -322,7 +338,7 @@ namespace O2S.Components.PDF4NET.Content
             {
                 var objects = new List<PDFVisualObject>();
                 if (extractText)
-                    objects.AddRange(content.GetWords().Where(w => w.Letters.Count > 0).Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = Run(w) }));
+                    objects.AddRange(Words(content).Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = Run(w) }));
                 if (extractImages)
                     objects.AddRange(content.GetImages().Select(i => new PDFImageVisualObject { Type = PDFVisualObjectType.Image, Image = Image(i) }));
                 objects.AddRange(content.Paths.Select(Path));

@@ -167,26 +167,40 @@ namespace O2S.Components.PDF4NET
 
         public PDFRectangle CropBox
         {
-            get { return new PDFRectangle { Sharp = Sharp.CropBox }; }
-            set { Sharp.CropBox = value.Sharp; }
+            get { return Box("/CropBox"); }
+            set { Box("/CropBox", value); }
         }
 
         public PDFRectangle BleedBox
         {
-            get { return new PDFRectangle { Sharp = Sharp.BleedBox }; }
-            set { Sharp.BleedBox = value.Sharp; }
+            get { return Box("/BleedBox"); }
+            set { Box("/BleedBox", value); }
         }
 
         public PDFRectangle TrimBox
         {
-            get { return new PDFRectangle { Sharp = Sharp.TrimBox }; }
-            set { Sharp.TrimBox = value.Sharp; }
+            get { return Box("/TrimBox"); }
+            set { Box("/TrimBox", value); }
         }
 
         public PDFRectangle ArtBox
         {
-            get { return new PDFRectangle { Sharp = Sharp.ArtBox }; }
-            set { Sharp.ArtBox = value.Sharp; }
+            get { return Box("/ArtBox"); }
+            set { Box("/ArtBox", value); }
+        }
+
+        // A box the page does not have is read as none, and setting none removes the page's box.
+        PDFRectangle Box(string key)
+        {
+            return new PDFRectangle { Sharp = Sharp.Elements.ContainsKey(key) ? Sharp.Elements.GetRectangle(key) : null };
+        }
+
+        void Box(string key, PDFRectangle box)
+        {
+            if (box == null || box.Sharp == null)
+                Sharp.Elements.Remove(key);
+            else
+                Sharp.Elements[key] = box.Sharp;
         }
 
         public PDFFieldCollection Fields { get { return new PDFFieldCollection(this); } }
@@ -404,9 +418,11 @@ namespace O2S.Components.PDF4NET.Core
 
         public int PageCount { get { return document.PageCount; } }
 
+        // A page of its own, read anew from the file: changing it leaves the objects of the other pages alone.
         public PDFPage ExtractPage(int pageIndex)
         {
-            return new PDFPage(document.Pages[pageIndex], document.Pages[pageIndex], Tuple.Create(bytes, password, pageIndex));
+            Sharp.PdfPage page = Open(new MemoryStream(bytes), password).Pages[pageIndex];
+            return new PDFPage(page, page, Tuple.Create(bytes, password, pageIndex));
         }
     }
 

@@ -78,12 +78,12 @@ namespace zaldavan
                     }
                     else if (up > down && up > runs.Count * 80 / 100)
                     {
-                        pdfPage.Rotation = 90;
+                        pdfPage.Rotation = 270;
                         save = true;
                     }
                     else if (down > up && down > runs.Count * 80 / 100)
                     {
-                        pdfPage.Rotation = 270;
+                        pdfPage.Rotation = 90;
                         save = true;
                     }
                 }
