@@ -16,7 +16,8 @@ namespace Program.Tests
     static class TestPdfs
     {
         // Three pages titled "Three; pages": a blank A4; a Letter page with text, an unused font beside the used one, a
-        // text box field and a note; and a small page with a filled rectangle.
+        // filled text box field of the document's form (its value drawn by its appearance) and a note; and a small page
+        // with a filled rectangle.
         public static string ThreePages(string dir)
         {
             var builder = new PdfDocumentBuilder();
@@ -36,6 +37,22 @@ namespace Program.Tests
                 annotations.Elements.Add(annotation.Reference);
             }
             document.Pages[1].Elements["/Annots"] = annotations;
+            var field = (PdfDictionary)((PdfSharp.Pdf.Advanced.PdfReference)annotations.Elements[0]).Value;
+            field.Elements["/Rect"] = new PdfSharp.Pdf.PdfRectangle(new XRect(72, 600, 200, 20));
+            var appearance = new PdfDictionary(document);
+            appearance.Elements["/BBox"] = new PdfSharp.Pdf.PdfRectangle(new XRect(0, 0, 200, 20));
+            var fonts = new PdfDictionary(document);
+            fonts.Elements["/F1"] = document.Pages[1].Elements.GetDictionary("/Resources").Elements.GetDictionary("/Font").Elements["/F1"];
+            appearance.Elements["/Resources"] = new PdfDictionary(document);
+            ((PdfDictionary)appearance.Elements["/Resources"]).Elements["/Font"] = fonts;
+            appearance.CreateStream(Encoding.ASCII.GetBytes("BT /F1 10 Tf 2 5 Td (ACME; Ltd) Tj ET"));
+            document.Internals.AddObject(appearance);
+            var normal = new PdfDictionary(document);
+            normal.Elements["/N"] = appearance.Reference;
+            field.Elements["/AP"] = normal;
+            var form = new PdfDictionary(document);
+            form.Elements["/Fields"] = new PdfArray(document, field.Reference);
+            document.Internals.Catalog.Elements["/AcroForm"] = form;
             var unused = new PdfDictionary(document);
             unused.Elements["/Type"] = new PdfName("/Font");
             unused.Elements["/Subtype"] = new PdfName("/Type1");

@@ -36,14 +36,14 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GeneratesAnImagePdfAWithAnInvisibleTextLayerAndAUserPassword()
+        public void GeneratesAJapaneseImagePdfAWithAnInvisibleTextLayerAndAUserPassword()
         {
             string scan = TestScans.Scan(dir, "page.png");
-            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
+            System.IO.File.WriteAllText(scan + ".hocr", System.IO.File.ReadAllText(scan + ".hocr").Replace(">Hello<", ">日本語<").Replace(">World<", ">テキスト<"));
             System.IO.File.Copy("/usr/share/color/icc/sRGB.icc", File("rgb.icc"));
 
-            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
-                RenderFiles.PasswordFile(dir, "u5er"), Page(scan, new XAttribute("srchocr", scan + ".hocr")));
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true"),
+                new XElement("PDFFonts", "Heisei Kaku Gothic W5 japanese font face (UniJIS-UCS2-H encoding)")), RenderFiles.PasswordFile(dir, "u5er"), Page(scan, new XAttribute("srchocr", scan + ".hocr")));
 
             float dpi;
             using (System.Drawing.Image image = System.Drawing.Image.FromFile(scan))
@@ -53,7 +53,9 @@ namespace Program.Tests
                 UglyToad.PdfPig.Content.Page page = pdf.GetPage(1);
                 Assert.Equal(850 / dpi * 72, page.Width, 1);
                 Assert.Single(page.GetImages());
-                Assert.Equal(new[] { Math.Round(100 / dpi * 72), Math.Round(320 / dpi * 72) }, page.GetWords().OrderBy(w => w.Text).Select(w => Math.Round(w.BoundingBox.Left)));
+                var words = page.GetWords().OrderBy(w => w.BoundingBox.Left).ToArray();
+                Assert.Equal(new[] { "日本語", "テキスト" }, words.Select(w => w.Text));
+                Assert.Equal(new[] { Math.Round(100 / dpi * 72), Math.Round(320 / dpi * 72) }, words.Select(w => Math.Round(w.BoundingBox.Left)));
                 Assert.All(page.Letters, l => Assert.Equal(UglyToad.PdfPig.Core.TextRenderingMode.Neither, l.RenderingMode));
             }
             using (var encrypted = PdfSharp.Pdf.IO.PdfReader.Open(File("out.pdf"), "u5er", PdfSharp.Pdf.IO.PdfDocumentOpenMode.Import))
@@ -63,11 +65,11 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void JoinsPdfsWithBookmarksMetadataAndTheOutlinesShown()
+        public void JoinsPdfsWithBookmarksAndMetadataTheOutlinesHiddenWhenAsked()
         {
             string text = TestPdfs.Raw(dir, "text.pdf", "BT /F1 12 Tf 72 700 Td (First) Tj ET", "BT /F1 12 Tf 72 700 Td (Second) Tj ET");
 
-            Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("Title", "Joined"),
+            Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("Title", "Joined"), new XElement("bookmarkopen", "false"),
                     new XElement("CustomMetadata", new XElement("m", new XAttribute("name", "Batch"), new XAttribute("value", "42")))), "",
                 Page(text, new XAttribute("bookmark", "Letters")), Page(TestPdfs.OnePage(dir), new XAttribute("bookmark", "Blank")));
 
@@ -81,7 +83,7 @@ namespace Program.Tests
             {
                 Assert.Equal(new[] { "Letters", "Letters", "Blank" }, outlined.Outlines.Select(o => o.Title));
                 Assert.Equal(new[] { 0, 1, 2 }, outlined.Outlines.Select(o => Array.IndexOf(outlined.Pages.Cast<PdfSharp.Pdf.PdfPage>().ToArray(), o.DestinationPage)));
-                Assert.Equal(PdfSharp.Pdf.PdfPageMode.UseOutlines, outlined.PageMode);
+                Assert.Equal(PdfSharp.Pdf.PdfPageMode.UseNone, outlined.PageMode);
             }
         }
 
@@ -113,9 +115,13 @@ namespace Program.Tests
         public void ExtractsTheWordsAsHocrAndTheImagesOfEachPage()
         {
             Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.ThreePages(dir), File("text"), Key, "", "2", "72", "72", File("text.xml"));
+            Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.Raw(dir, "sideways.pdf", "BT /F1 12 Tf 0 1 -1 0 300 100 Tm (Sideways) Tj ET"), File("side"), Key, "", "", "72", "72", File("side.xml"));
             Run.ExeIn(dir, Exe, "EXTRACT_IMAGES", TestPdfs.Scanned(dir, true, System.Drawing.Color.Black), File("img"), Key, "", "1", File("img.xml"), "", "1");
 
-            Assert.Contains("title=\"bbox 73 83 ", System.IO.File.ReadAllText(File("text_00000_00001_00001.html")));
+            string text = System.IO.File.ReadAllText(File("text_00000_00001_00001.html"));
+            Assert.Contains("title=\"bbox 73 83 ", text);
+            Assert.Contains(">ACME;</span>", text);
+            Assert.Contains(">Sideways</span>", System.IO.File.ReadAllText(File("side_00000_00000_00001.html")));
             Assert.Equal("0", (string)XElement.Load(File("img.xml")).Attribute("outcode"));
             Assert.Equal(new[] { "img_00000_00000.00000000", "img_00000_00000.00000000_0.pdf", "img_00000_00000.00000000_NoOCR.html" },
                 Directory.GetFiles(dir, "img_*").Select(Path.GetFileName).OrderBy(f => f));

@@ -105,6 +105,13 @@ namespace Program.Tests
         {
             Func<string, string> words = matrix => string.Concat(Enumerable.Range(0, 5).Select(i => "BT /F1 12 Tf " + matrix + " " + (100 + 40 * i) + " Tm (Word" + i + ") Tj ET\n"));
             string pdf = TestPdfs.Raw(dir, "turned.pdf", words("0 1 -1 0 300"), words("0 -1 1 0 300"), words("-1 0 0 -1 300"), words("1 0 0 1 300"));
+            // Pages that already carry a rotation are measured as they are turned now.
+            using (PdfDocument turned = PdfReader.Open(pdf, PdfDocumentOpenMode.Modify))
+            {
+                turned.Pages[0].Rotate = 180;
+                turned.Pages[3].Rotate = 90;
+                turned.Save(pdf);
+            }
 
             Velbenia("ORIENTATE_PDF", pdf, File("upright.pdf"), Key, "");
 

@@ -103,7 +103,8 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
         STSongLight
     }
 
-    // The standard and CJK faces are drawn with a sans-serif font of the system (DejaVu Sans or Arial).
+    // The standard faces are drawn with a sans-serif font of the system (DejaVu Sans or Arial), the CJK ones with Droid
+    // Sans Fallback.
     public class PDFFont
     {
         internal PDFFont()
@@ -144,8 +145,10 @@ namespace O2S.Components.PDF4NET.Graphics.Fonts
 
     public class CJKFont : PDFFont
     {
-        public CJKFont(CJKFontFace face, double size) : base(PDFFontFace.Helvetica, size)
+        public CJKFont(CJKFontFace face, double size)
         {
+            Size = size;
+            Family = StandInFonts.Register(StandInFonts.SystemCjk);
             Unicode = true;
         }
     }

@@ -123,8 +123,7 @@ namespace O2S.Components.PDF4NET
         // The fields of the document's form become page content; widgets outside a form stay as they are.
         public void FlattenFormFields()
         {
-            if (document.Sharp.Internals.Catalog.Elements.ContainsKey("/AcroForm"))
-                document.Sharp.Flatten();
+            StandIns.PdfWriting.Flatten(document.Sharp);
         }
     }
 }

@@ -216,8 +216,9 @@ namespace O2S.Components.PDF4NET
             info.Elements.SetString("/Producer", DocumentInformation.Producer ?? "");
             if (Metadata != null)
                 Metadata.Write(Sharp);
-            if (DisplayMode == PDFDisplayMode.UseOutlines)
-                Sharp.PageMode = PdfSharp.Pdf.PdfPageMode.UseOutlines;
+            // PDFsharp shows the outlines of a document whose page mode is not set.
+            if (DisplayMode == PDFDisplayMode.UseOutlines || Bookmarks.Count > 0)
+                Sharp.PageMode = (PdfSharp.Pdf.PdfPageMode)DisplayMode;
             foreach (PDFBookmark bookmark in Bookmarks)
             {
                 var goTo = bookmark.Action as O2S.Components.PDF4NET.Actions.PDFGoToAction;

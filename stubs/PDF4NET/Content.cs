@@ -8,7 +8,6 @@ using O2S.Components.PDF4NET.Graphics;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.WordExtractor;
 using UglyToad.PdfPig.Graphics;
 using UglyToad.PdfPig.Graphics.Colors;
 
@@ -304,18 +303,11 @@ namespace O2S.Components.PDF4NET.Content
             return visual;
         }
 
-        // The words in the order their letters are drawn.
-        static IEnumerable<Word> Words(Page content)
-        {
-            Dictionary<Letter, int> drawn = content.Letters.Select((l, i) => Tuple.Create(l, i)).ToDictionary(l => l.Item1, l => l.Item2);
-            return content.GetWords(NearestNeighbourWordExtractor.Instance).Where(w => !string.IsNullOrWhiteSpace(w.Text)).OrderBy(w => w.Letters.Min(l => drawn[l]));
-        }
-
         // The page's words, each a text run.
         public PDFTextRunCollection ExtractTextRuns()
         {
             var runs = new PDFTextRunCollection();
-            runs.AddRange(Read(content => Words(content).Select(Run).ToList()));
+            runs.AddRange(Read(content => StandIns.PdfPositions.Words(content).Select(Run).ToList()));
             return runs;
         }
 
@@ -338,7 +330,7 @@ namespace O2S.Components.PDF4NET.Content
             {
                 var objects = new List<PDFVisualObject>();
                 if (extractText)
-                    objects.AddRange(Words(content).Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = Run(w) }));
+                    objects.AddRange(StandIns.PdfPositions.Words(content).Select(w => new PDFTextVisualObject { Type = PDFVisualObjectType.Text, TextRun = Run(w) }));
                 if (extractImages)
                     objects.AddRange(content.GetImages().Select(i => new PDFImageVisualObject { Type = PDFVisualObjectType.Image, Image = Image(i) }));
                 objects.AddRange(content.Paths.Select(Path));

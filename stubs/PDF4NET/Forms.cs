@@ -137,7 +137,7 @@ namespace O2S.Components.PDF4NET
         // The fields become page content, which is read anew.
         public void FlattenFields()
         {
-            document.Sharp.Flatten();
+            StandIns.PdfWriting.Flatten(document.Sharp);
             document.Reload();
         }
     }

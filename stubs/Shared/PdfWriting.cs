@@ -1,4 +1,5 @@
 // Part of the PDF library stand-ins (stubs/): what they add to the files that PDFsharp writes.
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -15,6 +16,55 @@ namespace StandIns
         {
             var content = (PdfDictionary)((PdfReference)page.Contents.Elements[page.Contents.Elements.Count - 1]).Value;
             content.Stream.Value = Encoding.ASCII.GetBytes("q 3 Tr\n").Concat(content.Stream.Value).Concat(Encoding.ASCII.GetBytes("\nQ")).ToArray();
+        }
+
+        // The widgets of the document's form become page content, each its normal appearance (of its /AS state) drawn
+        // at its rectangle; then the widgets and the form are removed. A document without a form stays as it is.
+        internal static void Flatten(PdfDocument document)
+        {
+            if (!document.Internals.Catalog.Elements.ContainsKey("/AcroForm"))
+                return;
+            foreach (PdfPage page in document.Pages)
+            {
+                PdfArray annotations = page.Elements.GetArray("/Annots");
+                foreach (PdfItem item in annotations == null ? new PdfItem[0] : annotations.Elements.ToArray())
+                {
+                    var widget = (item is PdfReference ? ((PdfReference)item).Value : item) as PdfDictionary;
+                    if (widget == null || widget.Elements.GetName("/Subtype") != "/Widget")
+                        continue;
+                    PdfDictionary appearances = widget.Elements.GetDictionary("/AP");
+                    PdfDictionary normal = appearances == null ? null : appearances.Elements.GetDictionary("/N");
+                    if (normal != null && normal.Stream == null)
+                        normal = normal.Elements.GetDictionary(widget.Elements.GetName("/AS"));
+                    if (normal != null && normal.Stream != null)
+                        Draw(page, normal, widget.Elements.GetRectangle("/Rect"));
+                    annotations.Elements.Remove(item);
+                }
+            }
+            document.Internals.Catalog.Elements.Remove("/AcroForm");
+        }
+
+        // The form XObject drawn with its bounding box fitted to the rectangle.
+        static void Draw(PdfPage page, PdfDictionary form, PdfRectangle rectangle)
+        {
+            if (!form.IsIndirect)
+                page.Owner.Internals.AddObject(form);
+            form.Elements.SetName("/Type", "/XObject");
+            form.Elements.SetName("/Subtype", "/Form");
+            if (page.Elements.GetDictionary("/Resources") == null)
+                page.Elements["/Resources"] = new PdfDictionary(page.Owner);
+            PdfDictionary resources = page.Elements.GetDictionary("/Resources");
+            if (resources.Elements.GetDictionary("/XObject") == null)
+                resources.Elements["/XObject"] = new PdfDictionary(page.Owner);
+            PdfDictionary forms = resources.Elements.GetDictionary("/XObject");
+            int number = 0;
+            while (forms.Elements.ContainsKey("/Fx" + number))
+                number++;
+            forms.Elements["/Fx" + number] = form.Reference;
+            PdfRectangle box = form.Elements.GetRectangle("/BBox");
+            double scaleX = rectangle.Width / box.Width, scaleY = rectangle.Height / box.Height;
+            page.Contents.AppendContent().CreateStream(Encoding.ASCII.GetBytes(string.Format(CultureInfo.InvariantCulture, "q {0} 0 0 {1} {2} {3} cm /Fx{4} Do Q",
+                scaleX, scaleY, rectangle.X1 - box.X1 * scaleX, rectangle.Y1 - box.Y1 * scaleY, number)));
         }
 
         // PDF/A identification of that part and conformance level in the XMP packet, which PDFsharp writes as the

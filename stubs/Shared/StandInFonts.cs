@@ -25,6 +25,12 @@ namespace StandIns
             }
         }
 
+        // Chinese, Japanese and Korean text is drawn with Droid Sans Fallback (Debian's fonts-droid-fallback).
+        internal static byte[] SystemCjk
+        {
+            get { return File.ReadAllBytes("/usr/share/fonts/truetype/droid/DroidSansFallbackFull.ttf"); }
+        }
+
         internal static byte[] Read(Stream stream)
         {
             var bytes = new MemoryStream();
