@@ -143,6 +143,17 @@ namespace Program.Tests
             Assert.Contains("inv:unknown", (string)upload.Attribute("desc"));
         }
 
+        [Fact]
+        public void AMissingFileIsReportedAndTheBatchGoesOn()
+        {
+            XElement[] uploads = Upload("ignore", new XElement("uploadfile", new XAttribute("src", Path.Combine(dir, "missing.txt")), new XAttribute("dest", "/In/a.txt")),
+                File("second", "/In/b.txt")).Descendants("upload").ToArray();
+
+            Assert.Equal(new[] { "error", "ok" }, uploads.Select(u => (string)u.Attribute("result")));
+            Assert.Equal("File not found", (string)uploads[0].Attribute("desc"));
+            Assert.Equal("second", System.IO.File.ReadAllText(Path.Combine(repository, "In", "b.txt")));
+        }
+
         [Theory]
         [InlineData("wrong", "docs", "Connection Error: Unauthorized")]
         [InlineData("secret", "missing", "Repository Id not Found")]

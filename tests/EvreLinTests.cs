@@ -163,6 +163,47 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void FixTiffCropsAPageCutShortToItsReadableRows()
+        {
+            // Three 40 x 30 grey pages, a strip a row; the third page's directory is written before its rows, and the
+            // file is cut inside that page's eleventh row.
+            string whole = Path.Combine(dir, "whole.tif"), cut = Path.Combine(dir, "cut.tif"), output = Path.Combine(dir, "fixed.tif");
+            using (Tiff tiff = Tiff.Open(whole, "w"))
+                for (int page = 0; page < 3; page++)
+                {
+                    tiff.SetField(TiffTag.IMAGEWIDTH, 40);
+                    tiff.SetField(TiffTag.IMAGELENGTH, 30);
+                    tiff.SetField(TiffTag.BITSPERSAMPLE, 8);
+                    tiff.SetField(TiffTag.SAMPLESPERPIXEL, 1);
+                    tiff.SetField(TiffTag.PHOTOMETRIC, Photometric.MINISBLACK);
+                    tiff.SetField(TiffTag.ROWSPERSTRIP, 1);
+                    if (page == 2)
+                        tiff.CheckpointDirectory();
+                    for (int r = 0; r < 30; r++)
+                        tiff.WriteScanline(Enumerable.Repeat((byte)(r * 8 + page), 40).ToArray(), r);
+                    tiff.WriteDirectory();
+                }
+            int rows;
+            using (Tiff tiff = Tiff.Open(whole, "r"))
+            {
+                tiff.SetDirectory(2);
+                rows = tiff.GetField(TiffTag.STRIPOFFSETS)[0].ToIntArray()[0];
+            }
+            File.WriteAllBytes(cut, File.ReadAllBytes(whole).Take(rows + 10 * 40 + 20).ToArray());
+
+            string report = Run.Exe("007_EvreLin/bin/Debug/net48/EvreLin.exe", "FIX_TIFF", cut, Path.Combine(dir, "result.xml"), Key, output);
+
+            Assert.Contains("gina 3: corrupta a partir de la fila 11", report);
+            using (Tiff tiff = Tiff.Open(output, "r"))
+            {
+                Assert.Equal(3, tiff.NumberOfDirectories());
+                tiff.SetDirectory(2);
+                Assert.Equal(10, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
+                Assert.Equal(Enumerable.Repeat((byte)(9 * 8 + 2), 40), Row(tiff, 9));
+            }
+        }
+
+        [Fact]
         public void FixTiffOfMissingFileFails()
         {
             var result = MultipageTiff.FixTiff(Path.Combine(dir, "missing.tif"), Path.Combine(dir, "fixed.tif"));

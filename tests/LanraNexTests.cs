@@ -49,6 +49,8 @@ namespace Program.Tests
                 Assert.Equal("figures.csv", attachment.FileName);
                 Assert.Equal(new byte[] { 49, 59, 50 }, attachment.Data);
             }
+            Convert(msg, Path.Combine(dir, "back.eml"), Path.Combine(dir, "back.xml"));
+            Assert.Equal(MessagePriority.Normal, MimeMessage.Load(Path.Combine(dir, "back.eml")).Priority);
         }
 
         [Fact]

@@ -673,12 +673,11 @@ namespace belsavo_svcmis
                                                             localpath = srcatr.Value;
                                                         }
 
-                                                        // FileInfo.Length throws if src is missing or the
-                                                        // file doesn't exist. This happens before
-                                                        // UploadDocument's own file-not-found handling, and
-                                                        // nothing in this method catches it.
+                                                        // A file that doesn't exist is counted as 0 bytes here;
+                                                        // UploadDocument reports it as not found and the batch
+                                                        // goes on.
                                                         FileInfo finfo = new FileInfo(localpath);
-                                                        long fsize = finfo.Length;
+                                                        long fsize = finfo.Exists ? finfo.Length : 0;
 
                                                         Console.WriteLine("-->Uploading {0}/{1} {2} Bytes", ++n_uploads, uploads.Count, fsize);
 
@@ -929,9 +928,9 @@ namespace belsavo_svcmis
 
 
 
-                Stream stream = File.OpenRead(localpath);
                 try
                 {
+                    Stream stream = File.OpenRead(localpath);
                     var contentStream = new ContentStream();
                     contentStream.FileName = destdocument;
                     contentStream.MimeType = GetMimeType(localpath);

@@ -389,9 +389,9 @@ namespace VellaRex
                 double nueanchomm = (((double)imgLosFicheros.Width) / resolution) * 25.4;
                 double nuealturamm = (((double)imgLosFicheros.Height) / resolution) * 25.4;
                 
-                // Scaling applies only when the limit exceeds 100 mm and the rendered page is
-                // wider than that limit.
-                if ((resizeimagesbiggerthan_width > 100) && (resizeimagesbiggerthan_width > 50) && (nueanchomm>resizeimagesbiggerthan_width))
+                // Scaling applies only when the limit exceeds 100 mm, the new width 50 mm, and the
+                // rendered page is wider than that limit.
+                if ((resizeimagesbiggerthan_width > 100) && (resizeimagesbiggerthan_newwidth > 50) && (nueanchomm>resizeimagesbiggerthan_width))
                 {
                     //si la imagen es mas ancha que el limite la subsampleamos hasta el nuevo ancho
                     int nNuevaResolucion = (int) (((double)resizeimagesbiggerthan_newwidth / 25.4)*resolution);

@@ -285,8 +285,9 @@ namespace EvreLin
                             {
                                 try
                                 {
-                                    inTiff.ReadScanline(buffer, 0, row, 0);
-                                    outTiff.WriteScanline(buffer, 0, row, 0);
+                                    // LibTiff informa de una fila ilegible o no escrita devolviendo false
+                                    if (!inTiff.ReadScanline(buffer, 0, row, 0) || !outTiff.WriteScanline(buffer, 0, row, 0))
+                                        throw new IOException("no se pudo leer la fila");
 
                                     validRows = row + 1;
                                 }
