@@ -23,6 +23,12 @@ namespace Program.Tests
         // README starts it.
         public static string ExeIn(string workingDirectory, string exe, params string[] args)
         {
+            return ExeInLanguage(null, workingDirectory, exe, args);
+        }
+
+        // The same on a machine whose language (LANG) is the given one, e.g. "de_DE.UTF-8".
+        public static string ExeInLanguage(string language, string workingDirectory, string exe, params string[] args)
+        {
             string root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Run).Assembly.Location), "..", "..", "..", ".."));
             var start = new System.Diagnostics.ProcessStartInfo("mono", "\"" + Path.Combine(root, exe) + "\" " + string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\"")))
             {
@@ -35,6 +41,8 @@ namespace Program.Tests
                 start.EnvironmentVariables["MONO_IOMAP"] = "all";
                 start.EnvironmentVariables["HOME"] = workingDirectory;
             }
+            if (language != null)
+                start.EnvironmentVariables["LANG"] = language;
             using (var process = System.Diagnostics.Process.Start(start))
             {
                 string output = process.StandardOutput.ReadToEnd();

@@ -82,12 +82,24 @@ namespace Program.Tests
         }
 
         [Theory]
-        [InlineData("0", "0", "Inside Outside Offpage")]
-        [InlineData("1", "0", "Inside Outside")]
-        [InlineData("0", "1", "Inside")]
+        [InlineData("2,1", "text_00000_00001_00002.html text_00001_00000_00002.html")]
+        [InlineData("1a,2", "text_00000_00001_00001.html")]
+        public void ExtractsTheListedPagesInTheirOrderSkippingWhatIsNoPageNumber(string pages, string files)
+        {
+            XElement result = Zaldavan(File("result.xml"), "EXTRACT_TEXT", Text(), File("text"), Key, "", pages, "72", "72", File("result.xml"), "0", "0", "0", "0", "80", "0");
+
+            Assert.Equal("0", (string)result.Attribute("outcode"));
+            Assert.Equal(files, string.Join(" ", Directory.GetFiles(dir, "text_*").Select(Path.GetFileName).OrderBy(n => n)));
+        }
+
+        [Theory]
+        [InlineData("0", "0", "Inside Edge Outside Offpage")]
+        [InlineData("1", "0", "Inside Edge Outside")]
+        [InlineData("0", "1", "Inside Edge")]
         public void LeavesOutTextOutsideThePageOrItsClippingPathOnlyWhenAsked(string omitOutside, string omitHidden, string words)
         {
-            string pdf = TestPdfs.Raw(dir, "clipped.pdf", "q 100 100 200 200 re W n BT /F1 12 Tf 150 150 Td (Inside) Tj ET BT /F1 12 Tf 400 600 Td (Outside) Tj ET Q BT /F1 12 Tf 700 700 Td (Offpage) Tj ET");
+            // "Edge" runs over the right side of the clipping path, so part of it shows.
+            string pdf = TestPdfs.Raw(dir, "clipped.pdf", "q 100 100 200 200 re W n BT /F1 12 Tf 150 150 Td (Inside) Tj ET BT /F1 12 Tf 280 200 Td (Edge) Tj ET BT /F1 12 Tf 400 600 Td (Outside) Tj ET Q BT /F1 12 Tf 700 700 Td (Offpage) Tj ET");
 
             Zaldavan(File("result.xml"), "EXTRACT_TEXT", pdf, File("text"), Key, "", "", "72", "72", File("result.xml"), omitOutside, "0", omitHidden, "0", "80", "0");
 
@@ -118,6 +130,31 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ExtractsTheListedImagesNarrowedAndAnImageOffThePage()
+        {
+            // Pages 3 and 2, each an 850 pixel image 8.5 inches (216 mm) wide, are narrowed to 100 mm when over 210 mm.
+            Zaldavan(File("result.xml"), "EXTRACT_IMAGES", TestPdfs.Scanned(dir, true, Color.Red, Color.Blue), File("img"), Key, "", "0", File("result.xml"), "3,2", "0", "0", "80", "0", "0", "210", "100");
+
+            Assert.Equal(new[] { "img_00000_00003.00020000", "img_00001_00003.00010000" }, Directory.GetFiles(dir, "img_*").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(393, RenderFiles.ImageSize(dir, "img_00000_00003.00020000").Width);
+
+            // A black and white page image of the same size is narrowed too.
+            string bw = TestPdfs.Raw(dir, "bw.pdf", "q 612 0 0 792 0 0 cm BI /W 850 /H 1100 /BPC 1 /CS /G ID " + new string('\0', 107 * 1100) + " EI Q");
+            Zaldavan(File("bw.xml"), "EXTRACT_IMAGES", bw, File("bw"), Key, "", "0", File("bw.xml"), "", "0", "0", "80", "0", "0", "210", "100");
+            Assert.Equal(393, RenderFiles.ImageSize(dir, "bw_00000_00001.00000000").Width);
+
+            // An image left of the page is not counted among its images, and is saved from the page's plain image list.
+            var document = new PdfSharp.Pdf.PdfDocument();
+            using (PdfSharp.Drawing.XGraphics graphics = PdfSharp.Drawing.XGraphics.FromPdfPage(document.AddPage()))
+            using (PdfSharp.Drawing.XImage image = PdfSharp.Drawing.XImage.FromFile(File("scan.jpg")))
+                graphics.DrawImage(image, -620, 0, 612, 792);
+            document.Save(File("off.pdf"));
+            Zaldavan(File("off.xml"), "EXTRACT_IMAGES", File("off.pdf"), File("off"), Key, "", "0", File("off.xml"), "", "0", "0", "80");
+
+            Assert.True(System.IO.File.Exists(File("off_00000_00001.00000000")));
+        }
+
+        [Fact]
         public void TurnsSidewaysAndUpsideDownPagesUpright()
         {
             Func<string, string> words = matrix => string.Concat(Enumerable.Range(0, 5).Select(i => "BT /F1 12 Tf " + matrix + " " + (100 + 40 * i) + " Tm (Word" + i + ") Tj ET\n"));
@@ -137,10 +174,11 @@ namespace Program.Tests
             Directory.CreateDirectory(File("C:/TEMP"));
             string job = File("replace.xml");
             new XElement("velbenia", new XElement("replaces", new XElement("replace", new XAttribute("s", "1234"), new XAttribute("d", "9999"))),
-                new XElement("hides", new XElement("hide", new XAttribute("x", "60"), new XAttribute("y", "180"), new XAttribute("sx", "300"), new XAttribute("sy", "30")))).Save(job);
+                new XElement("hides", new XElement("hide", new XAttribute("x", "60.5"), new XAttribute("y", "180"), new XAttribute("sx", "300"), new XAttribute("sy", "30")))).Save(job);
 
+            // On a machine that writes a decimal comma, the job's numbers keep their decimal point.
             string pdf = TestPdfs.EmbeddedFont(dir);
-            Run.ExeIn(dir, "003_zaldavan/bin/Debug/net48/zaldavan.exe", "REPLACE_PDF_TEXT", pdf, File("covered.pdf"), Key, "", job);
+            Run.ExeInLanguage("de_DE.UTF-8", dir, "003_zaldavan/bin/Debug/net48/zaldavan.exe", "REPLACE_PDF_TEXT", pdf, File("covered.pdf"), Key, "", job);
 
             using (PdfDocument replaced = PdfDocument.Open(File("C:/TEMP/TEST.PDF")))
                 Assert.Equal(new[] { "9999", "Invoice", "Secret", "data", "here", "number" }, replaced.GetPage(1).GetWords().Select(w => w.Text).OrderBy(w => w, StringComparer.Ordinal));
@@ -149,6 +187,8 @@ namespace Program.Tests
             {
                 var boxes = covered.GetPage(1).Paths.Where(p => p.IsFilled).Select(p => p.GetBoundingRectangle().Value).ToList();
                 Assert.Equal(7, boxes.Count);
+                Assert.Contains(boxes, b => Math.Abs(b.Left - 60.5) < 0.01 && Math.Abs(b.Width - 300) < 0.01);
+                Assert.Contains("9999", covered.GetPage(1).GetWords().Select(w => w.Text));
                 Assert.All(original.GetPage(1).GetWords(), w => Assert.Contains(boxes, b => b.Left <= w.BoundingBox.Left && b.Right >= w.BoundingBox.Right
                     && b.Bottom <= w.BoundingBox.Bottom && b.Top >= w.BoundingBox.Top));
             }

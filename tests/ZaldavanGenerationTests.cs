@@ -69,6 +69,13 @@ namespace Program.Tests
             string scan = TestScans.Scan(dir, "page.png");
             System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
             System.IO.File.Copy("/usr/share/color/icc/sRGB.icc", File("rgb.icc"));
+
+            // A PDF/A written over a longer file keeps none of its bytes.
+            System.IO.File.WriteAllBytes(File("old.pdf"), new byte[200000]);
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("old.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
+                Page(scan, new XAttribute("srchocr", scan + ".hocr")));
+            Assert.EndsWith("%%EOF\n", Encoding.ASCII.GetString(System.IO.File.ReadAllBytes(File("old.pdf"))), StringComparison.Ordinal);
+
             string job = File("job.xml");
             new XElement("velbenia", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
                 new XElement("pages", Page(scan, new XAttribute("srchocr", scan + ".hocr")))).Save(job);
@@ -206,6 +213,18 @@ namespace Program.Tests
             XElement noOutput = Generate("GENERATEPDFT", new XElement("document", new XElement("installationdir", dir)), Page(TestScans.Scan(dir, "page.png")));
             Assert.Equal("1", (string)noOutput.Attribute("outcode"));
             Assert.Equal("No input docoutputfilename node", (string)noOutput.Element("errortext"));
+
+            // A PDF/A whose colour profile is missing from installationdir.
+            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("verdana.ttf"));
+            XElement noProfile = Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")),
+                Page(TestScans.Scan(dir, "page.png")));
+            Assert.Equal("1", (string)noProfile.Attribute("outcode"));
+            Assert.Contains("rgb.icc", (string)noProfile.Element("errortext"));
+
+            XElement missingPdf = Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("installationdir", dir)),
+                Page(TestPdfs.OnePage(dir)), Page(File("missing.pdf")));
+            Assert.Equal("1", (string)missingPdf.Attribute("outcode"));
+            Assert.Contains("missing.pdf", (string)missingPdf.Element("errortext"));
         }
     }
 }

@@ -105,6 +105,9 @@ namespace Program.Tests
             Assert.Contains("/Helvetica", second);
             Assert.DoesNotContain("/Courier", second);
             Assert.Equal(1, PageCount(File("page_00001_00001_00003_1.pdf")));
+
+            Zaldavan("EXTRACT_PAGES", pdf, File("listed"), Key, "", "3,1", "0", "0", File("listed.xml"));
+            Assert.Equal(new[] { "listed_00000_00002_00002_0.pdf", "listed_00001_00000_00002_0.pdf" }, Directory.GetFiles(dir, "listed_*").Select(Path.GetFileName).OrderBy(n => n));
         }
 
         [Fact]

@@ -80,6 +80,8 @@ public class ImageUtils
         using (var ms = new MemoryStream())
         {
             myBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Tiff);
+            // Rewound so the frame decodes from the start of the TIFF just written.
+            ms.Position = 0;
             var encoder = new TiffBitmapEncoder();
             encoder.Compression = TiffCompressOption.Ccitt4;
             encoder.Frames.Add(BitmapFrame.Create(ms));
@@ -216,7 +218,7 @@ public class ImageUtils
                     imgnueva.SetResolution(hresolution, vresolution);
 
                     // check resize image condition
-                    double widthmm = (imgnueva.Width / hresolution) * 25.4;
+                    double widthmm = ((double)imgnueva.Width / hresolution) * 25.4;
                     // Width-capping runs only when both settings look meaningful: a trigger width
                     // over 100 mm and a target over 50 mm.
                     if (resizeimagesbiggerthan_width > 100 &&
@@ -308,7 +310,7 @@ public class ImageUtils
             Bitmap imgnueva2 = new Bitmap(Imagen, width2, height2);
 
             // check resize bitmap img condition  
-            double widthmm2 = (imgnueva2.Width / hresolution) * 25.4;
+            double widthmm2 = ((double)imgnueva2.Width / hresolution) * 25.4;
             if (resizeimagesbiggerthan_width > 100 &&
                 resizeimagesbiggerthan_newwidth > 50 &&
                 widthmm2 > resizeimagesbiggerthan_width)
@@ -325,7 +327,7 @@ public class ImageUtils
                     vresolution = newres;
 
                     imgnueva2.SetResolution(hresolution, vresolution);
-                    widthmm2 = (imgnueva2.Width / hresolution) * 25.4;
+                    widthmm2 = ((double)imgnueva2.Width / hresolution) * 25.4;
                 }
                 // if the image is still larger than resizeimagesbiggerthan_width 
                 if (resizeimagesbiggerthan_width > 100 &&

@@ -77,9 +77,9 @@ public class PDFOpen
           }
           else
           {
-            m_PdfFixedDoc = new PDFFixedDocument(tempFile, password, features);
+            m_PdfFixedDoc = new PDFFixedDocument(tempFile, apasswords[myPasswordPos], features);
           }
-
+          return true;
         }
         catch (Exception oe1)
         {
@@ -158,8 +158,9 @@ public class PDFOpen
           }
           else
           {
-            m_PdfFile = new PDFFile(instream, password);
+            m_PdfFile = new PDFFile(instream, apasswords[myPasswordPos]);
           }
+          return true;
         }
         catch (Exception oe1)
         {

@@ -8,8 +8,7 @@ class PagesToExtractAnalizer2
     /// <summary>
     /// Turns a selection such as "1,3-5,-2,7-" into 1-based page numbers as strings, in input order
     /// and with duplicates kept. An empty selection gives an empty collection. Pages above
-    /// numPdfPages are dropped, and a non-numeric part that still holds a digit makes int.Parse
-    /// throw.
+    /// numPdfPages are dropped, and so is a part that is not a whole number.
     /// </summary>
     public static StringCollection GetPages(string PagesToExtract, int numPdfPages)
     {
@@ -41,7 +40,7 @@ class PagesToExtractAnalizer2
                             // "-N" selects one page counted from the end, not a range. With 10
                             // pages, "-2" gives (10 + 1) - 2 = 9, and "-1" gives the last page.
                             Num2 = St[1];
-                            if (Regex.IsMatch(Num2, @"\d"))
+                            if (int.TryParse(Num2, out _))
                             {
                                 i = int.Parse(Num2);
                                 i = (numPdfPages + 1) - i; // number of page for reverse order
@@ -63,7 +62,7 @@ class PagesToExtractAnalizer2
                                 ListNums.RemoveAt(1);
                             }
                             Num1 = St[0];
-                            if (Regex.IsMatch(Num1, @"\d"))
+                            if (int.TryParse(Num1, out _))
                             {
                                 i = int.Parse(Num1);
                                 // There is no lower bound, so a start of 0 adds page "0".
@@ -75,7 +74,7 @@ class PagesToExtractAnalizer2
                                     if (ListNums.Count > 1)
                                     {
                                         string Dir2 = ListNums[1];
-                                        if (Regex.IsMatch(Dir2, @"\d"))
+                                        if (int.TryParse(Dir2, out _))
                                         {
                                             // An end past the last page is clamped to the last
                                             // page. An end below the start adds nothing, because
@@ -112,7 +111,7 @@ class PagesToExtractAnalizer2
                 else
                 {
                     // this page is declared as a single value, not as a range
-                    if (Regex.IsMatch(pag, @"\d"))
+                    if (int.TryParse(pag, out _))
                     {
                         // A single value is added as typed, so " 3" keeps its space and "03" stays
                         // "03".

@@ -36,9 +36,8 @@ namespace VellaRex
                         string begin = prang[0];
 
                      
-                        // The pattern only requires some digit, so values like "1a" pass here and
-                        // then make int.Parse throw.
-                        if (!Regex.IsMatch(begin, @"\d"))
+                        // Values that are not whole numbers, like "1a", are skipped.
+                        if (!int.TryParse(begin, out _))
                         {
                             continue;
                         }
@@ -57,7 +56,7 @@ namespace VellaRex
                             string end = lstpra[1];
 
                           
-                            if (!Regex.IsMatch(end, @"\d"))
+                            if (!int.TryParse(end, out _))
                             {
                                 continue;
                             }
@@ -88,7 +87,7 @@ namespace VellaRex
                     }
                     else
                     {
-                        if (!Regex.IsMatch(s, @"\d"))
+                        if (!int.TryParse(s, out _))
                         {
                             continue;
                         }

@@ -23,7 +23,7 @@ namespace CreateLogFiles
         return;
       }
 
-			sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " [" + System.Diagnostics.Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
+			sLogFormat = " [" + System.Diagnostics.Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
 
 			string sYear= DateTime.Now.Year.ToString();
 			string sMonth = DateTime.Now.Month.ToString(); 
@@ -45,8 +45,10 @@ namespace CreateLogFiles
             }
 			try
 			{
+				// The time and the daily file are those of the write.
+				sLogFile = sLogDir + "\\" + DateTime.Now.ToString("yyyyMMdd") + ".log";
 				StreamWriter sw = new StreamWriter(sLogFile, true);
-				sw.WriteLine(sLogFormat + sErrMsg);
+				sw.WriteLine(DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + sLogFormat + sErrMsg);
 				sw.Flush();
 				sw.Close();
 			}

@@ -48,7 +48,7 @@ namespace zaldavan
                            Console.WriteLine("Signature Algorithm: {0}{1}",
                                x509.SignatureAlgorithm.FriendlyName, Environment.NewLine);
                                   Console.WriteLine("Private Key: {0}{1}",
-                               x509.PrivateKey.ToXmlString(false), Environment.NewLine);
+                               x509.PrivateKey?.ToXmlString(false), Environment.NewLine);
                                       Console.WriteLine("Public Key: {0}{1}",
                                x509.PublicKey.Key.ToXmlString(false), Environment.NewLine);
                     Console.WriteLine("Certificate Archived?: {0}{1}",

@@ -501,9 +501,9 @@ namespace zaldavan
                 {
                     Console.WriteLine("Error extracting objects: " + pageNumber.ToString() + " " + inPdfFile + " " + ex.Message);
                     // A page that fails extraction is skipped. In list mode the next listed page
-                    // replaces this increment at the top of the loop.
+                    // replaces this increment at the top of the loop, and the list alone ends it.
                     pageNumber++;
-                    if (pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
+                    if (PagesToExtract == "" && pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
                     {
                         break;
                     }
@@ -532,7 +532,8 @@ namespace zaldavan
                 // SaveExtractedImage.
                 int pageWidth = 200;
                 int pageHeight = 200;
-                if (visualObjects != null && visualObjects.Count > 0)
+                // The raw image list is set only as the fallback, and then its images are saved.
+                if (images == null && visualObjects != null && visualObjects.Count > 0)
                 {
                     int imcount = 0;
                     for (int i = 0; i < visualObjects.Count; i++)
@@ -634,7 +635,7 @@ namespace zaldavan
 
 
                 pageNumber++;
-                if (pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
+                if (PagesToExtract == "" && pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
                 {
                     break;
                 }

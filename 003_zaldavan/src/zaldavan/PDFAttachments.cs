@@ -44,7 +44,7 @@ namespace zaldavan
                 {
                     string ext = Path.GetExtension(pdfOpen.m_PdfFixedDoc.FileAttachments[i].FileName);
                   string attfile =outFile + "_" +
-                    string.Format("_file_attachment_{0:00000}" + ext, i);
+                    string.Format("_file_attachment_{0:00000}", i) + ext;
 
                     File.WriteAllBytes(attfile,
                         pdfOpen.m_PdfFixedDoc.FileAttachments[i].Payload);
@@ -75,7 +75,7 @@ namespace zaldavan
 
                             string ext = Path.GetExtension(oAnot.FileName);
                             string attfile = outFile + "_" +
-                            string.Format("_file_annotation_{0:00000}_{1:00000}" + ext, page, i);
+                            string.Format("_file_annotation_{0:00000}_{1:00000}", page, i) + ext;
 
                             File.WriteAllBytes(attfile,
                                 oAnot.Payload);

@@ -345,6 +345,9 @@ namespace zaldavan
                         catch(Exception exx)
                         {
                             Console.WriteLine("Invalid coordinates"+exx.Message);
+                            Program.WriteOutXml(1, outxml, "Invalid coordinates: " + exx.Message);
+                            xmlReader.Close();
+                            return true;
                         }
                             // A negative x or y is measured back from the right or top edge, for
                             // example x -50 on a 595-wide page gives 545; the page size is

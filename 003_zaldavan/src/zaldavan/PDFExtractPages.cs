@@ -40,9 +40,8 @@ namespace zaldavan
             totalPagesToextract = lo.m_PdfFile.PageCount;
          }
          int page = 0;
-         // With a page list, entries are consumed in order. Without one, pages are walked from
-         // index 0. In both modes the loop also stops once the last page of the document has been
-         // written, even if list entries remain.
+         // With a page list, entries are consumed in order until none remain. Without one, pages
+         // are walked from index 0 until the last page of the document has been written.
          for (int fileCount = 0; ; ++fileCount)
          {
             if (PagesToExtract != "")
@@ -150,7 +149,7 @@ namespace zaldavan
 
             // read for loop
             page += 1;
-            if (page >= lo.m_PdfFile.PageCount) break;
+            if (PagesToExtract == "" && page >= lo.m_PdfFile.PageCount) break;
          }
 
          return true;

@@ -106,9 +106,9 @@ namespace zaldavan
 
             // read for loop
             page += 1;
-            // In list mode this also ends the loop after the document's last page, even if list
-            // entries remain.
-            if (page >= lo.m_PdfFixedDoc.Pages.Count) break;
+            // In list mode the list alone ends the loop, so pages listed after the last one are
+            // still extracted.
+            if (PagesToExtract == "" && page >= lo.m_PdfFixedDoc.Pages.Count) break;
          }
 
          if (xml != "") File.Delete(xml);

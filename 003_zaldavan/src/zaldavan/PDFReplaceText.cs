@@ -26,7 +26,7 @@ namespace zaldavan
         }
         /// <summary>
         /// Covers the hide areas and each text run on the original pages with white rectangles, and
-        /// redraws the replaced text on new pages of a second document.
+        /// redraws the replaced text over them and on new pages of a second document.
         /// </summary>
         private static void ExtractTextAndHighlight(PDFFixedDocument document, List<Tuple<string, string>> replaces, List<Tuple<double, double, double, double>> hides)
         {
@@ -58,12 +58,6 @@ namespace zaldavan
                
                 PDFBrush black = new PDFBrush(new PDFRgbColor(0, 0, 0));
                 PDFBrush brush = new PDFBrush(new PDFRgbColor(255, 255, 255));
-
-                foreach (var hide in hides)
-                {
-                    // Every hide rectangle applies to every page in the same coordinates.
-                    document.Pages[iPage].Canvas.DrawRectangle(brush, hide.Item1, hide.Item2, hide.Item3, hide.Item4);
-                }
 
                 for (int runIndex = 0; runIndex < textRuns.Count; runIndex++)
                 {
@@ -110,12 +104,20 @@ namespace zaldavan
                     // The white rectangle spans corners 3 to 1 with small margins, 0.1 at the
                     // sides, 1 below and 2 above, to cover the old glyphs.
                     document.Pages[iPage].Canvas.DrawRectangle(brush, textRuns[runIndex].Corners[3].X - 0.1, textRuns[runIndex].Corners[3].Y - 1.0, textRuns[runIndex].Corners[1].X - textRuns[runIndex].Corners[3].X + 0.2, textRuns[runIndex].Corners[1].Y - textRuns[runIndex].Corners[3].Y + 3.0);
+                    document.Pages[iPage].Canvas.DrawString(text, options, layoutOptions);
                     doc2.Pages[iPage].Canvas.DrawString(text, options, layoutOptions);
+                }
+
+                foreach (var hide in hides)
+                {
+                    // Every hide rectangle applies to every page in the same coordinates, over the
+                    // redrawn text too.
+                    document.Pages[iPage].Canvas.DrawRectangle(brush, hide.Item1, hide.Item2, hide.Item3, hide.Item4);
                 }
                 iPage++;
             }
-                  // The new text document is written to a fixed path, separate from the output
-                  // file the caller saves.
+                  // The new text document is also written to a fixed path, separate from the
+                  // output file the caller saves.
                   System.IO.FileStream fs = System.IO.File.Create("C:\\TEMP\\TEST.PDF");
             doc2.Save(fs);
             fs.Flush();

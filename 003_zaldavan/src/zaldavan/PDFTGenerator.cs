@@ -482,12 +482,11 @@ namespace zaldavan
 
                 if (bPDFa)
                 {
-                    // File.OpenWrite does not truncate the file. If an existing file is longer
-                    // than the new PDF, the extra bytes stay at the end.
-                    FileStream fUnicode = File.OpenWrite(outputfilename);
-                    
                     FileStream finput = new FileStream(pdfaOption, FileMode.Open,
             FileAccess.Read, FileShare.Read);
+
+                    // File.Create truncates an existing file, so no old bytes stay at the end.
+                    FileStream fUnicode = File.Create(outputfilename);
 
                     try
                     {
@@ -583,10 +582,11 @@ namespace zaldavan
             catch (Exception ex)
             {
                 csLogfile.WriteLog("Exception saving" + ex.Message);
-                // Any failure while saving or encrypting removes the partial output. Nothing is
-                // reported to outxml here.
+                // Any failure while saving or encrypting removes the partial output and is
+                // reported to outxml.
                 if (File.Exists(outputfilename))
                     File.Delete(outputfilename);
+                Program.WriteOutXml(1, outxml, "Exception saving " + ex.Message, null, null);
             }
 
             csLogfile.WriteLog("*** End generating "+ outputfilename); 
@@ -817,6 +817,8 @@ namespace zaldavan
             {
                 Console.WriteLine("Exception in DrawHOCR" + ex.Message);
             }
+            if (reader != null)
+                reader.Close();
 
             if (populate_hocr(doc, pagePDF, pw_res, ph_res, ImageHeight, ImageWidth, OriginalImageHeight, OriginalImageWidth, rescaleHTo, rescaleWTo))
                 return true;

@@ -218,8 +218,7 @@ namespace zaldavan
 
                 //Add image to current template
                 PDFOpen p = new PDFOpen();
-                // A source file that fails to load is skipped without a message, and the job
-                // carries on with the next page entry.
+                // A source file that fails to load ends the job with its error in the report.
                 if(p.LoadPDFFile(pictopdf, "", ref error))
                 {
                     for (int i = 0; i < p.m_PdfFile.PageCount; i++)
@@ -342,6 +341,11 @@ namespace zaldavan
                         }
                         pagecounter++;
                     }
+                }
+                else
+                {
+                    Program.WriteOutXml(1, outxml, string.Format("Error loading {0} {1}", pictopdf, error), null, null);
+                    return;
                 }
             }
             //save the pdfa or pdf

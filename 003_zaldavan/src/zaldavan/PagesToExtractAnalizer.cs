@@ -28,8 +28,8 @@ namespace zaldavan
                             l2.RemoveAt(1);
 
                         string fromMatched = l[0];
-                        // Entries without any digit are skipped.
-                        if (!Regex.IsMatch(fromMatched, @"\d"))
+                        // Entries that are not whole numbers are skipped.
+                        if (!int.TryParse(fromMatched, out _))
                         {
                             continue; //il testo non contiene alcun digit
                         }
@@ -43,7 +43,7 @@ namespace zaldavan
                             if (l2.Count > 1)
                             {
                                 string toMatched = l2[1];
-                                if (!Regex.IsMatch(toMatched, @"\d"))
+                                if (!int.TryParse(toMatched, out _))
                                 {
                                     continue; //il testo non contiene alcun digit
                                 }
@@ -80,7 +80,7 @@ namespace zaldavan
                     }
                     else
                     {
-                        if (Regex.IsMatch(s1, @"\d") && int.Parse(s1) <= numPdfPages)
+                        if (int.TryParse(s1, out _) && int.Parse(s1) <= numPdfPages)
                         {
                             // A single page is stored as the text it was typed as. Duplicates
                             // across entries are kept.

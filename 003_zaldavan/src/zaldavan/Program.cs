@@ -893,8 +893,8 @@ namespace zaldavan
                     foreach (XmlNode imageNode in hides)
                     {
 
-                        hideList.Add(new Tuple<double, double, double, double>(Convert.ToDouble(imageNode.Attributes["x"].Value), Convert.ToDouble(imageNode.Attributes["y"].Value),
-                                                                                 Convert.ToDouble(imageNode.Attributes["sx"].Value), Convert.ToDouble(imageNode.Attributes["sy"].Value)));
+                        hideList.Add(new Tuple<double, double, double, double>(Convert.ToDouble(imageNode.Attributes["x"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(imageNode.Attributes["y"].Value, CultureInfo.InvariantCulture),
+                                                                                 Convert.ToDouble(imageNode.Attributes["sx"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(imageNode.Attributes["sy"].Value, CultureInfo.InvariantCulture)));
                     }
                 }
                 PDFReplaceText.ReplaceText(in_file, out_file, replaceList, hideList);

@@ -87,9 +87,9 @@ namespace zaldavan
                 double y1 = clippingPath.Points.Min(p => p.Y);
                 double y2 = clippingPath.Points.Max(p => p.Y);
 
-                // For a rectangle spanning X 0..100, a run with Corners[3].X = 10 and Corners[2].X
-                // = 50 passes the horizontal test.
-                if (run.Corners[3].X >= x1 && run.Corners[2].X <= x2 && run.Corners[3].Y >= y1 && run.Corners[0].Y <= y2)
+                // For a rectangle spanning X 0..100, a run with Corners[3].X = 90 and Corners[2].X
+                // = 150 overlaps it and passes the horizontal test.
+                if (run.Corners[3].X <= x2 && run.Corners[2].X >= x1 && run.Corners[3].Y <= y2 && run.Corners[0].Y >= y1)
                 {
                     return false;
                 }

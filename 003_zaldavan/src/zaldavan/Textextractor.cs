@@ -307,13 +307,11 @@ namespace zaldavan
                             {
 
 
-                                if (inds > 0)
+                                // When the previous run has no corners, only the duplicate
+                                // check is skipped.
+                                if (inds > 0 && pdfTextRunCollection[inds - 1].Corners != null)
                                 {
                                     PDFTextRun runbfore = pdfTextRunCollection[inds - 1];
-                                    // When the previous run has no corners, the current run is
-                                    // skipped entirely, not only the duplicate check.
-                                    if (runbfore.Corners == null)
-                                        continue;
 
                                     double offsetxframe = runbfore.Corners[0].Y - runbfore.Corners[3].Y;
                                     double offsetyframe = runbfore.Corners[1].X - runbfore.Corners[3].X;
@@ -573,6 +571,9 @@ namespace zaldavan
                                                         {
                                                             //is really close
                                                             breakmult = false;
+                                                            // The space is consumed with the word, so u
+                                                            // advances past it as for a written glyph.
+                                                            u++;
                                                         }
                                                     }
                                                     if (breakmult)

@@ -41,9 +41,8 @@ namespace velbenia
                     System.Console.WriteLine("Signature Algorithm: {0}{1}", fcert.SignatureAlgorithm.FriendlyName, Environment.NewLine);
                     // Accessing PrivateKey throws a CryptographicException for certificates
                     // without an accessible key, and that exception is caught below. It is null
-                    // when the certificate has no private key at all, and the
-                    // NullReferenceException that follows is not caught.
-                    System.Console.WriteLine("Private Key: {0}{1}", fcert.PrivateKey.ToXmlString(false), Environment.NewLine);
+                    // when the certificate has no private key at all, and an empty value is shown.
+                    System.Console.WriteLine("Private Key: {0}{1}", fcert.PrivateKey?.ToXmlString(false), Environment.NewLine);
                     System.Console.WriteLine("Public Key: {0}{1}", fcert.PublicKey.Key.ToXmlString(false), Environment.NewLine);
                     System.Console.WriteLine("Certificate Archived?: {0}{1}", fcert.Archived, Environment.NewLine);
                     System.Console.WriteLine("Length of Raw Data: {0}{1}", fcert.RawData.Length, Environment.NewLine);

@@ -33,9 +33,8 @@ namespace velbenia
                   int PageBgn = 1;
 
                   string strPageBgn = extrem[0];
-                  // The check only requires one digit somewhere, so int.Parse can still throw on
-                  // mixed text such as "2a".
-                  if (!Regex.IsMatch(strPageBgn, @"\d"))
+                  // Mixed text such as "2a" is not a whole number and is skipped.
+                  if (!int.TryParse(strPageBgn, out _))
                   {
                      continue;
                   }
@@ -53,7 +52,7 @@ namespace velbenia
                   if (listOfExtrem.Count > 1)
                   {
                      string strPageEnd = listOfExtrem[1];
-                     if (!Regex.IsMatch(strPageEnd, @"\d"))
+                     if (!int.TryParse(strPageEnd, out _))
                      {
                         continue;
                      }
@@ -80,7 +79,7 @@ namespace velbenia
                   }
 
                }
-               else if (Regex.IsMatch(n, @"\d") && int.Parse(n) <= numPdfPages)
+               else if (int.TryParse(n, out _) && int.Parse(n) <= numPdfPages)
                {
                   pageNums.Add(n);
                }

@@ -26,9 +26,8 @@ namespace VellaRex
                         if(FromtoList[1]=="")
                             FromtoList.RemoveAt(1);
                         string fromTo0 = Fromto[0];
-                        // Only checks that some digit is present, so int.Parse may still throw on
-                        // input such as "a1".
-                        if (!Regex.IsMatch(fromTo0, @"\d")) continue;
+                        // Input that is not a whole number, such as "a1", is skipped.
+                        if (!int.TryParse(fromTo0, out _)) continue;
                         int fromNumber = int.Parse(fromTo0);
                         // A range starting beyond the last page adds nothing.
                         if (fromNumber > numPdfPages) continue;
@@ -36,7 +35,7 @@ namespace VellaRex
                         if (FromtoList.Count > 1)
                         {
                             string fromTo1 = FromtoList[1];
-                            if (!Regex.IsMatch(fromTo1, @"\d")) continue;
+                            if (!int.TryParse(fromTo1, out _)) continue;
                             toNumber = int.Parse(fromTo1);
                             // Ranges past the end are capped: "5-99" on an 8-page file gives 5..8.
                             if (toNumber > numPdfPages) toNumber = numPdfPages;
@@ -56,7 +55,7 @@ namespace VellaRex
                             break;
                         }
                     }
-                    else if (Regex.IsMatch(pts, @"\d"))
+                    else if (int.TryParse(pts, out _))
                     {
                         if (int.Parse(pts) <= numPdfPages)
                             PagesToExtractColl.Add(pts);
