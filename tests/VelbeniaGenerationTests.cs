@@ -114,11 +114,11 @@ namespace Program.Tests
         [Fact]
         public void ExtractsTheWordsAsHocrAndTheImagesOfEachPage()
         {
-            Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.ThreePages(dir), File("text"), Key, "", "2", "72", "72", File("text.xml"));
+            Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.ThreePages(dir), File("text"), Key, "", "3,2", "72", "72", File("text.xml"));
             Run.ExeIn(dir, Exe, "EXTRACT_TEXT", TestPdfs.Raw(dir, "sideways.pdf", "BT /F1 12 Tf 0 1 -1 0 300 100 Tm (Sideways) Tj ET"), File("side"), Key, "", "", "72", "72", File("side.xml"));
             Run.ExeIn(dir, Exe, "EXTRACT_IMAGES", TestPdfs.Scanned(dir, true, System.Drawing.Color.Black), File("img"), Key, "", "1", File("img.xml"), "", "1");
 
-            string text = System.IO.File.ReadAllText(File("text_00000_00001_00001.html"));
+            string text = System.IO.File.ReadAllText(File("text_00001_00001_00002.html"));
             Assert.Contains("title=\"bbox 73 83 ", text);
             Assert.Contains(">ACME;</span>", text);
             Assert.Contains(">Sideways</span>", System.IO.File.ReadAllText(File("side_00000_00000_00001.html")));
@@ -130,12 +130,22 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void AMissingImageOrOutputNodeWritesNoPdfAndAWrongCertificatePasswordFails()
+        public void AMissingImageOutputNodeOrProfileWritesNoPdfAndAWrongCertificatePasswordFails()
         {
             Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf"))), "", Page(File("missing.png")));
             Generate("GENERATEPDFT", new XElement("document"), "", Page(TestScans.Scan(dir, "page.png")));
 
             Assert.Empty(Directory.GetFiles(dir, "*.pdf"));
+
+            // PDF/A needs rgb.icc in installationdir.
+            System.IO.File.Copy("/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf", File("Verdana.ttf"));
+            Generate("GENERATEPDFT", new XElement("document", new XElement("outputfilename", File("out.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")), "",
+                Page(TestScans.Scan(dir, "page.png")));
+            Assert.Equal("1", (string)XElement.Load(File("result.xml")).Attribute("outcode"));
+            Generate("JOINPDFT", new XElement("document", new XElement("outputfilename", File("joined.pdf")), new XElement("installationdir", dir), new XElement("pdfa", "true")), "",
+                Page(TestPdfs.OnePage(dir)));
+            Assert.Contains("rgb.icc", (string)XElement.Load(File("result.xml")).Element("errortext"));
+            Assert.Equal(new[] { "one.pdf" }, Directory.GetFiles(dir, "*.pdf").Select(Path.GetFileName));
             Assert.Equal("1", (string)Sign(TestScans.Certificate(dir, "pfx"), "wrong").Attribute("outcode"));
         }
     }

@@ -82,6 +82,10 @@ namespace Program.Tests
 
             Assert.Equal("0", Outcode(File("result.xml")));
             Assert.Equal(new[] { "page_00000_00001_00002_1.pdf", "page_00001_00002_00002_0.pdf" }, Directory.GetFiles(dir, "page_*").Select(Path.GetFileName).OrderBy(f => f));
+
+            // Listed pages come in their order, and what is no page number is skipped.
+            Velbenia("EXTRACT_PAGES", TestPdfs.ThreePages(dir), File("listed"), Key, "", "3,1a,2", "0", "0", File("listed.xml"));
+            Assert.Equal(new[] { "listed_00000_00002_00002_0.pdf", "listed_00001_00001_00002_1.pdf" }, Directory.GetFiles(dir, "listed_*").Select(Path.GetFileName).OrderBy(f => f));
         }
 
         [Fact]

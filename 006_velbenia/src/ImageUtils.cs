@@ -84,6 +84,8 @@ public class ImageUtils
         using (MemoryStream memory = new MemoryStream())
         {
             myBitmap.Save(memory, System.Drawing.Imaging.ImageFormat.Tiff);
+            // Rewound so the frame decodes from the start of the TIFF just written.
+            memory.Position = 0;
             TiffBitmapEncoder t = new TiffBitmapEncoder();
             t.Compression = System.Windows.Media.Imaging.TiffCompressOption.Ccitt4;
             // BitmapFrame.Create reads from the stream, so the frame has to be added and saved

@@ -180,10 +180,11 @@ namespace zaldavan
             XmlNode pdfa = doc.SelectSingleNode("//velbenia/document/pdfa");
             if (pdfa != null)
             {
-                // Only the exact text "true" turns on PDF/A. If the node is absent, the static
-                // value from the last run is kept.
+                // Only the exact text "true" turns on PDF/A. If the node is absent, it is off.
                 bPDFa = pdfa.InnerText == "true";
             }
+            else
+                bPDFa = false;
             // An unknown or missing version falls back to PDFA1b.
             PDFAFormat oPDFAFormat = PDFAFormat.PDFA1b;
             XmlNode pdfaVersion = doc.SelectSingleNode("//velbenia/document/PDFaVersion");

@@ -212,6 +212,7 @@ namespace velbenia
                         Program.WriteOutXml(1, outxml, string.Format("certificate file doesnt exist {0}", cert_file), null);
 
                         m_doc.Dispose();
+                        if (tempFile != "") File.Delete(tempFile);
                         return true;
                     }
                 }
@@ -243,6 +244,7 @@ namespace velbenia
                     {
                         Program.WriteOutXml(1, outxml, "Invalid page position: " + sign_Page, null);
                         m_doc.Dispose();
+                        if (tempFile != "") File.Delete(tempFile);
                         return true;
                     }
                 }
@@ -256,6 +258,7 @@ namespace velbenia
                     {
                         Program.WriteOutXml(1, outxml, "Invalid page position: " + sign_Page, null);
                         m_doc.Dispose();
+                        if (tempFile != "") File.Delete(tempFile);
                         return true;
                         
                     }
@@ -290,6 +293,7 @@ namespace velbenia
         
             }
              m_doc.Dispose();
+             if (tempFile != "") File.Delete(tempFile);
              return true;   
         }
     }

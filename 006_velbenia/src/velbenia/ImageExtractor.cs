@@ -349,7 +349,7 @@ namespace velbenia
 				   
 					Console.WriteLine("Error extracting objects: " + npage + " " + infile + " " + e.Message);
 					npage++;
-					if (npage >= pdfOpen.m_doc.Pages.Count)
+					if (PagesToExtract == "" && npage >= pdfOpen.m_doc.Pages.Count)
 					{
 						break;
 					}
@@ -380,7 +380,9 @@ namespace velbenia
 				int hResolution = 200; // default
 				int vResolution = 200;
 
-				if (pageObjects != null && pageObjects.Count > 0)
+				// The bitmaps of ExtractImages are fetched only when no image object was found, and
+				// then they are saved.
+				if (images == null && pageObjects != null && pageObjects.Count > 0)
 				{
 					// search images
 					for (int nobject = 0; nobject < pageObjects.Count; nobject++)
@@ -468,7 +470,7 @@ namespace velbenia
 					htmlfile.Close();
 				}
 				npage++;
-				if (npage >= pdfOpen.m_doc.Pages.Count)
+				if (PagesToExtract == "" && npage >= pdfOpen.m_doc.Pages.Count)
 				{
 					break;
 				}

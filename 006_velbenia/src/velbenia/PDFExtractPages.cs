@@ -125,8 +125,8 @@ namespace velbenia
 
                 i = i + 1;
                 // With no selection this walks every page; with a selection the index is reset
-                // from the list on the next pass.
-                if (i >= doc.Pages.Count) break;
+                // from the list on the next pass, and the list alone ends the loop.
+                if (PagesToExtract == "" && i >= doc.Pages.Count) break;
                 pageIterator++;
             }
 

@@ -123,7 +123,7 @@ namespace velbenia
             }
 
             i = i + 1;
-            if (i >= doc.Pages.Count) break;
+            if (PagesToExtract == "" && i >= doc.Pages.Count) break;
             pageIterator++;
          }
          doc.Dispose();

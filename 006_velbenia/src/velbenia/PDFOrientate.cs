@@ -53,6 +53,7 @@ namespace velbenia
                 if (doc == null)
                 {
                     Console.WriteLine("Error opening file: " + infile + ex.Message);
+                    if (tempFn != "") File.Delete(tempFn);
                     return;
                 }
             }
@@ -145,6 +146,7 @@ namespace velbenia
                 doc.Save(outfile);
             }
             doc.Dispose();
+            if (tempFn != "") File.Delete(tempFn);
         }
 
     }

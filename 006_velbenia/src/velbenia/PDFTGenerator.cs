@@ -97,6 +97,8 @@ namespace velbenia {
 			XmlNode pdfanode = xmldoc.SelectSingleNode("//velbenia/document/pdfa");
 			if(pdfanode != null)
 				bPDFa = (pdfanode.InnerText == "true");
+			else
+				bPDFa = false;
 
 			if (PDFFonts.Equals("Latin font - WinAnsiEncoding") || PDFFonts.Equals("Unicode"))
 			{
@@ -225,7 +227,7 @@ namespace velbenia {
 				if (bPDFa)
 				{
 					// The ICC profile rgb.icc must sit in the installation directory; if it cannot
-					// be opened, the catch below reports it and nothing is saved.
+					// be opened, the catch below reports it to outxml and nothing is saved.
 					FileStream fs = new FileStream(instdir + "\\rgb.icc", FileMode.Open, FileAccess.Read); 
 					byte[] p_abytProfile = new byte[(int)fs.Length]; 
 					fs.Read(p_abytProfile, 0, p_abytProfile.Length); 
@@ -268,6 +270,10 @@ namespace velbenia {
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception saving" + e.Message);
+				// An output left unwritten or unencrypted is removed, and the failure reported.
+				if (File.Exists(outfilename))
+					File.Delete(outfilename);
+				Program.WriteOutXml(1, outxml, "Exception saving " + e.Message);
 			}
 			document.Dispose();
 		}

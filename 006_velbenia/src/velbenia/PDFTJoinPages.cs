@@ -214,6 +214,10 @@ namespace velbenia {
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception saving pdf" + e.Message);
+				// An output left unwritten or unencrypted is removed, and the failure reported.
+				if (File.Exists(outfilename))
+					File.Delete(outfilename);
+				Program.WriteOutXml(1, outxml, "Exception saving pdf " + e.Message);
 			}
 			document.Dispose();
 		}
