@@ -46,8 +46,13 @@ namespace Program.Tests
 
         XElement Upload(string existAction, params XElement[] files)
         {
+            return Upload(existAction, "D:inv:invoice", files);
+        }
+
+        XElement Upload(string existAction, string documentType, params XElement[] files)
+        {
             return Job("UPLOAD_BATCH", "secret", "docs", new XElement("ExistAction", existAction), new XElement("DirType", "cmis:folder"),
-                new XElement("DocumentType", "D:inv:invoice"), new XElement("VersioningState", "Major"), files);
+                new XElement("DocumentType", documentType), new XElement("VersioningState", "Major"), files);
         }
 
         XElement File(string content, string dest, params XElement[] links)
@@ -134,6 +139,19 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AFailedCheckInGivesTheWorkingCopyUp()
+        {
+            Upload("Create New Version", File("first", "/In/doc.txt"));
+
+            XElement failed = Upload("Create New Version", "cmis:document", File("second", "/In/doc.txt")).Descendants("upload").Single();
+            XElement next = Upload("Create New Version", File("third", "/In/doc.txt")).Descendants("upload").Single();
+
+            Assert.Equal("error", (string)failed.Attribute("result"));
+            Assert.Equal("ok", (string)next.Attribute("result"));
+            Assert.Equal("third", System.IO.File.ReadAllText(Path.Combine(repository, "In", "doc.txt")));
+        }
+
+        [Fact]
         public void UnknownPropertyIsRefused()
         {
             XElement upload = Upload("ignore", File("x", "/In/a.txt",
@@ -147,11 +165,11 @@ namespace Program.Tests
         public void AMissingFileIsReportedAndTheBatchGoesOn()
         {
             XElement[] uploads = Upload("ignore", new XElement("uploadfile", new XAttribute("src", Path.Combine(dir, "missing.txt")), new XAttribute("dest", "/In/a.txt")),
-                File("second", "/In/b.txt")).Descendants("upload").ToArray();
+                new XElement("uploadfile", new XAttribute("dest", "/In/c.txt")), File("second", "/b.txt")).Descendants("upload").ToArray();
 
-            Assert.Equal(new[] { "error", "ok" }, uploads.Select(u => (string)u.Attribute("result")));
-            Assert.Equal("File not found", (string)uploads[0].Attribute("desc"));
-            Assert.Equal("second", System.IO.File.ReadAllText(Path.Combine(repository, "In", "b.txt")));
+            Assert.Equal(new[] { "error", "error", "ok" }, uploads.Select(u => (string)u.Attribute("result")));
+            Assert.Equal(new[] { "File not found", "File not found" }, uploads.Take(2).Select(u => (string)u.Attribute("desc")));
+            Assert.Equal("second", System.IO.File.ReadAllText(Path.Combine(repository, "b.txt")));
         }
 
         [Theory]

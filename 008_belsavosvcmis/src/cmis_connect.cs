@@ -673,11 +673,10 @@ namespace belsavo_svcmis
                                                             localpath = srcatr.Value;
                                                         }
 
-                                                        // A file that doesn't exist is counted as 0 bytes here;
-                                                        // UploadDocument reports it as not found and the batch
-                                                        // goes on.
-                                                        FileInfo finfo = new FileInfo(localpath);
-                                                        long fsize = finfo.Exists ? finfo.Length : 0;
+                                                        // A missing src or a file that doesn't exist is counted
+                                                        // as 0 bytes here; UploadDocument reports it as not found
+                                                        // and the batch goes on.
+                                                        long fsize = File.Exists(localpath) ? new FileInfo(localpath).Length : 0;
 
                                                         Console.WriteLine("-->Uploading {0}/{1} {2} Bytes", ++n_uploads, uploads.Count, fsize);
 
@@ -864,13 +863,13 @@ namespace belsavo_svcmis
             string destdocument = "";
 
             // Splits "dest" at its last slash into folder and document name. For example,
-            // "/a/b/doc.pdf" gives "/a/b" and "doc.pdf". A dest without a slash puts the document
-            // in the root. A dest with its only slash at the start, such as "/doc.pdf", gives an
-            // empty folder path.
+            // "/a/b/doc.pdf" gives "/a/b" and "doc.pdf". A dest without a slash, or with its only
+            // slash at the start, such as "/doc.pdf", puts the document in the root.
             if (destfolder.LastIndexOf('/') >= 0)
             {
                 destfolder2 = destfolder.Substring(0, destfolder.LastIndexOf('/'));
                 destdocument = destfolder.Substring(destfolder.LastIndexOf('/') + 1, destfolder.Length - destfolder.LastIndexOf('/') - 1);
+                if (destfolder2 == "") destfolder2 = "/";
             }
             else
             {
@@ -1062,7 +1061,18 @@ namespace belsavo_svcmis
                             //Checkin Working Version
                             bool vers = (sVersioningState == "Major");
 
-                            var newDocId2 = workingCopyDoc.CheckIn(vers, prop, contentStream, "");
+                            IObjectId newDocId2;
+                            try
+                            {
+                                newDocId2 = workingCopyDoc.CheckIn(vers, prop, contentStream, "");
+                            }
+                            catch (Exception)
+                            {
+                                // A failed check-in gives the working copy up, so the document
+                                // is not left checked out.
+                                workingCopyDoc.CancelCheckOut();
+                                throw;
+                            }
 
                             document = (IDocument)session.GetObject(newDocId2);
                             Console.WriteLine("        checking in version : " + document.VersionLabel + "...");
@@ -1302,10 +1312,10 @@ namespace belsavo_svcmis
                 }
                 catch (Exception ex)
                 {
-                    // Only IO failures, such as a missing source file, are turned into an error
-                    // entry. Any other exception here is swallowed with no result written, the
-                    // upload element is left open, and the method returns 1.
-                    if ((ex is FileNotFoundException) || (ex is IOException))
+                    // Only IO failures, such as a missing source file or an empty src, are turned
+                    // into an error entry. Any other exception here is swallowed with no result
+                    // written, the upload element is left open, and the method returns 1.
+                    if ((ex is FileNotFoundException) || (ex is IOException) || (ex is ArgumentException))
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         descerror = "File not found";

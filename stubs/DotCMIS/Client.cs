@@ -64,6 +64,7 @@ namespace DotCMIS.Client
         string VersionLabel { get; }
         IObjectId CheckOut();
         IObjectId CheckIn(bool major, IDictionary<string, object> properties, IContentStream contentStream, string checkinComment);
+        void CancelCheckOut();
     }
 }
 

@@ -222,6 +222,14 @@ namespace DotCMIS.Client.Impl
             return new ObjectId(ObjectPath);
         }
 
+        public void CancelCheckOut()
+        {
+            if (!workingCopy || CheckedOutBy == null)
+                throw new CmisConstraintException("Not a working copy: " + Id);
+            Sidecar.SetAttributeValue("checkedOutBy", null);
+            Save();
+        }
+
         public override void Delete(bool allVersions)
         {
             XElement[] versions = Sidecar.Elements("version").ToArray();
