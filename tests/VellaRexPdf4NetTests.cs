@@ -60,12 +60,13 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void RendersInBlackAndWhiteTheListedPageFromTheEndResized()
+        public void RendersInBlackAndWhiteTheListedPagesFromTheEndResized()
         {
-            Assert.Equal("0", (string)Render("PNG", "BW", pdf, "-2", "", "200", "100").Attribute("outcode"));
+            // The last page, then page 2; only page 2 is wider than 200 mm.
+            Assert.Equal("0", (string)Render("PNG", "BW", pdf, "-1,2", "", "200", "100").Attribute("outcode"));
 
-            Assert.Equal(new[] { "out_00000_00001_00001.png" }, Directory.GetFiles(dir, "out_*").Select(Path.GetFileName));
-            Assert.Equal(new Size(393, 508), RenderFiles.ImageSize(dir, "out_00000_00001_00001.png"));
+            Assert.Equal(new[] { "out_00000_00002_00002.png", "out_00001_00001_00002.png" }, Directory.GetFiles(dir, "out_*").Select(Path.GetFileName).OrderBy(n => n));
+            Assert.Equal(new Size(393, 508), RenderFiles.ImageSize(dir, "out_00001_00001_00002.png"));
         }
 
         [Fact]

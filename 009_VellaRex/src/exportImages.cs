@@ -506,6 +506,8 @@ public class ImageUtils
 
             //make stream
             myBitmap.Save(ms, System.Drawing.Imaging.ImageFormat.Tiff);
+            // Rewound so the frame decodes from the start of the TIFF just written.
+            ms.Position = 0;
 
             //convert to tiff ccit4
             TiffBitmapEncoder tiffBitmapEncoder = new TiffBitmapEncoder();
@@ -515,7 +517,7 @@ public class ImageUtils
 
             // save file to disc.
             FileStream foutms = new FileStream(strSaveFile,
-                                                       FileMode.CreateNew);
+                                                       FileMode.Create);
             tiffBitmapEncoder.Save(foutms);
             foutms.Close();
         }
@@ -756,9 +758,10 @@ public class PDFOpen
                         }
                         else
                         {
-                            m_PdfFixedDoc = new PDFFixedDocument(tempFile, password, pdfFeatures);
+                            m_PdfFixedDoc = new PDFFixedDocument(tempFile, codes[jj], pdfFeatures);
                             
                         }
+                        return true;
                     }
                     catch (Exception e11)
                     {
@@ -852,8 +855,9 @@ public class PDFOpen
                     }
                     else
                     {
-                        m_PdfFile = new O2S.Components.PDF4NET.Core.PDFFile(instream, password);
+                        m_PdfFile = new O2S.Components.PDF4NET.Core.PDFFile(instream, codes[jj]);
                     }
+                    return true;
                 }
                 catch (Exception e11)
                 {
@@ -970,8 +974,9 @@ public class PDFOpenRender
                     }
                     else
                     {
-                        m_PdfFile = O2S.Components.PDFRender4NET.PDFFile.Open(tempFile, System.Text.Encoding.ASCII.GetBytes(password));
+                        m_PdfFile = O2S.Components.PDFRender4NET.PDFFile.Open(tempFile, System.Text.Encoding.ASCII.GetBytes(codes[jj]));
                     }
+                    return true;
                 }
                 catch (Exception e11)
                 {

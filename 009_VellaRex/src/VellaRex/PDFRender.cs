@@ -146,8 +146,10 @@ namespace VellaRex
                     // (int)(200 / 25.4 * 300) = 2362 px; the height keeps the aspect ratio.
                     int newwidth  = (int)(resizeimagesbiggerthan_newwidth / 25.4 * resolution);
 	   			   int newheight = bitmap.Height * newwidth / bitmap.Width;
-					// The bitmap this replaces is not disposed here.
-					bitmap = ResizeBitmap(bitmap, newwidth, newheight);
+					// The bitmap this replaces is disposed once the resized copy is made.
+					Bitmap resized = ResizeBitmap(bitmap, newwidth, newheight);
+					bitmap.Dispose();
+					bitmap = resized;
 					// A new Bitmap has default DPI, so the render resolution is set again.
 					bitmap.SetResolution(resolution, resolution);	
 				}
@@ -159,8 +161,9 @@ namespace VellaRex
                    System.Drawing.Imaging.EncoderParameters encoderParameters = null;
                    System.Drawing.Imaging.ImageCodecInfo imageCodecInfo = null;
                    encoderParameters = new System.Drawing.Imaging.EncoderParameters(1);
-                   // CCITT Group 4 is a bilevel compression, so it suits BW renders.
-                   encoderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionCCITT4);
+                   // CCITT Group 4 is a bilevel compression, so it suits BW renders; other pages,
+                   // colour or resized (32-bit), are written with LZW.
+                   encoderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)(bitmap.PixelFormat == PixelFormat.Format1bppIndexed ? EncoderValue.CompressionCCITT4 : EncoderValue.CompressionLZW));
                    imageCodecInfo = PDFRender.GetEncoderInfo("image/tiff");
                    bitmap.Save(sFileout, imageCodecInfo, encoderParameters);
                }else

@@ -339,9 +339,9 @@ namespace VellaRex
                     }
 
                     pagtorender++;
-                    // Also stops a list-driven run once a page is the last one in the document,
-                    // even if listed pages remain.
-                    if (pagtorender >= ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages.Count) break;
+                    // A list-driven run is ended by its list alone, so pages listed after the last
+                    // one are still rendered.
+                    if (pages == "" && pagtorender >= ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages.Count) break;
                     countSave++;
                 }
 
