@@ -106,22 +106,23 @@ namespace Program.Tests
         }
 
         [Theory]
-        [InlineData("LZW", Compression.LZW)]
-        [InlineData("JPEG", Compression.LZW)]
-        [InlineData("RLE", Compression.CCITTRLE)]
-        [InlineData("NONE", Compression.NONE)]
-        public void BilevelPagesKeepTheirPixels(string colorcomp, Compression expected)
+        [InlineData("LZW", false, Compression.LZW)]
+        [InlineData("JPEG", false, Compression.LZW)]
+        [InlineData("RLE", false, Compression.CCITTRLE)]
+        [InlineData("RLE", true, Compression.LZW)]
+        [InlineData("NONE", false, Compression.NONE)]
+        public void BilevelAndColourPagesKeepTheirPixels(string colorcomp, bool colour, Compression expected)
         {
-            string bw = Bilevel();
+            string page = colour ? TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 120).ToArray()) : Bilevel();
             string output = Path.Combine(dir, "out.tif");
 
-            Assert.Equal("0", (string)Generate(colorcomp, output, bw).Attribute("outcode"));
+            Assert.Equal("0", (string)Generate(colorcomp, output, page).Attribute("outcode"));
 
-            using (Tiff input = Tiff.Open(bw, "r"))
+            using (Tiff input = Tiff.Open(page, "r"))
             using (Tiff tiff = Tiff.Open(output, "r"))
             {
                 Assert.Equal(expected, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
-                for (int r = 0; r < 16; r++)
+                for (int r = 0; r < input.GetField(TiffTag.IMAGELENGTH)[0].ToInt(); r++)
                     Assert.Equal(Row(input, r), Row(tiff, r));
             }
         }
@@ -143,8 +144,9 @@ namespace Program.Tests
             Generate("LZW", merged, TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 120).ToArray()), Bilevel());
             string output = Path.Combine(dir, "fixed.tif");
 
-            Run.Main(typeof(EvreLin.Program), "FIX_TIFF", merged, Path.Combine(dir, "result.xml"), Key, output);
+            Run.Main(typeof(EvreLin.Program), "FIX_TIFF", merged, Path.Combine(dir, "fixed.xml"), Key, output);
 
+            Assert.Equal("0", (string)XElement.Load(Path.Combine(dir, "fixed.xml")).Attribute("outcode"));
             using (Tiff input = Tiff.Open(merged, "r"))
             using (Tiff tiff = Tiff.Open(output, "r"))
             {
@@ -211,6 +213,8 @@ namespace Program.Tests
             Assert.False(result.Success);
             Assert.Equal(0, result.RecoveredPages);
             Assert.False(File.Exists(Path.Combine(dir, "fixed.tif")));
+            Run.Main(typeof(EvreLin.Program), "FIX_TIFF", Path.Combine(dir, "missing.tif"), Path.Combine(dir, "result.xml"), Key, Path.Combine(dir, "fixed.tif"));
+            Assert.Equal("1", (string)XElement.Load(Path.Combine(dir, "result.xml")).Attribute("outcode"));
         }
 
         [Fact]

@@ -50,10 +50,12 @@ namespace CreateLogFiles
             try
             {
 
-                StreamWriter sw = new StreamWriter(sLogFile, true);
-                sw.WriteLine(sLogFormat + sErrMsg);
-                sw.Flush();
-                sw.Close();
+                // The writer is closed even when writing fails.
+                using (StreamWriter sw = new StreamWriter(sLogFile, true))
+                {
+                    sw.WriteLine(sLogFormat + sErrMsg);
+                    sw.Flush();
+                }
             }
             catch
             {

@@ -97,8 +97,8 @@ namespace EvreLin
                                         tiffOut.SetField(TiffTag.PLANARCONFIG, planar);
                                         tiffOut.SetField(TiffTag.PHOTOMETRIC, photometric);
 
-                                        //Compresión
-                                        if (bitsPerPixel == 1 && ColorComp == "JPEG")
+                                        //Compresión (JPEG no admite páginas de 1 bit ni RLE las de más bits: LZW)
+                                        if ((bitsPerPixel == 1 && ColorComp == "JPEG") || (bitsPerPixel != 1 && ColorComp == "RLE"))
                                         {
                                             tiffOut.SetField(TiffTag.COMPRESSION, Compression.LZW);
                                         }
@@ -366,11 +366,14 @@ namespace EvreLin
                 WorkingDirectory = installationDir
             }))
             {
+                // Las dos salidas se vacían mientras el conversor trabaja, para que no se quede
+                // esperando con la tubería llena
+                proc.StandardOutput.ReadToEndAsync();
+                string err = proc.StandardError.ReadToEnd();
                 proc.WaitForExit();
 
                 if (proc.ExitCode != 0)
                 {
-                    string err = proc.StandardError.ReadToEnd();
                     throw new Exception("Error ejecutando magick.exe:\n" + err);
                 }
 

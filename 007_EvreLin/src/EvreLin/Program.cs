@@ -197,10 +197,12 @@ namespace EvreLin
                 if (success)
                 {
                     Console.WriteLine($"¡OK! {recoveredPages} página(s) recuperadas. Reporte:\n{details}");
+                    WriteOutXml(0, outputxml, "", null);
                 }
                 else
                 {
                     Console.WriteLine($"Error: {message}\n{details}");
+                    WriteOutXml(1, outputxml, message, null);
                 }
             }
 
