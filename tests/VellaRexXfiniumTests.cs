@@ -26,7 +26,8 @@ namespace Program.Tests
             Directory.Delete(dir, true);
         }
 
-        // A PDF with a title and one page of each size (points); encrypted when a password is given.
+        // A PDF with a title, one page of each size (points) and an unsigned signature field on the first; encrypted when a
+        // password is given.
         string Pdf(string password, params double[] sizes)
         {
             string path = Path.Combine(dir, password == null ? "in.pdf" : "locked.pdf");
@@ -38,6 +39,12 @@ namespace Program.Tests
                 page.Width = XUnit.FromPoint(sizes[i]);
                 page.Height = XUnit.FromPoint(sizes[i + 1]);
             }
+            var field = new PdfDictionary(document);
+            field.Elements["/Subtype"] = new PdfName("/Widget");
+            field.Elements["/FT"] = new PdfName("/Sig");
+            field.Elements["/T"] = new PdfString("Approval");
+            document.Internals.AddObject(field);
+            document.Pages[0].Elements["/Annots"] = new PdfArray(document, field.Reference);
             if (password != null)
                 document.SecuritySettings.UserPassword = password;
             document.Save(path);
@@ -63,15 +70,17 @@ namespace Program.Tests
             Assert.Equal(new Size(1240, 1754), RenderFiles.ImageSize(dir, "out_00000_00000_00003." + extension));
             Assert.Equal(new Size(1275, 1650), RenderFiles.ImageSize(dir, "out_00001_00001_00003." + extension));
             Assert.Equal(new Size(625, 417), RenderFiles.ImageSize(dir, "out_00002_00002_00003." + extension));
-            XElement info = XElement.Load(Path.Combine(dir, "result.xml.info.xml")).Element("info");
-            Assert.Equal("Three%3B sizes", (string)info.Element("Title"));
-            Assert.Equal("3", (string)info.Element("Pages"));
+            XElement info = XElement.Load(Path.Combine(dir, "result.xml.info.xml"));
+            Assert.Equal("Three%3B sizes", (string)info.Element("info").Element("Title"));
+            Assert.Equal("3", (string)info.Element("info").Element("Pages"));
+            Assert.Equal("Approval", (string)info.Element("DigitalSignatures").Element("Signature").Element("Name"));
         }
 
         [Fact]
         public void RendersTheListedPagesResizedAboveTheWidthLimit()
         {
-            Assert.Equal("0", (string)Render("PNG", pdf, "1,3", "", "150", "100").Attribute("outcode"));
+            // Entries that are no page numbers or ranges are skipped.
+            Assert.Equal("0", (string)Render("PNG", pdf, "1,x2,2a-3,2-3b,3", "", "150", "100").Attribute("outcode"));
 
             Assert.Equal(new Size(590, 834), RenderFiles.ImageSize(dir, "out_00000_00000_00002.png"));
             Assert.Equal(new Size(625, 417), RenderFiles.ImageSize(dir, "out_00001_00002_00002.png"));

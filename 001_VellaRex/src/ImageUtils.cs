@@ -75,11 +75,12 @@ static public void XP_Save_tiff(Bitmap myBitmap, string strSaveFile)
 using (var stream = new MemoryStream())
 {
       myBitmap.Save(stream, ImageFormat.Tiff);
+      // Rewind so the frame decodes from the start of the TIFF just written.
+      stream.Position = 0;
 
       System.Windows.Media.Imaging.TiffBitmapEncoder encoder = new System.Windows.Media.Imaging.TiffBitmapEncoder();
       encoder.Compression = System.Windows.Media.Imaging.TiffCompressOption.Ccitt4;
-      // The frame is created from the stream without rewinding it first; the encoder must run
-      // before the using block disposes the stream.
+      // The encoder must run before the using block disposes the stream.
       encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(stream));
       FileStream outputFile = new FileStream(
        strSaveFile,

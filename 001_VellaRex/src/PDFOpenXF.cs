@@ -97,11 +97,10 @@ public class PDFOpenXF
                     }
                     else
                     {
-                        // This retry uses the whole joined password string, not a single
-                        // candidate.
-                        m_PdfFixedDoc = new PdfFixedDocument((string)tempFile, password);
+                        // This retry uses the candidate that was just tried.
+                        m_PdfFixedDoc = new PdfFixedDocument((string)tempFile, contrasenhas[nContrasenha]);
                     }
-
+                    return true;
                 }
                 catch (Exception e2)
                 {
@@ -109,8 +108,7 @@ public class PDFOpenXF
 
                 }
 
-                // Even when the copy opened successfully, the method still reports code 2 and
-                // false.
+                // Only when the copy fails too, the method reports code 2 and false.
                 Console.WriteLine("Error opening file: " + infile + x.Message);
                 lastErrorCode = 2;
                 return false;
@@ -201,9 +199,9 @@ public class PDFOpenXF
                     }
                     else
                     {
-                        m_PdfFile = new PdfFile((Stream)instream, password);
+                        m_PdfFile = new PdfFile((Stream)instream, contrasenhas[nContrasenha]);
                     }
-            
+                    return true;
                 }
                 catch (Exception e2)
                 {

@@ -53,14 +53,13 @@ class PdfInfoXF
             if (doc.DocumentInformation != null)
             {
                 // Semicolons become %3B so the values can sit in semicolon-separated lists
-                // downstream; each property must be non-null or Replace throws and the whole info
-                // file fails.
-                writer.WriteElementString("Author", doc.DocumentInformation.Author.Replace(";","%3B"));
-                writer.WriteElementString("Title", doc.DocumentInformation.Title.Replace(";", "%3B"));
-                writer.WriteElementString("Subject", doc.DocumentInformation.Subject.Replace(";", "%3B"));
-                writer.WriteElementString("Keywords", doc.DocumentInformation.Keywords.Replace(";", "%3B"));
-                writer.WriteElementString("Creator", doc.DocumentInformation.Creator.Replace(";", "%3B"));
-                writer.WriteElementString("Producer", doc.DocumentInformation.Producer.Replace(";", "%3B"));
+                // downstream; a property the document lacks is written empty.
+                writer.WriteElementString("Author", doc.DocumentInformation.Author?.Replace(";","%3B"));
+                writer.WriteElementString("Title", doc.DocumentInformation.Title?.Replace(";", "%3B"));
+                writer.WriteElementString("Subject", doc.DocumentInformation.Subject?.Replace(";", "%3B"));
+                writer.WriteElementString("Keywords", doc.DocumentInformation.Keywords?.Replace(";", "%3B"));
+                writer.WriteElementString("Creator", doc.DocumentInformation.Creator?.Replace(";", "%3B"));
+                writer.WriteElementString("Producer", doc.DocumentInformation.Producer?.Replace(";", "%3B"));
                 writer.WriteElementString("CreationDate", doc.DocumentInformation.CreationDate.ToString("s", culture));
                 writer.WriteElementString("ModDate", doc.DocumentInformation.ModifyDate.ToString("s", culture));
 
@@ -87,12 +86,12 @@ class PdfInfoXF
                         
                             writer.WriteElementString("Page", (nPage + 1).ToString());
                             writer.WriteElementString("Name", psf.Name);
-                            writer.WriteElementString("ContactInfo", psf.Signature.ContactInfo);
-                            writer.WriteElementString("Location", psf.Signature.Location);
-                            writer.WriteElementString("Reason", psf.Signature.Reason);
-                            // The signature value is written through ToString, so a null Value
-                            // throws and aborts the file.
-                            writer.WriteElementString("Value", psf.Value.ToString());
+                            // A field not yet signed has no signature and no value; they are written
+                            // empty.
+                            writer.WriteElementString("ContactInfo", psf.Signature?.ContactInfo);
+                            writer.WriteElementString("Location", psf.Signature?.Location);
+                            writer.WriteElementString("Reason", psf.Signature?.Reason);
+                            writer.WriteElementString("Value", psf.Value?.ToString());
                        
                             writer.WriteEndElement();
                         }

@@ -400,7 +400,10 @@ namespace VellaRex
                     // 3341.
                     int nuevoAltoChico = ((int) imgLosFicheros.Height * nNuevaResolucion) / imgLosFicheros.Width;
 
-                    imgLosFicheros = ResizeBitmap(imgLosFicheros, nNuevaResolucion, nuevoAltoChico);
+                    // The full-size bitmap is disposed once the resized copy is made.
+                    Bitmap imgReducida = ResizeBitmap(imgLosFicheros, nNuevaResolucion, nuevoAltoChico);
+                    imgLosFicheros.Dispose();
+                    imgLosFicheros = imgReducida;
                     imgLosFicheros.SetResolution(resolution, resolution);
                 }
                
@@ -409,8 +412,8 @@ namespace VellaRex
 
                     System.Drawing.Imaging.EncoderParameters eps = new System.Drawing.Imaging.EncoderParameters(1);
                     // CCITT Group 4 is a bilevel compression, so it expects black-and-white
-                    // content.
-                    eps.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)EncoderValue.CompressionCCITT4);
+                    // content; other pages, colour or resized (32-bit), are written with LZW.
+                    eps.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)(imgLosFicheros.PixelFormat == System.Drawing.Imaging.PixelFormat.Format1bppIndexed ? EncoderValue.CompressionCCITT4 : EncoderValue.CompressionLZW));
                     System.Drawing.Imaging.ImageCodecInfo ici = null;
                     ici = GetEncoderInfo("image/tiff");
                     imgLosFicheros.Save(sFileout, ici, eps);
