@@ -163,6 +163,8 @@ namespace zenvato
             level++;
             CreateLogFiles.LogFile oLog = new CreateLogFiles.LogFile("zenvato.exe", "zenvato",
                                               string.Concat(System.Reflection.MethodBase.GetCurrentMethod().Name));
+            // A folder element still open when an error ends the listing is closed by the catch.
+            bool folderOpen = false;
             try
             {
                 Console.WriteLine("Populating folder {0}", folder.Path);
@@ -208,6 +210,7 @@ namespace zenvato
                         {
                             Console.WriteLine("Populating 1.5");
                             xmlw.WriteStartElement("folder");
+                            folderOpen = true;
 
                             // Attribute Id
                             Console.WriteLine("Folder id {0}", childFolder.Id);
@@ -283,6 +286,7 @@ namespace zenvato
                             }
 
                             xmlw.WriteEndElement();
+                            folderOpen = false;
                         }
                     }
                 }
@@ -292,6 +296,7 @@ namespace zenvato
             {
                 Console.WriteLine("Error populating folder {0}", folder.Name);
                 oLog.WriteLog("Error populating folder " + folder.Name);
+                if (folderOpen) xmlw.WriteEndElement();
                 level--;
                 return;
             }
@@ -299,6 +304,7 @@ namespace zenvato
             {
                 Console.WriteLine("Error populating folder {0}", folder.Name);
                 oLog.WriteLog("Error populating folder " + folder.Name);
+                if (folderOpen) xmlw.WriteEndElement();
                 level--;
                 return;
             }
@@ -716,8 +722,9 @@ namespace zenvato
                                                             upfolder = attrcol.Value;
                                                         }
 
-                                                        FileInfo fi = new FileInfo(localfile);
-                                                        long p = fi.Length;
+                                                        // A missing src or file counts as 0 bytes; UploadDocument
+                                                        // reports it as not found.
+                                                        long p = File.Exists(localfile) ? new FileInfo(localfile).Length : 0;
                                                         Console.WriteLine("-->Uploading {0}/{1} {2} Bytes", ++count, uploads.Count, p);
 
 
@@ -911,7 +918,7 @@ namespace zenvato
                     // Only types whose description begins with the prefix have their full
                     // definition fetched. The match is then confirmed by finding the exact
                     // property id in that definition.
-                    if (typeD.Item.Description.Substring(0, sec_typesearch.Length) == sec_typesearch)
+                    if (typeD.Item.Description != null && typeD.Item.Description.StartsWith(sec_typesearch, StringComparison.Ordinal))
                     {
                         IObjectType v = session.GetTypeDefinition(typeD.Item.Id);
                         if (v.PropertyDefinitions != null)
@@ -996,11 +1003,12 @@ namespace zenvato
             String folderPath = "";
             String fileName = "";
             // Splits at the last slash. For example, "/a/b/c.pdf" gives folder "/a/b" and file
-            // "c.pdf"; a dest with no slash goes to "/".
+            // "c.pdf"; a dest with no slash, or only a leading one, goes to "/".
             if (upfile_full.LastIndexOf('/') >= 0)
             {
                 folderPath = upfile_full.Substring(0, upfile_full.LastIndexOf('/'));
                 fileName = upfile_full.Substring(upfile_full.LastIndexOf('/') + 1, upfile_full.Length - upfile_full.LastIndexOf('/') - 1);
+                if (folderPath == "") folderPath = "/";
             }
             else
             {
@@ -1046,13 +1054,14 @@ namespace zenvato
             {
                 IFolder parent = (IFolder)session.GetObjectByPath(folderPath);
 
-                Stream docStream = File.OpenRead(@localfile_full);
-
                 // stpos records the last step reached. It is appended to error messages to show
                 // where an upload failed.
                 string stpos = "1";
                 try
                 {
+                    // A missing or unreadable file is reported by the catch of this try.
+                    Stream docStream = File.OpenRead(@localfile_full);
+
                     // Create content
                     ContentStream contentStream = new ContentStream();
                     contentStream.FileName = fileName;
@@ -1099,7 +1108,8 @@ namespace zenvato
                                     {
                                         docAlready = (IDocument)objectPath;
                                         Console.ForegroundColor = ConsoleColor.Cyan;
-                                        xmlw.WriteAttributeString("updated", "true");
+                                        // A retry finds the document again; the attribute is written once.
+                                        if (attempts == 0) xmlw.WriteAttributeString("updated", "true");
                                         Console.WriteLine("        Already Exist uploading a new version: " + pathFile + "...");
                                         Console.ForegroundColor = ConsoleColor.Green;
                                         goto uploadn;
@@ -1199,7 +1209,18 @@ namespace zenvato
                             // Only the exact value "Major" creates a major version; any other
                             // value checks in a minor version.
                             Boolean majorVersion = (sVersioningState == "Major");
-                            IObjectId checkedInId = wcdoc.CheckIn(majorVersion, props, contentStream, "");
+                            IObjectId checkedInId;
+                            try
+                            {
+                                checkedInId = wcdoc.CheckIn(majorVersion, props, contentStream, "");
+                            }
+                            catch (Exception)
+                            {
+                                // A failed check-in gives the working copy up, so the document is
+                                // not left checked out for the retries.
+                                wcdoc.CancelCheckOut();
+                                throw;
+                            }
                             wcdoc = (IDocument)session.GetObject(checkedInId);
                             Console.WriteLine("        checking in version : " + wcdoc.VersionLabel + "...");
                             Console.ForegroundColor = ConsoleColor.Green;
@@ -1401,6 +1422,7 @@ namespace zenvato
                                 }
 
                                 stpos = "11";
+                                if (attempts > 0) xmlw.WriteAttributeString("attempts", attempts.ToString());
                                 xmlw.WriteAttributeString("result", "ok");
                                 xmlw.WriteAttributeString("id", doc.Id);
 
@@ -1444,10 +1466,11 @@ namespace zenvato
                         if ((attempts < 3))
                         {
                             attempts++;
-                            xmlw.WriteAttributeString("attempts", attempts.ToString());
                             System.Threading.Thread.Sleep((5 * 1000)); // 5 seconds
                             goto loop;
                         }
+                        // The count of retries is written once, with the result.
+                        if (attempts > 0) xmlw.WriteAttributeString("attempts", attempts.ToString());
                         xmlw.WriteAttributeString("result", "error");
                         xmlw.WriteAttributeString("desc", descerror);
                         xmlw.WriteCData(e.ErrorContent);
@@ -1482,9 +1505,9 @@ namespace zenvato
                 }
                 catch (Exception ee)
                 {
-                    // Only IO failures, such as a missing or locked local file, are reported as
-                    // "File not found".
-                    if (ee is FileNotFoundException || ee is IOException)
+                    // Only IO failures, such as a missing or locked local file or an empty src, are
+                    // reported as "File not found".
+                    if (ee is FileNotFoundException || ee is IOException || ee is ArgumentException)
                     {
                         Console.ForegroundColor = ConsoleColor.Red;
                         descerror = "File not found";
