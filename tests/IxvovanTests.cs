@@ -39,7 +39,8 @@ namespace Program.Tests
             Directory.Delete(dir, true);
         }
 
-        // Every attribute is given, since the program keeps the procedure's attributes in static fields.
+        // The program keeps the procedure's attributes in static fields: a query that leaves one out (null) runs in a
+        // process of its own.
         XElement Query(string procedure, string list, string folder = "", string name = "", string file = "", string exists = "true", string action = "",
             string editor = "", string password = "secret", params XElement[] extra)
         {
@@ -49,10 +50,14 @@ namespace Program.Tests
                 new XElement("connect", new XAttribute("server", new Uri(dir).AbsoluteUri), new XAttribute("site", "sites/dev"), new XAttribute("OAuth2", "false"),
                     new XAttribute("credentialstype", "SharePoint Online"), new XAttribute("user", "anna@example.com"), new XAttribute("password", password),
                     new XAttribute("domain", ""), new XAttribute("retries", 1), new XAttribute("retrysec", 0)),
-                new XElement("procedure", new XAttribute("name", procedure), new XAttribute("param1", list), new XAttribute("param2", folder), new XAttribute("param3", name),
-                    new XAttribute("param4", file), new XAttribute("Editor", editor), new XAttribute("FileExistOverWrite", exists), new XAttribute("FileExistOverWriteAction", action)),
+                new XElement("procedure", new XAttribute("name", procedure), new XAttribute("param1", list), folder == null ? null : new XAttribute("param2", folder),
+                    name == null ? null : new XAttribute("param3", name), new XAttribute("param4", file), editor == null ? null : new XAttribute("Editor", editor),
+                    new XAttribute("FileExistOverWrite", exists), new XAttribute("FileExistOverWriteAction", action)),
                 extra).Save(query);
-            Run.Main(typeof(Ixvovan.Program), query, response);
+            if (folder == null || name == null || editor == null)
+                Run.Exe("005_CreateLogFiles/bin/Debug/net48/Ixvovan.exe", query, response);
+            else
+                Run.Main(typeof(Ixvovan.Program), query, response);
             return XElement.Load(response);
         }
 
@@ -126,6 +131,15 @@ namespace Program.Tests
             Assert.Equal("2", Field(item, "Editor"));
         }
 
+        [Fact]
+        public void UploadsADocumentToTheListRootWithNoFolderOrEditorGiven()
+        {
+            XElement response = Query("uploaddocument", "Documents", null, "inv.pdf", Source("in.pdf", "invoice"), editor: null);
+
+            Assert.Equal("0", (string)response.Attribute("outcode"));
+            Assert.Equal("invoice", File.ReadAllText(Path.Combine(documents, "inv.pdf")));
+        }
+
         [Theory]
         [InlineData("0", "inv.pdf", "first")]
         [InlineData("2", "inv_0.pdf", "second")]
@@ -173,7 +187,8 @@ namespace Program.Tests
         [Fact]
         public void UploadsAListItemWithItsAttachments()
         {
-            XElement response = Query("uploadlistItem", "Tasks", "", "", Source("a.txt", "a"), extra: new[] { Fields("Title", "Call Bob"),
+            // With no param3, the source file keeps its own name.
+            XElement response = Query("uploadlistItem", "Tasks", "", null, Source("a.txt", "a"), extra: new[] { Fields("Title", "Call Bob"),
                 new XElement("additionalfiles", new XElement("adddoc", new XAttribute("file", Source("b.txt", "b"))),
                     new XElement("adddoc", new XAttribute("name", "c-renamed.txt"), new XAttribute("file", Source("c.txt", "c")))) });
 

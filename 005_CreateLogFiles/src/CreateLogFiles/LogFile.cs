@@ -59,10 +59,11 @@ namespace CreateLogFiles
             {
                 // The file is opened and closed for each line in append mode; any write failure is
                 // swallowed so logging never throws.
-                StreamWriter sw = new StreamWriter(sLogFile, true);
-                sw.WriteLine(sLogFormat + sErrMsg);
-                sw.Flush();
-                sw.Close();
+                using (StreamWriter sw = new StreamWriter(sLogFile, true))
+                {
+                    sw.WriteLine(sLogFormat + sErrMsg);
+                    sw.Flush();
+                }
             }
             catch
             {

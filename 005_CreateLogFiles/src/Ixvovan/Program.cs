@@ -928,7 +928,8 @@ namespace Ixvovan
 
 				try
 				{
-					String destfolder = procedure_param2;
+					// A missing param2 means the root folder of the list.
+					String destfolder = procedure_param2 ?? "";
 					String destfilename = procedure_param3;
 					String srcfile = procedure_param4;
 					String filetype = procedure_param5; // future use
@@ -985,7 +986,7 @@ namespace Ixvovan
 
 					// check file extension file
 
-					if (destfilename == "")
+					if (String.IsNullOrEmpty(destfilename))
 					{
 						localresult = false;
 						throw new ArgumentException("Empty file name", "original");
@@ -1197,7 +1198,7 @@ namespace Ixvovan
 							item["Editor"] = user;
 							Log.WriteLog("\t\t updating Editor: CurrentWindowsUser - " + user);
 						}
-						else if (Editor != "")
+						else if (!String.IsNullOrEmpty(Editor))
 						{
 							FieldUserValue user = GetUserByEmail(context, Editor);
 							item["Editor"] = user;
@@ -1377,8 +1378,8 @@ namespace Ixvovan
 			String list = procedure_param1;
 			String srcfile = procedure_param4;
 			String destfilename = procedure_param3;
-			// An empty param3 falls back to the source file's own name for the attachment.
-			if (destfilename == "")
+			// An empty or missing param3 falls back to the source file's own name for the attachment.
+			if (String.IsNullOrEmpty(destfilename))
 			{
 				destfilename = Path.GetFileName(srcfile);
 			}
