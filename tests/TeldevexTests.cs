@@ -46,7 +46,8 @@ namespace Program.Tests
             Directory.Delete(dir, true);
         }
 
-        // Every attribute is given, since the program keeps the procedure's attributes in static fields.
+        // Every attribute but param6 and param7 (left for the program to look up) is given, since the program keeps the
+        // procedure's attributes in static fields.
         XElement Query(string procedure, string list, string folder = "", string name = "", string file = "", string action = "", string password = "secret",
             string credentials = "RegularAccount", params XElement[] extra)
         {
@@ -55,7 +56,7 @@ namespace Program.Tests
                 new XElement("connect", new XAttribute("server", "http://127.0.0.1:" + port + "/sites/dev"), new XAttribute("credentialstype", credentials),
                     new XAttribute("user", "anna@example.com"), new XAttribute("password", password), new XAttribute("domain", ""), new XAttribute("retries", 1), new XAttribute("retrysec", 0)),
                 new XElement("procedure", new XAttribute("name", procedure), new XAttribute("param1", list), new XAttribute("param2", folder), new XAttribute("param3", name),
-                    new XAttribute("param4", file), new XAttribute("param5", ""), new XAttribute("param6", ""), new XAttribute("param7", ""),
+                    new XAttribute("param4", file), new XAttribute("param5", ""),
                     new XAttribute("FileExistOverWrite", action == "" ? "true" : "false"), new XAttribute("FileExistOverWriteAction", action)),
                 extra).Save(query);
             Run.Main(typeof(Teldevex.Program), query, response);

@@ -1747,8 +1747,8 @@ namespace Teldevex
                 string destfilename = procedure_param3; // destination filename
                 string srcfile = procedure_param4; // source file
                 String server_root_folder = procedure_param5; // path to search in
-                String RootFolder = procedure_param6; // serverrelative url to search in
-                String WebFullUrl = procedure_param7; // site url to search in
+                String RootFolder = procedure_param6 ?? ""; // serverrelative url to search in
+                String WebFullUrl = procedure_param7 ?? ""; // site url to search in
 
 
 
@@ -2029,7 +2029,7 @@ namespace Teldevex
 
                 //reduce RootFolder if there is some overlap with WebFullUrl
 
-                if (WebFullUrl.Length > 0 && WebFullUrl != "/" && RootFolder.Substring(0, WebFullUrl.Length) == WebFullUrl)
+                if (WebFullUrl.Length > 0 && WebFullUrl != "/" && RootFolder.StartsWith(WebFullUrl, StringComparison.Ordinal))
                     RootFolder = RootFolder.Substring(WebFullUrl.Length, RootFolder.Length - WebFullUrl.Length);
 
 
@@ -2077,7 +2077,8 @@ namespace Teldevex
                     {
 
 
-                        string result2 = Findfile(listname, rootFolderServerUrl + RootFolder + destsubfolder, basefilename + ss + extension, ref lasterrorretries);
+                        // FileRef holds server-relative URLs, so the folder is given without the server.
+                        string result2 = Findfile(listname, Uri.UnescapeDataString(new Uri(rootFolderServerUrl).AbsolutePath).TrimEnd('/') + RootFolder + destsubfolder, basefilename + ss + extension, ref lasterrorretries);
                         if (result2 == "Error")
                         {
                             nostoponerror = false;

@@ -209,14 +209,15 @@ namespace SharePointServer
             throw new InvalidOperationException("Unknown method " + method);
         }
 
-        // Answers the query for one FileRef (a full or server-relative URL) of one FSObjType (0 file, 1 folder).
+        // Answers the query for one FileRef (a server-relative URL; a full URL matches nothing) of one FSObjType (0 file,
+        // 1 folder).
         static XElement GetListItems(ClientContext context, Uri site, XElement call)
         {
             List list = FindList(context, Argument(call, "listName"));
             var conditions = Descendants(call, "Eq").ToDictionary(e => (string)Descendants(e, "FieldRef").First().Attribute("Name"), e => (string)Descendants(e, "Value").First());
             string local = LocalOf(conditions["FileRef"]);
             bool folder = conditions["FSObjType"] == "1";
-            bool found = local.StartsWith(list.RootFolder.ServerRelativeUrl + "/") && (folder ? Directory.Exists(local) : System.IO.File.Exists(local));
+            bool found = conditions["FileRef"].StartsWith("/") && local.StartsWith(list.RootFolder.ServerRelativeUrl + "/") && (folder ? Directory.Exists(local) : System.IO.File.Exists(local));
             var data = new XElement(Rs + "data", new XAttribute("ItemCount", found ? 1 : 0));
             if (found)
             {
