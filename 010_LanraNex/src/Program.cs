@@ -34,7 +34,7 @@ namespace LanraNex
             catch (Exception ex)
             {
                 Console.WriteLine("");
-                Console.WriteLine("Cannot create outxml " + outxml, ex.ToString());
+                Console.WriteLine("Cannot create outxml {0} {1}", outxml, ex.ToString());
                 return;
             }
             xtw.WriteStartElement("chonooutlookconverter_info");
