@@ -187,19 +187,7 @@ namespace O2S.Components.PDF4NET
         {
             var array = new PdfArray(document);
             foreach (PDFOutputIntent intent in intents)
-            {
-                var profile = new PdfDictionary(document);
-                profile.CreateStream(intent.DestinationOutputProfile.ProfileData);
-                profile.Elements.SetInteger("/N", 3);
-                document.Internals.AddObject(profile);
-                var entry = new PdfDictionary(document);
-                entry.Elements.SetName("/Type", "/OutputIntent");
-                entry.Elements.SetName("/S", "/GTS_PDFA1");
-                entry.Elements.SetString("/OutputConditionIdentifier", intent.OutputConditionIdentifier ?? "");
-                entry.Elements.SetString("/Info", intent.Info ?? "");
-                entry.Elements["/DestOutputProfile"] = profile.Reference;
-                array.Elements.Add(entry);
-            }
+                array.Elements.Add(PdfWriting.OutputIntent(document, "/GTS_PDFA1", intent.DestinationOutputProfile.ProfileData, intent.OutputConditionIdentifier, intent.Info));
             return array;
         }
     }

@@ -79,19 +79,8 @@ namespace O2S.Components.PDF4NET.Graphics
         {
             var array = new PdfSharp.Pdf.PdfArray(document);
             foreach (PDFOutputIntent intent in intents)
-            {
-                var profile = new PdfSharp.Pdf.PdfDictionary(document);
-                profile.CreateStream(intent.DestinationOutputProfile.IccProfile);
-                profile.Elements.SetInteger("/N", 3);
-                document.Internals.AddObject(profile);
-                var entry = new PdfSharp.Pdf.PdfDictionary(document);
-                entry.Elements.SetName("/Type", "/OutputIntent");
-                entry.Elements.SetName("/S", intent.Type == PDFOutputIntentType.GTS_PDFX ? "/GTS_PDFX" : "/GTS_PDFA1");
-                entry.Elements.SetString("/OutputConditionIdentifier", intent.OutputConditionIdentifier ?? "");
-                entry.Elements.SetString("/Info", intent.Info ?? "");
-                entry.Elements["/DestOutputProfile"] = profile.Reference;
-                array.Elements.Add(entry);
-            }
+                array.Elements.Add(StandIns.PdfWriting.OutputIntent(document, intent.Type == PDFOutputIntentType.GTS_PDFX ? "/GTS_PDFX" : "/GTS_PDFA1",
+                    intent.DestinationOutputProfile.IccProfile, intent.OutputConditionIdentifier, intent.Info));
             return array;
         }
     }

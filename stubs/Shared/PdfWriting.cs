@@ -10,6 +10,22 @@ namespace StandIns
 {
     internal static class PdfWriting
     {
+        // An entry of the catalog's /OutputIntents array, with its ICC profile (three components).
+        internal static PdfDictionary OutputIntent(PdfDocument document, string subtype, byte[] profileData, string conditionIdentifier, string info)
+        {
+            var profile = new PdfDictionary(document);
+            profile.CreateStream(profileData);
+            profile.Elements.SetInteger("/N", 3);
+            document.Internals.AddObject(profile);
+            var entry = new PdfDictionary(document);
+            entry.Elements.SetName("/Type", "/OutputIntent");
+            entry.Elements.SetName("/S", subtype);
+            entry.Elements.SetString("/OutputConditionIdentifier", conditionIdentifier ?? "");
+            entry.Elements.SetString("/Info", info ?? "");
+            entry.Elements["/DestOutputProfile"] = profile.Reference;
+            return entry;
+        }
+
         // The content that the page's last XGraphics appended is drawn in text render mode 3 (neither filled nor
         // stroked): its text is extracted at its place and never seen.
         internal static void Invisible(PdfPage page)
