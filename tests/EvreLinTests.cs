@@ -20,8 +20,8 @@ namespace Program.Tests
             Directory.Delete(dir, true);
         }
 
-        // Writes a one-strip TIFF page whose row r is rows(r).
-        string TiffPage(string name, int width, int height, int bits, int samples, Photometric photometric, Func<int, byte[]> rows)
+        // Writes a one-strip TIFF page whose row r is rows(r), with the colour map ramp r when given.
+        string TiffPage(string name, int width, int height, int bits, int samples, Photometric photometric, Func<int, byte[]> rows, short[] ramp = null)
         {
             string path = Path.Combine(dir, name);
             using (Tiff tiff = Tiff.Open(path, "w"))
@@ -34,6 +34,8 @@ namespace Program.Tests
                 tiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
                 tiff.SetField(TiffTag.COMPRESSION, Compression.LZW);
                 tiff.SetField(TiffTag.ROWSPERSTRIP, height);
+                if (ramp != null)
+                    tiff.SetField(TiffTag.COLORMAP, ramp, ramp.Reverse().ToArray(), ramp);
                 for (int r = 0; r < height; r++)
                     tiff.WriteScanline(rows(r), r);
             }
@@ -43,6 +45,14 @@ namespace Program.Tests
         string Bilevel()
         {
             return TiffPage("bw.tif", 64, 16, 1, 1, Photometric.MINISWHITE, r => new byte[] { (byte)r, 0xF0, 0x0F, 0xFF, 0, 0xAA, 0x55, (byte)(255 - r) });
+        }
+
+        string Page(string kind)
+        {
+            if (kind == "palette")
+                return TiffPage("palette.tif", 40, 30, 8, 1, Photometric.PALETTE, r => Enumerable.Repeat((byte)(r * 8), 40).ToArray(), Enumerable.Range(0, 256).Select(i => (short)(i * 257)).ToArray());
+            int bits = kind == "rgb16" ? 16 : 8;
+            return kind == "bilevel" ? Bilevel() : TiffPage("rgb.tif", 40, 30, bits, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 15 * bits).ToArray());
         }
 
         string Image(string name, ImageFormat format, int width, int height)
@@ -80,13 +90,15 @@ namespace Program.Tests
             return buffer;
         }
 
-        [Fact]
-        public void MergesTiffPngAndJpegPagesIntoOneTiff()
+        [Theory]
+        [InlineData("JPEG", Compression.JPEG)]
+        [InlineData("RLE", Compression.LZW)]
+        public void MergesTiffPngAndJpegPagesIntoOneTiff(string colorcomp, Compression expected)
         {
             string rgb = TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => new byte[120]);
             string output = Path.Combine(dir, "out.tif");
 
-            XElement result = Generate("JPEG", output, rgb, Image("p.png", ImageFormat.Png, 50, 20), Image("j.jpg", ImageFormat.Jpeg, 24, 16));
+            XElement result = Generate(colorcomp, output, rgb, Image("p.png", ImageFormat.Png, 50, 20), Image("j.jpg", ImageFormat.Jpeg, 24, 16));
 
             Assert.Equal("0", (string)result.Attribute("outcode"));
             using (Tiff tiff = Tiff.Open(output, "r"))
@@ -97,7 +109,7 @@ namespace Program.Tests
                 {
                     tiff.SetDirectory(page);
                     Assert.Equal(widths[page], tiff.GetField(TiffTag.IMAGEWIDTH)[0].ToInt());
-                    Assert.Equal(Compression.JPEG, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+                    Assert.Equal(expected, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
                 }
                 tiff.SetDirectory(1);
                 byte[] blue = Row(tiff, 0);
@@ -106,14 +118,16 @@ namespace Program.Tests
         }
 
         [Theory]
-        [InlineData("LZW", false, Compression.LZW)]
-        [InlineData("JPEG", false, Compression.LZW)]
-        [InlineData("RLE", false, Compression.CCITTRLE)]
-        [InlineData("RLE", true, Compression.LZW)]
-        [InlineData("NONE", false, Compression.NONE)]
-        public void BilevelAndColourPagesKeepTheirPixels(string colorcomp, bool colour, Compression expected)
+        [InlineData("LZW", "bilevel", Compression.LZW)]
+        [InlineData("JPEG", "bilevel", Compression.LZW)]
+        [InlineData("RLE", "bilevel", Compression.CCITTRLE)]
+        [InlineData("RLE", "rgb", Compression.LZW)]
+        [InlineData("JPEG", "rgb16", Compression.LZW)]
+        [InlineData("JPEG", "palette", Compression.LZW)]
+        [InlineData("NONE", "bilevel", Compression.NONE)]
+        public void BilevelAndColourPagesKeepTheirPixels(string colorcomp, string kind, Compression expected)
         {
-            string page = colour ? TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 120).ToArray()) : Bilevel();
+            string page = Page(kind);
             string output = Path.Combine(dir, "out.tif");
 
             Assert.Equal("0", (string)Generate(colorcomp, output, page).Attribute("outcode"));
@@ -122,6 +136,7 @@ namespace Program.Tests
             using (Tiff tiff = Tiff.Open(output, "r"))
             {
                 Assert.Equal(expected, (Compression)tiff.GetField(TiffTag.COMPRESSION)[0].ToInt());
+                Assert.Equal(input.GetField(TiffTag.PHOTOMETRIC)[0].ToInt(), tiff.GetField(TiffTag.PHOTOMETRIC)[0].ToInt());
                 for (int r = 0; r < input.GetField(TiffTag.IMAGELENGTH)[0].ToInt(); r++)
                     Assert.Equal(Row(input, r), Row(tiff, r));
             }
@@ -141,7 +156,7 @@ namespace Program.Tests
         public void FixTiffWritesEveryReadablePage()
         {
             string merged = Path.Combine(dir, "merged.tif");
-            Generate("LZW", merged, TiffPage("rgb.tif", 40, 30, 8, 3, Photometric.RGB, r => Enumerable.Repeat((byte)(r * 8), 120).ToArray()), Bilevel());
+            Generate("LZW", merged, Page("rgb"), Bilevel(), Page("palette"));
             string output = Path.Combine(dir, "fixed.tif");
 
             Run.Main(typeof(EvreLin.Program), "FIX_TIFF", merged, Path.Combine(dir, "fixed.xml"), Key, output);
@@ -150,12 +165,13 @@ namespace Program.Tests
             using (Tiff input = Tiff.Open(merged, "r"))
             using (Tiff tiff = Tiff.Open(output, "r"))
             {
-                Assert.Equal(2, tiff.NumberOfDirectories());
-                for (short page = 0; page < 2; page++)
+                Assert.Equal(3, tiff.NumberOfDirectories());
+                for (short page = 0; page < 3; page++)
                 {
                     input.SetDirectory(page);
                     tiff.SetDirectory(page);
                     Assert.NotNull(tiff.GetField(TiffTag.STRIPOFFSETS));
+                    Assert.Equal(input.GetField(TiffTag.PHOTOMETRIC)[0].ToInt(), tiff.GetField(TiffTag.PHOTOMETRIC)[0].ToInt());
                     int height = input.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
                     Assert.Equal(height, tiff.GetField(TiffTag.IMAGELENGTH)[0].ToInt());
                     for (int r = 0; r < height; r++)

@@ -96,9 +96,11 @@ namespace EvreLin
                                         tiffOut.SetField(TiffTag.BITSPERSAMPLE, bitsPerPixel);
                                         tiffOut.SetField(TiffTag.PLANARCONFIG, planar);
                                         tiffOut.SetField(TiffTag.PHOTOMETRIC, photometric);
+                                        if (tiffIn.GetField(TiffTag.COLORMAP) != null)
+                                            tiffOut.SetField(TiffTag.COLORMAP, tiffIn.GetField(TiffTag.COLORMAP)[0].ToShortArray(), tiffIn.GetField(TiffTag.COLORMAP)[1].ToShortArray(), tiffIn.GetField(TiffTag.COLORMAP)[2].ToShortArray());
 
-                                        //Compresión (JPEG no admite páginas de 1 bit ni RLE las de más bits: LZW)
-                                        if ((bitsPerPixel == 1 && ColorComp == "JPEG") || (bitsPerPixel != 1 && ColorComp == "RLE"))
+                                        //Compresión (JPEG solo admite páginas de 8 bits sin paleta y RLE las de 1 bit: las demás, LZW)
+                                        if (((bitsPerPixel != 8 || photometric == (int)Photometric.PALETTE) && ColorComp == "JPEG") || (bitsPerPixel != 1 && ColorComp == "RLE"))
                                         {
                                             tiffOut.SetField(TiffTag.COMPRESSION, Compression.LZW);
                                         }
@@ -165,14 +167,14 @@ namespace EvreLin
                                     tiffOut.SetField(TiffTag.ORIENTATION, Orientation.TOPLEFT);
                                     tiffOut.SetField(TiffTag.SAMPLESPERPIXEL, 3);
                                     tiffOut.SetField(TiffTag.ROWSPERSTRIP, bitmap.Height);
-                                    //Compresión
+                                    //Compresión (la página es RGB de 8 bits, y RLE solo admite 1 bit: LZW)
                                     if (ColorComp == "LZW")
                                     {
                                         tiffOut.SetField(TiffTag.COMPRESSION, Compression.LZW);
                                     }
                                     else if (ColorComp == "RLE")
                                     {
-                                        tiffOut.SetField(TiffTag.COMPRESSION, Compression.CCITTRLE);
+                                        tiffOut.SetField(TiffTag.COMPRESSION, Compression.LZW);
                                     }
                                     else if (ColorComp == "JPEG")
                                     {
@@ -274,6 +276,8 @@ namespace EvreLin
                             outTiff.SetField(TiffTag.BITSPERSAMPLE, bitsPerSample);
                             outTiff.SetField(TiffTag.SAMPLESPERPIXEL, samplesPerPixel);
                             outTiff.SetField(TiffTag.PHOTOMETRIC, photometric);
+                            if (inTiff.GetField(TiffTag.COLORMAP) != null)
+                                outTiff.SetField(TiffTag.COLORMAP, inTiff.GetField(TiffTag.COLORMAP)[0].ToShortArray(), inTiff.GetField(TiffTag.COLORMAP)[1].ToShortArray(), inTiff.GetField(TiffTag.COLORMAP)[2].ToShortArray());
                             outTiff.SetField(TiffTag.COMPRESSION, compression);
                             outTiff.SetField(TiffTag.ROWSPERSTRIP, height);
                             outTiff.SetField(TiffTag.PLANARCONFIG, PlanarConfig.CONTIG);
