@@ -23,9 +23,6 @@ public class PDFOpenXF
     public bool LoadPDFFixedDocument(string infile, string password, ref string result)
     {
 
-        PdfDocumentFeatures pdfReaderParams;
-        pdfReaderParams = new PdfDocumentFeatures();
-
         if (File.Exists(infile) == false)
         {
             result = "File " + infile + " does not exist.";
@@ -46,7 +43,7 @@ public class PDFOpenXF
             {
                 if (password == "")
                 {
-                    m_PdfFixedDoc = new PdfFixedDocument((string)infile);
+                    m_PdfFixedDoc = new PdfFixedDocument(infile);
                 }
                 else
                 {
@@ -58,7 +55,7 @@ public class PDFOpenXF
                         continue;
                     }
                     else {
-                        m_PdfFixedDoc = new PdfFixedDocument((string)infile, contrasenhas[nContrasenha]);
+                        m_PdfFixedDoc = new PdfFixedDocument(infile, contrasenhas[nContrasenha]);
                     }
                 }
             }
@@ -89,16 +86,16 @@ public class PDFOpenXF
                     // succeed without overwrite.
                     tempFile = System.IO.Path.GetTempFileName();
                     File.Delete(tempFile);
-                    File.Copy((string)infile, tempFile);
+                    File.Copy(infile, tempFile);
 
                     if (password == "")
                     {
-                        m_PdfFixedDoc = new PdfFixedDocument((string)tempFile);
+                        m_PdfFixedDoc = new PdfFixedDocument(tempFile);
                     }
                     else
                     {
                         // This retry uses the candidate that was just tried.
-                        m_PdfFixedDoc = new PdfFixedDocument((string)tempFile, contrasenhas[nContrasenha]);
+                        m_PdfFixedDoc = new PdfFixedDocument(tempFile, contrasenhas[nContrasenha]);
                     }
                     return true;
                 }
@@ -150,7 +147,7 @@ public class PDFOpenXF
                 instream = new FileStream(infile, FileMode.Open, FileAccess.Read, FileShare.Read);
                 if (password == "")
                 { 
-                    m_PdfFile = new PdfFile((Stream)instream);
+                    m_PdfFile = new PdfFile(instream);
                 }
                 else
                 {
@@ -158,7 +155,7 @@ public class PDFOpenXF
                         password = "";
                         continue;
                     } else { 
-                    m_PdfFile = new PdfFile((Stream)instream, contrasenhas[nContrasenha]);
+                    m_PdfFile = new PdfFile(instream, contrasenhas[nContrasenha]);
                 }
                 }
             }
@@ -190,16 +187,16 @@ public class PDFOpenXF
 
                     tempFile = System.IO.Path.GetTempFileName();
                     File.Delete(tempFile);
-                    File.Copy((string)infile, tempFile);
+                    File.Copy(infile, tempFile);
                     
 				    instream = new FileStream(tempFile, FileMode.Open, FileAccess.Read, FileShare.Read);
                     if (password == "")
                     {
-                        m_PdfFile = new PdfFile((Stream)instream);
+                        m_PdfFile = new PdfFile(instream);
                     }
                     else
                     {
-                        m_PdfFile = new PdfFile((Stream)instream, contrasenhas[nContrasenha]);
+                        m_PdfFile = new PdfFile(instream, contrasenhas[nContrasenha]);
                     }
                     return true;
                 }

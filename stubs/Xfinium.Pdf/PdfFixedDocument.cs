@@ -8,10 +8,6 @@ using Sharp = PdfSharp.Pdf;
 
 namespace Xfinium.Pdf
 {
-    public class PdfDocumentFeatures
-    {
-    }
-
     public class PdfDocumentInformation
     {
         public string Author { get; internal set; }

@@ -241,12 +241,12 @@ namespace VellaRex
             if (oper == "RENDER")
             {
 
-                PDFOpenXF pdfxf = new PDFOpenXF();
+                PDFOpenXF pdfOpenXF = new PDFOpenXF();
                 string result = "";
 
-                if (!pdfxf.LoadPDFFixedDocument(infile, pwdDecrypted, ref result))
+                if (!pdfOpenXF.LoadPDFFixedDocument(infile, pwdDecrypted, ref result))
                 {
-                    if (pdfxf.lastErrorCode == 3)
+                    if (pdfOpenXF.lastErrorCode == 3)
                     {
                         WriteOutXml(-2, outxml, "Invalid password");      
                     }
@@ -257,8 +257,8 @@ namespace VellaRex
                     return;
                 }
 
-                PdfInfoXF pifxf = new PdfInfoXF();
-                pifxf.FillPdfInfo(pdfxf.m_PdfFixedDoc, outxml + ".info.xml");
+                PdfInfoXF pdfInfoXF = new PdfInfoXF();
+                pdfInfoXF.FillPdfInfo(pdfOpenXF.m_PdfFixedDoc, outxml + ".info.xml");
 
                 string strExt = "jpg";
                 ImageFormat imgFormat = System.Drawing.Imaging.ImageFormat.Jpeg;
@@ -276,11 +276,11 @@ namespace VellaRex
                 string strpdfXml = "";
                 // Page numbers from the list are one-based; an empty or fully rejected list means
                 // the full page count is used as the total.
-                System.Collections.Specialized.StringCollection ps = PagesToExtractAnalizer.GetPages(pagesindex, pdfxf.m_PdfFixedDoc.Pages.Count);
+                System.Collections.Specialized.StringCollection ps = PagesToExtractAnalizer.GetPages(pagesindex, pdfOpenXF.m_PdfFixedDoc.Pages.Count);
                 int nTotalToRender = ps.Count;
                 if (nTotalToRender == 0)
                 {
-                    nTotalToRender = pdfxf.m_PdfFixedDoc.Pages.Count;
+                    nTotalToRender = pdfOpenXF.m_PdfFixedDoc.Pages.Count;
                 }
                 
                 int originalPageNumber = 0;
@@ -311,7 +311,7 @@ namespace VellaRex
                     // padded to five digits, e.g. out_00000_00002_00010.jpg.
                     string sFileout = string.Format("{0}_{1:00000}_{2:00000}_{3:00000}.{4}", outfile, npag, nPageToRender, nTotalToRender, strExt);
 
-                    if (SaveRasterPage(pdfxf,nPageToRender, sFileout, Convert.ToInt32(outresolution), outcolor, imgFormat, infile, resizeimagesbiggerthan_width, resizeimagesbiggerthan_newwidth))
+                    if (SaveRasterPage(pdfOpenXF,nPageToRender, sFileout, Convert.ToInt32(outresolution), outcolor, imgFormat, infile, resizeimagesbiggerthan_width, resizeimagesbiggerthan_newwidth))
                     {
                         nRendered++;
                     };
@@ -323,7 +323,7 @@ namespace VellaRex
                     }
 
                     originalPageNumber++;
-                    if (originalPageNumber >= pdfxf.m_PdfFixedDoc.Pages.Count)
+                    if (originalPageNumber >= pdfOpenXF.m_PdfFixedDoc.Pages.Count)
                     {
                         break;
                     }
@@ -361,7 +361,7 @@ namespace VellaRex
         {
             System.Drawing.Bitmap result = new System.Drawing.Bitmap(width, height);
       
-                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage((System.Drawing.Image)result))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(result))
                     g.DrawImage(bmp, 0, 0, width, height);
 
             return result;
@@ -394,11 +394,11 @@ namespace VellaRex
                 if ((resizeimagesbiggerthan_width > 100) && (resizeimagesbiggerthan_newwidth > 50) && (nueanchomm>resizeimagesbiggerthan_width))
                 {
                     //si la imagen es mas ancha que el limite la subsampleamos hasta el nuevo ancho
-                    int nNuevaResolucion = (int) (((double)resizeimagesbiggerthan_newwidth / 25.4)*resolution);
+                    int nNuevaResolucion = (int) ((resizeimagesbiggerthan_newwidth / 25.4)*resolution);
 
                     // Height is scaled by the same ratio, using integer division: 3508*2362/2480 =
                     // 3341.
-                    int nuevoAltoChico = ((int) imgLosFicheros.Height * nNuevaResolucion) / imgLosFicheros.Width;
+                    int nuevoAltoChico = (imgLosFicheros.Height * nNuevaResolucion) / imgLosFicheros.Width;
 
                     // The full-size bitmap is disposed once the resized copy is made.
                     Bitmap imgReducida = ResizeBitmap(imgLosFicheros, nNuevaResolucion, nuevoAltoChico);
@@ -414,8 +414,7 @@ namespace VellaRex
                     // CCITT Group 4 is a bilevel compression, so it expects black-and-white
                     // content; other pages, colour or resized (32-bit), are written with LZW.
                     eps.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Compression, (long)(imgLosFicheros.PixelFormat == System.Drawing.Imaging.PixelFormat.Format1bppIndexed ? EncoderValue.CompressionCCITT4 : EncoderValue.CompressionLZW));
-                    System.Drawing.Imaging.ImageCodecInfo ici = null;
-                    ici = GetEncoderInfo("image/tiff");
+                    System.Drawing.Imaging.ImageCodecInfo ici = GetEncoderInfo("image/tiff");
                     imgLosFicheros.Save(sFileout, ici, eps);
 
                 }
