@@ -26,7 +26,7 @@ namespace CreateLogFiles
 
             // Prefix is fixed once at construction, so every line from this instance carries the
             // construction time, not the write time.
-            sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " [" + Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
+            sLogFormat = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " [" + Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
 
             string sYear = DateTime.Now.Year.ToString();
             string sMonth = DateTime.Now.Month.ToString();

@@ -19,7 +19,7 @@ namespace zenvato
     {
         public static void cmis_connect_info(string xin, string xout)
         {
-            CreateLogFiles.LogFile oLog = new CreateLogFiles.LogFile("zenvato.exe", "zenvato", string.Concat(System.Reflection.MethodBase.GetCurrentMethod().Name));
+            CreateLogFiles.LogFile oLog = new CreateLogFiles.LogFile("zenvato.exe", "zenvato", System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             oLog.WriteLog("BEGIN");
 
@@ -27,7 +27,7 @@ namespace zenvato
             XmlTextReader xr = null;
             XmlDocument xd = null;
 
-            xr = new XmlTextReader(@xin);
+            xr = new XmlTextReader(xin);
             xd = new XmlDocument();
             // Whitespace-only nodes are dropped, so InnerText of the selected nodes holds only the
             // element text.
@@ -137,7 +137,7 @@ namespace zenvato
         finreg:
             if (resul == 0)
             {
-                xw = new XmlTextWriter(@xout, null);
+                xw = new XmlTextWriter(xout, null);
                 xw.WriteStartDocument();
                 xw.WriteStartElement("belsavo_cmis");
                 xw.WriteAttributeString("outcode", "error");
@@ -162,7 +162,7 @@ namespace zenvato
             // entry value when the call returns and sibling folders recurse at the same depth.
             level++;
             CreateLogFiles.LogFile oLog = new CreateLogFiles.LogFile("zenvato.exe", "zenvato",
-                                              string.Concat(System.Reflection.MethodBase.GetCurrentMethod().Name));
+                                              System.Reflection.MethodBase.GetCurrentMethod().Name);
             // A folder element still open when an error ends the listing is closed by the catch.
             bool folderOpen = false;
             try
@@ -316,13 +316,13 @@ namespace zenvato
         public static void cmis_repository_info(string xin, string xout)
         {
             CreateLogFiles.LogFile oLog = new CreateLogFiles.LogFile("zenvato.exe", "zenvato",
-                                              string.Concat(System.Reflection.MethodBase.GetCurrentMethod().Name));
+                                              System.Reflection.MethodBase.GetCurrentMethod().Name);
 
             XmlTextWriter xw = null;
             XmlTextReader xr = null;
             XmlDocument xd = null;
 
-            xr = new XmlTextReader(@xin);
+            xr = new XmlTextReader(xin);
             xd = new XmlDocument();
             xr.WhitespaceHandling = System.Xml.WhitespaceHandling.None;
             xr.XmlResolver = null;
@@ -384,12 +384,12 @@ namespace zenvato
                                 oLog.WriteLog("Connecting to CMIS server repository " + atompuburl);
                             }
 
-                            SessionFactory soFY = null;
+                            SessionFactory sessionFactory = null;
                             IList<IRepository> repos  = null;
                             try
                             {
-                                soFY = SessionFactory.NewInstance();
-                                repos = soFY.GetRepositories(parameter);
+                                sessionFactory = SessionFactory.NewInstance();
+                                repos = sessionFactory.GetRepositories(parameter);
                             }
                             catch (Exception e)
                             {
@@ -421,9 +421,9 @@ namespace zenvato
                                 // Repositories are listed a second time and indexed by the
                                 // position found in the first list. This relies on both calls
                                 // returning repositories in the same order.
-                                ISession session = soFY.GetRepositories(parameter)[irepo].CreateSession();
+                                ISession session = sessionFactory.GetRepositories(parameter)[irepo].CreateSession();
 
-                                xw = new XmlTextWriter(@xout, null);
+                                xw = new XmlTextWriter(xout, null);
                                 xw.WriteStartDocument();
                                 xw.WriteStartElement("belsavo_cmis");
                                 xw.WriteAttributeString("outcode", "ok");
@@ -465,7 +465,7 @@ namespace zenvato
 
                                     if (rootFolder.CreatedBy != null)
                                     {
-                                        xw.WriteAttributeString("CreatedBy", rootFolder.CreatedBy.ToString());
+                                        xw.WriteAttributeString("CreatedBy", rootFolder.CreatedBy);
                                     }
                                     if (rootFolder.CreationDate != null)
                                     {
@@ -547,7 +547,7 @@ namespace zenvato
         finreg:
             if (resul == 0)
             {
-                xw = new XmlTextWriter(@xout, null);
+                xw = new XmlTextWriter(xout, null);
                 xw.WriteStartDocument();
                 xw.WriteStartElement("belsavo_cmis");
                 xw.WriteAttributeString("outcode", "error");
@@ -565,7 +565,7 @@ namespace zenvato
             XmlTextReader xr = null;
             XmlDocument xd = null;
 
-            xr = new XmlTextReader(@xin);
+            xr = new XmlTextReader(xin);
             xd = new XmlDocument();
             xr.WhitespaceHandling = System.Xml.WhitespaceHandling.None;
             xr.XmlResolver = null;
@@ -653,12 +653,12 @@ namespace zenvato
                                             Console.WriteLine("Connecting to repositories at CMIS {0}", atompuburl);
 
 
-                                            SessionFactory soFY = null;
+                                            SessionFactory sessionFactory = null;
                                             IList<IRepository> repos = null;
                                             try
                                             {
-                                                soFY = SessionFactory.NewInstance();
-                                                repos = soFY.GetRepositories(parameter);
+                                                sessionFactory = SessionFactory.NewInstance();
+                                                repos = sessionFactory.GetRepositories(parameter);
                                             }
                                             catch (Exception e)
                                             {
@@ -684,7 +684,7 @@ namespace zenvato
                                                 // Repositories are listed a second time and indexed
                                                 // by the position found above. This relies on the
                                                 // server returning the same order on both calls.
-                                                ISession session = soFY.GetRepositories(parameter)[irepo].CreateSession();
+                                                ISession session = sessionFactory.GetRepositories(parameter)[irepo].CreateSession();
 
                                                 XmlNodeList uploads = xd.SelectNodes("//chronocmis/upload/uploadfile");
                                                 if (uploads == null)
@@ -764,7 +764,7 @@ namespace zenvato
         finreg:
             if (resul == 0)
             {
-                xw = new XmlTextWriter(@xout, null);
+                xw = new XmlTextWriter(xout, null);
                 xw.WriteStartDocument();
                 xw.WriteStartElement("belsavo_cmis");
                 xw.WriteAttributeString("outcode", "error");
@@ -1060,7 +1060,7 @@ namespace zenvato
                 try
                 {
                     // A missing or unreadable file is reported by the catch of this try.
-                    Stream docStream = File.OpenRead(@localfile_full);
+                    Stream docStream = File.OpenRead(localfile_full);
 
                     // Create content
                     ContentStream contentStream = new ContentStream();
@@ -1269,7 +1269,7 @@ namespace zenvato
 
                                         if (attrcol2 != null)
                                         {
-                                            string strvalue = attrcol2.Value.ToString();
+                                            string strvalue = attrcol2.Value;
                                             try
                                             {
                                                 stpos = "9.0";
@@ -1381,7 +1381,7 @@ namespace zenvato
                                                 }
 
                                                 stpos = "10.2";
-                                                string strvalue = attrcol2.Value.ToString();
+                                                string strvalue = attrcol2.Value;
                                                 if (strvalue.Length >= 5 && strvalue.Substring(0, 5).Equals("date:"))
                                                 {
                                                     string strvalue1 = strvalue.Substring(5, strvalue.Length - 5);
@@ -1458,7 +1458,7 @@ namespace zenvato
                             contentStream.Stream.Dispose();
                         }
                         docStream.Close();
-                        descerror = "CmisBaseException: " + e.Message + " - pos: " + stpos.ToString();
+                        descerror = "CmisBaseException: " + e.Message + " - pos: " + stpos;
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine(descerror);
                         Console.ForegroundColor = ConsoleColor.Green;
