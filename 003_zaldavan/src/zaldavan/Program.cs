@@ -313,23 +313,23 @@ namespace zaldavan
                 }
                 // Leer format
                 string format = args[5];
-                PDFAFormat format2 = PDFAFormat.PDFA_1B;
+                PDFAFormat pdfaFormat = PDFAFormat.PDFA_1B;
                 if (format == "PDFA1b")
-                    format2 = PDFAFormat.PDFA_1B;
+                    pdfaFormat = PDFAFormat.PDFA_1B;
                 else if (format == "PDFA2a")
-                    format2 = PDFAFormat.PDFA_2A;
+                    pdfaFormat = PDFAFormat.PDFA_2A;
                 else if (format == "PDFA2b")
-                    format2 = PDFAFormat.PDFA_2B;
+                    pdfaFormat = PDFAFormat.PDFA_2B;
                 else if (format == "PDFA2u")
-                    format2 = PDFAFormat.PDFA_2U;
+                    pdfaFormat = PDFAFormat.PDFA_2U;
                 else if (format == "PDFA3a")
-                    format2 = PDFAFormat.PDFA_3A;
+                    pdfaFormat = PDFAFormat.PDFA_3A;
                 else if (format == "PDFA3b")
-                    format2 = PDFAFormat.PDFA_3B;
+                    pdfaFormat = PDFAFormat.PDFA_3B;
                 else if (format == "PDFA3u")
-                    format2 = PDFAFormat.PDFA_3U;
+                    pdfaFormat = PDFAFormat.PDFA_3U;
 
-                PDFOpen z = new PDFOpen();
+                PDFOpen pdfOpen = new PDFOpen();
                 PDFFixedDocument pdfFixedDocument = new PDFFixedDocument();
 
                 // OpenWrite does not truncate, so the output file is deleted first to keep
@@ -340,7 +340,7 @@ namespace zaldavan
                     string strErrorPdf = "";
                     // If the source cannot be loaded, nothing is saved and the output file remains
                     // an empty zero-length file.
-                    if (z.LoadPDFFile(input_file, sPass, ref strErrorPdf))
+                    if (pdfOpen.LoadPDFFile(input_file, sPass, ref strErrorPdf))
                     {
                         pdfFixedDocument.DocumentInformation = new PDFDocumentInformation();
                         pdfFixedDocument.DocumentInformation.Producer = "IxsaLix Capture (http://www.ixsalix.example)";
@@ -351,10 +351,9 @@ namespace zaldavan
                         pdfFixedDocument.DocumentInformation.Creator = "IxsaLix Capture (http://www.ixsalix.example)";
                         pdfFixedDocument.XmpMetadata = new PDFXmpMetadata();
 
-                        PDFPage page = null;
                         // Only page index 0 of the source is copied, so a multi-page input becomes
                         // a one-page PDF/A.
-                        page = z.m_PdfFile.ExtractPage(0);
+                        PDFPage page = pdfOpen.m_PdfFile.ExtractPage(0);
 
                         pdfFixedDocument.Pages.Add(page);
                         // The ICC profile is read from rgb.icc next to the entry executable. A
@@ -366,20 +365,20 @@ namespace zaldavan
                         fileStream.Read(destinationProfile, 0, destinationProfile.Length);
                         outputIntentProfile.IccProfile = destinationProfile;
 
-                        PDFOutputIntent pdfOInent = new PDFOutputIntent();
+                        PDFOutputIntent pdfOutputIntent = new PDFOutputIntent();
                         // The output intent is always GTS_PDFA1 with the sRGB label, whatever
                         // PDF/A level was chosen above.
-                        pdfOInent.Type = PDFOutputIntentType.GTS_PDFA1;
-                        pdfOInent.Info = "sRGB IEC61966-2.1";
-                        pdfOInent.OutputConditionIdentifier = "Custom";
-                        pdfOInent.DestinationOutputProfile = outputIntentProfile;
+                        pdfOutputIntent.Type = PDFOutputIntentType.GTS_PDFA1;
+                        pdfOutputIntent.Info = "sRGB IEC61966-2.1";
+                        pdfOutputIntent.OutputConditionIdentifier = "Custom";
+                        pdfOutputIntent.DestinationOutputProfile = outputIntentProfile;
 
                         // add the output intent to the document
                         pdfFixedDocument.OutputIntents = new PDFOutputIntentCollection();
-                        pdfFixedDocument.OutputIntents.Add(pdfOInent);
+                        pdfFixedDocument.OutputIntents.Add(pdfOutputIntent);
 
                         lf.WriteLog("Saving pdfa");
-                        PDFAFormatter.Save(pdfFixedDocument, fs, format2);
+                        PDFAFormatter.Save(pdfFixedDocument, fs, pdfaFormat);
                         fs.Flush();
                         fs.Dispose();
                         fileStream.Dispose();
@@ -429,8 +428,6 @@ namespace zaldavan
             }
             else if (mode == "JOINPDFS")
             {
-                string inputd = input_file;
-                string outxmld = outxml;
                 // Every argument after the fifth is an input PDF, in command-line order. With
                 // exactly five arguments the list is empty.
                 string[] files = new string[args.GetLength(0) - 5];
@@ -438,14 +435,12 @@ namespace zaldavan
                 {
                     files[i - 5] = args[i];
                 }
-                PDFMergeFiles pdfg = new PDFMergeFiles();
-                pdfg.DoMergePDF(files, inputd, outxmld);
+                PDFMergeFiles pdfMerge = new PDFMergeFiles();
+                pdfMerge.DoMergePDF(files, input_file, outxml);
             }
             else if (mode == "JOINPDFS2")
             {
-                string inputd = input_file;
                 PDFMerger m = new PDFMerger();
-                string[] files = new string[args.GetLength(0) - 5];
                 for (int i = 5; i < args.GetLength(0); i++)
                 {
                     m.AppendFile(args[i]);
@@ -453,88 +448,87 @@ namespace zaldavan
                 // The merged file is written to the second argument. A recompressed copy is then
                 // written beside it with "_2.pdf" appended to the full name, for example out.pdf
                 // becomes out.pdf_2.pdf.
-                m.Save(inputd);
-                PDFFixedDocument doc = new PDFFixedDocument(inputd);
+                m.Save(input_file);
+                PDFFixedDocument doc = new PDFFixedDocument(input_file);
                 for (int i = 0; i < doc.Pages.Count; i++)
                 {
                     doc.Pages[i].Canvas.CompressAndClose();
                 }
-                doc.Save(inputd +"_2.pdf");
+                doc.Save(input_file +"_2.pdf");
             }
             else if (mode == "MERGEPDF")
             {
                 string _pdfFile = args[5];
-                PDFMergeFiles pdfg = new PDFMergeFiles();
-                pdfg.DoMergePDF(input_file, _pdfFile, outxml);
+                PDFMergeFiles pdfMerge = new PDFMergeFiles();
+                pdfMerge.DoMergePDF(input_file, _pdfFile, outxml);
             }
             else if (mode == "EXTRACT_IMAGES")
             {
                 ImageExtractor ie = new ImageExtractor();
                 // Optional arguments are positional. To set a later one, every earlier one must be
-                // given. Page limits need both arguments 11 and 12, and the size limits need both
-                // 13 and 14.
-                int singlePageByPage = 1;
+                // given. The resolution limits need both arguments 11 and 12, and the resize widths
+                // both 13 and 14.
+                int extractText = 1;
                 if (args.GetLength(0) > 5)
-                    singlePageByPage = Convert.ToInt32(args[5]);
-                string jpgMask = "";
+                    extractText = Convert.ToInt32(args[5]);
+                string resultXml = "";
                 if (args.GetLength(0) > 6)
-                    jpgMask = args[6];
+                    resultXml = args[6];
 
-                string directory = "";
+                string pagesToExtract = "";
                 if (args.GetLength(0) > 7)
                 {
-                    directory = args[7];
+                    pagesToExtract = args[7];
                 }
 
-                bool allInOneFile = false;
+                bool extractOriginalPages = false;
                 if (args.GetLength(0) > 8 && args[8] == "1")
-                    allInOneFile = true;
+                    extractOriginalPages = true;
 
                 // Text values are kept as strings and converted at the call, so a non-numeric
                 // value throws there rather than here.
-                string jpegquality = "0"; // 0 none
+                string minCharacters = "0";
                 if (args.GetLength(0) > 9)
-                    jpegquality = args[9];
+                    minCharacters = args[9];
 
-                // Images below this resolution are discarded, with 80 as the default.
-                string minimumdpi = "80"; // discard images lower than 80 dpi
+                // Text in a larger font is left out, with 80 as the default.
+                string maxFont = "80";
                 if (args.GetLength(0) > 10)
-                    minimumdpi = args[10];
+                    maxFont = args[10];
 
-                // limitar pag tratadas
-                int pageFrom = 0;
-                int pageTo = 0;
+                int maxResolution = 0;
+                int maxResolutionResizeTo = 0;
                 if (args.GetLength(0) > 12)
                 {
-                    pageFrom = Convert.ToInt32(args[11]);
-                    pageTo = Convert.ToInt32(args[12]);
+                    maxResolution = Convert.ToInt32(args[11]);
+                    maxResolutionResizeTo = Convert.ToInt32(args[12]);
                 }
 
-                int width = 0;
-                int height = 0;
+                int resizeimagesbiggerthan_width = 0;
+                int resizeimagesbiggerthan_newwidth = 0;
                 if (args.GetLength(0) > 14)
                 {
-                    width = Convert.ToInt32(args[13]);
-                    height = Convert.ToInt32(args[14]);
+                    resizeimagesbiggerthan_width = Convert.ToInt32(args[13]);
+                    resizeimagesbiggerthan_newwidth = Convert.ToInt32(args[14]);
                 }
 
-                bool bConvertJBIG2ToPDFT = false;
+                bool omitTextOutsideCanvas = false;
                 if (args.GetLength(0) > 15 && args[15] == "1")
-                    bConvertJBIG2ToPDFT = true;
+                    omitTextOutsideCanvas = true;
 
-                bool bOCRJBIG2 = false;
+                bool omitTransparent = false;
                 if (args.GetLength(0) > 16 && args[16] == "1")
-                    bOCRJBIG2 = true;
+                    omitTransparent = true;
 
-                bool bOCRCCITT = false;
+                bool omitHidden = false;
                 if (args.GetLength(0) > 17 && args[17] == "1")
-                    bOCRCCITT = true;
+                    omitHidden = true;
 
 
-                if (ie.ExtractImages(input_file, outxml, singlePageByPage, jpgMask, directory, allInOneFile,
-                    Convert.ToInt32(jpegquality), Convert.ToInt32(minimumdpi), sPass, pageFrom, pageTo, width, height, bConvertJBIG2ToPDFT, bOCRJBIG2, bOCRCCITT)) // pwd
+                if (ie.ExtractImages(input_file, outxml, extractText, resultXml, pagesToExtract, extractOriginalPages,
+                    Convert.ToInt32(minCharacters), Convert.ToInt32(maxFont), sPass, maxResolution, maxResolutionResizeTo, resizeimagesbiggerthan_width, resizeimagesbiggerthan_newwidth, omitTextOutsideCanvas, omitTransparent, omitHidden)) // pwd
                 {
-                    WriteOutXml(0, jpgMask, "");
+                    WriteOutXml(0, resultXml, "");
                 }
             }
             else if (mode == "CHECK_ISPDF")
@@ -588,60 +582,60 @@ namespace zaldavan
             }
             else if (mode == "EXTRACT_TEXT")
             {
-                // Arguments 5 to 7 (mask, page-break flag and delimiter) are required. The
-                // page-break flag and delimiter must be integers.
+                // Arguments 5 to 7 (page list and the horizontal and vertical resolution) are
+                // required. The resolutions must be integers.
                 if (args.GetLength(0) < 8)
                 {
                     WriteHelp();
                     return;
                 }
-                string jpgTextMask = args[5]; // file.txt
-                string txtPageBreak = args[6]; // 1
-                string pageDelimiter = args[7];
-                string directory = "";
+                string pagesToExtract = args[5];
+                string resX = args[6];
+                string resY = args[7];
+                string resultXml = "";
                 if (args.GetLength(0) > 8)
                 {
-                    directory = args[8];
+                    resultXml = args[8];
                 }
 
-                bool dehyphenate = false; // 0
+                bool omitTextOutsideCanvas = false;
                 if (args.GetLength(0) > 9)
                 {
-                    dehyphenate = args[9] == "1";
+                    omitTextOutsideCanvas = args[9] == "1";
                 }
 
-                bool useOcr = false; // 0
+                bool omitTransparent = false;
                 if (args.GetLength(0) > 10)
                 {
-                    useOcr = args[10] == "1";
+                    omitTransparent = args[10] == "1";
                 }
                 
-                bool forceOcr = false; // 0
+                bool omitHidden = false;
                 if (args.GetLength(0) > 11)
                 {
-                    forceOcr = args[11] == "1";
+                    omitHidden = args[11] == "1";
                 }
 
-                string jpegquality = "0"; // 0 none
+                string minCharacters = "0";
                 if (args.GetLength(0) > 12)
-                    jpegquality = args[12];
+                    minCharacters = args[12];
 
-                string minimumdpi = "80"; // discard images lower than 80 dpi
+                string maxFont = "80";
                 if (args.GetLength(0) > 13)
-                    minimumdpi = args[13];
+                    maxFont = args[13];
 
-                double ocrLimitArea = 0;
+                double scaleFactor = 0;
                 // Parsed with the invariant culture, so the decimal separator is always '.', for
                 // example "0.25".
                 if (args.GetLength(0) > 14)
-                    ocrLimitArea = double.Parse(args[14], System.Globalization.CultureInfo.InvariantCulture);
+                    scaleFactor = double.Parse(args[14], System.Globalization.CultureInfo.InvariantCulture);
 
-                PDFExtractText ie = new PDFExtractText();
+                PDFExtractText pdfExtractText = new PDFExtractText();
 
-                if (ie.ExtractText(input_file, outxml, directory, jpgTextMask, Convert.ToInt32(txtPageBreak), Convert.ToInt32(pageDelimiter),
-                    Convert.ToInt32(jpegquality), Convert.ToInt32(minimumdpi), ocrLimitArea, sPass, dehyphenate, useOcr, forceOcr))
+                if (pdfExtractText.ExtractText(input_file, outxml, resultXml, pagesToExtract, Convert.ToInt32(resX), Convert.ToInt32(resY),
+                    Convert.ToInt32(minCharacters), Convert.ToInt32(maxFont), scaleFactor, sPass, omitTextOutsideCanvas, omitTransparent, omitHidden))
                 {
-                    WriteOutXml(0, directory, "");
+                    WriteOutXml(0, resultXml, "");
                 }
             }
             else if (mode == "EXTRACT_PAGES")
@@ -651,25 +645,25 @@ namespace zaldavan
                     WriteHelp();
                     return;
                 }
-                string directory = args[5];
+                string pagesToExtract = args[5];
                 string pageFrom = args[6];
                 string pageTo = args[7];
-                string suffix_filename = "";
+                string resultXml = "";
                 if (args.GetLength(0) > 8)
                 {
-                    suffix_filename = args[8];
+                    resultXml = args[8];
                 }
                 // Passed through as text. Only "false" is the default here, and how other values
                 // are read is left to the callee.
-                string replaceMetadata = "false";
+                string removeUnusedResources = "false";
                 if (args.GetLength(0) > 9)
                 {
-                    replaceMetadata = args[9];
+                    removeUnusedResources = args[9];
                 }
-                PDFExtractPages ie = new PDFExtractPages();
-                if (ie.ExtractPages(input_file, outxml, suffix_filename, directory, sPass, replaceMetadata))
+                PDFExtractPages pdfExtractPages = new PDFExtractPages();
+                if (pdfExtractPages.ExtractPages(input_file, outxml, resultXml, pagesToExtract, sPass, removeUnusedResources))
                 {
-                    WriteOutXml(0, suffix_filename, "");
+                    WriteOutXml(0, resultXml, "");
                 }
             }
             else if (mode == "EXTRACT_ATTACHMENTS")
@@ -680,8 +674,8 @@ namespace zaldavan
                     return;
                 }
                 string path = args[5];
-                PDFAttachments pdfExtractPages = new PDFAttachments();
-                pdfExtractPages.ExtractAttachments(input_file, outxml, path, sPass);
+                PDFAttachments pdfAttachments = new PDFAttachments();
+                pdfAttachments.ExtractAttachments(input_file, outxml, path, sPass);
             }
             else if (mode == "ORIENTATE_PDF")
             {
@@ -731,14 +725,14 @@ namespace zaldavan
             }
             else if (mode == "GET_DOC_INFO")
             {
-                PDFOpen z = new PDFOpen();
+                PDFOpen pdfOpen = new PDFOpen();
                 string strErrorPdf = "";
-                if (z.LoadPDFFixedDocument(input_file, sPass, ref strErrorPdf))
+                if (pdfOpen.LoadPDFFixedDocument(input_file, sPass, ref strErrorPdf))
                 {
                     PdfInfo pdfi = new PdfInfo();
                     // The report goes to outxml with ".info.xml" appended, not to outxml itself. A
                     // load failure writes code 1 to outxml.
-                    pdfi.FillPdfInfo(z, outxml + ".info.xml");
+                    pdfi.FillPdfInfo(pdfOpen, outxml + ".info.xml");
                 }
                 else
                 {
@@ -776,8 +770,8 @@ namespace zaldavan
                     WriteHelp();
                     return;
                 }
-                DigitalSignature pdfg = new DigitalSignature();
-                pdfg.SignPdf(input_file, outxml);
+                DigitalSignature digitalSignature = new DigitalSignature();
+                digitalSignature.SignPdf(input_file, outxml);
 
             }
             else if (mode == "EDIT_PDF")
@@ -787,8 +781,8 @@ namespace zaldavan
                     WriteHelp();
                     return;
                 }
-                PDFEdit pdfg = new PDFEdit();
-                pdfg.Edit(input_file, outxml);
+                PDFEdit pdfEdit = new PDFEdit();
+                pdfEdit.Edit(input_file, outxml);
             }
             else if (mode == "GENERATE_MULTIPAGE_TIFF")
             {
@@ -853,51 +847,38 @@ namespace zaldavan
             }
             else if (mode == "REPLACE_PDF_TEXT")
             {
-                string jsonText = args[5];
+                string replaceXmlFile = args[5];
 
-                string in_file = "";
-                string out_file = "";
-                string sjson="";
-                in_file = input_file;
-                out_file = outxml;
-                sjson = jsonText;
+                // The sixth argument is the XML file whose replace and hide lists drive the edit;
+                // the input file is read only by ReplaceText.
+                XmlDocument replaceDoc = new XmlDocument();
+                replaceDoc.Load(replaceXmlFile);
 
-
-                XmlDocument docJson = null;
-
-                XmlTextReader reader1 = new XmlTextReader(input_file);
-                docJson = new XmlDocument();
-                reader1.WhitespaceHandling = WhitespaceHandling.None;
-
-                // The sixth argument is loaded as an XML file path, despite its name. Its replace
-                // and hide lists drive the edit, and the input file is read only by ReplaceText.
-                docJson.Load(sjson);
-
-                Console.WriteLine("Replacing text on PDF: " + in_file);
+                Console.WriteLine("Replacing text on PDF: " + input_file);
 
                 List<Tuple<double, double, double, double>> hideList = new List<Tuple<double, double, double, double>>();
                 List<Tuple<string, string>> replaceList = new List<Tuple<string, string>>();
 
-                XmlNodeList repls = docJson.SelectNodes("//velbenia/replaces/replace");
+                XmlNodeList repls = replaceDoc.SelectNodes("//velbenia/replaces/replace");
                 if (repls != null)
                 {
-                    foreach (XmlNode pageNode in repls)
+                    foreach (XmlNode replaceNode in repls)
                     {
-                        replaceList.Add(new Tuple<string, string>(pageNode.Attributes["s"].Value, pageNode.Attributes["d"].Value));
+                        replaceList.Add(new Tuple<string, string>(replaceNode.Attributes["s"].Value, replaceNode.Attributes["d"].Value));
                     }
                 }
 
-                XmlNodeList hides = docJson.SelectNodes("//velbenia/hides/hide");
+                XmlNodeList hides = replaceDoc.SelectNodes("//velbenia/hides/hide");
                 if (hides != null)
                 {
-                    foreach (XmlNode imageNode in hides)
+                    foreach (XmlNode hideNode in hides)
                     {
 
-                        hideList.Add(new Tuple<double, double, double, double>(Convert.ToDouble(imageNode.Attributes["x"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(imageNode.Attributes["y"].Value, CultureInfo.InvariantCulture),
-                                                                                 Convert.ToDouble(imageNode.Attributes["sx"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(imageNode.Attributes["sy"].Value, CultureInfo.InvariantCulture)));
+                        hideList.Add(new Tuple<double, double, double, double>(Convert.ToDouble(hideNode.Attributes["x"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(hideNode.Attributes["y"].Value, CultureInfo.InvariantCulture),
+                                                                                 Convert.ToDouble(hideNode.Attributes["sx"].Value, CultureInfo.InvariantCulture), Convert.ToDouble(hideNode.Attributes["sy"].Value, CultureInfo.InvariantCulture)));
                     }
                 }
-                PDFReplaceText.ReplaceText(in_file, out_file, replaceList, hideList);
+                PDFReplaceText.ReplaceText(input_file, outxml, replaceList, hideList);
                 return;
             }
             else if (mode == "ADD_GCLA_TO_PDF")
