@@ -41,13 +41,12 @@ public static class PDFTextRunUtils
         if (runs == null)
             return 0;
 
-        var list = runs;
-        if (list.Count < 2)
+        if (runs.Count < 2)
             return 0;
 
         // Runs with more than 1000 entries are not analysed at all, and only the first 201 runs
         // are used as references, because the pair scan is quadratic.
-        if (list.Count > 1000)
+        if (runs.Count > 1000)
             return 0;
 
         int totalNonNull = 0;
@@ -56,11 +55,11 @@ public static class PDFTextRunUtils
         // Collect gap samples as fractions (0.0 - 1.0). We'll compute a high percentile on these.
         List<double> gapSamples = new List<double>();
 
-        for (int i = 0; i < list.Count; i++)
+        for (int i = 0; i < runs.Count; i++)
         {
             if (i > 200)
                 break;
-            var r = list[i];
+            var r = runs[i];
             var rb = r.DisplayBounds;
             double rTop = rb.Top;
             double rLeft = rb.Left;
@@ -71,7 +70,7 @@ public static class PDFTextRunUtils
             // Find candidates that are visually below r (same column)
             // Skip runs with invalid baseline geometry (e.g., rotated bases where corners form a degenerate rectangle)
             var candidates = new List<PDFTextRun>();
-            foreach (var c in list)
+            foreach (var c in runs)
             {
                 if (c == r || c.DisplayBounds == null)
                     continue;

@@ -13,10 +13,9 @@ class PdfInfo
     /// </summary>
     private static void WriteSafeXmlText(XmlWriter writer, string text)
     {
-        string s = text;
-        for (int i = 0; i < s.Length; i++)
+        for (int i = 0; i < text.Length; i++)
         {
-            char c = s[i];
+            char c = text[i];
             if (System.Xml.XmlConvert.IsXmlChar(c))
             {
                 writer.WriteString(c.ToString());

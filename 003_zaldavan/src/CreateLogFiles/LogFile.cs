@@ -48,7 +48,7 @@ namespace CreateLogFiles
 				// The time and the daily file are those of the write.
 				sLogFile = sLogDir + "\\" + DateTime.Now.ToString("yyyyMMdd") + ".log";
 				StreamWriter sw = new StreamWriter(sLogFile, true);
-				sw.WriteLine(DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + sLogFormat + sErrMsg);
+				sw.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + sLogFormat + sErrMsg);
 				sw.Flush();
 				sw.Close();
 			}

@@ -25,7 +25,7 @@ namespace zaldavan
         {
             X509Store st = new X509Store("MY", StoreLocation.CurrentUser);
             st.Open(OpenFlags.OpenExistingOnly);
-            X509Certificate2Collection fcollection = (X509Certificate2Collection)st.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
+            X509Certificate2Collection fcollection = st.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, false);
             X509Certificate2Collection scollection = X509Certificate2UI.SelectFromCollection(fcollection, "Test Certificate Select",
                 "Select a certificate from the following list to get information on that certificate",
                  X509SelectionFlag.MultiSelection);
@@ -209,7 +209,7 @@ namespace zaldavan
                            cert_from_store_name,
                            false);
                     }
-                    signature.Certificate = (X509Certificate2)certCollection[0];
+                    signature.Certificate = certCollection[0];
                     store.Close();
                 }
                 if ((signature.Certificate.SignatureAlgorithm.Value == "1.2.840.113549.1.1.5") || (signature.Certificate.SignatureAlgorithm.FriendlyName == "sha1RSA"))

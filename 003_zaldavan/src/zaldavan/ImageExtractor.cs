@@ -22,7 +22,7 @@ namespace zaldavan
         {
             int canvasWidth = (int)page.Width;
             int canvasHeight = (int)page.Height;
-            bool hasImAGE = false;
+            bool fillsCanvas = false;
             try
             {
 
@@ -52,11 +52,11 @@ namespace zaldavan
                     double newHeight = Img.Height * ScaleFactor;
                     double diffheightOfImageCanvas = Math.Abs(page.Height - newHeight);
 
-                    // The tolerance is 1% of the page height, despite the name. For example, on a
-                    // 792-point page it is (int)7.92 = 7, so the scaled image height must lie
-                    // within 7 points of the page height.
-                    int twoPercentHeight = (int)(page.Height * 1.0 / 100);
-                    if (diffheightOfImageCanvas <= twoPercentHeight)
+                    // The tolerance is 1% of the page height. For example, on a 792-point page it
+                    // is (int)7.92 = 7, so the scaled image height must lie within 7 points of the
+                    // page height.
+                    int onePercentHeight = (int)(page.Height * 1.0 / 100);
+                    if (diffheightOfImageCanvas <= onePercentHeight)
                     {
 
                         PDFVisualObjectCollection objects = ce.ExtractVisualObjects(true, true);
@@ -77,7 +77,7 @@ namespace zaldavan
                                     }
                             }
                         }
-                        hasImAGE = true;
+                        fillsCanvas = true;
                     }
                 }
             }
@@ -86,7 +86,7 @@ namespace zaldavan
                 Console.WriteLine("Is not a image {0}", ex.Message);
                 return false;
             }
-            return hasImAGE;
+            return fillsCanvas;
         }
         /// <summary>
         /// Returns 1 when the file exists and opens with the given password, and -1 otherwise.
@@ -98,8 +98,8 @@ namespace zaldavan
                 return -1;
             }
             string lasterror = "";
-            PDFOpen PDFOPen = new PDFOpen();
-            if (!PDFOPen.LoadPDFFixedDocument(infile, password, ref lasterror))
+            PDFOpen pdfOpen = new PDFOpen();
+            if (!pdfOpen.LoadPDFFixedDocument(infile, password, ref lasterror))
             {
 
                 Console.WriteLine(lasterror);
@@ -120,15 +120,15 @@ namespace zaldavan
 
             
             string lasterror = "";
-            PDFOpen PDFOPen = new PDFOpen();
-            if (!PDFOPen.LoadPDFFixedDocument(infile,password,ref lasterror))
+            PDFOpen pdfOpen = new PDFOpen();
+            if (!pdfOpen.LoadPDFFixedDocument(infile,password,ref lasterror))
             {
 
 
                 Console.WriteLine(lasterror);
                 // Error code 3 from PDFOpen is reported separately as -2. Callers rely on -2 being
                 // distinct from a general failure (-1).
-                if (PDFOPen.lastErrorCode==3)
+                if (pdfOpen.lastErrorCode==3)
                 {
                     return -2;
                 }
@@ -137,15 +137,15 @@ namespace zaldavan
 
             int HasTextInt = 0;
 
-            numPages = PDFOPen.m_PdfFixedDoc.Pages.Count;
+            numPages = pdfOpen.m_PdfFixedDoc.Pages.Count;
             numWords = 0;
 
-            for (int i = 0; i < PDFOPen.m_PdfFixedDoc.Pages.Count; i++)
+            for (int i = 0; i < pdfOpen.m_PdfFixedDoc.Pages.Count; i++)
             {
                 
 
 
-                PDFContentExtractor CE = new PDFContentExtractor(PDFOPen.m_PdfFixedDoc.Pages[i]);
+                PDFContentExtractor CE = new PDFContentExtractor(pdfOpen.m_PdfFixedDoc.Pages[i]);
                 PDFTextRunCollection textRuns = CE.ExtractTextRuns();
                 if (textRuns.Count > 0)
                 {
@@ -171,17 +171,17 @@ namespace zaldavan
             string stacktraceclass = GetType().Name;
             string stacktracemethod = System.Reflection.MethodBase.GetCurrentMethod().Name;
 
-            CreateLogFiles.LogFile File = new CreateLogFiles.LogFile("zaldavan.exe", stacktraceclass, stacktracemethod);
+            CreateLogFiles.LogFile log = new CreateLogFiles.LogFile("zaldavan.exe", stacktraceclass, stacktracemethod);
 
             string openerror = "";
-            PDFOpen PDFOPen = new PDFOpen();
-            if (!PDFOPen.LoadPDFFixedDocument(infile, password, ref openerror))
+            PDFOpen pdfOpen = new PDFOpen();
+            if (!pdfOpen.LoadPDFFixedDocument(infile, password, ref openerror))
             {
                 
 
                 Console.WriteLine(openerror);
 
-                if (PDFOPen.lastErrorCode == 3)
+                if (pdfOpen.lastErrorCode == 3)
                 {
 
                     return -2;
@@ -190,7 +190,7 @@ namespace zaldavan
                 lasterror = openerror;
                 return -1;
             }
-            DocumentInformation = PDFOPen.m_PdfFixedDoc.DocumentInformation;
+            DocumentInformation = pdfOpen.m_PdfFixedDoc.DocumentInformation;
 
             int HasImage = 0;
 
@@ -198,11 +198,11 @@ namespace zaldavan
             try
             {
                 //Fist check for anotations
-                numpages = PDFOPen.m_PdfFixedDoc.Pages.Count;
-                for (int i = 0; i < PDFOPen.m_PdfFixedDoc.Pages.Count; i++)
+                numpages = pdfOpen.m_PdfFixedDoc.Pages.Count;
+                for (int i = 0; i < pdfOpen.m_PdfFixedDoc.Pages.Count; i++)
                 {
 
-                    PDFPage page = PDFOPen.m_PdfFixedDoc.Pages[i];
+                    PDFPage page = pdfOpen.m_PdfFixedDoc.Pages[i];
                     if(page.Annotations != null)
                     {
                         for (int j = 0; j < page.Annotations.Count; j++)
@@ -239,39 +239,39 @@ namespace zaldavan
 
 
             //skip documents created by omnipage
-            if (PDFOPen.m_PdfFixedDoc.DocumentInformation != null)
+            if (pdfOpen.m_PdfFixedDoc.DocumentInformation != null)
             {
                 // Files whose creator string contains this marker keep HasImage at 0 and are never
                 // page-scanned.
-                if (PDFOPen.m_PdfFixedDoc.DocumentInformation.Creator.IndexOf("OmniPage CSDK") > -1)
+                if (pdfOpen.m_PdfFixedDoc.DocumentInformation.Creator.IndexOf("OmniPage CSDK") > -1)
                 {
                     goto NextPdfFile;
                 }
             }
             
                 
-            for (int i = 0; i < PDFOPen.m_PdfFixedDoc.Pages.Count; i++)
+            for (int i = 0; i < pdfOpen.m_PdfFixedDoc.Pages.Count; i++)
             {
 
                 // For documents over 13 pages only pages 0 to 9 and the last three are examined.
                 // For example, with 20 pages the loop jumps from index 10 to index 17 and then
                 // visits 17, 18 and 19.
-                if(i == 10 && PDFOPen.m_PdfFixedDoc.Pages.Count > 13)
+                if(i == 10 && pdfOpen.m_PdfFixedDoc.Pages.Count > 13)
                 {
-                    i = PDFOPen.m_PdfFixedDoc.Pages.Count - 3;
+                    i = pdfOpen.m_PdfFixedDoc.Pages.Count - 3;
                 }
 
-                PDFPage page = PDFOPen.m_PdfFixedDoc.Pages[i];
+                PDFPage page = pdfOpen.m_PdfFixedDoc.Pages[i];
                 PDFContentExtractor CE = new PDFContentExtractor(page);
 
                 // totalimages is a ref output of HasImagesFillingCanvas, which only assigns it on
                 // success.
                 int totalimages = 0; // Inicialize here, to prevent previus values to propagate
-                bool hasImAGE = HasImagesFillingCanvas(page, CE, ref Singleimagefitcanvas, ref SingleImageResolution, ref HasText, ref totalimages);
+                bool fillsCanvas = HasImagesFillingCanvas(page, CE, ref Singleimagefitcanvas, ref SingleImageResolution, ref HasText, ref totalimages);
 
                 // More than one image on a page whose canvas is filled is reported as MRC
                 // compression. This flag is only ever set to true here, never reset.
-                if (hasImAGE && totalimages > 1)
+                if (fillsCanvas && totalimages > 1)
                 {
                     isMRCcompression = true;
                 }
@@ -280,7 +280,7 @@ namespace zaldavan
 
                 // Only a single canvas-filling image counts as a scanned page. Any other case sets
                 // 0 and stops the scan at the first such page.
-                if (hasImAGE && totalimages == 1)
+                if (fillsCanvas && totalimages == 1)
                 {
 
                     HasImage = 1;
@@ -402,13 +402,13 @@ namespace zaldavan
 
 
             string lasterror = "";
-            PDFOpen PDFOPen = new PDFOpen();
+            PDFOpen pdfOpen = new PDFOpen();
             // Both the fixed document and the file form are opened; the file form is used to copy
             // out single pages.
-            if (!PDFOPen.LoadPDFFixedDocument(inPdfFile, password, ref lasterror) || !PDFOPen.LoadPDFFile(inPdfFile, password, ref lasterror))
+            if (!pdfOpen.LoadPDFFixedDocument(inPdfFile, password, ref lasterror) || !pdfOpen.LoadPDFFile(inPdfFile, password, ref lasterror))
             {
 
-                if (PDFOPen.lastErrorCode == 3)
+                if (pdfOpen.lastErrorCode == 3)
                 {
                     Program.WriteOutXml(-2, outxml, lasterror, null, null);
                 }
@@ -425,8 +425,8 @@ namespace zaldavan
 
 
             PdfInfo pdfinfo = new PdfInfo();
-            pdfinfo.FillPdfInfo(PDFOPen, outxml + @".info.xml");
-            StringCollection pagestoExtractCol = PagesToExtractAnalizer2.GetPages(PagesToExtract, PDFOPen.m_PdfFixedDoc.Pages.Count);
+            pdfinfo.FillPdfInfo(pdfOpen, outxml + @".info.xml");
+            StringCollection pagestoExtractCol = PagesToExtractAnalizer2.GetPages(PagesToExtract, pdfOpen.m_PdfFixedDoc.Pages.Count);
             int pageNumber = 0; 
             int numberOfImages = 0;
             while (true)
@@ -452,7 +452,7 @@ namespace zaldavan
                         break;
                     }
                 }
-                PDFPage page = PDFOPen.m_PdfFixedDoc.Pages[pageNumber];
+                PDFPage page = pdfOpen.m_PdfFixedDoc.Pages[pageNumber];
                 string ImageFileName = "";
                 // The original rotation is kept because the page is unrotated for extraction, but
                 // it is still passed on when saving images and copied pages.
@@ -503,7 +503,7 @@ namespace zaldavan
                     // A page that fails extraction is skipped. In list mode the next listed page
                     // replaces this increment at the top of the loop, and the list alone ends it.
                     pageNumber++;
-                    if (PagesToExtract == "" && pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
+                    if (PagesToExtract == "" && pageNumber >= pdfOpen.m_PdfFixedDoc.Pages.Count)
                     {
                         break;
                     }
@@ -511,13 +511,13 @@ namespace zaldavan
                 }
                
 
-                ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, PDFOPen.m_PdfFixedDoc.Pages.Count, pageNumber, 0);
+                ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, pdfOpen.m_PdfFixedDoc.Pages.Count, pageNumber, 0);
                 if (bExtractOriginalPages && nrImages == 1)
                 {
                     int hasText = 0;
                     if (ce.ExtractTextRuns().Count > 0) { hasText = 1; }
                     PDFFixedDocument doc = new PDFFixedDocument();
-                    PDFPage fpage = PDFOPen.m_PdfFile.ExtractPage(pageNumber);
+                    PDFPage fpage = pdfOpen.m_PdfFile.ExtractPage(pageNumber);
                     fpage.Rotation = pageRotation;
                     doc.Pages.Add(fpage);
                     
@@ -552,7 +552,7 @@ namespace zaldavan
 
 
 
-                                    ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, PDFOPen.m_PdfFixedDoc.Pages.Count, pageNumber, imcount);
+                                    ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, pdfOpen.m_PdfFixedDoc.Pages.Count, pageNumber, imcount);
                                     if (File.Exists(ImageFileName))
                                     {
 
@@ -605,7 +605,7 @@ namespace zaldavan
 
 
 
-                        ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, PDFOPen.m_PdfFixedDoc.Pages.Count, pageNumber, j);
+                        ImageFileName = outFiles + string.Format("_{0:00000}_{1:00000}.{2:0000}{3:0000}", numberOfImages, pdfOpen.m_PdfFixedDoc.Pages.Count, pageNumber, j);
                         if (File.Exists(ImageFileName))
                         {
 
@@ -635,7 +635,7 @@ namespace zaldavan
 
 
                 pageNumber++;
-                if (PagesToExtract == "" && pageNumber >= PDFOPen.m_PdfFixedDoc.Pages.Count)
+                if (PagesToExtract == "" && pageNumber >= pdfOpen.m_PdfFixedDoc.Pages.Count)
                 {
                     break;
                 }

@@ -129,7 +129,7 @@ namespace zaldavan
                 PDFQrBarcode barcode = new PDFQrBarcode();
                 barcode.XDimension = 2.0;
                 barcode.Data = sText;
-                barcode.CharacterSet = (PDFQrBarcodeCharacterSet)2 ;
+                barcode.CharacterSet = PDFQrBarcodeCharacterSet.Byte;
                 pdfpage.Canvas.DrawBarcode(barcode, x, y);
             }
         }

@@ -23,8 +23,8 @@ namespace zaldavan
          string xml = "";
          string message = "";
 
-         PDFOpen lo = new PDFOpen();
-         if (!lo.LoadPDFFile(infile, password, ref message))
+         PDFOpen pdfOpen = new PDFOpen();
+         if (!pdfOpen.LoadPDFFile(infile, password, ref message))
          {
             Program.WriteOutXml(1, outxml, message, null, null);
             Console.WriteLine(message);
@@ -33,11 +33,11 @@ namespace zaldavan
 
          // The entries are 1-based page numbers held as strings. An empty list makes the total
          // fall back to the document's page count.
-         StringCollection PagesToextractList = PagesToExtractAnalizer2.GetPages(PagesToExtract, lo.m_PdfFile.PageCount);
+         StringCollection PagesToextractList = PagesToExtractAnalizer2.GetPages(PagesToExtract, pdfOpen.m_PdfFile.PageCount);
          int totalPagesToextract = PagesToextractList.Count;
          if (totalPagesToextract == 0)
          {
-            totalPagesToextract = lo.m_PdfFile.PageCount;
+            totalPagesToextract = pdfOpen.m_PdfFile.PageCount;
          }
          int page = 0;
          // With a page list, entries are consumed in order until none remain. Without one, pages
@@ -55,10 +55,10 @@ namespace zaldavan
                }
             }
 
-            if (lo.m_PdfFile.PageCount > page)
+            if (pdfOpen.m_PdfFile.PageCount > page)
             {
                int hasText = 0;
-               PDFPage pdfPage = lo.m_PdfFile.ExtractPage(page);
+               PDFPage pdfPage = pdfOpen.m_PdfFile.ExtractPage(page);
                PDFContentExtractor extractor = new PDFContentExtractor(pdfPage);
                PDFTextRunCollection OCRText = extractor.ExtractTextRuns();
                if (OCRText.Count > 0)
@@ -67,7 +67,7 @@ namespace zaldavan
                }
 
                string outputFileName = outFile + "_" + string.Format("{0:00000}_{1:00000}_{2:00000}_{3}", fileCount, page, totalPagesToextract, hasText) + ".pdf";
-               PDFFixedDocument pdf3 = new PDFFixedDocument();
+               PDFFixedDocument pageDocument = new PDFFixedDocument();
                if (removeUnusedResources == "true")
                {
                   // Contents may be an array or a single stream. A single stream is wrapped so
@@ -123,10 +123,10 @@ namespace zaldavan
                      }
                   }
                }
-               pdf3.Pages.Add(pdfPage);
+               pageDocument.Pages.Add(pdfPage);
                
                Console.WriteLine("Saving {0}", outputFileName);
-               pdf3.Save(outputFileName);
+               pageDocument.Save(outputFileName);
 
                // Finish
                if (File.Exists(outFile + ".end"))
@@ -149,7 +149,7 @@ namespace zaldavan
 
             // read for loop
             page += 1;
-            if (PagesToExtract == "" && page >= lo.m_PdfFile.PageCount) break;
+            if (PagesToExtract == "" && page >= pdfOpen.m_PdfFile.PageCount) break;
          }
 
          return true;

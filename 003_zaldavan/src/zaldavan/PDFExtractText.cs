@@ -34,8 +34,8 @@ namespace zaldavan
 
          // load pdf
 
-         PDFOpen lo = new PDFOpen();
-         if (!lo.LoadPDFFixedDocument(inPdfFile, password, ref message))
+         PDFOpen pdfOpen = new PDFOpen();
+         if (!pdfOpen.LoadPDFFixedDocument(inPdfFile, password, ref message))
          {
             Program.WriteOutXml(1, outxml, message, null, null);
             Console.WriteLine(message);
@@ -47,23 +47,23 @@ namespace zaldavan
          string outFileFlat = "";
          // Fields are flattened only on the loaded document before extraction. Nothing here saves
          // that document back.
-         if (lo.m_PdfFixedDoc.Form != null )
+         if (pdfOpen.m_PdfFixedDoc.Form != null )
          {
-            if (lo.m_PdfFixedDoc.Form.Fields.Count > 0)
+            if (pdfOpen.m_PdfFixedDoc.Form.Fields.Count > 0)
             {
                //makefields uneditable
-               lo.m_PdfFixedDoc.Form.FlattenFields();
+               pdfOpen.m_PdfFixedDoc.Form.FlattenFields();
             }
          }
 
          // set extrators
 
-         StringCollection PagesToextractList = PagesToExtractAnalizer2.GetPages(PagesToExtract, lo.m_PdfFixedDoc.Pages.Count);
+         StringCollection PagesToextractList = PagesToExtractAnalizer2.GetPages(PagesToExtract, pdfOpen.m_PdfFixedDoc.Pages.Count);
          // An empty selection counts every page in the output names.
          int totalPagesToextract= PagesToextractList.Count;
          if ( totalPagesToextract == 0 )
          {
-            totalPagesToextract = lo.m_PdfFixedDoc.Pages.Count;
+            totalPagesToextract = pdfOpen.m_PdfFixedDoc.Pages.Count;
          }
 
          int page = 0;
@@ -81,9 +81,9 @@ namespace zaldavan
             }
  
             // A listed page past the end writes status 1 and aborts the remaining pages.
-            if (lo.m_PdfFixedDoc.Pages.Count > page)
+            if (pdfOpen.m_PdfFixedDoc.Pages.Count > page)
             {
-               PDFPage pdfPage = lo.m_PdfFixedDoc.Pages[page];
+               PDFPage pdfPage = pdfOpen.m_PdfFixedDoc.Pages[page];
 
                TextExtractor PDFTextExtractor = new TextExtractor();
                PDFTextExtractor.ExtractOCR(inPdfFile, pdfPage, outFile + "_" + string.Format("{0:00000}_{1:00000}_{2:00000}", fileCount, page, totalPagesToextract), resX, resY, minCharacters, maxFont, scaleFactor, omitTextOutsideCanvas, omitTransparent, omitHidden);
@@ -108,7 +108,7 @@ namespace zaldavan
             page += 1;
             // In list mode the list alone ends the loop, so pages listed after the last one are
             // still extracted.
-            if (PagesToExtract == "" && page >= lo.m_PdfFixedDoc.Pages.Count) break;
+            if (PagesToExtract == "" && page >= pdfOpen.m_PdfFixedDoc.Pages.Count) break;
          }
 
          if (xml != "") File.Delete(xml);

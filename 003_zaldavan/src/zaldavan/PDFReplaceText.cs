@@ -31,8 +31,6 @@ namespace zaldavan
         private static void ExtractTextAndHighlight(PDFFixedDocument document, List<Tuple<string, string>> replaces, List<Tuple<double, double, double, double>> hides)
         {
             PDFFixedDocument doc2 = new PDFFixedDocument();
-            // The pen is never used.
-            PDFPen invisiblePen = new PDFPen(new PDFRgbColor(255, 255, 255), 1.0);
 
             doc2.PageLayout = document.PageLayout;
             int iPage = 0;
@@ -92,8 +90,8 @@ namespace zaldavan
                     }
                     options.Brush = black;
                     options.Pen = textRuns[runIndex].Pen;
-                    layoutOptions.HorizontalAlign = (PDFStringHorizontalAlign)1;
-                    layoutOptions.VerticalAlign = (PDFStringVerticalAlign)0;
+                    layoutOptions.HorizontalAlign = PDFStringHorizontalAlign.Left;
+                    layoutOptions.VerticalAlign = PDFStringVerticalAlign.Top;
                     // A fixed width of 1000 points keeps the redrawn text on one line for normal
                     // page sizes.
                     layoutOptions.Width = 1000;

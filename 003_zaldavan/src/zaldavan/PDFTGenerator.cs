@@ -37,8 +37,7 @@ namespace zaldavan
         static PDFStandardFont fontText = new PDFStandardFont(PDFStandardFontFace.Helvetica, 10);
         
         /// <summary>
-        /// The brush is transparent, but it is not used in the shown code. Words are drawn with a
-        /// null brush.
+        /// The brush is transparent, and it is not used: words are drawn with a null brush.
         /// </summary>
         static PDFBrush blackBrush = new PDFBrush(new PDFRgbColor(Color.Transparent));
           
@@ -222,10 +221,10 @@ namespace zaldavan
 
             
             bool bObjectStream = false;
-            XmlNode objectStrean = doc.SelectSingleNode("//velbenia/document/EnableObjectCompression");
-            if (objectStrean != null)
+            XmlNode objectStream = doc.SelectSingleNode("//velbenia/document/EnableObjectCompression");
+            if (objectStream != null)
             {
-                bObjectStream = objectStrean.InnerText == "true";
+                bObjectStream = objectStream.InnerText == "true";
             }
 
             
@@ -279,31 +278,31 @@ namespace zaldavan
                 {
                     if (PDFFonts.Equals("Heisei Kaku Gothic W5 japanese font face (UniJIS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HeiseiKakuGothicW5,(double) (1+i)); //max 127 
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HeiseiKakuGothicW5,1+i); //max 127 
                     }
                     if (PDFFonts.Equals("Heisei Mincho W3 japanese font face (UniJIS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HeiseiMinchoW3, (double)(1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HeiseiMinchoW3, 1 + i);
                     }
                     if (PDFFonts.Equals("Hanyang Systems Gothic Medium korean font face (UniKS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HYGoThicMedium, (double) (1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HYGoThicMedium, 1 + i);
                     }
                     if (PDFFonts.Equals("Hanyang Systems Shin MyeongJo Medium korean font face (UniKS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HYSMyeongJoMedium, (double)(1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.HYSMyeongJoMedium, 1 + i);
                     }
                     if (PDFFonts.Equals("Monotype Hei Medium chinese traditional font face (UniCNS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.MonotypeHeiMedium, (double)(1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.MonotypeHeiMedium, 1 + i);
                     }
                     if (PDFFonts.Equals("Monotype Sung Light chinese traditional font face (UniCNS-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.MonotypeSungLight, (double)(1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.MonotypeSungLight, 1 + i);
                     }
                     if (PDFFonts.Equals("SinoType Song Light chinese simplified font face (UniGB-UCS2-H encoding)"))
                     {
-                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.SinoTypeSongLight, (double)(1 + i));
+                        fontscjk[i] = new PDFStandardFont(PDFStandardFontFace.SinoTypeSongLight, 1 + i);
                     }
                 }
             }
@@ -479,41 +478,41 @@ namespace zaldavan
             try
             {
 
-                string pdfaOption = cmdFolder + "\\rgb.icc"; //should be local to the program
+                string iccProfilePath = cmdFolder + "\\rgb.icc"; //should be local to the program
 
                 if (bPDFa)
                 {
-                    FileStream finput = new FileStream(pdfaOption, FileMode.Open,
+                    FileStream finput = new FileStream(iccProfilePath, FileMode.Open,
             FileAccess.Read, FileShare.Read);
 
                     // File.Create truncates an existing file, so no old bytes stay at the end.
-                    FileStream fUnicode = File.Create(outputfilename);
+                    FileStream foutput = File.Create(outputfilename);
 
                     try
                     {
                         finput.Position = 0;
                         PDFIccColorSpace cs = new PDFIccColorSpace();
-                        byte[] array = new byte[finput.Length];
-                        finput.Read(array, 0, array.Length);
-                        cs.IccProfile = array;
+                        byte[] iccProfile = new byte[finput.Length];
+                        finput.Read(iccProfile, 0, iccProfile.Length);
+                        cs.IccProfile = iccProfile;
 
-                        PDFOutputIntent outputOut = new PDFOutputIntent();
-                        outputOut.Type = PDFOutputIntentType.GTS_PDFA1;
-                        outputOut.Info = "sRGB IEC61966-2.1";
-                        outputOut.OutputConditionIdentifier = "Custom";
-                        outputOut.DestinationOutputProfile = cs;
+                        PDFOutputIntent outputIntent = new PDFOutputIntent();
+                        outputIntent.Type = PDFOutputIntentType.GTS_PDFA1;
+                        outputIntent.Info = "sRGB IEC61966-2.1";
+                        outputIntent.OutputConditionIdentifier = "Custom";
+                        outputIntent.DestinationOutputProfile = cs;
                         pdfDocument.OutputIntents = new PDFOutputIntentCollection();
-                        pdfDocument.OutputIntents.Add(outputOut);
+                        pdfDocument.OutputIntents.Add(outputIntent);
                         csLogfile.WriteLog("Saving pdfa");
-                        PDFAFormatter.Save(pdfDocument, fUnicode,
+                        PDFAFormatter.Save(pdfDocument, foutput,
                             oPDFAFormat);
-                        fUnicode.Flush();
-                        fUnicode.Dispose();
+                        foutput.Flush();
+                        foutput.Dispose();
                         finput.Dispose();
                     }
                     catch (PDFAAggregateException exc)
                     {
-                        fUnicode.Dispose();
+                        foutput.Dispose();
                         finput.Dispose();
 
                         csLogfile.WriteLog("error saving pdfA ");
@@ -531,7 +530,7 @@ namespace zaldavan
                     }catch (Exception exc)
                     {
                         finput.Dispose();
-                        fUnicode.Dispose();
+                        foutput.Dispose();
  
                         csLogfile.WriteLog("error saving pdfA ");
                         if (bPDFaMandatory == "2")
@@ -614,7 +613,7 @@ namespace zaldavan
         /// Walks an hOCR tree and draws each ocrx_word as text at its box position, scaled by the
         /// image resolution. The text is drawn with a null brush. It returns false only when it is
         /// given a null node. The height, width, original-size and rescale arguments are passed
-        /// down but never used in the shown code.
+        /// down but never used.
         /// </summary>
         static bool populate_hocr(XmlNode item, PDFPage pagePDF, double pw_res, double ph_res, int ImageHeight, int ImageWidth, int OriginalImageHeight, int OriginalImageWidth, int rescaleHTo, int rescaleWTo)
         {
@@ -636,13 +635,11 @@ namespace zaldavan
                            (classAtt.Value == "ocrx_word"))
                         {
 
-                            Rectangle rectWord;
-                            rectWord = new Rectangle();
+                            Rectangle rectWord = new Rectangle();
                             String Idn = node.Attributes["id"].Value;
                             foreach (string atrPar in node.Attributes["title"].Value.Split(';'))
                             {
-                                string sAtrPar = atrPar;
-                                sAtrPar = sAtrPar.Trim();
+                                string sAtrPar = atrPar.Trim();
                                 if (sAtrPar.Length > "bbox ".Length)
                                 {
                                     // Only a "bbox " entry is parsed, as in "bbox 236 96 252 122".
@@ -662,7 +659,7 @@ namespace zaldavan
                                         // Box width in PDF points, taken as the right edge minus
                                         // the left edge. For example, a box from 236 to 252 at 300
                                         // dpi gives 16 * 72 / 300 = 3.84 points.
-                                        float FixWidth = (float)(px_toPfPoint(rectWord.Width - rectWord.X, (float)pw_res));
+                                        float FixWidth = px_toPfPoint(rectWord.Width - rectWord.X, (float)pw_res);
                                         string sofwareValWord = node.InnerText;
 
                                         //try drawing a different font size matching the width

@@ -45,29 +45,29 @@ namespace zaldavan
             }
             PDFFixedDocument PDFDoc = new PDFFixedDocument();
 
-            var node2 = doc.SelectSingleNode("//velbenia/document/PDFVersion");
-            if (node2 != null)
+            var pdfVersionNode = doc.SelectSingleNode("//velbenia/document/PDFVersion");
+            if (pdfVersionNode != null)
             {
-                string renderingMode = node2.InnerText;
+                string pdfVersion = pdfVersionNode.InnerText;
                 // The comparison is exact. A version string that matches none of these leaves the
                 // library default in place.
-                if(renderingMode == "1.0")
+                if(pdfVersion == "1.0")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF10;
-                if (renderingMode == "1.1")
+                if (pdfVersion == "1.1")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF11;
-                if (renderingMode == "1.2")
+                if (pdfVersion == "1.2")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF12;
-                if (renderingMode == "1.3")
+                if (pdfVersion == "1.3")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF13;
-                if (renderingMode == "1.4")
+                if (pdfVersion == "1.4")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF14;
-                if (renderingMode == "1.5")
+                if (pdfVersion == "1.5")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF15;
-                if (renderingMode == "1.6")
+                if (pdfVersion == "1.6")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF16;
-                if (renderingMode == "1.7")
+                if (pdfVersion == "1.7")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF17;
-                if (renderingMode == "2.0")
+                if (pdfVersion == "2.0")
                     PDFDoc.PDFVersion = O2S.Components.PDF4NET.PDFVersion.PDF20;
             }
 
@@ -141,72 +141,72 @@ namespace zaldavan
 
             //Set dir to base install
             string instdir = "";
-            XmlNode n1 = doc.SelectSingleNode("//velbenia/document/installationdir");
-            if (n1 != null)
+            XmlNode installDirNode = doc.SelectSingleNode("//velbenia/document/installationdir");
+            if (installDirNode != null)
             {
-                instdir = n1.InnerText;
+                instdir = installDirNode.InnerText;
             } 
             
             //is it pdfa
             bool ispdfa = false;
-            XmlNode n2 = doc.SelectSingleNode("//velbenia/document/pdfa");
-            if (n2 != null)
+            XmlNode pdfaNode = doc.SelectSingleNode("//velbenia/document/pdfa");
+            if (pdfaNode != null)
             {
                 // The pdfa node takes priority. The compatibility node is only checked when pdfa
                 // is absent, and it turns PDF/A on only for the exact text "PDF-A".
-                ispdfa = n2.InnerText == "true";
+                ispdfa = pdfaNode.InnerText == "true";
             }
             else
             {
                 //check this way
-                n2 = doc.SelectSingleNode("//velbenia/document/Nuance_Compatibility");
-                if (n2 != null)
+                pdfaNode = doc.SelectSingleNode("//velbenia/document/Nuance_Compatibility");
+                if (pdfaNode != null)
                 {
-                    ispdfa = n2.InnerText == "PDF-A";
+                    ispdfa = pdfaNode.InnerText == "PDF-A";
                 }
             }
 
             //pdfa version level
             O2S.Components.PDF4NET.Standards.PDFAFormat pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion1bLevel;
-            XmlNode n3 = doc.SelectSingleNode("//velbenia/document/PDFaVersion");
-            if (n3 != null)
+            XmlNode pdfaVersionNode = doc.SelectSingleNode("//velbenia/document/PDFaVersion");
+            if (pdfaVersionNode != null)
             {
-                if(n3.InnerText == "PDFA1b")
+                if(pdfaVersionNode.InnerText == "PDFA1b")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion1bLevel;
-                else if (n3.InnerText == "PDFA2a")
+                else if (pdfaVersionNode.InnerText == "PDFA2a")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion2aLevel;
-                else if (n3.InnerText == "PDFA2b")
+                else if (pdfaVersionNode.InnerText == "PDFA2b")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion2bLevel;
-                else if (n3.InnerText == "PDFA2u")
+                else if (pdfaVersionNode.InnerText == "PDFA2u")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion2uLevel;
-                else if (n3.InnerText == "PDFA3a")
+                else if (pdfaVersionNode.InnerText == "PDFA3a")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion3aLevel;
-                else if (n3.InnerText == "PDFA3b")
+                else if (pdfaVersionNode.InnerText == "PDFA3b")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion3bLevel;
-                else if (n3.InnerText == "PDFA3u")
+                else if (pdfaVersionNode.InnerText == "PDFA3u")
                     pdfaFormat = O2S.Components.PDF4NET.Standards.PDFAFormat.PdfAVersion3uLevel;
             }
 
             String pdfamandatory = "";
-            XmlNode n4 = doc.SelectSingleNode("//velbenia/document/PDFaMandatory");
-            if (n4 != null)
+            XmlNode pdfaMandatoryNode = doc.SelectSingleNode("//velbenia/document/PDFaMandatory");
+            if (pdfaMandatoryNode != null)
             {
-                pdfamandatory = n4.InnerText;
+                pdfamandatory = pdfaMandatoryNode.InnerText;
             }
 
 
-            XmlNode n10 = doc.SelectSingleNode("//velbenia/document/PDFLinearized");
-            if (n10 != null)
+            XmlNode linearizedNode = doc.SelectSingleNode("//velbenia/document/PDFLinearized");
+            if (linearizedNode != null)
             {
-                bool ispdflinear = n10.InnerText == "true";
+                bool ispdflinear = linearizedNode.InnerText == "true";
             }
 
             //enable object compression
             bool enableObjectCompression = false;
-            XmlNode n11 = doc.SelectSingleNode("//velbenia/document/EnableObjectCompression");
-            if (n11 != null)
+            XmlNode objectCompressionNode = doc.SelectSingleNode("//velbenia/document/EnableObjectCompression");
+            if (objectCompressionNode != null)
             {
-                enableObjectCompression = n11.InnerText == "true";
+                enableObjectCompression = objectCompressionNode.InnerText == "true";
             }
 
 
@@ -217,16 +217,16 @@ namespace zaldavan
                 string error = "";
 
                 //Add image to current template
-                PDFOpen p = new PDFOpen();
+                PDFOpen pdfOpen = new PDFOpen();
                 // A source file that fails to load ends the job with its error in the report.
-                if(p.LoadPDFFile(pictopdf, "", ref error))
+                if(pdfOpen.LoadPDFFile(pictopdf, "", ref error))
                 {
-                    for (int i = 0; i < p.m_PdfFile.PageCount; i++)
+                    for (int i = 0; i < pdfOpen.m_PdfFile.PageCount; i++)
                     {
                         PDFPage currPage = null;
                         // Pages are appended in the order the page nodes appear in the job, and
                         // within each file in their original order.
-                        currPage = p.m_PdfFile.ExtractPage(i);
+                        currPage = pdfOpen.m_PdfFile.ExtractPage(i);
 
                         PDFDoc.Pages.Add(currPage);
 

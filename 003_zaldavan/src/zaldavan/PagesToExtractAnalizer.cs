@@ -20,14 +20,14 @@ namespace zaldavan
                 {
                     if (s1.IndexOf("-") > -1)
                     {
-                        string[] l = s1.Split('-');
-                        List<string> l2 = new List<string>(l);
+                        string[] range = s1.Split('-');
+                        List<string> rangeList = new List<string>(range);
                         // "5-" splits into "5" and an empty string; dropping the empty part leaves
                         // one element, which marks the range as open-ended.
-                        if (l2[1] == "")
-                            l2.RemoveAt(1);
+                        if (rangeList[1] == "")
+                            rangeList.RemoveAt(1);
 
-                        string fromMatched = l[0];
+                        string fromMatched = range[0];
                         // Entries that are not whole numbers are skipped.
                         if (!int.TryParse(fromMatched, out _))
                         {
@@ -40,9 +40,9 @@ namespace zaldavan
                                 continue;
 
                             int to = numPdfPages;
-                            if (l2.Count > 1)
+                            if (rangeList.Count > 1)
                             {
-                                string toMatched = l2[1];
+                                string toMatched = rangeList[1];
                                 if (!int.TryParse(toMatched, out _))
                                 {
                                     continue; //il testo non contiene alcun digit

@@ -55,10 +55,9 @@ namespace zaldavan
                                 int frameCount = image.GetFrameCount(dimension);
                                 for (int XFrame = 0; XFrame < frameCount; XFrame++)
                                 {
-                                    FrameDimension FrameD = new FrameDimension(guid);
                                     // Selecting the frame makes it the one that the Save and
                                     // PixelFormat below refer to.
-                                    image.SelectActiveFrame(FrameD, XFrame);
+                                    image.SelectActiveFrame(dimension, XFrame);
                                     using (var tempms = new MemoryStream())
                                     {
                                         // fill tempbitmap with Frame

@@ -77,7 +77,7 @@ namespace zaldavan
         /// </summary>
         /// <param name="run">the text run to be checked</param>
         /// <returns>True, if every char in the text contains only expected Unicode categories.</returns>
-        public bool IsValudRun(PDFTextRun run)
+        public bool IsValidRun(PDFTextRun run)
         {
 
             // A lone carriage-return run is accepted because it marks a line break. It would
@@ -185,7 +185,7 @@ namespace zaldavan
 
                 maxLength = maxLength + pdftextrun.Glyphs.Count;
 
-                if (!IsValudRun(pdfTextRunCollection[i]))
+                if (!IsValidRun(pdfTextRunCollection[i]))
                     noLostchars++;
 
 
@@ -279,7 +279,7 @@ namespace zaldavan
                         if (fontsize > maxFont)
                             continue;
 
-                        if (IsValudRun(pdfTextRunCollection[inds]))
+                        if (IsValidRun(pdfTextRunCollection[inds]))
                         {
                             //Format the words to be inserted on OCR
                             double angle = 0;
@@ -437,8 +437,8 @@ namespace zaldavan
                                     }
                                     for (int u = 0; u < glyphsets.Count; u++)
                                     {
-                                        PDFTextGlyph posy = glyphsets[u];
-                                        if (posy.GlyphCorners != null && (posy.Text != "\u00A0" && posy.Text != " " && posy.Text != "³"))
+                                        PDFTextGlyph glyph = glyphsets[u];
+                                        if (glyph.GlyphCorners != null && (glyph.Text != "\u00A0" && glyph.Text != " " && glyph.Text != "³"))
                                         {
                                             double cornerx;
                                             double cornery;
@@ -447,32 +447,32 @@ namespace zaldavan
                                             string strPalabra = "";
                                             if (angle == 270)
                                             {
-                                                cornerx = posy.GlyphCorners[2].X;
-                                                cornery = posy.GlyphCorners[2].Y;
-                                                cornerxa = posy.GlyphCorners[0].X;
-                                                cornerya = posy.GlyphCorners[0].Y;
+                                                cornerx = glyph.GlyphCorners[2].X;
+                                                cornery = glyph.GlyphCorners[2].Y;
+                                                cornerxa = glyph.GlyphCorners[0].X;
+                                                cornerya = glyph.GlyphCorners[0].Y;
                                             }
                                             else if (angle == 90)
                                             {
-                                                cornerx = posy.GlyphCorners[0].X;
-                                                cornery = posy.GlyphCorners[0].Y;
-                                                cornerxa = posy.GlyphCorners[2].X;
-                                                cornerya = posy.GlyphCorners[2].Y;
+                                                cornerx = glyph.GlyphCorners[0].X;
+                                                cornery = glyph.GlyphCorners[0].Y;
+                                                cornerxa = glyph.GlyphCorners[2].X;
+                                                cornerya = glyph.GlyphCorners[2].Y;
                                             }
                                             else
                                             {
-                                                cornerx = posy.GlyphCorners[3].X;
-                                                cornery = posy.GlyphCorners[3].Y;
-                                                cornerxa = posy.GlyphCorners[2].X;
-                                                cornerya = posy.GlyphCorners[1].Y;
+                                                cornerx = glyph.GlyphCorners[3].X;
+                                                cornery = glyph.GlyphCorners[3].Y;
+                                                cornerxa = glyph.GlyphCorners[2].X;
+                                                cornerya = glyph.GlyphCorners[1].Y;
                                             }
 
-                                            var vala = posy.Height;
+                                            var vala = glyph.Height;
                                             // A glyph with zero height gets a top placed one font
                                             // size above its baseline corner.
                                             if (vala == 0)
                                             {
-                                                cornery = posy.GlyphCorners[3].Y - Math.Abs(fontsizefint);
+                                                cornery = glyph.GlyphCorners[3].Y - Math.Abs(fontsizefint);
                                             }
                                             else if ((vala > (fontsizefint * 2) - (fontsizefint * 20) / 100) ||//for letters is a little bigger
                                                 (pdftextrun.FriendlyFontName == "MAPArial_0_0" || pdftextrun.FriendlyFontName == "MAPLucidaConsole_0_0") && vala > fontsizefint - (fontsizefint * 20) / 100
@@ -492,10 +492,10 @@ namespace zaldavan
 
                                             for (int j = u; j < glyphsets.Count; j++)
                                             {
-                                                posy = glyphsets[j];
-                                                if (posy.GlyphCorners != null)
+                                                glyph = glyphsets[j];
+                                                if (glyph.GlyphCorners != null)
                                                 {
-                                                    string ts = posy.Text;
+                                                    string ts = glyph.Text;
                                                     // A colon ends a word: the glyph after it starts a
                                                     // new word. Decrementing u cancels the increment of
                                                     // the outer loop so that glyph is picked up again as
@@ -516,7 +516,7 @@ namespace zaldavan
                                                     ts = ts.Replace("  ", " ");
                                                     if (ts != " " && ts != "³")
                                                     {
-                                                        ts = posy.Text;
+                                                        ts = glyph.Text;
 
                                                         // Get UTF-8 backing bytes for this char
                                                         byte[] utf8Bytes = Encoding.UTF8.GetBytes(ts);
@@ -534,15 +534,15 @@ namespace zaldavan
 
                                                         if (angle == 270)
                                                         {
-                                                            cornery = posy.GlyphCorners[2].Y;
+                                                            cornery = glyph.GlyphCorners[2].Y;
                                                         }
                                                         else if (angle == 90)
                                                         {
-                                                            cornerya = posy.GlyphCorners[1].Y;
+                                                            cornerya = glyph.GlyphCorners[1].Y;
                                                         }
                                                         else
                                                         {
-                                                            cornerxa = posy.GlyphCorners[2].X;
+                                                            cornerxa = glyph.GlyphCorners[2].X;
                                                         }
                                                         // Advancing u here makes the outer loop skip the
                                                         // glyphs already placed in this word, so each glyph
@@ -552,7 +552,7 @@ namespace zaldavan
                                                     else
                                                         break;
                                                 }
-                                                else if ((posy.Text == "\u00A0" || posy.Text == " " || posy.Text == "³"))
+                                                else if ((glyph.Text == "\u00A0" || glyph.Text == " " || glyph.Text == "³"))
                                                 {
                                                     //detect the distance to the following word inside the run
                                                     bool breakmult = true;
@@ -618,7 +618,7 @@ namespace zaldavan
                                         }
                                         else
                                         {
-                                            valor = valor + posy.Text;
+                                            valor = valor + glyph.Text;
                                         }
                                     }
 
@@ -755,10 +755,10 @@ namespace zaldavan
 
             if (scaleFactor != 0)
             {
-                posx = (int)((double)posx / scaleFactor);
-                posy = (int)((double)posy / scaleFactor);
-                sizex = (int)((double)sizex / scaleFactor);
-                sizey = (int)((double)sizey / scaleFactor);
+                posx = (int)(posx / scaleFactor);
+                posy = (int)(posy / scaleFactor);
+                sizex = (int)(sizex / scaleFactor);
+                sizey = (int)(sizey / scaleFactor);
             }
 
             writer.WriteLine(@"		<span class='{0}' id='rect_{1}' title=""bbox {2} {3} {4} {5};""/>",
@@ -804,10 +804,10 @@ namespace zaldavan
             // boxes may shrink by up to a pixel on each edge.
             if (scaleFactor != 0)
             {
-                posx = (int)((double)posx / scaleFactor);
-                posy = (int)((double)posy / scaleFactor);
-                sizex = (int)((double)sizex / scaleFactor);
-                sizey = (int)((double)sizey / scaleFactor);
+                posx = (int)(posx / scaleFactor);
+                posy = (int)(posy / scaleFactor);
+                sizex = (int)(sizex / scaleFactor);
+                sizey = (int)(sizey / scaleFactor);
             }
 
 

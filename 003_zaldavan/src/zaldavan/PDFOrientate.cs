@@ -16,17 +16,17 @@ namespace zaldavan
             // load pdf
 
             string message = "";
-            PDFOpen lo = new PDFOpen();
-            if (!lo.LoadPDFFixedDocument(infile, password, ref message))
+            PDFOpen pdfOpen = new PDFOpen();
+            if (!pdfOpen.LoadPDFFixedDocument(infile, password, ref message))
             {
                 Console.WriteLine(message);
                 return;
             }
             bool save = false;
 
-            for (int j = 0; j < lo.m_PdfFixedDoc.Pages.Count; j++)
+            for (int j = 0; j < pdfOpen.m_PdfFixedDoc.Pages.Count; j++)
             {
-                PDFPage pdfPage = lo.m_PdfFixedDoc.Pages[j];
+                PDFPage pdfPage = pdfOpen.m_PdfFixedDoc.Pages[j];
 
 
                 PDFContentExtractor extractor = new PDFContentExtractor(pdfPage);
@@ -49,20 +49,20 @@ namespace zaldavan
 
                     for (int i = 0; i < runs.Count; i++)
                     {
-                        PDFTextRun pi = runs[i];
+                        PDFTextRun run = runs[i];
 
 
                         // The tests run in order, so each run is counted at most once. Runs that
                         // match none of them still count in runs.Count, which lowers every share.
-                        if (Math.Abs(pi.Corners[0].X - pi.Corners[1].X) < .01 && pi.Corners[2].X < pi.Corners[1].X)
+                        if (Math.Abs(run.Corners[0].X - run.Corners[1].X) < .01 && run.Corners[2].X < run.Corners[1].X)
                         {
                             down++;
                         }
-                        else if (Math.Abs(pi.Corners[0].Y - pi.Corners[3].Y) < .01 && pi.Corners[0].X < pi.Corners[3].X)
+                        else if (Math.Abs(run.Corners[0].Y - run.Corners[3].Y) < .01 && run.Corners[0].X < run.Corners[3].X)
                         {
                             up++;
                         }
-                        else if (Math.Abs(pi.Corners[1].X - pi.Corners[2].X) < .01 && pi.Corners[2].X < pi.Corners[3].X)
+                        else if (Math.Abs(run.Corners[1].X - run.Corners[2].X) < .01 && run.Corners[2].X < run.Corners[3].X)
                         {
                             flipped++;
                         }
@@ -91,7 +91,7 @@ namespace zaldavan
 
             if (save)
             {
-                lo.m_PdfFixedDoc.Save(outfile);
+                pdfOpen.m_PdfFixedDoc.Save(outfile);
             }
         }
     }
