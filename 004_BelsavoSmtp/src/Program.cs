@@ -81,15 +81,15 @@ namespace BelsavoSmtp
                 attr = (XmlAttribute)node_cnn.Attributes.GetNamedItem("strSMTPPassword");
                 if (attr != null) strSMTPPassword = attr.Value;
 
-                bool strSMTPssl = false;
+                bool bSMTPssl = false;
                 attr = (XmlAttribute)node_cnn.Attributes.GetNamedItem("strSMTPssl");
                 // Only the exact lowercase text "true" turns a flag on; "True" or "1" leave it
                 // false.
-                if (attr != null) strSMTPssl = (attr.Value == "true");
+                if (attr != null) bSMTPssl = (attr.Value == "true");
 
-                bool strSMTPtls = false;
+                bool bSMTPtls = false;
                 attr = (XmlAttribute)node_cnn.Attributes.GetNamedItem("strSMTPtls");
-                if (attr != null) strSMTPtls = (attr.Value == "true");
+                if (attr != null) bSMTPtls = (attr.Value == "true");
 
                 string strSMTPtimeout = "180";
                 attr = (XmlAttribute)node_cnn.Attributes.GetNamedItem("strSMTPtimeout");
@@ -126,32 +126,32 @@ namespace BelsavoSmtp
                 attr = (XmlAttribute)node_msg.Attributes.GetNamedItem("strMsgBody");
                 if (attr != null) strMsgBody = attr.Value;
 
-                bool strMsgUseHtml = false;
+                bool bMsgUseHtml = false;
                 attr = (XmlAttribute)node_msg.Attributes.GetNamedItem("strMsgUseHtml");
-                if (attr != null) strMsgUseHtml = (attr.Value == "true");
+                if (attr != null) bMsgUseHtml = (attr.Value == "true");
 
                 //Corpo del messaggio
                 msg.From = new MailAddress(strMsgFrom, strMsgFromName);
 
                 // Addresses are separated by ';'. Blank pieces, such as one after a trailing ';',
                 // are skipped.
-                string[] arr1 = strMsgTo.Split(new char[] { ';' });
-                foreach (string el in arr1)
+                string[] arrAddresses = strMsgTo.Split(new char[] { ';' });
+                foreach (string el in arrAddresses)
                     if (el.Trim() != "")
                         msg.To.Add(el);
 
-                arr1 = strMsgCC.Split(new char[] { ';' });
-                foreach (string el in arr1)
+                arrAddresses = strMsgCC.Split(new char[] { ';' });
+                foreach (string el in arrAddresses)
                     if (el.Trim() != "")
                         msg.CC.Add(el);
 
-                arr1 = strMsgBCC.Split(new char[] { ';' });
-                foreach (string el in arr1)
+                arrAddresses = strMsgBCC.Split(new char[] { ';' });
+                foreach (string el in arrAddresses)
                     if (el.Trim() != "")
                         msg.Bcc.Add(el);
 
                 msg.Subject = strMsgSubject;
-                msg.IsBodyHtml = strMsgUseHtml;
+                msg.IsBodyHtml = bMsgUseHtml;
 
                 int iIdImgCount = 0;
                 if (msg.IsBodyHtml)
@@ -199,7 +199,7 @@ namespace BelsavoSmtp
                     // otherwise the HTML goes into the plain Body.
                     if (lsFilePath.Count > 0)
                     {
-                        AlternateView avHmltBody = AlternateView.CreateAlternateViewFromString(strMsgBody, null, "text/html");
+                        AlternateView avHtmlBody = AlternateView.CreateAlternateViewFromString(strMsgBody, null, "text/html");
 
                         for (int i = 0; i < lsFilePath.Count; i++)
                         {
@@ -211,10 +211,10 @@ namespace BelsavoSmtp
                             // plus i in five digits in the body.
                             lrImage.ContentId = string.Format("ID{0:00000}", i);
                             lrImage.ContentType = new System.Net.Mime.ContentType("image/jpg");
-                            avHmltBody.LinkedResources.Add(lrImage);
+                            avHtmlBody.LinkedResources.Add(lrImage);
                         }
 
-                        msg.AlternateViews.Add(avHmltBody);
+                        msg.AlternateViews.Add(avHtmlBody);
                         // Mono's SmtpClient drops the linked resources of a single view when the
                         // body is null; an empty body adds no part on .NET.
                         msg.Body = "";
@@ -264,19 +264,19 @@ namespace BelsavoSmtp
                 // The input reader is closed before the network send.
                 tr.Close();
 
-                SmtpClient c = new SmtpClient()
+                SmtpClient smtpClient = new SmtpClient()
                     {
                         UseDefaultCredentials = Environment.OSVersion.Platform == PlatformID.Win32NT
                         ,Host = strSMTPserver
                         ,Port = Convert.ToInt32(strSMTPport)
-                        ,EnableSsl = (strSMTPssl || strSMTPtls)
+                        ,EnableSsl = (bSMTPssl || bSMTPtls)
                         ,Credentials = new System.Net.NetworkCredential(strSMTPUser, strSMTPPassword)
                     };
                 int iTimeout = Convert.ToInt32(strSMTPtimeout);
                 // The timeout is given in seconds and SmtpClient expects milliseconds, so the
                 // default 180 becomes 180000.
-                c.Timeout = iTimeout * 1000;
-                c.Send(msg);
+                smtpClient.Timeout = iTimeout * 1000;
+                smtpClient.Send(msg);
 
                 //OK Response
                 xtw = new XmlTextWriter(strOutFile, null);
