@@ -28,7 +28,7 @@ namespace CreateLogFiles
             }
             // Prefix is fixed once here, so every line this instance writes carries the
             // construction time, not the time of the write.
-            sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " + DateTime.Now.ToLongTimeString().ToString() + " [" + Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
+            sLogFormat = DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + " [" + Process.GetCurrentProcess().Id.ToString() + "] ==> " + sNameSpace + "." + sMethod + "   -   ";
 
             string sYear = DateTime.Now.Year.ToString();
             string sMonth = DateTime.Now.Month.ToString();

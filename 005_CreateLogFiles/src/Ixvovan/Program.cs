@@ -665,14 +665,14 @@ namespace Ixvovan
 							xtw.WriteStartElement("ContentTypes");
 
 							// collection of content types
-							ContentTypeCollection fdContsr = oList.ContentTypes;
-							clientContext.Load(fdContsr);
+							ContentTypeCollection contentTypes = oList.ContentTypes;
+							clientContext.Load(contentTypes);
 							clientContext.ExecuteQuery();
-							foreach (ContentType ctst in fdContsr)
+							foreach (ContentType contentType in contentTypes)
 							{
 								xtw.WriteStartElement("ContentType");
-								xtw.WriteAttributeString("Name", ctst.Name);
-								xtw.WriteAttributeString("ID", ctst.Id.ToString());
+								xtw.WriteAttributeString("Name", contentType.Name);
+								xtw.WriteAttributeString("ID", contentType.Id.ToString());
 								xtw.WriteEndElement();
 							}
 							xtw.WriteEndElement();
@@ -720,18 +720,18 @@ namespace Ixvovan
 		{
 			var file = web.GetFileByServerRelativeUrl(serverRelativeUrl);
 			var ctx = web.Context;
-			bool f = false;
+			bool exists = false;
 			try
 			{
 				ctx.Load(file);
 				ctx.ExecuteQuery();
-				f = file.Exists;
+				exists = file.Exists;
 			}
 			catch
 			{
 
 			}
-			return f;
+			return exists;
 		}
 
 		/// <summary>
@@ -831,16 +831,16 @@ namespace Ixvovan
 			if (sContentTypeName != "")
 			{
 				Log.WriteLog("\t\t Looking for a content type id: " + sContentTypeName);
-				var lists = clientContext.Site.RootWeb.ContentTypes;
-				clientContext.Load(lists);
+				var contentTypes = clientContext.Site.RootWeb.ContentTypes;
+				clientContext.Load(contentTypes);
 				clientContext.ExecuteQuery();
 				// The name match is exact and case-sensitive, and only the site's root web content
 				// types are searched.
-				var sContentType = lists.FirstOrDefault(ct => ct.Name == sContentTypeName);
-				if (sContentType != null)
+				var contentType = contentTypes.FirstOrDefault(ct => ct.Name == sContentTypeName);
+				if (contentType != null)
 				{
-					Log.WriteLog("\t\t Content type id: " + sContentType.Id.ToString());
-					return sContentType.Id.ToString();
+					Log.WriteLog("\t\t Content type id: " + contentType.Id.ToString());
+					return contentType.Id.ToString();
 				}
 				else
 				{
@@ -1081,9 +1081,8 @@ namespace Ixvovan
 						// go through an upload session in 2 MiB (2097152-byte) chunks.
 						const int FILE_CHUNK_SIZE_IN_BYTES = 4 * 1024 * 1024;
 
-						Microsoft.SharePoint.Client.File XLF = null;
-						int uploadId;
-						uploadId = FILE_CHUNK_SIZE_IN_BYTES / 2; // 2MB
+						Microsoft.SharePoint.Client.File uploadedFile = null;
+						int chunkSize = FILE_CHUNK_SIZE_IN_BYTES / 2; // 2MB
 						long bytesTotalSize = new FileInfo(srcfile).Length;
 						if (bytesTotalSize <= FILE_CHUNK_SIZE_IN_BYTES)
 						{
@@ -1104,16 +1103,16 @@ namespace Ixvovan
 							// Files.Add puts the upload on the root folder's collection, but the
 							// full server-relative destpath decides where the file is stored. This
 							// includes any subfolder or renamed path.
-							XLF = list1.RootFolder.Files.Add(fileCreationInformation);
+							uploadedFile = list1.RootFolder.Files.Add(fileCreationInformation);
 							// Nothing is sent here. The upload is sent together with the field
 							// update by the ExecuteQuery after item.Update below.
-							XLF.Update();
+							uploadedFile.Update();
 							Log.WriteLog("\t\t uploaded ok");
 						}
 						else
 						{
 							Log.WriteLog("\t\t uploadig big file");
-							var bufferSize = uploadId; // 2MB
+							var bufferSize = chunkSize; // 2MB
 							var buffer = new byte[bufferSize];
 							Guid uploadGuid = Guid.NewGuid();
 							using (FileStream fs = (new FileStream(srcfile, FileMode.Open)))
@@ -1128,9 +1127,9 @@ namespace Ixvovan
 								while ((bytesRead = fs.Read(buffer, 0, buffer.Length)) > 0)
 								{
 									completedFileBytes += bytesRead;
-									if (XLF == null) // start the upload session
+									if (uploadedFile == null) // start the upload session
 									{
-										using (MemoryStream fail = new MemoryStream())
+										using (MemoryStream emptyStream = new MemoryStream())
 										{
 											// The empty stream creates a zero-byte file at
 											// destpath, so the session has an object to start on.
@@ -1138,13 +1137,13 @@ namespace Ixvovan
 											FileCreationInformation info1 = new FileCreationInformation
 											{
 												Url = destpath,
-												ContentStream = fail,
+												ContentStream = emptyStream,
 												Overwrite = true
 											};
-											XLF = list1.RootFolder.Files.Add(info1);
+											uploadedFile = list1.RootFolder.Files.Add(info1);
 											using (MemoryStream stream = new MemoryStream(buffer))
 											{
-												ClientResult<long> bytesUploaded = XLF.StartUpload(uploadGuid, stream);
+												ClientResult<long> bytesUploaded = uploadedFile.StartUpload(uploadGuid, stream);
 												context.ExecuteQuery();
 												fileOffset = bytesUploaded.Value;
 											}
@@ -1154,7 +1153,7 @@ namespace Ixvovan
 									{
 										using (MemoryStream stream = new MemoryStream(buffer))
 										{
-											ClientResult<long> bytesUploaded = XLF.ContinueUpload(uploadGuid, fileOffset,
+											ClientResult<long> bytesUploaded = uploadedFile.ContinueUpload(uploadGuid, fileOffset,
 																								  stream);
 											context.ExecuteQuery();
 											fileOffset = bytesUploaded.Value;
@@ -1168,8 +1167,8 @@ namespace Ixvovan
 										Array.Copy(buffer, 0, lastBuffer, 0, bytesRead);
 										using (MemoryStream stream = new MemoryStream(lastBuffer))
 										{
-											XLF = XLF.FinishUpload(uploadGuid, fileOffset, stream);
-											context.Load(XLF);
+											uploadedFile = uploadedFile.FinishUpload(uploadGuid, fileOffset, stream);
+											context.Load(uploadedFile);
 											context.ExecuteQuery();
 										}
 									}
@@ -1178,7 +1177,7 @@ namespace Ixvovan
 							Log.WriteLog("\t\t uploaded ok");
 						}
 
-						ListItem item = XLF.ListItemAllFields;
+						ListItem item = uploadedFile.ListItemAllFields;
 
 						XmlNodeList fields = xmld.SelectNodes("//IxvoVan/fieldset/field");
 						// A content type named in the fieldset is resolved before any field is
