@@ -105,13 +105,13 @@ public class ImageUtils
     public void SaveExtractedImage(PDFImportedPage ip, System.Drawing.Image Imagen, O2S.Components.PDF4NET.PDFRotationMode pdfOrigRotation, ref int hresolution, ref int vresolution, int numImages, int nPagina, int j, string strSaveFile)
     {
         Console.WriteLine("Saving page {0}", (nPagina + 1));
-        double imageWidth = ip.Width;
-        double imageHeight = ip.Height;
+        double pageWidth = ip.Width;
+        double pageHeight = ip.Height;
         if (pdfOrigRotation == O2S.Components.PDF4NET.PDFRotationMode.Rotate270Degrees)
         {
             Imagen.RotateFlip(RotateFlipType.Rotate270FlipNone);
-            imageWidth = ip.Height;
-            imageHeight = ip.Width;
+            pageWidth = ip.Height;
+            pageHeight = ip.Width;
         }
         else if (pdfOrigRotation == O2S.Components.PDF4NET.PDFRotationMode.Rotate180Degrees)
         {
@@ -120,8 +120,8 @@ public class ImageUtils
         else if (pdfOrigRotation == O2S.Components.PDF4NET.PDFRotationMode.Rotate90Degrees)
         {
             Imagen.RotateFlip(RotateFlipType.Rotate90FlipNone);
-            imageWidth = ip.Height;
-            imageHeight = ip.Width;
+            pageWidth = ip.Height;
+            pageHeight = ip.Width;
         }
         if (Imagen.HorizontalResolution > 0)
         {
@@ -150,8 +150,8 @@ public class ImageUtils
                 // wide image on a 612 pt page (8.5 in) gives 2550 / (612 / 72) = 300 DPI.
                 if (numImages == 1)
                 {
-                    hresolution = Convert.ToInt32(Imagen.Width / (imageWidth / 72d));
-                    vresolution = Convert.ToInt32(Imagen.Height / (imageHeight / 72d));
+                    hresolution = Convert.ToInt32(Imagen.Width / (pageWidth / 72d));
+                    vresolution = Convert.ToInt32(Imagen.Height / (pageHeight / 72d));
                     // SetResolution needs a copy here. On the source image it would change the
                     // caller's object, and it may not be supported for images decoded from the
                     // PDF.
@@ -191,8 +191,8 @@ public class ImageUtils
                 Bitmap nueva = new System.Drawing.Bitmap(Imagen);
                 if (numImages == 1)
                 {
-                    hresolution = Convert.ToInt32(Imagen.Width / (imageWidth / 72d));
-                    vresolution = Convert.ToInt32(Imagen.Height / (imageHeight / 72d));
+                    hresolution = Convert.ToInt32(Imagen.Width / (pageWidth / 72d));
+                    vresolution = Convert.ToInt32(Imagen.Height / (pageHeight / 72d));
                     nueva.SetResolution(hresolution, vresolution);
                 }
                 XP_Save_tiff(nueva, strSaveFile);
@@ -207,8 +207,8 @@ public class ImageUtils
             // than the real scan resolution.
             if (numImages == 1 && Imagen.HorizontalResolution == 96)
             {
-                hresolution = Convert.ToInt32(Imagen.Width / (imageWidth / 72d));
-                vresolution = Convert.ToInt32(Imagen.Height / (imageHeight / 72d));
+                hresolution = Convert.ToInt32(Imagen.Width / (pageWidth / 72d));
+                vresolution = Convert.ToInt32(Imagen.Height / (pageHeight / 72d));
                 System.Drawing.Bitmap nueva = new System.Drawing.Bitmap(Imagen);
                 nueva.SetResolution(hresolution, vresolution);
                 try

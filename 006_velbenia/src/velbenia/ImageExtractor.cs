@@ -41,18 +41,17 @@ namespace velbenia
 				}
 
 				imageHeight = img.Height;
-				imageHeight = img.Height;
 				imageWidth = img.Width;
 				// Height the page would need to keep the image's aspect ratio, e.g. page width 612
 				// with a 2480x3508 image gives 612*3508/2480, about 865.7.
 				double hPage = page.Width * img.Height / img.Width;
 				// The tolerance is 1% of page height, truncated to int, so pages under 100 units
 				// tall get a tolerance of 0 and must match exactly.
-				int pixelsX = (int)(page.Height * 1.0 / 100.0);
+				int tolerance = (int)(page.Height * 1.0 / 100.0);
 
 				// Only a page holding exactly one image whose aspect ratio matches the page within
 				// that tolerance counts as an image page.
-				if (Math.Abs(page.Height - hPage) <= pixelsX)
+				if (Math.Abs(page.Height - hPage) <= tolerance)
 				{
 					return true;
 				}
@@ -701,7 +700,7 @@ namespace velbenia
 					}
 
 					String noText = "";
-					double D = 0;
+					double advance = 0;
 					// For Courier the glyph advance is measured from a monospace "a" at the run's
 					// pixel size and used to rebuild x positions when the stored positions
 					// disagree.
@@ -711,14 +710,14 @@ namespace velbenia
 						Font font = new Font(FontFamily.GenericMonospace, (float)Math.Abs(current.ScaledFontSize), GraphicsUnit.Pixel);
 						SizeF size = g.MeasureString("a", font, new PointF(0f, 0f), StringFormat.GenericTypographic);
 
-						D = size.Width;
+						advance = size.Width;
 						//Just a test with courier, other fonts might need another format
 						g.Dispose();
 					}
 					for (int nchar = 0; nchar < allglyphs.Count; nchar++)
 					{
 
-						PDFGlyph glyph = (PDFGlyph)allglyphs[nchar];
+						PDFGlyph glyph = allglyphs[nchar];
 						if (glyph.DisplayBounds != null
 							&& glyph.Text != "\u00A0"
 							&& glyph.Text != " "
@@ -756,10 +755,10 @@ namespace velbenia
 							bool adjusted = false;
 							// The fixed-width positions are used only when a glyph's Left is more
 							// than 2 units from nchar times its width.
-							if (D > 0 && Math.Abs(nchar * glyph.DisplayBounds.Width - glyph.DisplayBounds.Left) > 2)
+							if (advance > 0 && Math.Abs(nchar * glyph.DisplayBounds.Width - glyph.DisplayBounds.Left) > 2)
 							{
 
-								txT = D * nchar + sx;
+								txT = advance * nchar + sx;
 								bxT = txT;
 								adjusted = true;
 							}
@@ -778,7 +777,7 @@ namespace velbenia
 									strWord += glyph.Text;
 									if (adjusted)
 									{
-										bxT += D;
+										bxT += advance;
 									}
 									else
 									{

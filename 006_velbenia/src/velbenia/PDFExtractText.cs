@@ -101,7 +101,7 @@ namespace velbenia
                ImageExtractor ie = new ImageExtractor();
                ie.ExtractOCR(pdfpage,outFile
                         + "_"
-                        + String.Format("{0:00000}_{1:00000}_{2:00000}", (int)pageIterator, (int)i, count ), (int)resX, (int)resY);
+                        + String.Format("{0:00000}_{1:00000}_{2:00000}", pageIterator, i, count ), resX, resY);
               
 
                // A stop file beside the output ends the run early and is removed.

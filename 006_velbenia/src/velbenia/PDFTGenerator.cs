@@ -75,9 +75,9 @@ namespace velbenia {
 			else
 				document.DocumentInformation.Subject = "IxsaLixExport";
 
-			XmlNode keyswordsnode = xmldoc.SelectSingleNode("//velbenia/document/Keywords");
-			if(keyswordsnode != null)
-				document.DocumentInformation.Keywords = keyswordsnode.InnerText;
+			XmlNode keywordsnode = xmldoc.SelectSingleNode("//velbenia/document/Keywords");
+			if(keywordsnode != null)
+				document.DocumentInformation.Keywords = keywordsnode.InnerText;
 			else
 				document.DocumentInformation.Keywords = "IxsaLix";
 
@@ -366,9 +366,9 @@ namespace velbenia {
 											if (stridea > stridew || j == 127)
 											{
 												if (bPDFa || PDFFonts.Equals("Unicode"))
-													pagePDF.Canvas.DrawText(s, ttffonts[j - 1], null, null, (double)px_tomm(rect.X, (float)pw_res), (double)px_tomm(rect.Y, (float)ph_res));
+													pagePDF.Canvas.DrawText(s, ttffonts[j - 1], null, null, px_tomm(rect.X, (float)pw_res), px_tomm(rect.Y, (float)ph_res));
 												else
-													pagePDF.Canvas.DrawText(s, fonts[j - 1], null, null, (double)px_tomm(rect.X, (float)pw_res), (double)px_tomm(rect.Y, (float)ph_res));
+													pagePDF.Canvas.DrawText(s, fonts[j - 1], null, null, px_tomm(rect.X, (float)pw_res), px_tomm(rect.Y, (float)ph_res));
 												break;
 											}
 											}
@@ -380,7 +380,7 @@ namespace velbenia {
 												stridew =  px_tomm(rect.Width - rect.X, (float)pw_res);
 												if (stridec > stridew || j == 127)
 												{
-													pagePDF.Canvas.DrawText(s1, fontscjk[j - 1], null, null, (double)px_tomm(rect.X, (float)pw_res), (double)px_tomm(rect.Y, (float)ph_res));
+													pagePDF.Canvas.DrawText(s1, fontscjk[j - 1], null, null, px_tomm(rect.X, (float)pw_res), px_tomm(rect.Y, (float)ph_res));
 													break;
 												}
 											}

@@ -76,9 +76,9 @@ namespace velbenia {
 			document.DocumentInformation.Creator = "IxsaLix";
 			document.DocumentInformation.Producer = "IxsaLix (http://www.ixsalix.example)";	
 			
-			XmlNode keyswordsnode = xmldoc.SelectSingleNode("//velbenia/document/Keywords");
-			if(keyswordsnode != null)
-				document.DocumentInformation.Keywords = keyswordsnode.InnerText;
+			XmlNode keywordsnode = xmldoc.SelectSingleNode("//velbenia/document/Keywords");
+			if(keywordsnode != null)
+				document.DocumentInformation.Keywords = keywordsnode.InnerText;
 			XmlNode metadatanode = xmldoc.SelectSingleNode("//velbenia/document/CustomMetadata");
 			if(metadatanode != null)
 			{
@@ -146,8 +146,7 @@ namespace velbenia {
 
 				for(int gg = 0; gg < doc.PagesCount;gg++)
 				{
-					PDFImportedPage page = null;
-					page = doc.ExtractPage(gg);
+					PDFImportedPage page = doc.ExtractPage(gg);
 					document.Pages.Add(page);
 					// The bookmark lookup is inside the page loop, so a file with several pages
 					// gets one bookmark per page, all with the same title. A missing bookmark
@@ -242,7 +241,7 @@ namespace velbenia {
 			goToAction1.Destination.Page = destinationPage;
 			// Top of -1 and Zoom of 0 are passed to the destination as they stand.
 			goToAction1.Destination.Top = -1;
-			goToAction1.Destination.Zoom = 0;;
+			goToAction1.Destination.Zoom = 0;
 
 			bookmark.Action = goToAction1;
 			

@@ -204,9 +204,6 @@ namespace velbenia
             }
             else if (mode == "JOINPDFS")
             {
-                string path = finput;
-                string outfile = foutput;
-
                 string[] files = new string[args.GetLength(0) - 5];
                 for (int i = 5; i < args.GetLength(0); i++)
                 {
@@ -214,41 +211,39 @@ namespace velbenia
                 }
 
                 PDFMergeFiles doPdf = new PDFMergeFiles();
-                doPdf.DoMergePDF(files, path, outfile);
+                doPdf.DoMergePDF(files, finput, foutput);
             }
             else if (mode == "MERGEPDF")
             {
-                string path = finput;
-                string infile = args[5];
-                string outfile = foutput;
+                string basePdf = args[5];
 
                 PDFMergeFiles doPdf = new PDFMergeFiles();
-                doPdf.DoMergePDF(path, infile, outfile);
+                doPdf.DoMergePDF(finput, basePdf, foutput);
             }
             else if (mode == "EXTRACT_IMAGES")
             {
                 ImageExtractor helper = new ImageExtractor();
-                int pageNum = 1;
+                int extractText = 1;
                 if (args.GetLength(0) > 5)
                 {
-                    pageNum = Convert.ToInt32(args[5]);
+                    extractText = Convert.ToInt32(args[5]);
                 }
                 string xmlOut = "";
                 if (args.GetLength(0) > 6)
                 {
                     xmlOut = args[6];
                 }
-                string folderOut = "";
+                string pagesToExtract = "";
                 if (args.GetLength(0) > 7)
                 {
-                    folderOut = args[7];
+                    pagesToExtract = args[7];
                 }
-                bool bOnlyImages = false;
+                bool bExtractOriginalPages = false;
                 if (args.GetLength(0) > 8 && args[8] == "1")
                 {
-                    bOnlyImages = true;
+                    bExtractOriginalPages = true;
                 }
-                if (helper.ExtractImages(finput, foutput, pageNum, xmlOut, folderOut, bOnlyImages, userpassword))
+                if (helper.ExtractImages(finput, foutput, extractText, xmlOut, pagesToExtract, bExtractOriginalPages, userpassword))
                 {
                     WriteOutXml(0, xmlOut, "");
                 }
@@ -280,16 +275,16 @@ namespace velbenia
                     WriteHelp();
                     return;
                 }
-                string regex = args[5];
-                string npage = args[6];
-                string multiple = args[7];
+                string pagesToExtract = args[5];
+                string resX = args[6];
+                string resY = args[7];
                 string xmlout = "";
                 if (args.GetLength(0) > 8)
                 {
                     xmlout = args[8];
                 }
                 PDFExtractText helper = new PDFExtractText();
-                if (helper.ExtractText(finput, foutput, xmlout, regex, Convert.ToInt32(npage), Convert.ToInt32(multiple), userpassword))
+                if (helper.ExtractText(finput, foutput, xmlout, pagesToExtract, Convert.ToInt32(resX), Convert.ToInt32(resY), userpassword))
                 {
                     WriteOutXml(0, xmlout, "");
                 }
@@ -323,8 +318,8 @@ namespace velbenia
                     WriteHelp();
                     return;
                 }
-                PDFOrientate pdForientate = new PDFOrientate();
-                pdForientate.DoOrientatePDF(finput, foutput, userpassword);
+                PDFOrientate pdfOrientate = new PDFOrientate();
+                pdfOrientate.DoOrientatePDF(finput, foutput, userpassword);
             }
             else if (mode == "SETFASTWEBVIEW")
             {
@@ -333,20 +328,16 @@ namespace velbenia
                     WriteHelp();
                     return;
                 }
-                string input = finput;
-                string output = foutput;
-
-                PDFFile file = PDFFile.FromFile(input);
+                PDFFile file = PDFFile.FromFile(finput);
                 PDFDocument document = new PDFDocument();
                 document.SerialNumber = "PDF4NET_SERIAL_NUMBER_PLACEHOLDER";
 
                 for (int i = 0; i < file.PagesCount; i++)
                 {
-                    PDFImportedPage page = null;
-                    page = file.ExtractPage(i);
+                    PDFImportedPage page = file.ExtractPage(i);
                     document.Pages.Add(page);
                 }
-                document.Save(output, /* enableFastWebView */ true);
+                document.Save(foutput, /* enableFastWebView */ true);
                 document.Dispose();
             }
             else if (mode == "SETPASSWORD")
@@ -356,19 +347,17 @@ namespace velbenia
                     WriteHelp();
                     return;
                 }
-                string input = finput;
-                string output = foutput;
                 try
                 {
-                    PDFSecurityManager security1 = new PDFSecurityManager();
+                    PDFSecurityManager securityManager = new PDFSecurityManager();
                     // It uses 128 bit keys for more modern encryption methods in comparison with 40 bits.
-                    security1.KeySize = EncryptionKeySize.Encryption128Bit;
+                    securityManager.KeySize = EncryptionKeySize.Encryption128Bit;
                     // Set user password.
-                    security1.UserPassword = System.Text.Encoding.ASCII.GetBytes(userpassword);
+                    securityManager.UserPassword = System.Text.Encoding.ASCII.GetBytes(userpassword);
 
-                    PDFDocument document = PDFFile.EncryptFile(security1, input);
+                    PDFDocument document = PDFFile.EncryptFile(securityManager, finput);
                     document.SerialNumber = "PDF4NET_SERIAL_NUMBER_PLACEHOLDER";
-                    document.Save(output);
+                    document.Save(foutput);
                     document.Dispose();
                 }
                 catch (Exception ex)
