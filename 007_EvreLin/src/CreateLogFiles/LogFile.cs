@@ -20,8 +20,8 @@ namespace CreateLogFiles
                 return;
             }
 
-            sLogFormat = DateTime.Now.ToShortDateString().ToString() + " " +
-                          DateTime.Now.ToLongTimeString().ToString() + " [" +
+            sLogFormat = DateTime.Now.ToShortDateString() + " " +
+                          DateTime.Now.ToLongTimeString() + " [" +
                           System.Diagnostics.Process.GetCurrentProcess().Id.ToString() + "] ==> " +
                           sNameSpace + "." + sMethod + "   -   ";
 

@@ -26,17 +26,16 @@ namespace EvreLin
                         int page = 0;
                         foreach (var inputFile in tiffFilesNames)
                         {
-                            string fileToRead = inputFile;
                             Tiff tiffIn = null;
                             TiffStreamForBytes tiffStreamForBytes = null;
                             bool processed = false;
 
                             try
                             {
-                                if (!File.Exists(fileToRead))
-                                    throw new FileNotFoundException("File not found: " + fileToRead);
+                                if (!File.Exists(inputFile))
+                                    throw new FileNotFoundException("File not found: " + inputFile);
 
-                                tiffStreamForBytes = new TiffStreamForBytes(File.ReadAllBytes(fileToRead));
+                                tiffStreamForBytes = new TiffStreamForBytes(File.ReadAllBytes(inputFile));
                                 tiffIn = Tiff.ClientOpen("bytes", "r", null, tiffStreamForBytes);
 
                                 if (tiffIn != null)
@@ -65,7 +64,7 @@ namespace EvreLin
                                         tiffStreamForBytes = null;
 
                                         // Convert to JPEG
-                                        string tempOut = ConvertTiffToJpegTiffMagick(fileToRead, installationdir);
+                                        string tempOut = ConvertTiffToJpegTiffMagick(inputFile, installationdir);
                                         tempFiles.Add(tempOut);
 
 
@@ -86,21 +85,21 @@ namespace EvreLin
                                         int width = tiffIn.GetField(TiffTag.IMAGEWIDTH)[0].ToInt();
                                         int height = tiffIn.GetField(TiffTag.IMAGELENGTH)[0].ToInt();
                                         int samplesPerPixel = tiffIn.GetField(TiffTag.SAMPLESPERPIXEL)?[0].ToInt() ?? 1;
-                                        int bitsPerPixel = tiffIn.GetField(TiffTag.BITSPERSAMPLE)?[0].ToInt() ?? 8;
+                                        int bitsPerSample = tiffIn.GetField(TiffTag.BITSPERSAMPLE)?[0].ToInt() ?? 8;
                                         int planar = tiffIn.GetField(TiffTag.PLANARCONFIG)?[0].ToInt() ?? 1;
                                         int photometric = tiffIn.GetField(TiffTag.PHOTOMETRIC)?[0].ToInt() ?? 1;
 
                                         tiffOut.SetField(TiffTag.IMAGEWIDTH, width);
                                         tiffOut.SetField(TiffTag.IMAGELENGTH, height);
                                         tiffOut.SetField(TiffTag.SAMPLESPERPIXEL, samplesPerPixel);
-                                        tiffOut.SetField(TiffTag.BITSPERSAMPLE, bitsPerPixel);
+                                        tiffOut.SetField(TiffTag.BITSPERSAMPLE, bitsPerSample);
                                         tiffOut.SetField(TiffTag.PLANARCONFIG, planar);
                                         tiffOut.SetField(TiffTag.PHOTOMETRIC, photometric);
                                         if (tiffIn.GetField(TiffTag.COLORMAP) != null)
                                             tiffOut.SetField(TiffTag.COLORMAP, tiffIn.GetField(TiffTag.COLORMAP)[0].ToShortArray(), tiffIn.GetField(TiffTag.COLORMAP)[1].ToShortArray(), tiffIn.GetField(TiffTag.COLORMAP)[2].ToShortArray());
 
                                         //Compresión (JPEG solo admite páginas de 8 bits sin paleta y RLE las de 1 bit: las demás, LZW)
-                                        if (((bitsPerPixel != 8 || photometric == (int)Photometric.PALETTE) && ColorComp == "JPEG") || (bitsPerPixel != 1 && ColorComp == "RLE"))
+                                        if (((bitsPerSample != 8 || photometric == (int)Photometric.PALETTE) && ColorComp == "JPEG") || (bitsPerSample != 1 && ColorComp == "RLE"))
                                         {
                                             tiffOut.SetField(TiffTag.COMPRESSION, Compression.LZW);
                                         }
@@ -131,12 +130,12 @@ namespace EvreLin
                                         tiffOut.SetField(TiffTag.SUBFILETYPE, FileType.PAGE);
                                         tiffOut.SetField(TiffTag.PAGENUMBER, page, tiffFilesNames.Length);
 
-                                        int bytesPerLine0 = (width * samplesPerPixel * bitsPerPixel + 7) / 8;
-                                        byte[] buffer0 = new byte[bytesPerLine0];
+                                        int bytesPerLine = (width * samplesPerPixel * bitsPerSample + 7) / 8;
+                                        byte[] buffer = new byte[bytesPerLine];
                                         for (int row = 0; row < height; ++row)
                                         {
-                                            tiffIn.ReadScanline(buffer0, row);
-                                            tiffOut.WriteScanline(buffer0, row);
+                                            tiffIn.ReadScanline(buffer, row);
+                                            tiffOut.WriteScanline(buffer, row);
                                         }
 
                                         tiffOut.WriteDirectory();
@@ -303,7 +302,7 @@ namespace EvreLin
                                 }
                             }
 
-                            if (croppedOutput & pageCorrupted && validRows > 0)
+                            if (croppedOutput && pageCorrupted && validRows > 0)
                             {
                                 // Escribir página mínima válida
                                 outTiff.SetField(TiffTag.IMAGELENGTH, validRows);

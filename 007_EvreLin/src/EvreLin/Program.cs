@@ -58,11 +58,11 @@ namespace EvreLin
         }
         static void Main(string[] args)
         {
-            var l = new CreateLogFiles.LogFile("EvreLin.exe",  "EvreLin",  MethodBase.GetCurrentMethod().Name);
+            var log = new CreateLogFiles.LogFile("EvreLin.exe",  "EvreLin",  MethodBase.GetCurrentMethod().Name);
 
             if (args == null || args.GetLength(0) < 4)
             {
-                l.WriteLog( "Invalid arguments");
+                log.WriteLog( "Invalid arguments");
                 WriteHelp();
                 return;
             }
@@ -95,13 +95,13 @@ namespace EvreLin
                 string outfilename = "";
                 string colorcomp = "LZW";
 
-                XmlTextReader xmlreadr = null;
+                XmlTextReader xmlReader = null;
                 XmlDocument xmlDoc = null;
-                xmlreadr = new XmlTextReader(inputFileName);
-                xmlreadr.XmlResolver = null;
+                xmlReader = new XmlTextReader(inputFileName);
+                xmlReader.XmlResolver = null;
                 xmlDoc = new XmlDocument();
-                xmlreadr.WhitespaceHandling = WhitespaceHandling.None;
-                xmlDoc.Load(xmlreadr);
+                xmlReader.WhitespaceHandling = WhitespaceHandling.None;
+                xmlDoc.Load(xmlReader);
 
                 XmlNode nodeOutputfilename = xmlDoc.SelectSingleNode("//velbenia/document/outputfilename");
                 if (nodeOutputfilename == null)
@@ -182,7 +182,7 @@ namespace EvreLin
             {
                 if (args == null || args.GetLength(0) < 5)
                 {
-                    l.WriteLog("Invalid arguments");
+                    log.WriteLog("Invalid arguments");
                     WriteHelp();
                     return;
                 }
