@@ -418,7 +418,7 @@ namespace belsavo_svcmis
                                     xmlw.WriteAttributeString("BaseType", rootFolder.BaseType.ToString());
 
                                     if (rootFolder.CreatedBy != null)
-                                        xmlw.WriteAttributeString("CreatedBy", rootFolder.CreatedBy.ToString());
+                                        xmlw.WriteAttributeString("CreatedBy", rootFolder.CreatedBy);
                                     
                                     if (rootFolder.CreationDate != null)
                                         xmlw.WriteAttributeString("CreationDate", rootFolder.CreationDate.ToString());
@@ -823,9 +823,9 @@ namespace belsavo_svcmis
         {
 
             string localpath = "";
-            string destfolder = "";
+            string destpath = "";
             string doc_p = "";
-            string destfile = "";
+            string file_p = "";
 
             XmlAttribute srcatr = (XmlAttribute)upload.Attributes.GetNamedItem("src");
             if (srcatr != null)
@@ -836,7 +836,7 @@ namespace belsavo_svcmis
             XmlAttribute destatr = (XmlAttribute)upload.Attributes.GetNamedItem("dest");
             if (destatr != null)
             {
-                destfolder = destatr.Value;
+                destpath = destatr.Value;
             }
 
             XmlAttribute docatr = (XmlAttribute)upload.Attributes.GetNamedItem("doc_p");
@@ -848,38 +848,38 @@ namespace belsavo_svcmis
             XmlAttribute fileatr = (XmlAttribute)upload.Attributes.GetNamedItem("file_p");
             if (fileatr != null)
             {
-                destfile = fileatr.Value;
+                file_p = fileatr.Value;
             }
 
             ExistAction = ExistAction.ToLower();
 
             xmlw.WriteStartElement("upload");
             xmlw.WriteAttributeString("src", localpath);
-            xmlw.WriteAttributeString("dest", destfolder);
+            xmlw.WriteAttributeString("dest", destpath);
             xmlw.WriteAttributeString("doc_p", doc_p);
-            xmlw.WriteAttributeString("file_p", destfile);
+            xmlw.WriteAttributeString("file_p", file_p);
 
-            string destfolder2 = "";
+            string destfolder = "";
             string destdocument = "";
 
             // Splits "dest" at its last slash into folder and document name. For example,
             // "/a/b/doc.pdf" gives "/a/b" and "doc.pdf". A dest without a slash, or with its only
             // slash at the start, such as "/doc.pdf", puts the document in the root.
-            if (destfolder.LastIndexOf('/') >= 0)
+            if (destpath.LastIndexOf('/') >= 0)
             {
-                destfolder2 = destfolder.Substring(0, destfolder.LastIndexOf('/'));
-                destdocument = destfolder.Substring(destfolder.LastIndexOf('/') + 1, destfolder.Length - destfolder.LastIndexOf('/') - 1);
-                if (destfolder2 == "") destfolder2 = "/";
+                destfolder = destpath.Substring(0, destpath.LastIndexOf('/'));
+                destdocument = destpath.Substring(destpath.LastIndexOf('/') + 1, destpath.Length - destpath.LastIndexOf('/') - 1);
+                if (destfolder == "") destfolder = "/";
             }
             else
             {
-                destfolder2 = "/";
-                destdocument = destfolder;
+                destfolder = "/";
+                destdocument = destpath;
             }
 
 
        
-            Console.WriteLine("    Folder: {0}", destfolder2);
+            Console.WriteLine("    Folder: {0}", destfolder);
             Console.WriteLine("    Document: {0}", destdocument);
 
             // Checks that the parent folder exists and creates the missing levels if it does not.
@@ -887,12 +887,12 @@ namespace belsavo_svcmis
             // this entry only.
             try
             {
-                session.GetObjectByPath(destfolder2);
+                session.GetObjectByPath(destfolder);
             }
             catch (CmisBaseException ex)
             {
 
-                if (destfolder2 == "/")
+                if (destfolder == "/")
                 {
                     descerror = "CmisBaseException: " + ex.Message;
                     xmlw.WriteAttributeString("result", "error");
@@ -907,7 +907,7 @@ namespace belsavo_svcmis
                 }
                 else
                 {
-                    if (!CreateFolder(session, destfolder2, FolderType, ref descerror))
+                    if (!CreateFolder(session, destfolder, FolderType, ref descerror))
                     {
                         xmlw.WriteAttributeString("result", "error");
                         xmlw.WriteAttributeString("desc", descerror);
@@ -922,7 +922,7 @@ namespace belsavo_svcmis
 
             try
             {
-                IFolder parentFolder = (IFolder)session.GetObjectByPath(destfolder2);
+                IFolder parentFolder = (IFolder)session.GetObjectByPath(destfolder);
 
 
 
@@ -957,7 +957,7 @@ namespace belsavo_svcmis
                             // "add _nnn" it tries report_001.pdf.
                             while (true)
                             {
-                                strfilename = destfolder2 + "/";
+                                strfilename = destfolder + "/";
                                 if (sufix == "") strfilename += destdocument;
                                 else strfilename += System.IO.Path.GetFileNameWithoutExtension(destdocument) + sufix +
                                     System.IO.Path.GetExtension(destdocument);
@@ -1002,7 +1002,7 @@ namespace belsavo_svcmis
                                 {
                                     Console.WriteLine("        Already Exist, adding _nnn " + strfilename + "...");
                                     sufix = string.Format("_{0:000}", n);
-                                    n++; ;
+                                    n++;
 
                                 }
                                 else
@@ -1061,10 +1061,10 @@ namespace belsavo_svcmis
                             //Checkin Working Version
                             bool vers = (sVersioningState == "Major");
 
-                            IObjectId newDocId2;
+                            IObjectId checkedInId;
                             try
                             {
-                                newDocId2 = workingCopyDoc.CheckIn(vers, prop, contentStream, "");
+                                checkedInId = workingCopyDoc.CheckIn(vers, prop, contentStream, "");
                             }
                             catch (Exception)
                             {
@@ -1074,7 +1074,7 @@ namespace belsavo_svcmis
                                 throw;
                             }
 
-                            document = (IDocument)session.GetObject(newDocId2);
+                            document = (IDocument)session.GetObject(checkedInId);
                             Console.WriteLine("        checking in version : " + document.VersionLabel + "...");
 
                             Console.ForegroundColor = ConsoleColor.Green;
@@ -1117,7 +1117,7 @@ namespace belsavo_svcmis
                                         XmlAttribute value = (XmlAttribute)xnode.Attributes.GetNamedItem("value");
                                         if (value != null)
                                         {
-                                            string strvalue = value.Value.ToString();
+                                            string strvalue = value.Value;
 
                                             try
                                             {
@@ -1126,7 +1126,7 @@ namespace belsavo_svcmis
                                                     String sdate = strvalue.Substring(5, strvalue.Length - 5);
                                                     DateTime fecha = Convert.ToDateTime(sdate);
 
-                                                    docprops[name.Value] = (DateTime)fecha;
+                                                    docprops[name.Value] = fecha;
 
 
                                                 }
@@ -1134,14 +1134,14 @@ namespace belsavo_svcmis
                                                 {
                                                     Int64 ivalue = Convert.ToInt64((strvalue.Substring(4, strvalue.Length - 4)));
 
-                                                    docprops[name.Value] = (Int64)ivalue;
+                                                    docprops[name.Value] = ivalue;
 
                                                 }
                                                 else if ((strvalue.Length >= 5) && (strvalue.Substring(0, 5).Equals("long:")))
                                                 {
                                                     Int64 lvalue = Convert.ToInt64((strvalue.Substring(5, strvalue.Length - 5)));
 
-                                                    docprops[name.Value] = (Int64)lvalue;
+                                                    docprops[name.Value] = lvalue;
 
                                                 }
                                                 else if ((strvalue.Length >= 8) && (strvalue.Substring(0, 8).Equals("decimal:")))
@@ -1154,7 +1154,7 @@ namespace belsavo_svcmis
                                                     // different day depending on the machine's settings.
                                                     decimal dvalue = Convert.ToDecimal((strvalue.Substring(8, strvalue.Length - 8)), new CultureInfo("en-US"));
 
-                                                    docprops[name.Value] = (decimal)dvalue;
+                                                    docprops[name.Value] = dvalue;
 
                                                 }
 
@@ -1185,7 +1185,7 @@ namespace belsavo_svcmis
                                 var linked_aspects = upload.SelectNodes("linked_aspects/linked_aspect");
                                 if (linked_aspects != null)
                                 {
-                                    Dictionary<string, string> apectprops = new Dictionary<string, string>();
+                                    Dictionary<string, string> aspectprops = new Dictionary<string, string>();
 
                                     foreach (XmlNode xnode in linked_aspects)
                                     {
@@ -1195,7 +1195,7 @@ namespace belsavo_svcmis
                                             XmlAttribute value = (XmlAttribute)xnode.Attributes.GetNamedItem("value");
                                             if (value != null)
                                             {
-                                                apectprops[name.Value] = value.Value;
+                                                aspectprops[name.Value] = value.Value;
                                             }
 
 
@@ -1210,7 +1210,7 @@ namespace belsavo_svcmis
                                         string changeToken = null;
 
                                         Properties properties = new Properties();
-                                        properties.Extensions = CreateData(apectprops).Extensions;
+                                        properties.Extensions = CreateData(aspectprops).Extensions;
 
                                         // The aspect properties go as an extension on the
                                         // low-level binding, not through the session object. The
@@ -1293,7 +1293,7 @@ namespace belsavo_svcmis
                         stream.Close();
 
 
-                        descerror = "SynchronizedFolder | Upload failed: " + destfolder + " " + ex;
+                        descerror = "SynchronizedFolder | Upload failed: " + destpath + " " + ex;
                         Console.ForegroundColor = ConsoleColor.Red;
                         Console.WriteLine(descerror);
                         Console.ForegroundColor = ConsoleColor.Green;
