@@ -541,16 +541,16 @@ public class ImageUtils
 
         double w = ip.Width;
         double h = ip.Height;
-        double w2 = w;
-        double h2 = h;
+        double pageWidth = w;
+        double pageHeight = h;
 
         // For 90 and 270 degrees the page width and height are swapped, so the resolution below is
         // measured along the rotated sides.
         if (pdfOrigRotation == 270)
         {
             Imagen.RotateFlip(System.Drawing.RotateFlipType.Rotate270FlipNone);
-            w2 = ip.Height;
-            h2 = ip.Width;
+            pageWidth = ip.Height;
+            pageHeight = ip.Width;
         }
         else if (pdfOrigRotation == 180)
         {
@@ -560,8 +560,8 @@ public class ImageUtils
         else if (pdfOrigRotation == 90)
         {
             Imagen.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-            w2 = ip.Height;
-            h2 = ip.Width;
+            pageWidth = ip.Height;
+            pageHeight = ip.Width;
         }
 
         // A resolution of 0 or less stored in the image keeps the value the caller passed in.
@@ -594,8 +594,8 @@ public class ImageUtils
                 // a 612 pt page is 2550 / 8.5 = 300 dpi.
                 if (numImages == 1)
                 {
-                    hresolution = System.Convert.ToInt32(Imagen.Width / (w2 / 72));
-                    vresolution = System.Convert.ToInt32(Imagen.Height / (h2 / 72));
+                    hresolution = System.Convert.ToInt32(Imagen.Width / (pageWidth / 72));
+                    vresolution = System.Convert.ToInt32(Imagen.Height / (pageHeight / 72));
                     System.Drawing.Bitmap image1 = new System.Drawing.Bitmap(Imagen);
                     image1.SetResolution(hresolution, vresolution);
                     try
@@ -609,7 +609,7 @@ public class ImageUtils
                         Console.WriteLine("Exception: page {0}  image {1} - {2}", nPagina, j, e1.Message);
                         ImageUtils im = new ImageUtils();
                         if (!(im.SaveImageInW2008(image1, strSaveFile, nPagina, j)))
-                            Imagen.Save(strSaveFile, encoderInfo, encoderParams); ;
+                            Imagen.Save(strSaveFile, encoderInfo, encoderParams);
                     }
                     Console.WriteLine("Image saved sucessfully {0}", strSaveFile);
                     image1.Dispose();
@@ -617,7 +617,7 @@ public class ImageUtils
                 else
                 {
                     Console.WriteLine("Extracting without resolution");
-                    Imagen.Save(strSaveFile, encoderInfo, encoderParams); ;
+                    Imagen.Save(strSaveFile, encoderInfo, encoderParams);
 
                 }
             }
@@ -627,8 +627,8 @@ public class ImageUtils
                 System.Drawing.Bitmap image1 = new System.Drawing.Bitmap(Imagen);
                 if (numImages == 1)
                 {
-                    hresolution = System.Convert.ToInt32(Imagen.Width / (w2 / 72));
-                    vresolution = System.Convert.ToInt32(Imagen.Height / (h2 / 72));
+                    hresolution = System.Convert.ToInt32(Imagen.Width / (pageWidth / 72));
+                    vresolution = System.Convert.ToInt32(Imagen.Height / (pageHeight / 72));
                     image1.SetResolution(hresolution, vresolution);
                 }
                 XP_Save_tiff(image1, strSaveFile);
@@ -642,8 +642,8 @@ public class ImageUtils
             // resolution is exactly 96.
             if (numImages == 1 && Imagen.HorizontalResolution==96)
             {
-                hresolution = System.Convert.ToInt32(Imagen.Width / (w2 / 72));
-                vresolution = System.Convert.ToInt32(Imagen.Height / (h2 / 72));
+                hresolution = System.Convert.ToInt32(Imagen.Width / (pageWidth / 72));
+                vresolution = System.Convert.ToInt32(Imagen.Height / (pageHeight / 72));
                 System.Drawing.Bitmap image1 = new System.Drawing.Bitmap(Imagen);
                 image1.SetResolution(hresolution, vresolution);
                 try
@@ -818,11 +818,9 @@ public class PDFOpen
             catch (Exception e1)
             {
 
-                // Single & evaluates both operands. The result is the same as && here, because
-                // both are plain booleans.
                 isinvalidpassword = (e1.Message.IndexOf("Invalid password") > -1 || e1.Message.IndexOf("Invalid PDF password.") > -1);
 
-                if (password != "" & isinvalidpassword)
+                if (password != "" && isinvalidpassword)
                 {
                     if (jj > codes.GetUpperBound(0))
                     {

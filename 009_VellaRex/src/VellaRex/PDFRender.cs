@@ -62,9 +62,9 @@ namespace VellaRex
 
             // Starts true and is cleared by the first visible object found, so a page with no
             // objects, or one whose extraction throws, counts as blank.
-            bool IsADigitalPage = true;
+            bool IsAnEmptyPage = true;
 
-            PDFPage pgg = ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages[page];
+            PDFPage pgg = mypdf.m_PdfFixedDoc.Pages[page];
             try
             {
 
@@ -79,18 +79,18 @@ namespace VellaRex
                         if (txtNet != null && txtNet.TextRun != null)
                         {
                             // Text made only of whitespace does not count as content.
-                            if (txtNet.TextRun.Text.Trim() != "") IsADigitalPage = false;
+                            if (txtNet.TextRun.Text.Trim() != "") IsAnEmptyPage = false;
                         }
                     }
                     else
                     if (visLst[neti].Type == O2S.Components.PDF4NET.Content.PDFVisualObjectType.Raster)
                     {
-                        IsADigitalPage = false;
+                        IsAnEmptyPage = false;
                     }
                     else
                     if (visLst[neti].Type == O2S.Components.PDF4NET.Content.PDFVisualObjectType.Vector)
                     {
-                        IsADigitalPage = false;
+                        IsAnEmptyPage = false;
                     }
                     else
                     if (visLst[neti].Type == O2S.Components.PDF4NET.Content.PDFVisualObjectType.Path ||
@@ -101,18 +101,18 @@ namespace VellaRex
                         PDFPathVisualObject pathNet = visLst[neti] as PDFPathVisualObject;
                         if (pathNet != null)
                         {
-                            if (pathNet.Brush != null) IsADigitalPage = false;
+                            if (pathNet.Brush != null) IsAnEmptyPage = false;
                         }
                     }
                     // A single content object settles the question, so the scan stops early.
-                    if (!IsADigitalPage) break;
+                    if (!IsAnEmptyPage) break;
                 }
             }
             catch(Exception ee)
             {
                 System.Console.WriteLine("Waring, exception checking visual objects {0}", ee.Message);
             }
-            if (IsADigitalPage)
+            if (IsAnEmptyPage)
             {
                 // The marker takes the output name with its extension swapped, e.g.
                 // doc_00000_00003_00010.jpg gives doc_00000_00003_00010.empty. The page is still

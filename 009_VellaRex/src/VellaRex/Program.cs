@@ -160,7 +160,7 @@ namespace VellaRex
             string outxml     = args[7];
             string securitycheck = args[8];
             string fileEncoded = args[9];
-            string color2 = args[10];
+            string graphicEngine = args[10];
 
 
             string pdfKey = "";
@@ -264,7 +264,7 @@ namespace VellaRex
                 }
 
                 // impostazione modo di rendering
-                if (color2 == "Quadrifoglio")
+                if (graphicEngine == "Quadrifoglio")
                 {
                     string currPath = AppDomain.CurrentDomain.BaseDirectory;
                     string version = (IntPtr.Size == 4)
@@ -300,11 +300,11 @@ namespace VellaRex
                     extension = "png";
                 }
 
-                System.Collections.Specialized.StringCollection pageslist = PagesToExtractAnalizer2.GetPages(pages, ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages.Count);
+                System.Collections.Specialized.StringCollection pageslist = PagesToExtractAnalizer2.GetPages(pages, mypdf.m_PdfFixedDoc.Pages.Count);
                 int npagGenerate = pageslist.Count;
                 // npagGenerate only feeds the file name; with no list it is the full page count.
                 if (npagGenerate == 0)
-                    npagGenerate = ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages.Count;
+                    npagGenerate = mypdf.m_PdfFixedDoc.Pages.Count;
 
                 int pagtorender = 0;
                 int countSave = 0;
@@ -341,7 +341,7 @@ namespace VellaRex
                     pagtorender++;
                     // A list-driven run is ended by its list alone, so pages listed after the last
                     // one are still rendered.
-                    if (pages == "" && pagtorender >= ((PDFFixedDocument)mypdf.m_PdfFixedDoc).Pages.Count) break;
+                    if (pages == "" && pagtorender >= mypdf.m_PdfFixedDoc.Pages.Count) break;
                     countSave++;
                 }
 
