@@ -29,7 +29,7 @@ namespace LanraNex
             xtw = null;
             try
             {
-                xtw = new XmlTextWriter((string)outxml, null);
+                xtw = new XmlTextWriter(outxml, null);
             }
             catch (Exception ex)
             {
