@@ -422,7 +422,7 @@ namespace Teldevex
                 Console.WriteLine("output file: \t" + outfile);
 
                 XmlTextWriter outfw = null;
-                XmlTextReader infdreader = null;
+                XmlTextReader inreader = null;
                 XmlDocument xmld = null;
 
                 try
@@ -448,23 +448,23 @@ namespace Teldevex
                     }
 
                     outfw = null;
-                    infdreader = null;
+                    inreader = null;
                     xmld = null;
 
 
 
-                    infdreader = new XmlTextReader(infile);
-                    infdreader.WhitespaceHandling = WhitespaceHandling.None;
+                    inreader = new XmlTextReader(infile);
+                    inreader.WhitespaceHandling = WhitespaceHandling.None;
 
                     xmld = new XmlDocument();
-                    xmld.Load(infdreader);
+                    xmld.Load(inreader);
                     Console.WriteLine("Teldevex loaded with XML data successfully ...");
 
 
-                    XmlNode actionnode = xmld.SelectSingleNode("//connect");
+                    XmlNode connectnode = xmld.SelectSingleNode("//connect");
                     XmlNode procnode = xmld.SelectSingleNode("//procedure");
 
-                    if (actionnode == null)
+                    if (connectnode == null)
                         throw new System.ArgumentException("Node connect cannot be null", "original");
 
                     if (procnode == null)
@@ -473,32 +473,32 @@ namespace Teldevex
 
                     XmlAttribute nodetmp;
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("server");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("server");
                     if (nodetmp == null)
                         throw new System.ArgumentException("Parameter connect/server cannot be null", "original");
                     server = nodetmp.Value;
                     if (server.EndsWith("/") == false) server = server + "/";
 
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("credentialstype");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("credentialstype");
                     if (nodetmp == null)
                         throw new System.ArgumentException("Parameter connect/credentialstype cannot be null", "original");
                     credentialstype = nodetmp.Value;
 
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("user");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("user");
                     if (nodetmp == null)
                         throw new System.ArgumentException("Parameter connect/user cannot be null", "original");
                     user = nodetmp.Value;
 
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("password");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("password");
                     if (nodetmp == null)
                         throw new System.ArgumentException("Parameter connect/password cannot be null", "original");
                     password = nodetmp.Value;
 
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("domain");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("domain");
                     if (nodetmp == null)
                         throw new System.ArgumentException("Parameter connect/domain cannot be null", "original");
                     domain = nodetmp.Value;
@@ -507,20 +507,20 @@ namespace Teldevex
                     // Defaults: a 60 s timeout, 2 attempts in total, and a 20 s wait between
                     // attempts. The values are in seconds, and each client multiplies them by 1000
                     // for milliseconds. A retries value of 0 or 1 means the call is not repeated.
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("timeout");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("timeout");
                     if (nodetmp == null)
                         timeout = 60;
                     else
                         timeout = Convert.ToInt32(nodetmp.Value);
 
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("retries");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("retries");
                     if (nodetmp == null)
                         retries = 2;
                     else
                         retries = Convert.ToInt32(nodetmp.Value);
 
-                    nodetmp = (XmlAttribute)actionnode.Attributes.GetNamedItem("retrysec");
+                    nodetmp = (XmlAttribute)connectnode.Attributes.GetNamedItem("retrysec");
                     if (nodetmp == null)
                         retrysec = 20;
                     else
@@ -689,7 +689,7 @@ namespace Teldevex
                 // This splits procedure_param2, not the folder parameter. Both callers pass
                 // procedure_param2 as folder, so the two are equal at present.
                 string[] folders = procedure_param2.Split('/');
-                String tmp = "";
+                String relpath = "";
 
                 foreach (string strfolder in folders)
                 {
@@ -786,30 +786,30 @@ namespace Teldevex
 
 
 
-                        // tmp builds up the path relative to the root, for example "A", then
+                        // relpath builds up the path relative to the root, for example "A", then
                         // "A/B". Each level is looked up under the path so far before the segment
                         // is added.
-                        if (tmp != "")
-                            tmp = tmp + "/";
+                        if (relpath != "")
+                            relpath = relpath + "/";
 
-                        var folderurl = FindFolder(app, RootFolder + "/" + tmp, nfolder, ref nTotalRetries);
+                        var folderurl = FindFolder(app, RootFolder + "/" + relpath, nfolder, ref nTotalRetries);
 
-                        tmp = tmp + nfolder;
+                        relpath = relpath + nfolder;
 
 
 
                         if (folderurl == "Error")
                         {
-                            throw new System.ArgumentException("Error looking for existing directory: " + server_t + RootFolder + tmp);
+                            throw new System.ArgumentException("Error looking for existing directory: " + server_t + RootFolder + relpath);
 
                         }
                         else if (folderurl == "") // --> not exists the folder
                         {
                             // CreateFolder is given the whole relative path "A/B" as the new name,
                             // under the list root, and not only the last segment.
-                            if (CreateFolder(app, RootFolder, tmp, ref nTotalRetries) == false)
+                            if (CreateFolder(app, RootFolder, relpath, ref nTotalRetries) == false)
                             {
-                                lasterror = "CreateFolder error (" + tmp + "): " + lasterror + " original: " + procedure_param2;
+                                lasterror = "CreateFolder error (" + relpath + "): " + lasterror + " original: " + procedure_param2;
                                 throw new System.ArgumentException(lasterror);
                             }
                         }
@@ -830,7 +830,7 @@ namespace Teldevex
                 outfw.WriteEndDocument();
                 outfw.Close();
 
-                return tmp;
+                return relpath;
 
 
             }
@@ -1076,13 +1076,13 @@ namespace Teldevex
                     for (int i = 0; i < ndListItems.ChildNodes.Count; i++)
                     {
                         XmlNode node = ndListItems.ChildNodes[i];
-                        string t = node.Attributes["Name"].Value;
-                        string v = node.Attributes["ID"].Value;
+                        string name = node.Attributes["Name"].Value;
+                        string id = node.Attributes["ID"].Value;
                         string contypename = node.Attributes["Name"].Value;
 
-                        if (contenttypename == t)
+                        if (contenttypename == name)
                         {
-                            return v;
+                            return id;
                         }
                     }
 
@@ -1360,7 +1360,7 @@ namespace Teldevex
 
                 logfile.WriteLog("List: " + procedure_param1);
                 ndListItems = oLists.GetList(procedure_param1);
-                foreach (XmlNode c in ndListItems.FirstChild.ChildNodes)
+                foreach (XmlNode fieldNode in ndListItems.FirstChild.ChildNodes)
                 {
 
 
@@ -1379,11 +1379,11 @@ namespace Teldevex
 
 
 
-                    if (c.Attributes["ReadOnly"] != null)
-                        ReadOnly = c.Attributes["ReadOnly"].Value;
+                    if (fieldNode.Attributes["ReadOnly"] != null)
+                        ReadOnly = fieldNode.Attributes["ReadOnly"].Value;
 
-                    if (c.Attributes["Type"] != null)
-                        type = c.Attributes["Type"].Value;
+                    if (fieldNode.Attributes["Type"] != null)
+                        type = fieldNode.Attributes["Type"].Value;
 
                     ReadOnly = ReadOnly.ToLower();
                     // Read-only fields are not listed, except the content type ID, which the
@@ -1394,31 +1394,31 @@ namespace Teldevex
                     }
                     else
                     {
-                        if (c.Attributes["Name"] != null)
-                            Name = c.Attributes["Name"].Value;
+                        if (fieldNode.Attributes["Name"] != null)
+                            Name = fieldNode.Attributes["Name"].Value;
 
-                        if (c.Attributes["DisplayName"] != null)
-                            DisplayName = c.Attributes["DisplayName"].Value;
+                        if (fieldNode.Attributes["DisplayName"] != null)
+                            DisplayName = fieldNode.Attributes["DisplayName"].Value;
 
-                        if (c.Attributes["Type"] != null)
+                        if (fieldNode.Attributes["Type"] != null)
                         {
-                            type = c.Attributes["Type"].Value;
+                            type = fieldNode.Attributes["Type"].Value;
                         }
 
-                        if (c.Attributes["Required"] != null)
-                            Required = c.Attributes["Required"].Value;
+                        if (fieldNode.Attributes["Required"] != null)
+                            Required = fieldNode.Attributes["Required"].Value;
 
-                        if (c.Attributes["EnforceUniqueValues"] != null)
-                            EnforceUniqueValues = c.Attributes["EnforceUniqueValues"].Value;
+                        if (fieldNode.Attributes["EnforceUniqueValues"] != null)
+                            EnforceUniqueValues = fieldNode.Attributes["EnforceUniqueValues"].Value;
 
-                        if (c.Attributes["MaxLength"] != null)
-                            MaxLength = c.Attributes["MaxLength"].Value;
+                        if (fieldNode.Attributes["MaxLength"] != null)
+                            MaxLength = fieldNode.Attributes["MaxLength"].Value;
 
-                        if (c.Attributes["ID"] != null)
-                            ID = c.Attributes["ID"].Value;
+                        if (fieldNode.Attributes["ID"] != null)
+                            ID = fieldNode.Attributes["ID"].Value;
 
-                        if (c.Attributes["RowOrdinal"] != null)
-                            RowOrdinal = c.Attributes["RowOrdinal"].Value;
+                        if (fieldNode.Attributes["RowOrdinal"] != null)
+                            RowOrdinal = fieldNode.Attributes["RowOrdinal"].Value;
 
 
                         outfw.WriteStartElement("appfield");
@@ -1623,7 +1623,6 @@ namespace Teldevex
 
                     FileStream fs1 = new FileStream(srcfile, FileMode.Open, FileAccess.Read);
                     byte[] bytData = new byte[fs1.Length];
-                    byte[] b = new byte[fs1.Length];
 
                     fs1.Read(bytData, 0, Convert.ToInt32(fs1.Length));
                     fs1.Close();
@@ -1655,7 +1654,6 @@ namespace Teldevex
 
                         fs1 = new FileStream(attachmentpath, FileMode.Open, FileAccess.Read);
                         bytData = new byte[fs1.Length];
-                        b = new byte[fs1.Length];
 
                         fs1.Read(bytData, 0, Convert.ToInt32(fs1.Length));
                         fs1.Close();
@@ -1768,9 +1766,6 @@ namespace Teldevex
                     copyService.Credentials = CreateCredentials();
                 }
                 copyService.Timeout = timeout * 1000;
-
-
-                string sSourceFile = srcfile;
 
 
                 Teldevex.SharepointCopyService.CopyResult copyresult1 = new Teldevex.SharepointCopyService.CopyResult();
@@ -2055,7 +2050,7 @@ namespace Teldevex
 
                 if (FileExistOverWrite == "false")
                 {
-                    string ss = "";
+                    string suffix = "";
                     int lpos = destfilename.LastIndexOf('.');
                     string basefilename = destfilename;
                     string extension = "";
@@ -2078,14 +2073,14 @@ namespace Teldevex
 
 
                         // FileRef holds server-relative URLs, so the folder is given without the server.
-                        string result2 = Findfile(listname, Uri.UnescapeDataString(new Uri(rootFolderServerUrl).AbsolutePath).TrimEnd('/') + RootFolder + destsubfolder, basefilename + ss + extension, ref lasterrorretries);
-                        if (result2 == "Error")
+                        string existingId = Findfile(listname, Uri.UnescapeDataString(new Uri(rootFolderServerUrl).AbsolutePath).TrimEnd('/') + RootFolder + destsubfolder, basefilename + suffix + extension, ref lasterrorretries);
+                        if (existingId == "Error")
                         {
                             nostoponerror = false;
                             throw new System.ArgumentException("Error looking for existing file: " + lasterror + " -- destURL:" + destURL + ":server=" + server + ":RootFolder=" + RootFolder + ":destfolder=" + destsubfolder + ":destfilename=" + destfilename);
 
                         }
-                        else if (result2 == "")
+                        else if (existingId == "")
                         {
                             //Continue with the upload process
                             break;
@@ -2105,7 +2100,7 @@ namespace Teldevex
                             {
                                 stopOnError = false;
                                 nostoponerror = false;
-                                throw new System.ArgumentException("Document exists ID: " + result2 + " -- destURL:" + destURL + ":server=" + server + ":RootFolder=" + RootFolder + ":destfolder=" + destsubfolder + ":destfilename=" + destfilename);
+                                throw new System.ArgumentException("Document exists ID: " + existingId + " -- destURL:" + destURL + ":server=" + server + ":RootFolder=" + RootFolder + ":destfolder=" + destsubfolder + ":destfilename=" + destfilename);
 
                             }
                             else if (FileExistOverWriteAction == "2") // Add a counter to the end of the file name.
@@ -2113,26 +2108,26 @@ namespace Teldevex
                                 // tryno starts at 0, so the first name tried with a suffix is
                                 // base_0.ext. Each further conflict increases the counter, for
                                 // example invoice.pdf, then invoice_0.pdf, then invoice_1.pdf.
-                                ss = "_" + tryno.ToString();
+                                suffix = "_" + tryno.ToString();
                             }
                             else if (FileExistOverWriteAction == "3") // Add a 3-digit counter to the end of the file name. Example: invoice_001.pdf
                             {
-                                ss = tryno.ToString();
+                                suffix = tryno.ToString();
                                 // The counter is padded to three digits, so tryno 7 gives "_007".
                                 // Padding never cuts digits, so tryno 1234 gives "_1234".
-                                ss = "_" + ss.PadLeft(3, '0');
+                                suffix = "_" + suffix.PadLeft(3, '0');
 
 
 
                             }
                             else if (FileExistOverWriteAction == "4") // Add a dash  counter to the end of the file name.
                             {
-                                ss = "-" + tryno.ToString();
+                                suffix = "-" + tryno.ToString();
                             }
                             else if (FileExistOverWriteAction == "5") // Add a dash 3-digit counter to the end of the file name. Example: invoice-001.pdf
                             {
-                                ss = tryno.ToString();
-                                ss = "-" + ss.PadLeft(3, '0');
+                                suffix = tryno.ToString();
+                                suffix = "-" + suffix.PadLeft(3, '0');
 
                             }
                             else // by default overwrite the existing file
@@ -2152,7 +2147,7 @@ namespace Teldevex
 
                 generalexit:
 
-                    destfilename = basefilename + ss + extension;
+                    destfilename = basefilename + suffix + extension;
                     destURL = rootFolderServerUrl + RootFolder + destsubfolder + destfilename;
 
                 }
@@ -2165,9 +2160,8 @@ namespace Teldevex
 
                 string[] destinationUrls = new string[] { destURL };
 
-                FileStream fs1 = new FileStream(sSourceFile, FileMode.Open, FileAccess.Read);
+                FileStream fs1 = new FileStream(srcfile, FileMode.Open, FileAccess.Read);
                 byte[] bytData = new byte[fs1.Length];
-                byte[] b = new byte[fs1.Length];
 
                 fs1.Read(bytData, 0, Convert.ToInt32(fs1.Length));
                 fs1.Close();
@@ -2189,7 +2183,7 @@ namespace Teldevex
                 // the file is uploaded ok --> returns no error in copyresults[0].ErrorMessage and copyresults[0].ErrorCode
                 //                                               then we can see the Id of the document in the copyresults[0].DestinationUrl
                 //--------------------------------------------
-                uint ret = copyService.CopyIntoItems(sSourceFile, destinationUrls, Information, bytData, out copyresults);
+                uint ret = copyService.CopyIntoItems(srcfile, destinationUrls, Information, bytData, out copyresults);
 
 
                 Console.Write("Resultado: {0:D}\n", ret);
@@ -2209,9 +2203,9 @@ namespace Teldevex
                     // checked.
                     if (((int)copyresults[0].ErrorCode) != 0)
                     {
-                        string ur = copyService.Url + " -- destURL:" + destURL + ":server=" + server + ":RootFolder=" + RootFolder + ":destfolder=" + destsubfolder + ":destfilename=" + destfilename;
+                        string errorDetails = copyService.Url + " -- destURL:" + destURL + ":server=" + server + ":RootFolder=" + RootFolder + ":destfolder=" + destsubfolder + ":destfilename=" + destfilename;
                         nostoponerror = false;
-                        throw new System.ArgumentException("CopyIntoItems error 1:" + copyresults[0].ErrorMessage.ToString(), ur);
+                        throw new System.ArgumentException("CopyIntoItems error 1:" + copyresults[0].ErrorMessage.ToString(), errorDetails);
                     }
 
                 }
