@@ -22,9 +22,9 @@ namespace zaldavan
            string sText = node.Attributes["text"].Value;
            int fontsize = Convert.ToInt32(node.Attributes["size"].Value);
            // The font is always standard Helvetica; only the size comes from the job file.
-           PDFStandardFont pDFStandardFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
-           PDFBrush pDFBrush = new PDFBrush();
-           pdfpage.Canvas.DrawString(sText, pDFStandardFont, pDFBrush, x, y); 
+           PDFStandardFont font = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
+           PDFBrush brush = new PDFBrush();
+           pdfpage.Canvas.DrawString(sText, font, brush, x, y); 
 
         }
         private static void PrintTextBox(PDFPage pdfpage, XmlNode node, int page, double x, double y,double w , double h)
@@ -37,11 +37,11 @@ namespace zaldavan
            int alignvert = Convert.ToInt32(node.Attributes["VerticalAlign"].Value);
            int rotation = Convert.ToInt32(node.Attributes["Rotation"].Value); 
            int FrameBorder = Convert.ToInt32(node.Attributes["ViewBox"].Value);
-           PDFStandardFont pDFStandardFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
-           PDFBrush pDFBrush = new PDFBrush();
+           PDFStandardFont font = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
+           PDFBrush brush = new PDFBrush();
            PDFStringAppearanceOptions stringAppearanceOptions = new PDFStringAppearanceOptions();
-           stringAppearanceOptions.Brush = pDFBrush;
-           stringAppearanceOptions.Font = pDFStandardFont;
+           stringAppearanceOptions.Brush = brush;
+           stringAppearanceOptions.Font = font;
            PDFStringLayoutOptions options = new PDFStringLayoutOptions();
            options.HorizontalAlign = (PDFStringHorizontalAlign)alignhori;
            options.VerticalAlign = (PDFStringVerticalAlign)alignvert;
@@ -67,8 +67,8 @@ namespace zaldavan
             string sText = node.Attributes["Contents"].Value;
             string sIcon = node.Attributes["iconName"].Value;
             int fontsize = Convert.ToInt32(node.Attributes["Fontsize"].Value); 
-            PDFStandardFont pDFStandardFont = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
-            PDFBrush pDFBrush = new PDFBrush();
+            PDFStandardFont font = new PDFStandardFont(PDFStandardFontFace.Helvetica, fontsize);
+            PDFBrush brush = new PDFBrush();
             var anno = new PDFTextAnnotation();
             anno.Author = sAuthor;
             anno.Contents = sText;

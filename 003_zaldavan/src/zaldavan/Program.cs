@@ -707,16 +707,16 @@ namespace zaldavan
                 string targetPdf = outxml;
                 try
                 {
-                    PDFAesSecurityHandler pDFAesSecurityHandler = new PDFAesSecurityHandler();
+                    PDFAesSecurityHandler securityHandler = new PDFAesSecurityHandler();
                     // The output uses 256-bit AES. The user password comes from the file and the
                     // owner password is fixed, so the source file itself is left unchanged.
-                    pDFAesSecurityHandler.KeySize = 256;
-                    pDFAesSecurityHandler.UseEnhancedPasswordValidation = true;
-                    pDFAesSecurityHandler.UserPassword = sPass;
-                    pDFAesSecurityHandler.OwnerPassword = "<SHARED_SECRET>";
+                    securityHandler.KeySize = 256;
+                    securityHandler.UseEnhancedPasswordValidation = true;
+                    securityHandler.UserPassword = sPass;
+                    securityHandler.OwnerPassword = "<SHARED_SECRET>";
 
                     PDFFixedDocument doc = new PDFFixedDocument(srcPdf);
-                    doc.Save(targetPdf, pDFAesSecurityHandler);
+                    doc.Save(targetPdf, securityHandler);
                 }
                 catch (Exception ex)
                 {
